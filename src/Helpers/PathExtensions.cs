@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+
+namespace RaceAbsViewMvvm.Helpers
+{
+    public static class PathExtensions
+    {
+        /// <summary>
+        /// The UNC prefix must be tested first, because it also starts with the shorter
+        /// extended-length prefix.
+        /// </summary>
+        public static string GetCorrectFullPath(string path)
+        {
+            if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+            {
+                path = path.Substring(8); // get rid of "\\?\UNC\" prefix
+            }
+            else if (path.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase))
+            {
+                path = path.Substring(4); // get rid of "\\?\" prefix
+            }
+
+            return Path.GetFullPath(path);
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using DevExpress.Xpf.Grid;
+using RaceAbsModel;
+using RaceAbsModel.DeviceService;
+using RaceAbsLogic.AbsAccess;
+using RaceAbsLogic.AbsAccess.SelectedProductData;
+using RaceAbsLogging;
+using RaceAbsViewMvvm.AbsDevice;
+using System.Xml.Schema;
+using RaceAbsLogic.Interfaces;
+using RaceAbsLogic;
+using RaceAbsViewMvvm.TemplateSelector;
+using RaceAbsViewMvvm.Sequenzen;
+using RaceAbsLogic.Test;
+using System.Collections.Concurrent;
+using RaceAbsModel.DeviceService.McdServiceNS;
+using RaceAbsLogic.Settings;
+using RaceAbsModel.BO;
+using RaceAbsModel.Versioning;
+using RaceAbsViewMvvm.DisplaySensorService;
+using RaceAbsModel.BO.Filter;
+using DevExpress.Xpf.Core;
+using RaceAbsModel.BO.Settings;
+using System.Xaml;
+using RaceAbsModel.BO.FiscMethod;
+using System.Windows.Markup;
+
+using Microsoft.Win32;
+
+
+namespace RaceAbsViewMvvm.UserControls
+{
+    /// <summary>
+    /// Interaction logic for UserControlWizards.xaml
+    /// </summary>
+    public partial class UserControlWizards : UserControl
+    {
+        private AbsAccessManager _access;
+
+        /// <summary>
+        /// With no subscriber, the wizard buttons do nothing.
+        /// </summary>
+        public event EventHandler<SeqArgs> StartWizard;
+        
+
+        public UserControlWizards()
+        {
+            this.InitializeComponent();
+            _access = AbsAccessManager.Instance();
+            // DataContext is the control itself so the XAML can bind ResetOffsetSensorVisibility.
+            DataContext = this;
+        }
+
+        /// <summary>
+        /// Visible only on a K_CAN connection. The value is read when the binding evaluates and
+        /// there is no change notification, so later protocol changes are not reflected. Hidden
+        /// still keeps the button's space in the panel.
+        /// </summary>
+        public System.Windows.Visibility ResetOffsetSensorVisibility
+        {
+            get
+            {
+                if (_access.GetConnectedProtocol == RaceAbs_Protocol.K_CAN)
+                {
+                    return System.Windows.Visibility.Visible;
+                }
+                else
+                {
+                    return System.Windows.Visibility.Hidden;
+                }
+            }
+        }
+
+        private void SimpleButton_Click_1(object sender, RoutedEventArgs e)
+        {
+            if (StartWizard != null)
+            {
+                StartWizard(this, new SeqArgs() { Sequence = SeqInterpreter.InternalSequences.RepairBleeding_Standard });
+            }
+
+        }
+
+        private void SimpleButton_Click_2(object sender, RoutedEventArgs e)
+        {
+             if (StartWizard != null)
+            {
+                StartWizard(this, new SeqArgs() { Sequence = SeqInterpreter.InternalSequences.RepairBleeding_BanacedBar });
+            }
+
+        }
+
+        /// <summary>
+        /// The "Repair bleeding" button starts the LLRR bleeding sequence.
+        /// </summary>
+        private void SimpleButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (StartWizard != null)
+            {
+                StartWizard(this, new SeqArgs() { Sequence = SeqInterpreter.InternalSequences.RepairBleeding_LLRR });
+            }
+        }
+
+        /// <summary>
+        /// Wired to the "Reset Offset Sensors" button.
+        /// </summary>
+        private void SimpleButton_Click_3(object sender, RoutedEventArgs e)
+        {
+            if (StartWizard != null)
+            {
+                StartWizard(this, new SeqArgs() { Sequence = SeqInterpreter.InternalSequences.Reset_Pressure_Sensor_Offset });
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm.POCO;
+using RaceAbsLogic.AbsAccess;
+
+namespace RaceAbsViewMvvm.ViewModels
+{
+    /// <summary>
+    /// Marked for DevExpress POCO proxy generation; the class holds no state.
+    /// </summary>
+    [POCOViewModel]
+    public class EcuFpsViewModel1
+    {
+        public EcuFpsViewModel1()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm.POCO;
+using RaceAbsLogic.AbsAccess;
+
+namespace RaceAbsViewMvvm.ViewModels
+{
+    /// <summary> ViewModel to control the ABS-Testing </summary>
+    [POCOViewModel]
+    public class TestingViewModel
+    {
+        #region Constructor/Destructor
+        /// <summary> Constructor </summary>
+        public TestingViewModel()
+        {
+
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,18 @@
+using DevExpress.Mvvm;
+using DevExpress.Mvvm.DataAnnotations;
+using DevExpress.Mvvm.POCO;
+
+namespace RaceAbsViewMvvm.ViewModels
+{
+    /// <summary>
+    /// Marked for DevExpress POCO proxy generation; the class holds no state.
+    /// </summary>
+    [POCOViewModel]
+    public class VehicleDataAsrViewModel
+    {
+        public VehicleDataAsrViewModel()
+        {
+
+        }
+    }
+}

@@ -7,7 +7,6 @@ namespace RaceAbsViewMvvm.UserControls
     using System.Windows.Media.Imaging;
     using System.Windows.Navigation;
     using System.Reflection;
-    using LogHelp = RaceAbsLogging.RaceAbsLogHelper;
     using DevExpress.Xpf.Core;
     using RaceAbsLogic.AbsAccess;
     using RaceAbsModel.Common;

@@ -101,10 +101,10 @@ namespace RaceAbsViewMvvm.UserControls
                 case LogLevel.Fatal:
                     brush = Brushes.Red;
                     break;
-                case LogLevel.Warning:
+                case LogLevel.Warn:
                     brush = Brushes.Orange;
                     break;
-                case LogLevel.Information:
+                case LogLevel.Info:
                     brush = Brushes.Green;
                     break;
             }

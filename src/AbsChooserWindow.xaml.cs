@@ -15,7 +15,7 @@ namespace RaceAbsViewMvvm
         /// These defaults stand when OK is pressed without ticking any radio button.
         /// </summary>
         private RaceAbs_Protocol _protocol = RaceAbs_Protocol.RaceAbs;
-        private RaceAbsModel.Wrappers.Baudrates _bdrate = RaceAbsModel.Wrappers.Baudrates.Can1Mbps;
+        private RaceAbsModel.Wrappers.Baudrates _bdrate = RaceAbsModel.Wrappers.Baudrates._1M;
         
         public AbsChooserWindow()
         {

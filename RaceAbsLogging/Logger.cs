@@ -78,12 +78,22 @@ namespace RaceAbsLogging
             Write(LogLevel.Warn, message, ex, member, line);
         }
 
-        public void Error(string message, Exception ex = null, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
+        public void Error(string message, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
+        {
+            Write(LogLevel.Error, message, null, member, line);
+        }
+
+        public void Error(string message, Exception ex, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
             Write(LogLevel.Error, message, ex, member, line);
         }
 
-        public void Fatal(string message, Exception ex = null, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
+        public void Fatal(string message, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
+        {
+            Write(LogLevel.Fatal, message, null, member, line);
+        }
+
+        public void Fatal(string message, Exception ex, [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
             Write(LogLevel.Fatal, message, ex, member, line);
         }

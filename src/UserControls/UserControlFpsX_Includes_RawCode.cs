@@ -1,6 +1,3 @@
-using DevExpress.Mvvm.UI;
-using DevExpress.Xpf.Docking;
-using DevExpress.Xpf.Docking.VisualElements;
 using RaceAbsLogging;
 using RaceAbsLogic.Converter;
 using RaceAbsLogic.Converter.FpsUds;

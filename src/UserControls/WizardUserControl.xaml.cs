@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using DevExpress.Xpf.Grid;
 using RaceAbsModel;
 using RaceAbsModel.DeviceService;
 using RaceAbsLogic.AbsAccess;
@@ -21,7 +20,6 @@ using RaceAbsModel.BO;
 using RaceAbsModel.Versioning;
 using RaceAbsViewMvvm.DisplaySensorService;
 using RaceAbsModel.BO.Filter;
-using DevExpress.Xpf.Core;
 using RaceAbsModel.BO.Settings;
 using System.Xaml;
 using RaceAbsModel.BO.FiscMethod;

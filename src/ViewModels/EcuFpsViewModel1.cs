@@ -1,6 +1,4 @@
-using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
-using DevExpress.Mvvm.POCO;
 using RaceAbsLogic.AbsAccess;
 
 namespace RaceAbsViewMvvm.ViewModels

@@ -5,7 +5,6 @@ using RaceAbsViewMvvm.Models;
 
 using System.Windows;
 using DevExpress.Mvvm.DataAnnotations;
-using DevExpress.Mvvm.POCO;
 
 namespace RaceAbsViewMvvm.ViewModels
 {

@@ -10,7 +10,6 @@ namespace RaceAbsViewMvvm.Views
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using DevExpress.Mvvm;
     using RaceAbsLogging;
     using RaceAbsLogic.AbsAccess;
     using RaceAbsLogic.Interfaces;

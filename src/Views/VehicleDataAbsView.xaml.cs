@@ -17,7 +17,6 @@ namespace RaceAbsViewMvvm.Views
     using RaceAbsLogic.Response;
     using RaceAbsViewMvvm.Interface;
     using RaceAbsViewMvvm.UserControls;
-    using DevExpress.Xpf.Core;
     using System.Windows;
 
     public partial class VehicleDataAbsView : BaseUserControl, IObserver, IRebuildObserver

@@ -3,12 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Reflection;
-using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Bars;
 using RaceAbsLogic.AbsAccess;
-using DevExpress.Xpf.Editors;
 using RaceAbsLogic.Interfaces;
-using DevExpress.Xpf.Data;
 using System.ComponentModel;
 using RaceAbsViewMvvm.Helpers;
 

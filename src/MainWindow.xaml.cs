@@ -75,7 +75,7 @@ namespace RaceAbsViewMvvm
             Title = basicTitleName + " " + _access.GetOEMNameById(_access.Licensed_OEM_ID) + " " + _access.GetOEMGroupNameById(_access.Licensed_Group_OEM_ID, _access.Licensed_OEM_ID);
             // Standard users see the device OEM in the title; all other levels keep the licensed
             // OEM.
-            if (_access.GetUserLevel == RaceAbsLogic.AbsAccess.UserLevel.Standard)
+            if (_access.GetUserLevel == RaceAbsLogic.AbsAccess.UserLevel.Base)
             {
                 Title = basicTitleName + " " + _access.GetOEMNameById(_access.Device_OEM_ID) + " " + _access.GetOEMGroupNameById(_access.Device_Group_OEM_ID, _access.Device_OEM_ID);
             }

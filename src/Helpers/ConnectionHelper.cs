@@ -161,10 +161,10 @@ namespace RaceAbsViewMvvm.Helpers
                 // Reconnects only if the stored DeviceStateMemory setting parses to Enabled; any
                 // other valid value goes offline. An empty or unknown value makes Parse throw,
                 // which the catch below logs, so neither path runs.
-                if (CommunicationState.Enabled == (CommunicationState)Enum.Parse(typeof(CommunicationState), Settings.Default.DeviceStateMemory, ignoreCase: true))
+                if (CommunicationState.Online == (CommunicationState)Enum.Parse(typeof(CommunicationState), Settings.Default.DeviceStateMemory, ignoreCase: true))
                 {
                     // Offline and any other state skip the reconnect.
-                    if (_access.DeviceState == CommunicationState.Enabled ||
+                    if (_access.DeviceState == CommunicationState.Online ||
                         _access.DeviceState == CommunicationState.Error ||
                         _access.DeviceState == CommunicationState.TryToConnect)
                     {
@@ -206,7 +206,7 @@ namespace RaceAbsViewMvvm.Helpers
                 // thread before Error is set.
                 if (_facade.GetCurrentDeviceInfo().DeviceType != DeviceTypes.DeviceType.OldMSA_BOX)
                 {
-                    _access.RaiseCommunicationStateChanged(CommunicationState.Enabled);
+                    _access.RaiseCommunicationStateChanged(CommunicationState.Online);
                     _access.State = _access.Onlinestate;
                     mylog.Status("Connection Successful", "_facade_StartDiagnosticSessionCompleted", 188);
                     _access.NotifyUpdateObservers();

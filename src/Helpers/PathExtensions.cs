@@ -9,7 +9,7 @@ namespace RaceAbsViewMvvm.Helpers
         /// The UNC prefix must be tested first, because it also starts with the shorter
         /// extended-length prefix.
         /// </summary>
-        public static string GetCorrectFullPath(string path)
+        public static string GetCorrectFullPath(this string path)
         {
             if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
             {

@@ -594,9 +594,9 @@ namespace RaceAbsViewMvvm.UserControls
         {
             XmlWriter.WriteStartElement("ExportedBy");
             // Observer-level exports record the level name instead of the Windows user name.
-            if (_access.GetUserLevel == UserLevel.Observer)
+            if (_access.GetUserLevel == UserLevel.None)
             {
-                XmlWriter.WriteString(UserLevel.Observer.ToString());
+                XmlWriter.WriteString(UserLevel.None.ToString());
             }
             else
             {

@@ -155,7 +155,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         public UserLevel GetAccessLevel
         {
-            get { return UserLevel.Dev; }
+            get { return UserLevel.Developer; }
         }
 
         public string GetParameterName

@@ -86,7 +86,7 @@ namespace RaceAbsViewMvvm.UserControls
             {
                 // RTA and ECU reset visibility are exact opposites. Connect or newer shows only
                 // the reset, anything older shows only RTA.
-                if (_access.GetConnectedProtocol >= SupportedProtocolVersion.Connect)
+                if (_access.GetConnectedProtocol > RaceAbsModel.DeviceService.RaceAbs_Protocol.NOT_RACEABS)
                     return false;
                 else
                     return true;
@@ -98,7 +98,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
             get
             {
-                if (_access.GetConnectedProtocol >= SupportedProtocolVersion.Connect)
+                if (_access.GetConnectedProtocol > RaceAbsModel.DeviceService.RaceAbs_Protocol.NOT_RACEABS)
                     return true;
                 else
                     return false;
@@ -143,7 +143,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         public UserLevel GetAccessLevel
         {
-            get { return UserLevel.Dev; }
+            get { return UserLevel.Developer; }
         }
         #endregion
 

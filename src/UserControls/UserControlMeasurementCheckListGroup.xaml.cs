@@ -215,7 +215,7 @@ namespace RaceAbsViewMvvm.UserControls
                 // Only applied while connected; in other states the enabled flags are left as they
                 // are. Items needing a newer software version than the device reports are disabled
                 // when versionEnabled is true. All other items are enabled.
-                if (args != null && _access.DeviceState == CommunicationState.DLLConnected)
+                if (args != null && _access.DeviceState == CommunicationState.Online)
                 {
                     if (_access.CurrentDeviceVersion < args.GetSupportSoftwareVersion)
                         args.IsEnabled = !versionEnabled;
@@ -309,7 +309,7 @@ namespace RaceAbsViewMvvm.UserControls
             // than connected and offline leave the look unchanged.
             Dispatcher.Invoke(new System.Action(() =>
             {
-                if (_access.DeviceState == CommunicationState.DLLConnected)
+                if (_access.DeviceState == CommunicationState.Online)
                 {
                     VAFListBox.Background = Brushes.LightGreen;
                     this.ToolTip = "Write Successful";

@@ -585,7 +585,7 @@ namespace RaceAbsViewMvvm.UserControls
                                                   // other than these two, the background and tooltip
                                                   // stay as they were.
                                                   if (RaceAbsLogic.AbsAccess.AbsAccessManager.Instance().DeviceState ==
-                                                      RaceAbsLogic.AbsAccess.CommunicationState.DeviceActive)
+                                                      RaceAbsLogic.AbsAccess.CommunicationState.Online)
                                                   {
                                                       if (result)
                                                       {
@@ -599,7 +599,7 @@ namespace RaceAbsViewMvvm.UserControls
                                                       }
                                                   }
                                                   else if (RaceAbsLogic.AbsAccess.AbsAccessManager.Instance().DeviceState ==
-                                                      RaceAbsLogic.AbsAccess.CommunicationState.OfflineUpload)
+                                                      RaceAbsLogic.AbsAccess.CommunicationState.Offline)
                                                   {
                                                       ValueDropDown.Background = Brushes.DarkOrange;
                                                       this.ToolTip = "Offline Write Successful";
@@ -784,7 +784,7 @@ namespace RaceAbsViewMvvm.UserControls
                             // becomes the current system value before the write is raised. The
                             // later echo of that value then matches and does not trigger a second
                             // write.
-                            if (_access.DeviceState == RaceAbsLogic.AbsAccess.CommunicationState.OfflineUpload || (_access.DeviceState == RaceAbsLogic.AbsAccess.CommunicationState.DeviceActive && _access.GetConnectedProtocol == RaceAbsModel.DeviceService.RaceAbs_Protocol.MIC1))
+                            if (_access.DeviceState == RaceAbsLogic.AbsAccess.CommunicationState.Offline || (_access.DeviceState == RaceAbsLogic.AbsAccess.CommunicationState.Online && _access.GetConnectedProtocol == RaceAbsModel.DeviceService.RaceAbs_Protocol.MIC1))
                             {
                                 _valufromSystem = ((RaceAbsComboxItem)cmb.SelectedItem).DisplayValue.ToString();
                             }

@@ -732,7 +732,7 @@ namespace RaceAbsViewMvvm.UserControls
                 // old value counts as 0 here.
                 if (myParentValue < Mindbl || myParentValue > Maxdbl)
                 {
-                    if (_access.GetUserLevel == UserLevel.OemVerifier)
+                    if (_access.GetUserLevel == UserLevel.Oem)
                     {
                         var result = MessageBox.Show(Application.Current.MainWindow, MeasurementName + " is outside the OEM application range, Are you sure you want to overwrite this value set by Ixdalin ?", "Parameter value outside range", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                         if (result == MessageBoxResult.No)

@@ -53,7 +53,7 @@ namespace RaceAbsViewMvvm.UserControls
         /// </summary>
         public UserLevel GetAccessLevel
         {
-            get { return UserLevel.Login_Level_Undefined; }
+            get { return UserLevel.None; }
         }
 
         public IAbsConverter Converter { get; set; }

@@ -170,7 +170,7 @@ namespace RaceAbsViewMvvm.Views
             _access.SetTerminalStatus(true);
             // Passes false so a refresh triggered by Loaded keeps the controls' current
             // highlighting.
-            if (_access.DeviceState == CommunicationState.Connected) { UpdateObserver(TokenSrc(), false); }
+            if (_access.DeviceState == CommunicationState.Online) { UpdateObserver(TokenSrc(), false); }
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace RaceAbsViewMvvm.Views
                     // only if at least one written object belongs to this view's file, matched by
                     // file name without directory.
                     if (_fileName.Equals(mem.FileName)) { isWriteCompleted = true; }
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         // The baud-rate switch that matters depends on the protocol:
                         // Can2BaudrateSwitch for ABS3, Can1BaudrateSwitch for ISOBUS.
@@ -282,7 +282,7 @@ namespace RaceAbsViewMvvm.Views
                     // controls show what the device now holds. Unlike UpdateObserver, these
                     // requests are sent back to back without waiting on readLock. Each one gets
                     // its own token from TokenSrc().
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         if (_readObj.ReadParameters.ContainsKey("ReadParameterCan1")) { _access.ReadParameter(new MemoryObj[] { _readObj.ReadParameters["ReadParameterCan1"] }, TokenSrc(), _facade.ReadSessionType); }
                         if (_readObj.ReadParameters.ContainsKey("ReadParameterCan2")) { _access.ReadParameter(new MemoryObj[] { _readObj.ReadParameters["ReadParameterCan2"] }, TokenSrc(), _facade.ReadSessionType); }
@@ -558,7 +558,7 @@ namespace RaceAbsViewMvvm.Views
                     // Responses that arrive in any state other than Connected or Offline are
                     // ignored.
                     if (_access == null) { return; }
-                    if (_access.DeviceState != CommunicationState.Connected && _access.DeviceState != CommunicationState.Offline) { return; }
+                    if (_access.DeviceState != CommunicationState.Online && _access.DeviceState != CommunicationState.Offline) { return; }
                     foreach (MemoryObj memObj in e.MemoryData)
                     {
                         if (memObj != null && _fileName.Equals(memObj.FileName))
@@ -725,7 +725,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     _access.ReadParameter(new[] { _readObj.ReadParameters["ReadParameterPressureSensorMonitor"] }, src, _facade.ReadSessionType);
                     readLock.WaitOne(5000);
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         // The entry is added again because an earlier refresh may have removed it
                         // through CleanUpDictionary.
@@ -742,7 +742,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     _access.ReadParameter(new[] { _readObj.ReadParameters["ReadParameterMCUCanMon"] }, src, _facade.ReadSessionType);
                     readLock.WaitOne(5000);
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         if (!_wholeObjDict.ContainsKey("MCUCanMonitoring")) { _wholeObjDict.Add("MCUCanMonitoring", new MemoryObj(0, 100, 0)); }
                         if (_ControlDictionary.ContainsKey("MCUCanMonitoring"))
@@ -758,7 +758,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     _access.ReadParameter(new[] { _readObj.ReadParameters["ReadParameterCan1GenericCycleTime"] }, src, _facade.ReadSessionType);
                     readLock.WaitOne(5000);
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         if (!_wholeObjDict.ContainsKey("Can1GenericCycleTime")) { _wholeObjDict.Add("Can1GenericCycleTime", new MemoryObj(0, 100, 0)); }
                         if (_ControlDictionary.ContainsKey("Can1GenericCycleTime"))
@@ -774,7 +774,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     _access.ReadParameter(new[] { _readObj.ReadParameters["ReadParameterFailureInfoOnCan"] }, src, _facade.ReadSessionType);
                     readLock.WaitOne(5000);
-                    if (_access.DeviceState == CommunicationState.Connected)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         if (!_wholeObjDict.ContainsKey("FailureInfoOnCan")) { _wholeObjDict.Add("FailureInfoOnCan", new MemoryObj(0, 100, 0)); }
                         if (_ControlDictionary.ContainsKey("FailureInfoOnCan"))
@@ -800,7 +800,7 @@ namespace RaceAbsViewMvvm.Views
         {
             // Offline, nothing is removed, so the optional controls enabled in UpdateObserver stay
             // usable.
-            if (_access.DeviceState == CommunicationState.Connected)
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 if (_wholeObjDict.ContainsKey(key)) { _wholeObjDict.Remove(key); }
                 // The shown value is cleared before disabling, so a disabled control never shows
@@ -842,7 +842,7 @@ namespace RaceAbsViewMvvm.Views
         {
             // Uses strict enum order: DealerCustomer itself cannot write; only levels ranked above
             // it can.
-            IsUserAllowed = level > UserLevel.DealerCustomer ? true : false;
+            IsUserAllowed = level > UserLevel.None ? true : false;
         }
 
         /// <summary>

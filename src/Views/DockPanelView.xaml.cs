@@ -126,7 +126,7 @@ namespace RaceAbsViewMvvm.Views
         {
             // Handles both Connected and ApplicationLoaded; pages are built only when VAF info is
             // required.
-            if (e.DeviceStateObj == CommunicationState.Connected || e.DeviceStateObj == CommunicationState.ApplicationLoaded)
+            if (e.DeviceStateObj == CommunicationState.Online || e.DeviceStateObj == CommunicationState.ApplicationLoaded)
             {
                 // Relies on the protocol enum ordering: CAN and every later value qualify.
                 if (((AbsAccessManager)_access).GetConnectedProtocol >= RaceAbs_Protocol.CAN)
@@ -221,7 +221,7 @@ namespace RaceAbsViewMvvm.Views
                 case "Device_Group_OEM_ID":
                     // Licence checks run only for OEM users while the device state is exactly
                     // Connected; ApplicationLoaded does not enter here.
-                    if (((AbsAccessManager)_access).GetUserLevel == UserLevel.Oem && ((AbsAccessManager)_access).DeviceState == CommunicationState.Connected)
+                    if (((AbsAccessManager)_access).GetUserLevel == UserLevel.Oem && ((AbsAccessManager)_access).DeviceState == CommunicationState.Online)
                     {
                         // A different licensed OEM always fails. The group is compared only when
                         // the device group is nonzero. Example: licence 5/group 2 against device

@@ -398,7 +398,7 @@ namespace RaceAbsViewMvvm.Views
                 // Reset first so a Set left over from an earlier cycle cannot release the wait
                 // below early.
                 m4Slow.Reset();
-                if (_access.DeviceState != CommunicationState.CONNECTED)
+                if (_access.DeviceState != CommunicationState.Online)
                 {
                     return;
                 }
@@ -617,7 +617,7 @@ namespace RaceAbsViewMvvm.Views
             if ((e.Error == null) && (!e.GetCancelToken.IsCancellationRequested))
             {
                 // IS_BUILDING is accepted as well as CONNECTED.
-                if (_access.DeviceState != CommunicationState.CONNECTED && _access.DeviceState != CommunicationState.IS_BUILDING)
+                if (_access.DeviceState != CommunicationState.Online)
                 {
                     return;
                 }

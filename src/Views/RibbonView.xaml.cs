@@ -1281,7 +1281,7 @@ namespace RaceAbsViewMvvm.Views
                 }
                 // Levels below OEM on ASAM-or-later devices must accept that their user name goes
                 // into the exported file. Unlike import, this applies both online and offline.
-                if (_access.GetUserLevel < UserLevel.OEM && _access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.ASAM)
+                if (_access.GetUserLevel < UserLevel.Oem && _access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.ASAM)
                 {
 
                     MessageBoxResult resultPrivacy = MessageBoxResult.Cancel;
@@ -1378,7 +1378,7 @@ namespace RaceAbsViewMvvm.Views
                                     // version able to import this file.
                                     MessageBox.Show(Application.Current.MainWindow,
                                             (String.Format("Export completed Successfully,{0}",
-                                                (_access.GetUserLevel >= UserLevel.OEM ? Environment.NewLine + "ATTENTION: This file can only be imported in RaceABS versions from V3.5.3.1 or above" : string.Empty)))
+                                                (_access.GetUserLevel >= UserLevel.Oem ? Environment.NewLine + "ATTENTION: This file can only be imported in RaceABS versions from V3.5.3.1 or above" : string.Empty)))
                                         , "Export Complete", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 }
                             }));
@@ -1446,7 +1446,7 @@ namespace RaceAbsViewMvvm.Views
                             {
                                 MessageBox.Show(Application.Current.MainWindow,
                                     "Export completed successfully..." + 
-                                    (_access.GetUserLevel >= UserLevel.OEM ? Environment.NewLine + "ATTENTION: This file can only be imported in RaceABS versions from V3.5.3.1 or above" : string.Empty)
+                                    (_access.GetUserLevel >= UserLevel.Oem ? Environment.NewLine + "ATTENTION: This file can only be imported in RaceABS versions from V3.5.3.1 or above" : string.Empty)
                                     ,
                                     "Excel Export", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                             }));

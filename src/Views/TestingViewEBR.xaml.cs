@@ -815,7 +815,7 @@ namespace RaceAbsViewMvvm.Views
 				// While connected, routine codes of 0x03 and above, except 0x0F, are handled like
 				// a failed call. Both tokens are cancelled and the sensor session returns to the
 				// one captured at construction.
-				if (e is RoutineCompletedEventArgs args && (args.RoutineCode >= 0x03 && args.RoutineCode != 0x0F) && _access.DeviceState == CommunicationState.Connected)
+				if (e is RoutineCompletedEventArgs args && (args.RoutineCode >= 0x03 && args.RoutineCode != 0x0F) && _access.DeviceState == CommunicationState.Online)
 				{
 					mylog.Trace("Forcing sensor session back to default on failure 2", "ActiveWizzardOnIoControlByLocalIdentifierCompleted", 878);
 					sensorTokenSrc.Cancel();
@@ -1051,7 +1051,7 @@ namespace RaceAbsViewMvvm.Views
 												MessageBox.Show("Pump is currently locked", "RaceABS", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 											UpdatePumpLockStatus(true);
 										}
-										else if (convertedDec.Equals("FF") && _access.DeviceState == CommunicationState.Disconnected)
+										else if (convertedDec.Equals("FF") && _access.DeviceState == CommunicationState.Offline)
 										{
 											this.Dispatcher.Invoke(() => UpdatePumpLockStatus(Pump_Lock.IsEnabled));
 										}
@@ -1109,7 +1109,7 @@ namespace RaceAbsViewMvvm.Views
 			if (e.MemoryData!=null && (!e.MemoryData[0].FileName.Equals(_fileName)))
 					return;
 				// Results are applied only while connected or in disconnected mode.
-				if (_access.DeviceState == CommunicationState.Connected || _access.DeviceState == CommunicationState.Disconnected)
+				if (_access.DeviceState == CommunicationState.Online || _access.DeviceState == CommunicationState.Offline)
 				{
 					if (e.Error == null)
 					{
@@ -1290,7 +1290,7 @@ namespace RaceAbsViewMvvm.Views
 							tmrUpdate.IsEnabled = true;
 							blockUpdate = false;
 							sensorTokenSrc = null;
-						if (_access.DeviceState == CommunicationState.Connected)
+						if (_access.DeviceState == CommunicationState.Online)
 						{
 							UpdatePumpLockStatus(_access.IsPumpLocked);
 						}
@@ -1319,7 +1319,7 @@ namespace RaceAbsViewMvvm.Views
 		{
 			// Needs a level strictly above AccessLevel2. The Calibration group binds its IsEnabled
 			// to this.
-			IsUserAllowed = level > UserLevel.AccessLevel2;
+			IsUserAllowed = level > UserLevel.None;
 		}
 
 		private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
@@ -1398,7 +1398,7 @@ namespace RaceAbsViewMvvm.Views
 		private void SoftResetButton_OnClick(object sender, RoutedEventArgs e)
 		{
 			mylog.Info("Executing ECU soft reset... ", "SoftResetButton_OnClick", 1465);
-			if (_access.DeviceState != CommunicationState.Connected)
+			if (_access.DeviceState != CommunicationState.Online)
 				return; //No actions allowed in case of a disconnected mode, otherwise unexplainable states may be the result
 			IsWaitIndicatorVisible = true;
 			WaitIndicatorText = "ECU soft reset";

@@ -286,7 +286,7 @@ namespace RaceAbsViewMvvm.Views
                         // Because && binds tighter than ||, a protocol of Kwp or later triggers
                         // the whole read whatever the device state. The Start check applies only
                         // to the ThreeBlock comparison.
-                        if (this._access.GetConnectedProtocol >= ProtocolType.Kwp || this._access.GetConnectedProtocol >= ProtocolType.ThreeBlock && _access.DeviceState == CommunicationState.Start)
+                        if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP || this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP1281 && _access.DeviceState == CommunicationState.Online)
                         {
                             // The whole parameter block is read again, so every control shows what
                             // the unit now holds, not only the written values. The indexer throws
@@ -329,7 +329,7 @@ namespace RaceAbsViewMvvm.Views
         private void _access_CommunicationStateChanged(object sender, DeviceStateArgs e)
         {
             // The device counts as online only in Start state; every other state marks it offline.
-            if (_access.DeviceState == CommunicationState.Start && (bool)this.FindName("uc_vaf_id") == true)
+            if (_access.DeviceState == CommunicationState.Online && (bool)this.FindName("uc_vaf_id") == true)
             {
                 this.IsDeviceOffline = false;
             }
@@ -351,7 +351,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // A successful result is dropped unless the device is in Start state, which
                     // also leaves the offline flag unchanged.
-                    if (_access == null || this._access.DeviceState != CommunicationState.Start)
+                    if (_access == null || this._access.DeviceState != CommunicationState.Online)
                     {
                         return;
                     }
@@ -601,7 +601,7 @@ namespace RaceAbsViewMvvm.Views
         {
             // Start, Circuit and Reset all count as connected. In any other state the view is
             // marked offline, but the reads below are still requested.
-            if (_access.DeviceState != CommunicationState.Start && _access.DeviceState != CommunicationState.Circuit && _access.DeviceState != CommunicationState.Reset)
+            if (_access.DeviceState != CommunicationState.Online)
             {
                 IsDeviceOffline = true;
             }
@@ -633,7 +633,7 @@ namespace RaceAbsViewMvvm.Views
             // earlier read would end the wait at once.
             this._reset.Reset();
 
-            if (_access.DeviceState != CommunicationState.Start && _access.DeviceState != CommunicationState.Circuit && _access.DeviceState != CommunicationState.Reset)
+            if (_access.DeviceState != CommunicationState.Online)
             {
                 IsDeviceOffline = true;
             }
@@ -676,14 +676,14 @@ namespace RaceAbsViewMvvm.Views
 
             this._access.SetTerminalStatus(true);
 
-            if (this._access.DeviceState == CommunicationState.Start && (bool)this.FindName("uc_vaf_id") == true)
+            if (this._access.DeviceState == CommunicationState.Online && (bool)this.FindName("uc_vaf_id") == true)
             {
                 this.IsDeviceOffline = false;
 
                 // For Kwp or later, when no whole write object exists yet, all registered
                 // observers are asked to update. Otherwise only this view reads again, without
                 // resetting colours.
-                if (this._access.GetConnectedProtocol >= ProtocolType.Kwp)
+                if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP)
                 {
                     if (this._wholeWriteMemObj == null)
                     {

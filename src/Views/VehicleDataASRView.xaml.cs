@@ -89,7 +89,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 // Outside CONNECTED and ONLINEUPDATE the handler returns here, so the panel's
                 // enabled state and the parameter read are left untouched.
-                if (_access.DeviceState != CommunicationState.CONNECTED && _access.DeviceState != CommunicationState.ONLINEUPDATE) 
+                if (_access.DeviceState != CommunicationState.Online) 
                     return;
                 foreach (MemoryObj memObj in e.MemoryData)
                 {
@@ -118,7 +118,7 @@ namespace RaceAbsViewMvvm.Views
             }
             // In ONLINEUPDATE the panel is enabled and read even when the unit does not report
             // ASR.
-            if (_access.isFeatureActive(features, Features.ASR) || _access.DeviceState == CommunicationState.ONLINEUPDATE)
+            if (_access.isFeatureActive(features, Features.ASR) || _access.DeviceState == CommunicationState.Online)
             {
                 // Dispatcher.Invoke runs the change on the control's thread and blocks until it is
                 // done.
@@ -157,7 +157,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // After a successful write, only FPP1 and later protocols in CONNECTED state
                     // read the block back to refresh the controls.
-                    if ((_access.GetConnectedProtocol >= AbsProtocol.FPP1) && (_access.DeviceState == CommunicationState.CONNECTED))
+                    if ((_access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP) && (_access.DeviceState == CommunicationState.Online))
                     {
                         _access.ReadParameter(new MemoryObj[] { _readObj.ReadParameters[FeaturesUtilities.AbsReadParameterKeyEnum.ReadParameter.ToString()] }, null, _facade.ReadSessionType);
                     }
@@ -362,7 +362,7 @@ namespace RaceAbsViewMvvm.Views
         /// <param name="resetColor">False - No reset on control values</param>
         public void UpdateObserver(CancellationTokenSource src, bool resetColor = true)
         {
-            if (_access.DeviceState == CommunicationState.ONLINEUPDATE)
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 // During an online update, read-complete is raised as disabled before the feature
                 // read starts.
@@ -406,7 +406,7 @@ namespace RaceAbsViewMvvm.Views
         public void UpdateUserLevel(AbsAccess.UserLevel level)
         {
             // Editing is allowed only for levels strictly above FIELD_SERVICE.
-            IsUserAllowed = level > AbsAccess.UserLevel.FIELD_SERVICE;
+            IsUserAllowed = level > UserLevel.None;
         }
 
         public Boolean UpdateOfflineUpdater(Dictionary<string, List<MemoryObj>> uplist)

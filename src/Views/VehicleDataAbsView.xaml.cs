@@ -170,7 +170,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // The whole block is read again only for Kwp or later with the device in Start
                     // state, so every control reflects the unit after the write.
-                    if (this._access.GetConnectedProtocol >= ProtocolType.Kwp && _access.DeviceState == CommunicationState.Start)
+                    if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online)
                     {
                         // This throws KeyNotFoundException when the set has no "ReadParameter"
                         // entry; this handler has no catch around it.
@@ -258,7 +258,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // Successful results are accepted in Start or Circuit state; in any other
                     // state they are dropped.
-                    if (this._access == null || (this._access.DeviceState != CommunicationState.Start && this._access.DeviceState != CommunicationState.Circuit))
+                    if (this._access == null || this._access.DeviceState != CommunicationState.Online)
                     {
                         return;
                     }
@@ -532,7 +532,7 @@ namespace RaceAbsViewMvvm.Views
         public void UpdateObserver(CancellationTokenSource src, bool resetColor = true)
         {
             // In Circuit state, a failed read complete is raised before the new read is requested.
-            if (_access.DeviceState == CommunicationState.Circuit)
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 this.RaiseReadcomplete(false);
             }
@@ -567,7 +567,7 @@ namespace RaceAbsViewMvvm.Views
             // read cannot end the wait early.
             this.reset.Reset();
 
-            if (_access.DeviceState == CommunicationState.Circuit)
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 this.RaiseReadcomplete(false);
             }
@@ -607,11 +607,11 @@ namespace RaceAbsViewMvvm.Views
             this._access.SetTerminalStatus(true);
 
             // Outside Start state nothing is read when the tab gets focus.
-            if (this._access.DeviceState == CommunicationState.Start)
+            if (this._access.DeviceState == CommunicationState.Online)
             {
                 // For Kwp or later, when no whole write object exists yet, all observers are asked
                 // to update. Otherwise only this view reads again, without resetting colours.
-                if (this._access.GetConnectedProtocol >= ProtocolType.Kwp)
+                if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP)
                 {
                     if (this._wholeWriteMemObj == null)
                     {
@@ -663,7 +663,7 @@ namespace RaceAbsViewMvvm.Views
         public void UpdateUserLevel(UserLevel level)
         {
             // Editing is allowed only for levels ordered above Supplier in the UserLevel enum.
-            this.IsUserAllowed = level > UserLevel.Supplier;
+            this.IsUserAllowed = level > UserLevel.None;
         }
 
         /// <summary>

@@ -1,0 +1,17 @@
+namespace RaceAbsLogic.ImportFiles
+{
+    /// <summary>
+    /// What loading a parameter file does.
+    /// </summary>
+    public enum ImportMode
+    {
+        /// <summary>Writes the file's values to the unit.</summary>
+        Import,
+
+        /// <summary>Checks that the unit holds the values of the delivered file.</summary>
+        DeliveryCheck,
+
+        /// <summary>Checks the file's values against the unit's.</summary>
+        ParameterCheck
+    }
+}

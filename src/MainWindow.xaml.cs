@@ -73,7 +73,7 @@ namespace RaceAbsViewMvvm
                  + _license_file;
 
             Title = basicTitleName + " " + _access.GetOEMNameById(_access.Licensed_OEM_ID) + " " + _access.GetOEMGroupNameById(_access.Licensed_Group_OEM_ID, _access.Licensed_OEM_ID);
-            // Standard users see the device OEM in the title; all other levels keep the licensed
+            // Base users see the device OEM in the title; all other levels keep the licensed
             // OEM.
             if (_access.GetUserLevel == RaceAbsLogic.AbsAccess.UserLevel.Base)
             {

@@ -1,5 +1,4 @@
 using Crypt;
-using RaceAbsLogic;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Cmd;
 using RaceAbsLogic.CommandCodes;

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Interfaces;
+using RaceAbsLogic.Response;
 using RaceAbsLogging;
 using RaceAbsModel.Devices;
 using RaceAbsModel.DeviceService;
@@ -158,7 +159,7 @@ namespace RaceAbsViewMvvm.Helpers
 
             try
             {
-                // Reconnects only if the stored DeviceStateMemory setting parses to Enabled; any
+                // Reconnects only if the stored DeviceStateMemory setting parses to Online; any
                 // other valid value goes offline. An empty or unknown value makes Parse throw,
                 // which the catch below logs, so neither path runs.
                 if (CommunicationState.Online == (CommunicationState)Enum.Parse(typeof(CommunicationState), Settings.Default.DeviceStateMemory, ignoreCase: true))

@@ -9,7 +9,6 @@ namespace RaceAbsViewMvvm.UserControls
     using System.Reflection;
     using DevExpress.Xpf.Core;
     using RaceAbsLogic.AbsAccess;
-    using RaceAbsModel.Common;
     using RaceAbsModel.Interface;
 
     /// <summary>

@@ -593,7 +593,7 @@ namespace RaceAbsViewMvvm.UserControls
         public virtual void UpdateNameAndDate(XmlTextWriter XmlWriter)
         {
             XmlWriter.WriteStartElement("ExportedBy");
-            // Observer-level exports record the level name instead of the Windows user name.
+            // Unlicensed (None) exports record the level name instead of the Windows user name.
             if (_access.GetUserLevel == UserLevel.None)
             {
                 XmlWriter.WriteString(UserLevel.None.ToString());

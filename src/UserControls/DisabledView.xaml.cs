@@ -2,7 +2,6 @@ namespace RaceAbsViewMvvm.UserControls
 {
     using System.Windows;
     using System.Windows.Controls;
-    using RaceAbsModel.Common;
     using RaceAbsModel.Interface;
 
     /// <summary>

@@ -10,7 +10,6 @@ using RaceAbsLogging;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Converter;
 using RaceAbsLogic.Response;
-using RaceAbsModel.Meas;
 using RaceAbsViewMvvm.Interface;
 
 namespace RaceAbsViewMvvm.UserControls

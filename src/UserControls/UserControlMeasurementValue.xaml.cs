@@ -1,7 +1,6 @@
 namespace RaceAbsViewMvvm.UserControls
 {
     using RaceAbsLogging;
-    using RaceAbsModel;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -727,7 +726,7 @@ namespace RaceAbsViewMvvm.UserControls
             // Only Return requests a write; the subscribers of KeyEntered perform it.
             if (e.Key == Key.Return)
             {
-                // Checks the value already stored, not the new entry. For an OemVerifier, a stored
+                // Checks the value already stored, not the new entry. For an Oem user, a stored
                 // value outside the limits needs confirmation before it is replaced. An unparsable
                 // old value counts as 0 here.
                 if (myParentValue < Mindbl || myParentValue > Maxdbl)

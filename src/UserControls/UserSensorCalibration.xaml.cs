@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsModel.Devices.parameters;
 using RaceAbsLogic.Converter;
 
 namespace RaceAbsViewMvvm.UserControls

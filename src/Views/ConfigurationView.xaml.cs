@@ -4,7 +4,6 @@ using RaceAbsLogic.Response;
 using RaceAbsLogging;
 using RaceAbsModel.DeviceService;
 using RaceAbsModel.Utils;
-using RaceAbsModel.XMLParsing;
 using RaceAbsViewMvvm.Interface;
 using RaceAbsViewMvvm.UserControls;
 using System;
@@ -22,7 +21,6 @@ using RaceAbsLogic.ImportFiles;
 using System.Configuration;
 using System.IO;
 using System.Xml.Serialization;
-using RaceAbsModel.XMLParsing.DataStructures;
 using System.Resources;
 
 namespace RaceAbsViewMvvm.Views
@@ -555,7 +553,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (e.Error == null)
                 {
-                    // Responses that arrive in any state other than Connected or Offline are
+                    // Responses that arrive in any state other than Online or Offline are
                     // ignored.
                     if (_access == null) { return; }
                     if (_access.DeviceState != CommunicationState.Online && _access.DeviceState != CommunicationState.Offline) { return; }
@@ -840,8 +838,7 @@ namespace RaceAbsViewMvvm.Views
         /// <param name="level">The level.</param>
         public void UpdateUserLevel(UserLevel level)
         {
-            // Uses strict enum order: DealerCustomer itself cannot write; only levels ranked above
-            // it can.
+            // Every licensed level can write; None cannot.
             IsUserAllowed = level > UserLevel.None ? true : false;
         }
 

@@ -3,7 +3,6 @@ using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Docking.Base;
 using DevExpress.Xpf.WindowsUI;
 using Microsoft.Win32;
-using RaceAbsLogic;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogging;
@@ -124,7 +123,7 @@ namespace RaceAbsViewMvvm.Views
 
         private void _access_CommunicationStateChanged(object sender, DeviceStateArgs e)
         {
-            // Handles both Connected and ApplicationLoaded; pages are built only when VAF info is
+            // Handles both Online and ApplicationLoaded; pages are built only when VAF info is
             // required.
             if (e.DeviceStateObj == CommunicationState.Online || e.DeviceStateObj == CommunicationState.ApplicationLoaded)
             {
@@ -220,7 +219,7 @@ namespace RaceAbsViewMvvm.Views
                 case "Licensed_Group_OEM_ID":
                 case "Device_Group_OEM_ID":
                     // Licence checks run only for OEM users while the device state is exactly
-                    // Connected; ApplicationLoaded does not enter here.
+                    // Online; ApplicationLoaded does not enter here.
                     if (((AbsAccessManager)_access).GetUserLevel == UserLevel.Oem && ((AbsAccessManager)_access).DeviceState == CommunicationState.Online)
                     {
                         // A different licensed OEM always fails. The group is compared only when

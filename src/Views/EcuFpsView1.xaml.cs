@@ -17,7 +17,6 @@ using RaceAbsLogging;
 using RaceAbsModel.DeviceService;
 using RaceAbsModel.Utils;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.FpsFileReaderNspace;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.Helpers;
@@ -616,7 +615,6 @@ namespace RaceAbsViewMvvm.Views
             }
             if ((e.Error == null) && (!e.GetCancelToken.IsCancellationRequested))
             {
-                // IS_BUILDING is accepted as well as CONNECTED.
                 if (_access.DeviceState != CommunicationState.Online)
                 {
                     return;

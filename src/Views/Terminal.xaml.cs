@@ -9,7 +9,6 @@ using RaceAbsLogic.AbsAccess;
 using System.Windows.Media.Imaging;
 using System.Threading;
 using RaceAbsLogic.Interfaces;
-using RaceAbsLogic.Enums.AbsEnums;
 using RaceAbsLogic.Response;
 using RaceAbsLogging;
 

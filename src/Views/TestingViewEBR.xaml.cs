@@ -11,12 +11,10 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DevExpress.Xpf.Core;
-using RaceAbsLogic;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsLogging;
-using RaceAbsModel;
 using RaceAbsModel.Devices;
 using RaceAbsModel.DeviceService;
 using RaceAbsViewMvvm.Interface;
@@ -1317,8 +1315,8 @@ namespace RaceAbsViewMvvm.Views
 
 		public void UpdateUserLevel(UserLevel level)
 		{
-			// Needs a level strictly above AccessLevel2. The Calibration group binds its IsEnabled
-			// to this.
+			// Needs a licensed level (above None). The Calibration group binds its IsEnabled to
+			// this.
 			IsUserAllowed = level > UserLevel.None;
 		}
 

@@ -283,9 +283,9 @@ namespace RaceAbsViewMvvm.Views
                     // in 251 whole read update all paramters and not only written values
                     if (atleastOneTrue)
                     {
-                        // Because && binds tighter than ||, a protocol of Kwp or later triggers
-                        // the whole read whatever the device state. The Start check applies only
-                        // to the ThreeBlock comparison.
+                        // Because && binds tighter than ||, a protocol of KWP or later triggers
+                        // the whole read whatever the device state. The Online check applies only
+                        // to the KWP1281 comparison.
                         if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP || this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP1281 && _access.DeviceState == CommunicationState.Online)
                         {
                             // The whole parameter block is read again, so every control shows what
@@ -599,7 +599,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         public void UpdateObserver(CancellationTokenSource src, bool resetColor = true)
         {
-            // Start, Circuit and Reset all count as connected. In any other state the view is
+            // Only Online counts as connected. In any other state the view is
             // marked offline, but the reads below are still requested.
             if (_access.DeviceState != CommunicationState.Online)
             {
@@ -680,7 +680,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 this.IsDeviceOffline = false;
 
-                // For Kwp or later, when no whole write object exists yet, all registered
+                // For KWP or later, when no whole write object exists yet, all registered
                 // observers are asked to update. Otherwise only this view reads again, without
                 // resetting colours.
                 if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP)

@@ -13,7 +13,6 @@ using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Response;
 using System.Collections.Concurrent;
 using RaceAbsViewMvvm.Interface;
-using RaceAbsLogic;
 using RaceAbsLogging;
 using System.Threading.Tasks.Schedulers;
 using RaceAbsLogic.Interfaces;
@@ -87,7 +86,7 @@ namespace RaceAbsViewMvvm.Views
         {
             if (e.Error == null)
             {
-                // Outside CONNECTED and ONLINEUPDATE the handler returns here, so the panel's
+                // Outside Online the handler returns here, so the panel's
                 // enabled state and the parameter read are left untouched.
                 if (_access.DeviceState != CommunicationState.Online) 
                     return;
@@ -116,8 +115,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 mylog.Error("read features error : ", e.Error);
             }
-            // In ONLINEUPDATE the panel is enabled and read even when the unit does not report
-            // ASR.
+            // Online, the panel is enabled and read even when the unit does not report ASR.
             if (_access.isFeatureActive(features, Features.ASR) || _access.DeviceState == CommunicationState.Online)
             {
                 // Dispatcher.Invoke runs the change on the control's thread and blocks until it is
@@ -155,7 +153,7 @@ namespace RaceAbsViewMvvm.Views
 
                 if (found)
                 {
-                    // After a successful write, only FPP1 and later protocols in CONNECTED state
+                    // After a successful write, only KWP and later protocols in Online state
                     // read the block back to refresh the controls.
                     if ((_access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP) && (_access.DeviceState == CommunicationState.Online))
                     {
@@ -403,9 +401,9 @@ namespace RaceAbsViewMvvm.Views
         {
         }
 
-        public void UpdateUserLevel(AbsAccess.UserLevel level)
+        public void UpdateUserLevel(UserLevel level)
         {
-            // Editing is allowed only for levels strictly above FIELD_SERVICE.
+            // Editing is allowed for every licensed level (above None).
             IsUserAllowed = level > UserLevel.None;
         }
 

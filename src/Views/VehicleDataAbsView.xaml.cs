@@ -168,8 +168,7 @@ namespace RaceAbsViewMvvm.Views
                 // in 251 whole read update all paramters and not only written values
                 if (atleastOneTrue)
                 {
-                    // The whole block is read again only for Kwp or later with the device in Start
-                    // state, so every control reflects the unit after the write.
+                    // The whole block is read again only for KWP or later with the device Online, so every control reflects the unit after the write.
                     if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online)
                     {
                         // This throws KeyNotFoundException when the set has no "ReadParameter"
@@ -256,8 +255,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (e.Error == null)
                 {
-                    // Successful results are accepted in Start or Circuit state; in any other
-                    // state they are dropped.
+                    // Successful results are accepted Online; in any other state they are dropped.
                     if (this._access == null || this._access.DeviceState != CommunicationState.Online)
                     {
                         return;
@@ -531,7 +529,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         public void UpdateObserver(CancellationTokenSource src, bool resetColor = true)
         {
-            // In Circuit state, a failed read complete is raised before the new read is requested.
+            // Online, a failed read complete is raised before the new read is requested.
             if (_access.DeviceState == CommunicationState.Online)
             {
                 this.RaiseReadcomplete(false);
@@ -609,7 +607,7 @@ namespace RaceAbsViewMvvm.Views
             // Outside Start state nothing is read when the tab gets focus.
             if (this._access.DeviceState == CommunicationState.Online)
             {
-                // For Kwp or later, when no whole write object exists yet, all observers are asked
+                // For KWP or later, when no whole write object exists yet, all observers are asked
                 // to update. Otherwise only this view reads again, without resetting colours.
                 if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP)
                 {
@@ -662,7 +660,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         public void UpdateUserLevel(UserLevel level)
         {
-            // Editing is allowed only for levels ordered above Supplier in the UserLevel enum.
+            // Editing is allowed for every licensed level (above None).
             this.IsUserAllowed = level > UserLevel.None;
         }
 

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System;
 using Generic.Utility.ExceptionLogger;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.Utility;
 using RaceAbsLogic.Interfaces;
 using RaceAbsViewMvvm.Sequenzen;
 using RaceAbsLogging;
@@ -13,12 +12,10 @@ using System.Linq;
 using RaceAbsModel.Devices;
 using RaceAbsLogic.Response;
 using RaceAbsModel.DeviceService;
-using RaceAbsLogic.DeviceService;
 using RaceAbsViewMvvm.UserControls;
 using System.Drawing;
 using System.Resources;
 using TransitionsPlusSamples.KineticScrolling;
-using RaceAbsLogic.Interfaces.Reports;
 
 namespace RaceAbsViewMvvm.Views
 {

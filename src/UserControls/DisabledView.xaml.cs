@@ -2,7 +2,6 @@ namespace RaceAbsViewMvvm.UserControls
 {
     using System.Windows;
     using System.Windows.Controls;
-    using RaceAbsModel.Interface;
 
     /// <summary>
     /// DisabledView user control code behind

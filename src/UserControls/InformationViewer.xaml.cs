@@ -1,6 +1,4 @@
 using RaceAbsLogging;
-using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.Interfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Threading;

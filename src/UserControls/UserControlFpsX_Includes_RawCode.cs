@@ -239,13 +239,13 @@ namespace RaceAbsViewMvvm.UserControls
         }
 
         /// <summary>
-        /// Fixed at service level for every caller.
+        /// Fixed at the service (Base) level for every caller.
         /// </summary>
         public RaceAbsLogic.AbsAccess.UserLevel GetAccessLevel
         {
             get
             {
-                return Enums.AbsAccess.ServiceLevel;
+                return RaceAbsLogic.AbsAccess.UserLevel.Base;
             }
         }
 

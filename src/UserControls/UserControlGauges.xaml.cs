@@ -89,7 +89,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
             get
             {
-                return Enums.AbsAccess.ServiceLevel;
+                return UserLevel.Base;
             }
         }
 

@@ -81,7 +81,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
             get
             {
-                return Enums.AbsAccess.ServiceLevel;
+                return UserLevel.Base;
             }
         }
 

@@ -11,7 +11,6 @@ using RaceAbsLogic.Response;
 using RaceAbsLogic.AbsAccess;
 using System.Windows.Input;
 using System.Threading;
-using RaceAbsModel.DeviceService;
 using RaceAbsLogic.Interfaces;
 using System.Linq;
 

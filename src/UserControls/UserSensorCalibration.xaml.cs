@@ -1,5 +1,4 @@
 using System;
-using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.Interface;
 using System.ComponentModel;
 using System.Windows;

@@ -7,7 +7,6 @@ using RaceAbsLogic.AbsAccess;
 using RaceAbsLogging;
 using RaceAbsViewMvvm.AbsDevice;
 using System.Xml.Schema;
-using RaceAbsLogic.Interfaces;
 using RaceAbsViewMvvm.TemplateSelector;
 using RaceAbsViewMvvm.Sequenzen;
 using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 using DevExpress.Mvvm;
 using DevExpress.Mvvm.DataAnnotations;
 using DevExpress.Mvvm.POCO;
-using RaceAbsLogic.AbsAccess;
 
 namespace RaceAbsViewMvvm.ViewModels
 {

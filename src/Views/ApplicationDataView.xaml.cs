@@ -8,8 +8,6 @@ using DevExpress.Xpf.LayoutControl;
 using RaceAbsLogging;
 using Microsoft.Win32;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.Interfaces;
-using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.UserControls;
 using RaceAbsVIewMVVM.Administrator;
 

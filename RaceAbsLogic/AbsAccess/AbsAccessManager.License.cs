@@ -61,7 +61,7 @@ namespace RaceAbsLogic.AbsAccess
                 licenseFile = RegistryHelper.GetRegistryValue(RaceAbs_License_Header.Registry64BitPath, RaceAbs_License_Header.RegistryKey);
             }
 
-            LicenseGrant grant = string.IsNullOrEmpty(licenseFile) ? null : VerifyLicense(licenseFile);
+            LicenseGrant grant = string.IsNullOrEmpty(licenseFile) ? null : LicenseTool.Verify(licenseFile);
             LicenseReadInfo = grant != null
                 ? "Licence verified"
                 : string.IsNullOrEmpty(licenseFile)
@@ -74,16 +74,6 @@ namespace RaceAbsLogic.AbsAccess
             }
 
             return _userLevel;
-        }
-
-        /// <summary>
-        /// Asks the licence tool (ACX.ULM.License.exe with ExpSigner.dll) to verify the licence
-        /// file. The tool is not part of this program: without it no licence is verified, so the
-        /// answer is always a refusal.
-        /// </summary>
-        private static LicenseGrant VerifyLicense(string licenseFile)
-        {
-            return null;
         }
 
         /// <summary>

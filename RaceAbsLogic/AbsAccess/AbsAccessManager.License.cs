@@ -79,7 +79,8 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>
         /// Applies what a verified licence grants, or, for null, takes everything back: user
         /// level, licensed OEM and group, flash application and licence properties. Raises
-        /// PropertyChanged for each and tells the observers the user level.
+        /// PropertyChanged for each and tells the observers the user level. Without the flash
+        /// application the flash page is no longer shown.
         /// </summary>
         internal void ApplyLicense(LicenseGrant grant)
         {
@@ -91,6 +92,12 @@ namespace RaceAbsLogic.AbsAccess
             RaisePropertyChanged(nameof(Licensed_OEM_ID));
             RaisePropertyChanged(nameof(Licensed_Group_OEM_ID));
             RaisePropertyChanged(nameof(FlashApplicationEnabled));
+            if (!_flashApplicationEnabled && _showFlash)
+            {
+                _showFlash = false;
+                RaisePropertyChanged(nameof(ShowFlash));
+            }
+
             RaisePropertyChanged(nameof(LicenseProperties));
             RaisePropertyChanged(nameof(UserLevelDisplay));
             NotifyUserLevel(_userLevel);

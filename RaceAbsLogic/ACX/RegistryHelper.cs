@@ -1,4 +1,4 @@
-using System;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace RaceAbsLogic.ACX
@@ -14,16 +14,14 @@ namespace RaceAbsLogic.ACX
         /// </summary>
         public static string GetRegistryValue(string path, string key)
         {
-            try
-            {
-                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path))
-                {
-                    return registryKey?.GetValue(key)?.ToString();
-                }
-            }
-            catch (PlatformNotSupportedException)
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 return null;
+            }
+
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(path))
+            {
+                return registryKey?.GetValue(key)?.ToString();
             }
         }
     }

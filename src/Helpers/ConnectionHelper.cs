@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Interfaces;
+using RaceAbsLogic.Response;
 using RaceAbsLogging;
 using RaceAbsModel.Devices;
 using RaceAbsModel.DeviceService;
@@ -158,13 +159,13 @@ namespace RaceAbsViewMvvm.Helpers
 
             try
             {
-                // Reconnects only if the stored DeviceStateMemory setting parses to Enabled; any
+                // Reconnects only if the stored DeviceStateMemory setting parses to Online; any
                 // other valid value goes offline. An empty or unknown value makes Parse throw,
                 // which the catch below logs, so neither path runs.
-                if (CommunicationState.Enabled == (CommunicationState)Enum.Parse(typeof(CommunicationState), Settings.Default.DeviceStateMemory, ignoreCase: true))
+                if (CommunicationState.Online == (CommunicationState)Enum.Parse(typeof(CommunicationState), Settings.Default.DeviceStateMemory, ignoreCase: true))
                 {
                     // Offline and any other state skip the reconnect.
-                    if (_access.DeviceState == CommunicationState.Enabled ||
+                    if (_access.DeviceState == CommunicationState.Online ||
                         _access.DeviceState == CommunicationState.Error ||
                         _access.DeviceState == CommunicationState.TryToConnect)
                     {
@@ -206,7 +207,7 @@ namespace RaceAbsViewMvvm.Helpers
                 // thread before Error is set.
                 if (_facade.GetCurrentDeviceInfo().DeviceType != DeviceTypes.DeviceType.OldMSA_BOX)
                 {
-                    _access.RaiseCommunicationStateChanged(CommunicationState.Enabled);
+                    _access.RaiseCommunicationStateChanged(CommunicationState.Online);
                     _access.State = _access.Onlinestate;
                     mylog.Status("Connection Successful", "_facade_StartDiagnosticSessionCompleted", 188);
                     _access.NotifyUpdateObservers();

@@ -593,10 +593,10 @@ namespace RaceAbsViewMvvm.UserControls
         public virtual void UpdateNameAndDate(XmlTextWriter XmlWriter)
         {
             XmlWriter.WriteStartElement("ExportedBy");
-            // Observer-level exports record the level name instead of the Windows user name.
-            if (_access.GetUserLevel == UserLevel.Observer)
+            // Unlicensed (None) exports record the level name instead of the Windows user name.
+            if (_access.GetUserLevel == UserLevel.None)
             {
-                XmlWriter.WriteString(UserLevel.Observer.ToString());
+                XmlWriter.WriteString(UserLevel.None.ToString());
             }
             else
             {

@@ -1,8 +1,6 @@
 using RaceAbsLogging;
 using RaceAbsLogic.Converter;
-using RaceAbsLogic.Converter.FpsUds;
 using RaceAbsLogic.Fps;
-using RaceAbsLogic.Offline;
 using RaceAbsLogic.Response;
 using RaceAbsModel.DeviceService;
 using RaceAbsViewMvvm.Interface;
@@ -238,13 +236,13 @@ namespace RaceAbsViewMvvm.UserControls
         }
 
         /// <summary>
-        /// Fixed at service level for every caller.
+        /// Fixed at the service (Base) level for every caller.
         /// </summary>
         public RaceAbsLogic.AbsAccess.UserLevel GetAccessLevel
         {
             get
             {
-                return Enums.AbsAccess.ServiceLevel;
+                return RaceAbsLogic.AbsAccess.UserLevel.Base;
             }
         }
 

@@ -1,11 +1,9 @@
 using System;
-using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.Interface;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsModel.Devices.parameters;
 using RaceAbsLogic.Converter;
 
 namespace RaceAbsViewMvvm.UserControls

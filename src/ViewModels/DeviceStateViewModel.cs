@@ -1,5 +1,4 @@
 using DevExpress.Mvvm.DataAnnotations;
-using RaceAbsLogic.AbsAccess;
 
 namespace RaceAbsViewMvvm.ViewModels
 {

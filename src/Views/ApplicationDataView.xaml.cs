@@ -4,13 +4,7 @@ using System.Windows.Controls;
 using System.Xml.Schema;
 using RaceAbsLogging;
 using Microsoft.Win32;
-using RaceAbsLogic;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.AbsRequest;
-using RaceAbsLogic.Interfaces;
-using RaceAbsLogic.Loader;
-using RaceAbsLogic.REQ_INT_INDEX;
-using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.UserControls;
 using RaceAbsVIewMVVM.Administrator;
 

@@ -17,7 +17,6 @@ using RaceAbsLogging;
 using RaceAbsModel.DeviceService;
 using RaceAbsModel.Utils;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsLogic.FpsFileReaderNspace;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.Helpers;
@@ -398,7 +397,7 @@ namespace RaceAbsViewMvvm.Views
                 // Reset first so a Set left over from an earlier cycle cannot release the wait
                 // below early.
                 m4Slow.Reset();
-                if (_access.DeviceState != CommunicationState.CONNECTED)
+                if (_access.DeviceState != CommunicationState.Online)
                 {
                     return;
                 }
@@ -616,8 +615,7 @@ namespace RaceAbsViewMvvm.Views
             }
             if ((e.Error == null) && (!e.GetCancelToken.IsCancellationRequested))
             {
-                // IS_BUILDING is accepted as well as CONNECTED.
-                if (_access.DeviceState != CommunicationState.CONNECTED && _access.DeviceState != CommunicationState.IS_BUILDING)
+                if (_access.DeviceState != CommunicationState.Online)
                 {
                     return;
                 }

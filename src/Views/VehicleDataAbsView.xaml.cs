@@ -167,9 +167,8 @@ namespace RaceAbsViewMvvm.Views
                 // in 251 whole read update all paramters and not only written values
                 if (atleastOneTrue)
                 {
-                    // The whole block is read again only for Kwp or later with the device in Start
-                    // state, so every control reflects the unit after the write.
-                    if (this._access.GetConnectedProtocol >= ProtocolType.Kwp && _access.DeviceState == CommunicationState.Start)
+                    // The whole block is read again only for KWP or later with the device Online, so every control reflects the unit after the write.
+                    if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online)
                     {
                         // This throws KeyNotFoundException when the set has no "ReadParameter"
                         // entry; this handler has no catch around it.
@@ -255,9 +254,8 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (e.Error == null)
                 {
-                    // Successful results are accepted in Start or Circuit state; in any other
-                    // state they are dropped.
-                    if (this._access == null || (this._access.DeviceState != CommunicationState.Start && this._access.DeviceState != CommunicationState.Circuit))
+                    // Successful results are accepted Online; in any other state they are dropped.
+                    if (this._access == null || this._access.DeviceState != CommunicationState.Online)
                     {
                         return;
                     }
@@ -530,8 +528,8 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         public void UpdateObserver(CancellationTokenSource src, bool resetColor = true)
         {
-            // In Circuit state, a failed read complete is raised before the new read is requested.
-            if (_access.DeviceState == CommunicationState.Circuit)
+            // Online, a failed read complete is raised before the new read is requested.
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 this.RaiseReadcomplete(false);
             }
@@ -566,7 +564,7 @@ namespace RaceAbsViewMvvm.Views
             // read cannot end the wait early.
             this.reset.Reset();
 
-            if (_access.DeviceState == CommunicationState.Circuit)
+            if (_access.DeviceState == CommunicationState.Online)
             {
                 this.RaiseReadcomplete(false);
             }
@@ -606,11 +604,11 @@ namespace RaceAbsViewMvvm.Views
             this._access.SetTerminalStatus(true);
 
             // Outside Start state nothing is read when the tab gets focus.
-            if (this._access.DeviceState == CommunicationState.Start)
+            if (this._access.DeviceState == CommunicationState.Online)
             {
-                // For Kwp or later, when no whole write object exists yet, all observers are asked
+                // For KWP or later, when no whole write object exists yet, all observers are asked
                 // to update. Otherwise only this view reads again, without resetting colours.
-                if (this._access.GetConnectedProtocol >= ProtocolType.Kwp)
+                if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP)
                 {
                     if (this._wholeWriteMemObj == null)
                     {
@@ -661,8 +659,8 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         public void UpdateUserLevel(UserLevel level)
         {
-            // Editing is allowed only for levels ordered above Supplier in the UserLevel enum.
-            this.IsUserAllowed = level > UserLevel.Supplier;
+            // Editing is allowed for every licensed level (above None).
+            this.IsUserAllowed = level > UserLevel.None;
         }
 
         /// <summary>

@@ -52,6 +52,18 @@ namespace RaceAbsLogic.Response
 
         #region Definition
 
+        /// <summary>
+        /// The request that reads the block or value: service id and its parameters, as the
+        /// definition gives them. Null for a block read by its <see cref="MemoryAddress"/>.
+        /// </summary>
+        public byte[] Request { get; set; }
+
+        /// <summary>
+        /// The request that writes the block, which <see cref="Data"/> follows. Null for a block
+        /// written by its <see cref="MemoryAddress"/>.
+        /// </summary>
+        public byte[] WriteRequest { get; set; }
+
         /// <summary>The definition file the object comes from, with extension.</summary>
         public string FileName { get; set; }
 

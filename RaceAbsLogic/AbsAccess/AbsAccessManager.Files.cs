@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
 using System.Xml.XPath;
 using RaceAbsLogic.CNT;
 using RaceAbsLogic.Fps;
@@ -30,7 +34,9 @@ namespace RaceAbsLogic.AbsAccess
         /// Reads a parameter definition file into memory objects, for the protocol named
         /// <paramref name="protocolName"/>, and keeps it for <see cref="GetParameterUserLevel"/>
         /// and <see cref="GetNameMap"/>. A file with a "ReadSensor" group gives <see cref="Sensors"/>.
+        /// The file's format is described at <see cref="DefinitionReader"/>.
         /// </summary>
+        /// <exception cref="InvalidDataException">The file is not a definition file.</exception>
         public ReadParametersObjs ReadParameterXmls(string xmlPath, string protocolName)
         {
             ReadParametersObjs objs = ReadDefinitionFile(xmlPath, protocolName);
@@ -50,10 +56,10 @@ namespace RaceAbsLogic.AbsAccess
             return objs;
         }
 
-        /// <summary>The requests, parameters and groups of one definition file.</summary>
+        /// <summary>The requests, parameters and groups of one definition file; its format: <see cref="DefinitionReader"/>.</summary>
         private static ReadParametersObjs ReadDefinitionFile(string xmlPath, string protocolName)
         {
-            throw new NotImplementedException("pending: definitions");
+            return DefinitionReader.Read(xmlPath, protocolName);
         }
 
         /// <summary>
@@ -122,9 +128,72 @@ namespace RaceAbsLogic.AbsAccess
             return _layoutDisplayList;
         }
 
+        /// <summary>The layouts of the version map file (VersionMap.xml) in the data folder.</summary>
         private List<VersionMap> ReadVersionMaps()
         {
-            throw new NotImplementedException("pending: definitions");
+            return ReadVersionMapFile(Path.Combine(_facade.ApplicationCommonPath(), "VersionMap.xml"));
+        }
+
+        /// <summary>
+        /// The layouts of a version map file; none when there is no file. Each layout N has its
+        /// parameter files in the folder "_N" beside the file:
+        /// <code><![CDATA[
+        /// <VersionMaps>
+        ///   <VersionMap Layout_Id="1" Version_Number_End="02.03.99" />
+        ///   <VersionMap Layout_Id="2" Version_Number_End="*" />
+        /// </VersionMaps>
+        /// ]]></code>
+        /// Version_Number_End is the last software version of the unit the layout serves; "*"
+        /// marks the layout of the newest versions, which is the one used offline.
+        /// </summary>
+        /// <exception cref="InvalidDataException">The file is not a version map.</exception>
+        internal static List<VersionMap> ReadVersionMapFile(string path)
+        {
+            List<VersionMap> maps = new List<VersionMap>();
+            if (!File.Exists(path))
+            {
+                _log.Warn("No version map " + path + ": no layouts");
+                return maps;
+            }
+
+            foreach (XElement map in ReadDataFile(path, "VersionMaps", "VersionMap"))
+            {
+                int layoutId;
+                string end = (string)map.Attribute("Version_Number_End");
+                if (!int.TryParse((string)map.Attribute("Layout_Id"), NumberStyles.None, CultureInfo.InvariantCulture, out layoutId) || string.IsNullOrEmpty(end))
+                {
+                    throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)map).LineNumber
+                        + ": a VersionMap needs a whole number Layout_Id and a Version_Number_End.");
+                }
+
+                maps.Add(new VersionMap(layoutId, end));
+            }
+
+            return maps;
+        }
+
+        /// <summary>
+        /// The elements named <paramref name="itemName"/> in the root <paramref name="rootName"/>
+        /// of a data file, which has no other elements there.
+        /// </summary>
+        internal static IEnumerable<XElement> ReadDataFile(string path, string rootName, string itemName)
+        {
+            XDocument document;
+            try
+            {
+                document = XDocument.Load(path, LoadOptions.SetLineInfo);
+            }
+            catch (XmlException e)
+            {
+                throw new InvalidDataException(Path.GetFileName(path) + " is not well-formed XML: " + e.Message, e);
+            }
+
+            if (document.Root.Name != rootName || document.Root.Elements().Any(e => e.Name != itemName))
+            {
+                throw new InvalidDataException(Path.GetFileName(path) + ": the root element must be " + rootName + " with " + itemName + " elements.");
+            }
+
+            return document.Root.Elements();
         }
 
         #endregion

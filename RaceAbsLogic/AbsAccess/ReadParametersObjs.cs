@@ -19,10 +19,13 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Request name to the request: one memory object with a segment per parameter.</summary>
         public Dictionary<string, MemoryObj> ReadParameters { get; }
 
-        /// <summary>Request name to an empty whole block of the request, for the pages that write it back.</summary>
+        /// <summary>Parameter name to the parameter's own memory object, for every parameter of the file.</summary>
         public Dictionary<string, MemoryObj> ReadAllParameters { get; }
 
-        /// <summary>Request name to its parameters, one memory object each.</summary>
+        /// <summary>
+        /// Request name to its parameters, one memory object each; a request without parameters
+        /// has its own memory object here.
+        /// </summary>
         public Dictionary<string, List<MemoryObj>> ReadSeperateParameters { get; }
 
         /// <summary>Group name to its parameters, one memory object each.</summary>

@@ -1,5 +1,8 @@
-using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Xml;
+using System.Xml.Linq;
 using RaceAbsLogic.ACX;
 
 namespace RaceAbsLogic.AbsAccess
@@ -172,7 +175,7 @@ namespace RaceAbsLogic.AbsAccess
             return _oemGroupNames.TryGetValue(oemId, out groups) && groups.TryGetValue(groupOemId, out name) ? name : string.Empty;
         }
 
-        /// <summary>Reads the names of the OEMs and their groups from the product's definitions once.</summary>
+        /// <summary>Reads the names of the OEMs and their groups from OemNames.xml in the data folder once.</summary>
         private void LoadOemNames()
         {
             if (_oemNames != null)
@@ -180,7 +183,59 @@ namespace RaceAbsLogic.AbsAccess
                 return;
             }
 
-            throw new NotImplementedException("pending: definitions");
+            Dictionary<int, string> oemNames = new Dictionary<int, string>();
+            Dictionary<int, Dictionary<int, string>> groupNames = new Dictionary<int, Dictionary<int, string>>();
+            ReadOemNameFile(Path.Combine(_facade.ApplicationCommonPath(), "OemNames.xml"), oemNames, groupNames);
+            _oemGroupNames = groupNames;
+            _oemNames = oemNames;
+        }
+
+        /// <summary>
+        /// Reads the names of the OEMs and of their groups by their ids; none when there is no file:
+        /// <code><![CDATA[
+        /// <OemNames>
+        ///   <Oem Id="1" Name="Ixdalin Engineering GmbH">
+        ///     <Group Id="2" Name="Racing" />
+        ///   </Oem>
+        /// </OemNames>
+        /// ]]></code>
+        /// </summary>
+        /// <exception cref="InvalidDataException">The file is not a list of OEM names.</exception>
+        internal static void ReadOemNameFile(string path, Dictionary<int, string> oemNames, Dictionary<int, Dictionary<int, string>> groupNames)
+        {
+            if (!File.Exists(path))
+            {
+                _log.Warn("No OEM names " + path);
+                return;
+            }
+
+            foreach (XElement oem in ReadDataFile(path, "OemNames", "Oem"))
+            {
+                int oemId = ReadOemId(path, oem);
+                oemNames[oemId] = (string)oem.Attribute("Name");
+                groupNames[oemId] = new Dictionary<int, string>();
+                foreach (XElement group in oem.Elements())
+                {
+                    if (group.Name != "Group")
+                    {
+                        throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)group).LineNumber + ": an Oem holds Group elements.");
+                    }
+
+                    groupNames[oemId][ReadOemId(path, group)] = (string)group.Attribute("Name");
+                }
+            }
+        }
+
+        private static int ReadOemId(string path, XElement element)
+        {
+            int id;
+            if (!int.TryParse((string)element.Attribute("Id"), NumberStyles.None, CultureInfo.InvariantCulture, out id) || element.Attribute("Name") == null)
+            {
+                throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)element).LineNumber
+                    + ": an " + element.Name + " needs a whole number Id and a Name.");
+            }
+
+            return id;
         }
 
         #endregion

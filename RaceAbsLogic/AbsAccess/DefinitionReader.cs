@@ -67,7 +67,8 @@ namespace RaceAbsLogic.AbsAccess
     /// Factor, ValueOffset: the integers' scale, value = raw * Factor + ValueOffset; 1 and 0 by
     /// default.
     /// Min, Max: the limits of the value the user writes, invariant ("12.5"), hexadecimal digits
-    /// for Hex; by default the limits of the converter. The converter refuses a value outside.
+    /// for Hex; by default the limits of the converter (for Hex shown as at most 7FFFFFFF, what
+    /// the value control compares). The converter refuses a value outside.
     /// Unit; DisplayName (by default Name); ToolTip; Mantissa: the decimals shown (0);
     /// Visible: "true" or "false" (true); Showwarning (false) and WarningMessage: a change asks
     /// the user first; DataType: how the value control checks input, "Double" (the default of
@@ -309,7 +310,7 @@ namespace RaceAbsLogic.AbsAccess
             {
                 if (item.Name != "Item" || item.Value.Length == 0)
                 {
-                    throw Error(fileName, item, "a Parameter holds Item elements with a text, not " + item.Name + ".");
+                    throw Error(fileName, item, "a Parameter holds Item elements, each with a text.");
                 }
 
                 Required(fileName, item, "Value");
@@ -345,9 +346,9 @@ namespace RaceAbsLogic.AbsAccess
                     Fraction(fileName, element, "Factor") ?? 1, Fraction(fileName, element, "ValueOffset") ?? 0,
                     Fraction(fileName, element, "Min"), Fraction(fileName, element, "Max"));
                 length = length ?? size * (points ?? 1);
-                if (length % size != 0 || (points != null && length != size * points))
+                if (points != null && length != size * points)
                 {
-                    throw Error(fileName, element, name + " has " + length + " bytes, which are not " + (points ?? 1) + " " + converterName + ".");
+                    throw Error(fileName, element, name + " has " + length + " bytes, which are not " + points + " " + converterName + ".");
                 }
 
                 converter = number;
@@ -368,7 +369,7 @@ namespace RaceAbsLogic.AbsAccess
                         length = length ?? 1;
                         converter = new HexConverter(Hex(fileName, element, "Min"), Hex(fileName, element, "Max"));
                         min = min ?? "0";
-                        max = max ?? new string('F', 2 * Math.Min(length.Value, 8));
+                        max = max ?? (length < 4 ? new string('F', 2 * length.Value) : "7FFFFFFF");
                         dataType = dataType ?? "Hex";
                         break;
                     case "Text":
@@ -397,6 +398,16 @@ namespace RaceAbsLogic.AbsAccess
                         throw Error(fileName, element, "the converter " + converterName
                             + " is none of UInt8, UInt16, UInt32, Int8, Int16, Int32, Hex, Text, Enum, Flags, Date.");
                 }
+            }
+
+            try
+            {
+                ArraySegment<byte> probe = new ArraySegment<byte>(new byte[length.Value]);
+                converter.EcuToUser(ref probe);
+            }
+            catch (ArgumentException e)
+            {
+                throw Error(fileName, element, name + ": " + e.Message);
             }
 
             UserLevel accessLevel = UserLevel.Base;

@@ -87,7 +87,9 @@ namespace RaceAbsLogic.AbsAccess
     /// Int32: big-endian integers, scaled by Factor and ValueOffset, whole numbers unless the
     /// scale has decimals, then with the caller's decimals; a curve is values separated by spaces.
     /// Hex: an unsigned number of 1 to 8 bytes in hexadecimal ("A50"). Text: ASCII padded with
-    /// zeros. Enum: an unsigned number shown as its Item's text. Flags: check-list bits, two
+    /// zeros. Enum: an unsigned number shown as its Item's text; a drop-down whose callers
+    /// compare the number (such as "OffPostion") keeps an integer converter instead, and the
+    /// drop-down shows the Item's text for it. Flags: check-list bits, two
     /// hexadecimal digits a byte ("2A"); only the Items' bits may be set. Date: 8 bytes, the
     /// ticks of a UTC time, shown as the ticks; a date text is taken too.</para>
     /// <para><b>What the caller gets.</b> ReadParameters[Key]: the block, a memory object of Length

@@ -322,6 +322,122 @@ namespace RaceAbsViewMvvm.UserControls
             }));
         }
 
+        #region ISubUserControl Members
+
+        public UserLevel GetAccessLevel
+        {
+            get { return _allowedLevel; }
+        }
+
+        public string GetCaption
+        {
+            get { return MeasurementName; }
+        }
+
+        public string GetParameterCultureInvariantValue
+        {
+            get { return GetParameterValue; }
+        }
+
+        /// <summary>
+        /// The items carry the software versions they need (see SetVersionEnabled); the group
+        /// itself is shown for every version.
+        /// </summary>
+        public bool VersionAllowed
+        {
+            get { return true; }
+        }
+
+        public string GetCustomControlType()
+        {
+            return "FESTWERT";
+        }
+
+        /// <summary>
+        /// A valid value is a byte in hex, e.g. "2A", no greater than MAXCheckValue.
+        /// </summary>
+        public bool IsValueValid(string val)
+        {
+            byte value;
+            return byte.TryParse(val, System.Globalization.NumberStyles.HexNumber, null, out value) && value <= MAXCheckValue;
+        }
+
+        /// <summary>
+        /// A hex byte above MAXCheckValue is limited to it; anything else that is no hex byte
+        /// throws, which aborts the import.
+        /// </summary>
+        public string GetValidValue(string val)
+        {
+            byte value;
+            if (byte.TryParse(val, System.Globalization.NumberStyles.HexNumber, null, out value))
+            {
+                return Math.Min(value, (byte)MAXCheckValue).ToString("X2");
+            }
+            throw new InvalidOperationException("The value " + val + " for parameter " + this.GetParameterName + " cannot be applied" + Environment.NewLine + " Please fix the errors and import again.");
+        }
+
+        public void UpdateValueString(string value)
+        {
+            UpdateValueinControl(byte.Parse(value, System.Globalization.NumberStyles.HexNumber));
+        }
+
+        public void SetAccessLevel(UserLevel level)
+        {
+            _allowedLevel = level;
+        }
+
+        public void SetEnable(bool status)
+        {
+            Dispatcher.BeginInvoke(new Action(() => this.IsEnabled = status));
+        }
+
+        public void ShowDisabledAppearance(bool disable)
+        {
+        }
+
+        public void Update(string parameter)
+        {
+        }
+
+        public void UpdateSubSubControls(MemoryObj objs, System.Threading.CancellationToken token)
+        {
+        }
+
+        public void UpdateValue(List<MemoryObj> uplist)
+        {
+        }
+
+        public void UpdateWithCultureSpecific(string value)
+        {
+        }
+
+        public void ClearDiagInfo()
+        {
+        }
+
+        #endregion
+
+        #region IObserver Members
+
+        public void UpdateObserver(System.Threading.CancellationTokenSource src, bool resetColor = true)
+        {
+        }
+
+        public void TabGotFocusObserver(System.Windows.Input.KeyboardFocusChangedEventArgs e)
+        {
+        }
+
+        public bool UpdateOfflineUpdater(Dictionary<string, List<MemoryObj>> uplist)
+        {
+            return true;
+        }
+
+        public void DumpMetatData()
+        {
+        }
+
+        #endregion
+
         private void VAFListBox_Loaded(object sender, RoutedEventArgs e)
         {
             foreach (object result in VAFListBox.Items)

@@ -635,6 +635,34 @@ namespace RaceAbsViewMvvm.UserControls
         {
         }
 
+        public void TabGotFocusObserver(KeyboardFocusChangedEventArgs e)
+        {
+        }
+
+        public void Update(string parameter)
+        {
+        }
+
+        public void UpdateSubSubControls(MemoryObj objs, CancellationToken token)
+        {
+        }
+
+        public void UpdateValue(List<MemoryObj> uplist)
+        {
+        }
+
+        public void ClearDiagInfo()
+        {
+        }
+
+        /// <summary>
+        /// Every value is valid here (see IsValueValid), so the value is taken as it is.
+        /// </summary>
+        public string GetValidValue(string val)
+        {
+            return val;
+        }
+
         public int LabelFont
         {
             get

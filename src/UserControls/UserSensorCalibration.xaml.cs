@@ -5,6 +5,9 @@ using System.Windows;
 using System.Windows.Controls;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Converter;
+using RaceAbsLogic.Response;
+using System.Collections.Generic;
+using System.Threading;
 
 namespace RaceAbsViewMvvm.UserControls
 {
@@ -152,6 +155,40 @@ namespace RaceAbsViewMvvm.UserControls
         public IAbsConverter GetConverter => this.MeasurementValueObj.GetConverter;
 
         Parameter ISubUserControl.GetParameterObject => this.MeasurementValueObj.GetParameterObject;
+
+        public UserLevel GetAccessLevel => this.MeasurementValueObj.GetAccessLevel;
+
+        public string GetParameterValue => this.MeasurementValueObj.GetParameterValue;
+
+        public string GetParameterCultureInvariantValue => this.MeasurementValueObj.GetParameterCultureInvariantValue;
+
+        public string GetCaption => this.MeasurementValueObj.GetCaption;
+
+        public string GetCustomControlType() => this.MeasurementValueObj.GetCustomControlType();
+
+        public bool IsValueValid(string val) => this.MeasurementValueObj.IsValueValid(val);
+
+        public string GetValidValue(string val) => this.MeasurementValueObj.GetValidValue(val);
+
+        public void UpdateValueString(string value) => this.MeasurementValueObj.UpdateValueString(value);
+
+        public void UpdateOfflineValueString(string value, MemoryObj obj) => this.MeasurementValueObj.UpdateOfflineValueString(value, obj);
+
+        public void UpdateWithCultureSpecific(string value) => this.MeasurementValueObj.UpdateWithCultureSpecific(value);
+
+        public void WriteResult(bool result) => this.MeasurementValueObj.WriteResult(result);
+
+        public void ResetProperties() => this.MeasurementValueObj.ResetProperties();
+
+        public void SetAccessLevel(UserLevel level) => this.MeasurementValueObj.SetAccessLevel(level);
+
+        public void Update(string parameter) => this.MeasurementValueObj.Update(parameter);
+
+        public void UpdateSubSubControls(MemoryObj objs, CancellationToken token) => this.MeasurementValueObj.UpdateSubSubControls(objs, token);
+
+        public void UpdateValue(List<MemoryObj> uplist) => this.MeasurementValueObj.UpdateValue(uplist);
+
+        public void ClearDiagInfo() => this.MeasurementValueObj.ClearDiagInfo();
 
         /// <summary>
         /// Only stores the flag; this control reads it back just through VersionAllowed.

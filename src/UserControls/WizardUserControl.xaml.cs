@@ -4,12 +4,9 @@ using System.Windows.Controls;
 using RaceAbsModel.DeviceService;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogging;
-using RaceAbsViewMvvm.AbsDevice;
 using System.Xml.Schema;
-using RaceAbsViewMvvm.TemplateSelector;
 using RaceAbsViewMvvm.Sequenzen;
 using System.Collections.Concurrent;
-using RaceAbsViewMvvm.DisplaySensorService;
 using System.Xaml;
 using System.Windows.Markup;
 

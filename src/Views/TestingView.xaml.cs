@@ -25,7 +25,7 @@ namespace RaceAbsViewMvvm.Views
     /// <summary>
     ///     Interaktionslogik für TestingView.xaml
     /// </summary>
-    public partial class TestingView : UserControl, IObserver
+    public partial class TestingView : BaseDataUserControl, IObserver
     {
         #region Properties
 
@@ -174,7 +174,7 @@ namespace RaceAbsViewMvvm.Views
             wizardRunning = true;
             // 60000 ms is passed to the interactive wizards as their interval.
             var intervallTimer = 60000;
-            if (sequence == SeqInterpreter.InternalSequences.Testsequenz)
+            if (sequence == SeqInterpreter.InternalSequences.RepairBleeding_Standard)
             {
                 StartWizardInteractive(new WizardControl(sequence, _readObjseq, wizzToken, _facade.TestSessionType,
                     intervallTimer));

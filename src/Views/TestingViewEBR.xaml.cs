@@ -29,7 +29,7 @@ namespace RaceAbsViewMvvm.Views
 	/// <summary>
 	/// Interaction logic for TestingViewEBR.xaml
 	/// </summary>
-	public partial class TestingViewEBR : UserControl, IObserver, INotifyPropertyChanged
+	public partial class TestingViewEBR : BaseDataUserControl, IObserver, INotifyPropertyChanged
 	{
 		Logger mylog = Logger.GetLogger();
 		/// <summary>

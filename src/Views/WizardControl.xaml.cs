@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System;
-using Generic.Utility.ExceptionLogger;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Interfaces;
 using RaceAbsViewMvvm.Sequenzen;
@@ -15,7 +14,6 @@ using RaceAbsModel.DeviceService;
 using RaceAbsViewMvvm.UserControls;
 using System.Drawing;
 using System.Resources;
-using TransitionsPlusSamples.KineticScrolling;
 
 namespace RaceAbsViewMvvm.Views
 {
@@ -359,6 +357,46 @@ namespace RaceAbsViewMvvm.Views
             #endregion
         }
 
+        /// <summary>
+        /// Sends the session change that the definition names "ReadParameter" + param; its end,
+        /// success or failure, goes on to the interpreter.
+        /// </summary>
+        public void ChangeSession(string param)
+        {
+            ExecuteWizardGenericRequest("SessionChange", param);
+        }
+
+        /// <summary>
+        /// Resets the unit with the request that the definition names "ReadParameter" + param;
+        /// its end, success or failure, goes on to the interpreter.
+        /// </summary>
+        public void EcuSoftReset(string param)
+        {
+            ExecuteWizardGenericRequest("ECUSoftReset", param);
+        }
+
+        private void ExecuteWizardGenericRequest(string request, string param)
+        {
+            currentParam = param;
+            _facade.GenericRequestCompleted -= _facade_GenericRequestCompleted;
+            _facade.GenericRequestCompleted += _facade_GenericRequestCompleted;
+            _access.ExecuteGenericRequests(request, param + "_Wizard_Completed",
+                _readObj.ReadSeperateParameters["ReadParameter" + param].ToArray(), tokenSrc, SessionType);
+        }
+
+        /// <summary>
+        /// Forwards the end of the wizard's own generic request; other generic requests are not
+        /// the wizard's.
+        /// </summary>
+        private void _facade_GenericRequestCompleted(object sender, AbsCompletedEventArgs<MemoryObj> e)
+        {
+            if (e.GenericRequest == currentParam + "_Wizard_Completed")
+            {
+                _facade.GenericRequestCompleted -= _facade_GenericRequestCompleted;
+                OnIOControlByLocalIdentifierCompleted(e);
+            }
+        }
+
         public void RaisePropertyChanged(string propertyName)
         {
             #region  public void RaisePropertyChanged(string propertyName)
@@ -409,6 +447,7 @@ namespace RaceAbsViewMvvm.Views
             _facade.TestingParameterCompleted -= _facade_TestingParameterCompleted;
             _facade.ChangeSessionCompleted -= _facade_ChangeSessionCompleted;
             _facade.DeviceNotAckowledging -= FacadeOnDeviceNotAckowledging;
+            _facade.GenericRequestCompleted -= _facade_GenericRequestCompleted;
             sensorTokenSrc = null;
             #endregion
         }

@@ -14,11 +14,9 @@ using RaceAbsLogic.Response;
 using System.Collections.Concurrent;
 using RaceAbsViewMvvm.Interface;
 using RaceAbsLogging;
-using System.Threading.Tasks.Schedulers;
 using RaceAbsLogic.Interfaces;
 using RaceAbsViewMvvm.UserControls;
 using System.IO;
-using RaceAbsViewMvvm.Exceptions;
 using RaceAbsLogic.AbsAccess.DataProcess;
 using System.Collections.ObjectModel;
 

@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Threading;
+using RaceAbsLogic.Facade;
 using RaceAbsLogic.Fps;
+using RaceAbsLogic.Response;
+using RaceAbsModel.Devices;
 
 namespace RaceAbsLogic.AbsAccess
 {
@@ -32,7 +38,28 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the build information from the unit into <see cref="BuildName"/>, <see cref="BuildDate"/> and <see cref="BuildCanActive"/>.</summary>
         public void ReadBuildInfo(CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            MemoryObj build = EcuInfoRequest("ReadParameter0");
+            if (build == null)
+            {
+                return;
+            }
+
+            ProtocolFacade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
+            {
+                ProtocolFacade.ReadBlock(build, token);
+                BuildName = BuildInfoValue(build, "meaBuildName") ?? BuildName;
+                BuildDate = BuildInfoValue(build, "meaBuildDate") ?? BuildDate;
+                BuildCanActive = BuildInfoValue(build, "meaBuildCanActive") ?? BuildCanActive;
+            });
+        }
+
+        private static string BuildInfoValue(MemoryObj build, string name)
+        {
+            ArraySegment<byte> segment;
+            MemoryLookup lookup;
+            return build.DataSegments.TryGetValue(name, out segment) && build.SubLookup.TryGetValue(name, out lookup)
+                ? lookup.AbsConverter.EcuToUser(ref segment, 0)
+                : null;
         }
 
         #endregion
@@ -63,7 +90,61 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the unit's vehicle application function version into <see cref="VAF_Version"/>.</summary>
         public void ReadVAFInfo(CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.None, null, src, Session_Control_Type.NONE, ReadDeviceFacts);
+        }
+
+        /// <summary>
+        /// Reads the unit's identification, the request "ReadDeviceInfo" of EcuInfo.xml, and takes
+        /// each of its segments named as one of the facts below as an unsigned big-endian number:
+        /// CurrentDeviceVersion, Device_OEM_ID, Device_Group_OEM_ID, SWLayoutMapId, VAF_Version
+        /// (a version other than 0 makes VAFInfoRequired), and the flags MCUCanRequired,
+        /// CAN1CyleTimeRequired, FailureInfoOnCANRequired, MonitorInfoRequired and IsEbdSupported
+        /// (true for a value other than 0). Without that request nothing is read.
+        /// </summary>
+        internal void ReadDeviceFacts(CancellationToken token)
+        {
+            MemoryObj info = EcuInfoRequest("ReadDeviceInfo");
+            if (info == null)
+            {
+                return;
+            }
+
+            ProtocolFacade.ReadBlock(info, token);
+            foreach (KeyValuePair<string, ArraySegment<byte>> fact in info.DataSegments)
+            {
+                int value = 0;
+                for (int i = 0; i < fact.Value.Count; i++)
+                {
+                    value = (value << 8) | fact.Value.Array[fact.Value.Offset + i];
+                }
+
+                switch (fact.Key)
+                {
+                    case nameof(CurrentDeviceVersion): CurrentDeviceVersion = value; break;
+                    case nameof(Device_OEM_ID): Device_OEM_ID = value; break;
+                    case nameof(Device_Group_OEM_ID): Device_Group_OEM_ID = value; break;
+                    case nameof(SWLayoutMapId): SWLayoutMapId = value.ToString(CultureInfo.InvariantCulture); break;
+                    case nameof(VAF_Version):
+                        VAFInfoRequired = value != 0;
+                        VAF_Version = value;
+                        break;
+                    case nameof(MCUCanRequired): MCUCanRequired = value != 0; break;
+                    case nameof(CAN1CyleTimeRequired): CAN1CyleTimeRequired = value != 0; break;
+                    case nameof(FailureInfoOnCANRequired): FailureInfoOnCANRequired = value != 0; break;
+                    case nameof(MonitorInfoRequired): MonitorInfoRequired = value != 0; break;
+                    case nameof(IsEbdSupported): IsEbdSupported = value != 0; break;
+                }
+            }
+        }
+
+        /// <summary>A request of the data folder's EcuInfo.xml; null when there is no such file or request.</summary>
+        private MemoryObj EcuInfoRequest(string name)
+        {
+            string file = Path.Combine(_facade.ApplicationCommonPath(), "EcuInfo.xml");
+            MemoryObj request;
+            return File.Exists(file) && ReadParameterXmls(file, GetConnectedProtocol.ToString()).ReadParameters.TryGetValue(name, out request)
+                ? request
+                : null;
         }
 
         public bool MCUCanRequired { get; internal set; }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using RaceAbsLogic.AbsAccess.DataProcess;
 using RaceAbsLogic.CommandCodes;
+using RaceAbsLogic.Facade;
 using RaceAbsLogic.Response;
 using RaceAbsModel.Devices;
 
@@ -34,25 +37,25 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Opens the channel to the unit: facade EstablishConnectionCompleted.</summary>
         public void EstablishConnection(object userState, CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.EstablishConnection(userState, src);
         }
 
         /// <summary>Unlocks the unit with the key for its seed: facade SecurityEcuAccessCompleted.</summary>
         public void SecurityEcuAccess(CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.SecurityEcuAccess(src);
         }
 
         /// <summary>Starts the diagnostic session of the connection: facade StartDiagnosticSessionCompleted.</summary>
         public void StartDiagnosticSession(CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.StartDiagnosticSession(src);
         }
 
         /// <summary>Closes the channel to the unit: facade CloseConnectionCompleted.</summary>
         public void CloseConnection(object userState, CancellationTokenSource src)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.CloseConnection(userState, src);
         }
 
         #endregion
@@ -62,7 +65,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the objects' memory: facade ReadParameterCompleted.</summary>
         public void ReadParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ReadParameter, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
         }
 
         /// <summary>
@@ -75,19 +78,26 @@ namespace RaceAbsLogic.AbsAccess
             string writeUser, string modifiedUser, CancellationTokenSource src, Session_Control_Type session,
             bool writeTraceInfo = false)
         {
-            throw new NotImplementedException("pending: facade");
+            Dictionary<string, string> trace = !writeTraceInfo ? null : new Dictionary<string, string>
+            {
+                { "WriteDate", writeDate.Ticks.ToString(CultureInfo.InvariantCulture) },
+                { "ModifiedDate", modifiedDate.Ticks.ToString(CultureInfo.InvariantCulture) },
+                { "WriteUser", writeUser },
+                { "ModifiedUser", modifiedUser }
+            };
+            ProtocolFacade.Request(Completion.WriteParameter, objs, src, session, token => ProtocolFacade.WriteParameters(objs, wholeObj, trace, token));
         }
 
         /// <summary>Reads sensor values: facade ReadSensorCompleted.</summary>
         public void ReadSensor(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ReadSensor, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
         }
 
         /// <summary>Reads the unit's feature word: facade ReadFeaturesCompleted.</summary>
         public void ReadFeature(MemoryObj[] objs, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ReadFeatures, objs, null, session, token => ProtocolFacade.ReadAll(objs, token));
         }
 
         /// <summary>True when <paramref name="actual"/> has every feature of <paramref name="wanted"/>.</summary>
@@ -100,7 +110,7 @@ namespace RaceAbsLogic.AbsAccess
         public void ExecuteGenericRequests(string request, string completedKey, MemoryObj[] objs, CancellationTokenSource src,
             Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            _facade.ExecuteGenericRequests(request, completedKey, objs, src, session);
         }
 
         #endregion
@@ -110,19 +120,19 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the unit's identification: facade ReadEcuCompleted.</summary>
         public void ReadEcu(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ReadEcu, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
         }
 
         /// <summary>Reads the fault memory: facade ReadFpsCompleted.</summary>
         public void ReadFps(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ReadFps, objs, src, session, token => ProtocolFacade.ReadFaults(objs, token));
         }
 
         /// <summary>Clears the fault memory: facade ClearDiagInfoCompleted.</summary>
         public void ClearDiagInfo(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.ClearDiagInfo, objs, src, session, ProtocolFacade.ClearFaults);
         }
 
         #endregion
@@ -132,19 +142,19 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Runs test requests (IO control): facade TestingParameterCompleted.</summary>
         public void TestingParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.Request(Completion.TestingParameter, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
         }
 
         /// <summary>Reads sensors during a test: facade TestingParameterCompleted.</summary>
         public void TestingSensorParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            TestingParameter(objs, src, session);
         }
 
         /// <summary>Runs the test requests of a wizard step: facade TestingParameterCompleted.</summary>
         public void WizardTestingParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            TestingParameter(objs, src, session);
         }
 
         #endregion
@@ -154,26 +164,27 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Request download of <paramref name="size"/> (3 bytes) bytes at <paramref name="address"/> (4 bytes): facade FlashStepCompleted.</summary>
         public void Request_Download(byte[] address, byte[] size, Session_Control_Type session, CancellationToken token)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.FlashStep(ProtocolFacade.Services.RequestDownload(address, size), session, token);
         }
 
         /// <summary>Transfers one block of a download: facade FlashStepCompleted.</summary>
         public void Transfer_Data_Download(byte blockCounter, byte[] data, Session_Control_Type session, CancellationToken token)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.FlashStep(ProtocolFacade.Services.TransferData(blockCounter, data), session, token);
         }
 
         /// <summary>Ends a download: facade FlashStepCompleted.</summary>
         public void Request_Transferexit(Session_Control_Type session, CancellationToken token)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.FlashStep(ProtocolFacade.Services.TransferExit(), session, token);
         }
 
         /// <summary>Routine control with the routine's payload: facade FlashStepCompleted.</summary>
         public void RoutineControl(Routine_Control routine, RoutineControl_SubFunction subFunction, byte[] payload,
             CancellationTokenSource src, Session_Control_Type session)
         {
-            throw new NotImplementedException("pending: facade");
+            ProtocolFacade.FlashStep(ProtocolFacade.Services.RoutineControl(routine, subFunction, payload), session,
+                src != null ? src.Token : CancellationToken.None);
         }
 
         #endregion

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using RaceAbsLogging;
+using RaceAbsLogic.Facade;
 using RaceAbsLogic.Interfaces;
+using RaceAbsLogic.Transport;
 using RaceAbsModel.Devices;
 using RaceAbsModel.DeviceService;
 using RaceAbsModel.Wrappers;
@@ -121,7 +123,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>The adapter of the chosen CAN interface.</summary>
         private static ICanAdapter CreateAdapter(DeviceTypes.DeviceType canInterface)
         {
-            throw new NotImplementedException("pending: facade");
+            return CanAdapters.Create(canInterface);
         }
 
         /// <summary>
@@ -130,8 +132,11 @@ namespace RaceAbsLogic.AbsAccess
         /// </summary>
         private IFacade CreateFacade(RaceAbs_Protocol product)
         {
-            throw new NotImplementedException("pending: facade");
+            return new AbsFacade(this, product, TcpEndPoint);
         }
+
+        /// <summary>"host:port" of the EBS unit, taken when the facade is made.</summary>
+        public string TcpEndPoint { get; set; } = "127.0.0.1:13400";
 
         #endregion
 
@@ -140,6 +145,12 @@ namespace RaceAbsLogic.AbsAccess
         public IFacade GetConnectedProtocolFacade()
         {
             return _facade;
+        }
+
+        /// <summary>The facade, for the requests the access manager hands to it.</summary>
+        private AbsFacade ProtocolFacade
+        {
+            get { return (AbsFacade)_facade; }
         }
 
         /// <summary>The protocol the facade speaks; <see cref="RaceAbs_Protocol.None"/> before there is one.</summary>

@@ -57,6 +57,7 @@ namespace AbsUnit
         private readonly Random _random = new Random();
         private readonly Dictionary<KeyValuePair<IdentifierKind, uint>, byte[]> _ecuValues = new Dictionary<KeyValuePair<IdentifierKind, uint>, byte[]>();
         private readonly Dictionary<uint, byte[]> _routineResults = new Dictionary<uint, byte[]>();
+        private readonly Dictionary<uint, DateTime> _routineStarts = new Dictionary<uint, DateTime>();
         private Session _session;
         private int _unlockedLevel;
         private int _seedLevel;
@@ -96,6 +97,15 @@ namespace AbsUnit
 
         /// <summary>A silent unit answers nothing, as one that is switched off.</summary>
         public bool Silent { get; set; }
+
+        /// <summary>
+        /// The key the unit expects for a seed. Units of another variant use another algorithm
+        /// and refuse the program's key.
+        /// </summary>
+        public Func<byte[], byte[]> KeyForSeed { get; set; } = SecurityAccessKey.FromSeed;
+
+        /// <summary>How long a routine of the generic table runs once started.</summary>
+        public TimeSpan RoutineRunTime { get; set; } = TimeSpan.FromSeconds(5);
 
         /// <summary>The unit's identifiers, memory, fault memory and routine table.</summary>
         public UnitImage Image { get; }
@@ -197,6 +207,7 @@ namespace AbsUnit
             _seed = null;
             _downloadDone = false;
             _routineResults.Clear();
+            _routineStarts.Clear();
         }
 
         private byte[] SecurityAccess(byte[] request)
@@ -227,7 +238,7 @@ namespace AbsUnit
                 throw new Refusal(RequestSequenceError);
             }
 
-            byte[] expected = SecurityAccessKey.FromSeed(_seed);
+            byte[] expected = KeyForSeed(_seed);
             _seed = null;
             if (!request.Skip(2).SequenceEqual(expected))
             {
@@ -369,8 +380,8 @@ namespace AbsUnit
 
                     break;
                 default:
-                    result = record;
-                    break;
+                    _routineStarts[routine] = DateTime.UtcNow;
+                    return result;
             }
 
             _routineResults[routine] = result;
@@ -381,11 +392,22 @@ namespace AbsUnit
         {
             RoutineResults(routine);
             _routineResults.Remove(routine);
+            _routineStarts.Remove(routine);
         }
 
+        /// <summary>
+        /// A flash routine's result; for a routine of the generic table its state: 2 while it
+        /// runs, 0 once it is done.
+        /// </summary>
         private byte[] RoutineResults(uint routine)
         {
             byte[] result;
+            DateTime started;
+            if (_routineStarts.TryGetValue(routine, out started))
+            {
+                return new byte[] { (byte)(DateTime.UtcNow - started < RoutineRunTime ? 2 : 0) };
+            }
+
             if (_routineResults.TryGetValue(routine, out result))
             {
                 return result;

@@ -165,7 +165,8 @@ namespace RaceAbsLogic.Facade
                 {
                     NeedMockUp();
                     byte[] stored;
-                    data = _mockUpImage.TryGetValue(KeyOf(obj), out stored) ? (byte[])stored.Clone() : (byte[])obj.Data.Clone();
+                    // Never written, a block reads as erased memory.
+                    data = _mockUpImage.TryGetValue(KeyOf(obj), out stored) ? (byte[])stored.Clone() : Enumerable.Repeat((byte)0xFF, obj.Data.Length).ToArray();
                 }
             }
             else if (obj.Request != null)

@@ -152,7 +152,6 @@ namespace RaceAbsLogic.Facade
                 Disconnect();
                 _offline = true;
                 _offlineBlocked = false;
-                _unitSession = session;
                 _access.CurrentSessionType = session;
             }
 

@@ -23,8 +23,10 @@ namespace RaceAbs.Tests.Facade
 {
     /// <summary>
     /// The access manager and its facade against the simulated unit, joined as the program joins
-    /// them. The access manager is one for all tests: each test makes its facade anew.
+    /// them. The access manager is one for all tests: each test makes its facade anew, and the
+    /// tests that use it run one after the other.
     /// </summary>
+    [Collection("AbsAccessManager")]
     public class FacadeTests : IDisposable
     {
         private const int WaitMs = 5000;
@@ -90,7 +92,7 @@ namespace RaceAbs.Tests.Facade
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
             unit.Image.WriteIdentifier(IdentifierKind.Data, 0x4050, new byte[] { 0x00 });
-            unit.RoutineRunTime = TimeSpan.FromMilliseconds(300);
+            unit.RoutineRunTime = TimeSpan.FromMilliseconds(800);
             MemoryObj valve = Parameter("valveBlock", 0, 1, 0, 1, new byte[] { 0x2F, 0x40, 0x50, 0x03, 0x01 });
             MemoryObj bleed = Parameter("bleed", 0, 1, 0, 1, new byte[] { 0x31, 0x01, 0x40, 0x01 });
             MemoryObj result = Parameter("bleedResult", 49, 1, 0, 1, new byte[] { 0x31, 0x03, 0x40, 0x01 });

@@ -166,6 +166,7 @@ namespace RaceAbsViewMvvm.Helpers
                 {
                     // Offline and any other state skip the reconnect.
                     if (_access.DeviceState == CommunicationState.Online ||
+                        _access.DeviceState == CommunicationState.OnlineStart ||
                         _access.DeviceState == CommunicationState.Error ||
                         _access.DeviceState == CommunicationState.TryToConnect)
                     {

@@ -223,9 +223,10 @@ namespace RaceAbsViewMvvm.Views
                     // exists, then show its layout in the combo.
                     if (_access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.ASAM)
                     {
-                        if (string.IsNullOrEmpty(_access.GetConnectedProtocolFacade().ApplicationPath))
+                        if (string.IsNullOrEmpty(_access.GetConnectedProtocolFacade().ApplicationPath) || _access.GetConnectedProtocolFacade().ApplicationPath == _access.GetConnectedProtocolFacade().ApplicationCommonPath())
                         {
-                            // With no path yet, the offline default is the layout whose
+                            // With no layout path yet (none, or the data folder the facade
+                            // starts with), the offline default is the layout whose
                             // Version_Number_End contains "*". Its "_"-prefixed id folder under
                             // the common path becomes the application path.
                             var unComparableSave = _access.GetLayoutCustomDisplyList().Find(x => x.Version_Number_End.Contains("*"));

@@ -120,7 +120,7 @@ namespace RaceAbsViewMvvm.Views
                            mylog.Info(string.Format("Terminal RX Data --> {0:X}", hexLog));
                            // Each item overwrites the Rx box, so only the last non-null item stays
                            // shown.
-                           Rx_TextEdit.Text = hexLog;
+                           Dispatcher.BeginInvoke((Action)(() => Rx_TextEdit.Text = hexLog));
                        }
 
                    }

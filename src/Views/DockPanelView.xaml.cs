@@ -65,6 +65,7 @@ namespace RaceAbsViewMvvm.Views
         public DockPanelView()
         {
             InitializeComponent();
+            ConsoleWindow.DataContext = ViewModels.LoggerViewModel.Create();
             _access = AbsAccessManager.Instance();
             _facade = _access.GetConnectedProtocolFacade();
 

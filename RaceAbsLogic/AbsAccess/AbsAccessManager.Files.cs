@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Globalization;
+using System.Xml.Linq;
 using System.Xml.XPath;
 using RaceAbsLogic.CNT;
 using RaceAbsLogic.Fps;
 using RaceAbsLogic.ImportFiles;
 using RaceAbsLogic.Response;
 using RaceAbsLogic.VersionHandler;
+using RaceAbsModel.Utils;
 
 namespace RaceAbsLogic.AbsAccess
 {
@@ -23,6 +28,9 @@ namespace RaceAbsLogic.AbsAccess
         private readonly List<Parameter> _metaData = new List<Parameter>();
         private List<VersionMap> _layoutDisplayList;
         private string _diagFilePath;
+
+        /// <summary>The entry of a PED file that holds its EEPROM blocks.</summary>
+        private const string PedBlocksEntry = "Blocks.txt";
 
         #region Parameter definitions
 
@@ -149,25 +157,30 @@ namespace RaceAbsLogic.AbsAccess
         /// </summary>
         public string Load(string fileName, bool allParameters = true, bool withHeader = true, ImportMode mode = ImportMode.Import)
         {
-            throw new NotImplementedException("pending: files");
+            return LoadParameterFile(fileName, ParameterFile.ReadXml, allParameters, withHeader, mode);
         }
 
-        /// <summary>Exports the pages' parameters to a parameter file: "True" or the error's text.</summary>
+        /// <summary>
+        /// Exports the parameters the pages' definitions read from the unit to a parameter file:
+        /// "True" or the error's text. Without <paramref name="allParameters"/> only those the user
+        /// level may change; with <paramref name="withHeader"/> the exporting user, the licence,
+        /// the date, the build name, the bar code and <paramref name="comment"/> too.
+        /// </summary>
         public string Export(string fileName, bool allParameters, bool withHeader, string comment)
         {
-            throw new NotImplementedException("pending: files");
+            return ExportParameterFile(allParameters, withHeader, comment, file => file.WriteXml(fileName));
         }
 
-        /// <summary>Exports the pages' parameters to an Excel file: "True" or the error's text.</summary>
+        /// <summary>Exports the parameters as <see cref="Export"/> does, to an Excel file: "True" or the error's text.</summary>
         public string ExportXl(string fileName, bool allParameters, bool withHeader, string comment)
         {
-            throw new NotImplementedException("pending: files");
+            return ExportParameterFile(allParameters, withHeader, comment, file => file.WriteXls(fileName));
         }
 
         /// <summary>Imports the parameters of an Excel file into the unit: "True", "False" or the error's text.</summary>
         public string ImportXl(string fileName)
         {
-            throw new NotImplementedException("pending: files");
+            return LoadParameterFile(fileName, ParameterFile.ReadXls, true, true, ImportMode.Import);
         }
 
         /// <summary>
@@ -176,7 +189,57 @@ namespace RaceAbsLogic.AbsAccess
         /// </summary>
         public DeserializedObj DeserializeXml(XPathDocument doc, string oldName, string newName)
         {
-            throw new NotImplementedException("pending: files");
+            XPathNavigator root = doc.CreateNavigator().SelectSingleNode("/RaceAbs");
+            if (root == null)
+            {
+                return null;
+            }
+
+            XPathNavigator page = null;
+            string protocol = null;
+            string user = null;
+            DateTime date = new DateTime(0, DateTimeKind.Utc);
+            XPathNodeIterator children = root.SelectChildren(XPathNodeType.Element);
+            while (children.MoveNext())
+            {
+                XPathNavigator child = children.Current;
+                if (child.LocalName == "Protocol")
+                {
+                    protocol = child.GetAttribute("caption", string.Empty);
+                }
+                else if (child.LocalName == "ExportedBy")
+                {
+                    user = child.Value;
+                }
+                else if (child.LocalName == "ExportedDate")
+                {
+                    date = DateTimeUtils.ParseAndGiveDateTime(child.Value);
+                }
+                else if (child.LocalName == newName || (page == null && child.LocalName == oldName))
+                {
+                    page = child.Clone();
+                }
+            }
+
+            if (page == null)
+            {
+                return null;
+            }
+
+            List<Parameter> parameters = new List<Parameter>();
+            XPathNodeIterator values = page.SelectChildren(XPathNodeType.Element);
+            while (values.MoveNext())
+            {
+                parameters.Add(new Parameter
+                {
+                    Name = values.Current.LocalName,
+                    Value = values.Current.GetAttribute("value", string.Empty),
+                    Text = values.Current.GetAttribute("caption", string.Empty),
+                    Namespace = newName
+                });
+            }
+
+            return new DeserializedObj(protocol, newName, parameters, date, user);
         }
 
         /// <summary>Keeps the whole block a page writes, for the export.</summary>
@@ -201,6 +264,9 @@ namespace RaceAbsLogic.AbsAccess
 
         #region Fault texts
 
+        /// <summary>The diagnostic error file of the UDS units that ships in the data folder.</summary>
+        private const string DefaultUdsFaultFile = "UdsFps.xml";
+
         /// <summary>The fault text file linked last; before one, the data folder.</summary>
         public string GetDiagFilePath
         {
@@ -208,6 +274,7 @@ namespace RaceAbsLogic.AbsAccess
         }
 
         /// <summary>Links a KWP fault file (.fps).</summary>
+        /// <exception cref="InvalidDataException">A line is not a fault entry.</exception>
         public void readFpsFile(string fileName)
         {
             Fps = ReadFpsFile(fileName);
@@ -215,20 +282,123 @@ namespace RaceAbsLogic.AbsAccess
         }
 
         /// <summary>Links a diagnostic error file of the UDS units (.xml).</summary>
+        /// <exception cref="InvalidDataException">The file is not a diagnostic error file or a fault code is not a hex number.</exception>
         public void ReadTkWinxErrors(string fileName)
         {
             GetUdsTkWinxErrors = ReadTkWinxErrorFile(fileName);
             _diagFilePath = fileName;
         }
 
-        private static FpsFile ReadFpsFile(string fileName)
+        /// <summary>
+        /// Links the fault texts that ship in the data folder, for a fault page whose user has not
+        /// linked any: <see cref="DefaultUdsFaultFile"/>, then the product's "&lt;product&gt;.fps",
+        /// where they exist.
+        /// </summary>
+        private void LinkDefaultFaultFiles()
         {
-            throw new NotImplementedException("pending: files");
+            string common = _facade.ApplicationCommonPath();
+            KeyValuePair<string, Action<string>>[] links =
+            {
+                new KeyValuePair<string, Action<string>>(Path.Combine(common, DefaultUdsFaultFile), ReadTkWinxErrors),
+                new KeyValuePair<string, Action<string>>(Path.Combine(common, _product + ".fps"), readFpsFile)
+            };
+            foreach (KeyValuePair<string, Action<string>> link in links)
+            {
+                try
+                {
+                    if (File.Exists(link.Key))
+                    {
+                        link.Value(link.Key);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error("The fault texts of " + link.Key + " cannot be read: " + ex.Message, ex);
+                }
+            }
         }
 
+        /// <summary>
+        /// Reads a KWP fault file: "SoftwareNumber=..." and "SoftwareVersion=..." lines, then one
+        /// fault a line: code and type as hex bytes, name and text, such as
+        /// "31 00 WheelSpeedFL Wheel speed sensor front left: no signal". Empty lines and lines
+        /// that start with "#" are skipped.
+        /// </summary>
+        private static FpsFile ReadFpsFile(string fileName)
+        {
+            string softwareNumber = null;
+            string softwareVersion = null;
+            List<Tuple<byte, byte, FpsEntry>> entries = new List<Tuple<byte, byte, FpsEntry>>();
+            string[] lines = File.ReadAllLines(fileName);
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string line = lines[i].Trim();
+                byte code, type;
+                string[] parts = line.Split(new[] { ' ', '\t' }, 4, StringSplitOptions.RemoveEmptyEntries);
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                else if (line.StartsWith("SoftwareNumber=", StringComparison.OrdinalIgnoreCase))
+                {
+                    softwareNumber = line.Substring(line.IndexOf('=') + 1).Trim();
+                }
+                else if (line.StartsWith("SoftwareVersion=", StringComparison.OrdinalIgnoreCase))
+                {
+                    softwareVersion = line.Substring(line.IndexOf('=') + 1).Trim();
+                }
+                else if (parts.Length >= 3 && byte.TryParse(parts[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code)
+                    && byte.TryParse(parts[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out type))
+                {
+                    entries.Add(Tuple.Create(code, type, new FpsEntry(parts[2], parts.Length > 3 ? parts[3].Trim() : string.Empty)));
+                }
+                else
+                {
+                    throw new InvalidDataException(fileName + ", line " + (i + 1) + ": \"" + line + "\" is not a fault entry.");
+                }
+            }
+
+            FpsFile fps = new FpsFile(softwareNumber, softwareVersion);
+            entries.ForEach(entry => fps.Add(entry.Item1, entry.Item2, entry.Item3));
+            return fps;
+        }
+
+        /// <summary>
+        /// Reads a diagnostic error file: a root "TKWinXErrors" with the software number "BB" and
+        /// version "Version" (two digits a part, such as "010200"), and an "Error" element a fault
+        /// with the attributes Code (the fault path, 4 hex digits), Name, ShortDescription,
+        /// RootCause, DetailedDescription, DetectionSituation, Node and IsRecoverable.
+        /// </summary>
         private static TKWinXErrors ReadTkWinxErrorFile(string fileName)
         {
-            throw new NotImplementedException("pending: files");
+            XElement root = XDocument.Load(fileName).Root;
+            if (root.Name != "TKWinXErrors")
+            {
+                throw new InvalidDataException(fileName + " is not a diagnostic error file.");
+            }
+
+            Dictionary<short, TKWinXError> errors = new Dictionary<short, TKWinXError>();
+            foreach (XElement error in root.Elements("Error"))
+            {
+                ushort code;
+                if (!ushort.TryParse((string)error.Attribute("Code"), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
+                {
+                    throw new InvalidDataException(fileName + ": the fault code \"" + (string)error.Attribute("Code") + "\" is not a hex number.");
+                }
+
+                errors[(short)code] = new TKWinXError
+                {
+                    Name = (string)error.Attribute("Name"),
+                    ShortDescription = (string)error.Attribute("ShortDescription"),
+                    RootCause = (string)error.Attribute("RootCause"),
+                    DetailedDescription = (string)error.Attribute("DetailedDescription"),
+                    DetectionSituation = (string)error.Attribute("DetectionSituation"),
+                    Node = (string)error.Attribute("Node"),
+                    IsRecoverable = (string)error.Attribute("IsRecoverable")
+                };
+            }
+
+            return new TKWinXErrors((string)root.Attribute("BB"), (string)root.Attribute("Version"), errors);
         }
 
         #endregion
@@ -246,9 +416,68 @@ namespace RaceAbsLogic.AbsAccess
             return loaded;
         }
 
-        private static Tuple<DataBlocks, ReadParametersObjs> ReadPedFile(string fileName)
+        /// <summary>
+        /// Reads a PED file: a zip archive with the entry "Blocks.txt", one EEPROM block a line as
+        /// "ADDRESS: bytes" in hex (such as "00010000: 01 02 03"; "#" starts a comment), and a
+        /// parameter definition file (.xml) of the blocks, read as the pages read theirs.
+        /// </summary>
+        /// <exception cref="InvalidDataException">An entry is missing or a line is not a block.</exception>
+        private Tuple<DataBlocks, ReadParametersObjs> ReadPedFile(string fileName)
         {
-            throw new NotImplementedException("pending: files");
+            DataBlocks blocks = new DataBlocks();
+            ReadParametersObjs definitions = null;
+            using (ZipArchive archive = new ZipArchive(File.OpenRead(fileName), ZipArchiveMode.Read))
+            {
+                ZipArchiveEntry blockEntry = archive.GetEntry(PedBlocksEntry);
+                ZipArchiveEntry definitionEntry = archive.Entries.FirstOrDefault(entry => entry.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase));
+                if (blockEntry == null || definitionEntry == null)
+                {
+                    throw new InvalidDataException(fileName + " lacks " + (blockEntry == null ? PedBlocksEntry : "the definition file (.xml)") + ".");
+                }
+
+                using (StreamReader reader = new StreamReader(blockEntry.Open()))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        line = line.Split('#')[0].Trim();
+                        if (line.Length > 0)
+                        {
+                            blocks.Add(ParseBlock(line, fileName));
+                        }
+                    }
+                }
+
+                string definitionFolder = Path.Combine(Path.GetTempPath(), "RaceAbsPed");
+                Directory.CreateDirectory(definitionFolder);
+                string definitionFile = Path.Combine(definitionFolder, definitionEntry.Name);
+                definitionEntry.ExtractToFile(definitionFile, true);
+                definitions = ReadParameterXmls(definitionFile, GetConnectedProtocol.ToString());
+            }
+
+            return Tuple.Create(blocks, definitions);
+        }
+
+        private static DataBlock ParseBlock(string line, string fileName)
+        {
+            string[] parts = line.Split(':');
+            uint address;
+            if (parts.Length != 2 || !uint.TryParse(parts[0].Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out address))
+            {
+                throw new InvalidDataException(fileName + ": \"" + line + "\" is not a block.");
+            }
+
+            string[] texts = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            byte[] data = new byte[texts.Length];
+            for (int i = 0; i < texts.Length; i++)
+            {
+                if (!byte.TryParse(texts[i], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out data[i]))
+                {
+                    throw new InvalidDataException(fileName + ": \"" + line + "\" is not a block.");
+                }
+            }
+
+            return new DataBlock(address, data);
         }
 
         /// <summary>The PED page closed.</summary>
@@ -282,10 +511,22 @@ namespace RaceAbsLogic.AbsAccess
             return Instance().GetOEMFileNames.Contains(Path.GetFileName(fileName));
         }
 
-        /// <summary>Takes an OEM file into the data folder and makes its vehicle application functions.</summary>
+        /// <summary>
+        /// Takes an OEM file into the data folder's "OEM" folder and makes it the definition of the
+        /// vehicle application functions of the unit's VAF version (VAF\_&lt;version&gt;\VAF.xml);
+        /// PropertyChanged "VAF_Version" has the VAF page built from it.
+        /// </summary>
         public void CreateVAF(string fileName)
         {
-            throw new NotImplementedException("pending: files");
+            string common = _facade.ApplicationCommonPath();
+            string oemFolder = Path.Combine(common, "OEM");
+            string vafFolder = Path.Combine(common, "VAF", "_" + VAF_Version);
+            Directory.CreateDirectory(oemFolder);
+            Directory.CreateDirectory(vafFolder);
+            File.Copy(fileName, Path.Combine(oemFolder, Path.GetFileName(fileName)), true);
+            File.Copy(fileName, Path.Combine(vafFolder, "VAF.xml"), true);
+            _log.Status("OEM file " + Path.GetFileName(fileName) + " makes the functions of VAF version " + VAF_Version);
+            RaisePropertyChanged(nameof(VAF_Version));
         }
 
 #if NETFRAMEWORK

@@ -107,7 +107,8 @@ namespace RaceAbsLogic.AbsAccess
         }
 
         /// <summary>
-        /// Reads the licence, then makes the CAN hardware and the facade of the chosen product.
+        /// Reads the licence, then makes the CAN hardware and the facade of the chosen product, and
+        /// links the fault texts of the data folder.
         /// </summary>
         public void InstantiateAccessManager()
         {
@@ -115,6 +116,7 @@ namespace RaceAbsLogic.AbsAccess
             CurrentHardware = new CanHardware(_canInterface, CreateAdapter(_canInterface), _baudRate);
             _facade = CreateFacade(_product);
             _facade.CheckAndAssignHardware(CurrentHardware);
+            LinkDefaultFaultFiles();
             _log.Status("Access manager ready for " + _product + " on " + _canInterface + " at " + _baudRate);
         }
 

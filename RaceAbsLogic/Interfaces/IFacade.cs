@@ -131,6 +131,12 @@ namespace RaceAbsLogic.Interfaces
         void ExecuteGenericRequests(string request, string completedKey, MemoryObj[] objs, CancellationTokenSource src,
             Session_Control_Type session);
 
+        /// <summary>
+        /// Raises <see cref="ImportCompleted"/>: the writes of an import of a parameter file ended,
+        /// with the objects written and the error that stopped them, if one did.
+        /// </summary>
+        void RaiseImportCompleted(AbsCompletedEventArgs<MemoryObj> e);
+
         /// <summary>The converter of a memory object's value; null when it has none.</summary>
         IAbsConverter GetAbsConverter(MemoryObj obj);
 

@@ -16,7 +16,7 @@ namespace RaceAbsLogic.AbsAccess
     /// </summary>
     public partial class AbsAccessManager
     {
-        /// <summary>The type of the definitions' requests that read parameters.</summary>
+        /// <summary>How the types of the definitions' requests that read parameters begin.</summary>
         private const string ParameterRequestType = "ReadParameter";
 
         /// <summary>How long a read or write of a block may take, in milliseconds.</summary>
@@ -324,8 +324,8 @@ namespace RaceAbsLogic.AbsAccess
         }
 
         /// <summary>
-        /// True when <paramref name="value"/> fits its definition: an item or a key of a
-        /// drop-down, a hex number or a number within Min and Max (a limit rounded to the
+        /// True when <paramref name="value"/> fits its definition: a text or key of a drop-down's
+        /// items ("3=Low"), a hex number or a number within Min and Max (a limit rounded to the
         /// parameter's decimals counts too); a parameter without limits takes any value.
         /// </summary>
         internal static bool IsWithinLimits(MemoryObj definition, string value)
@@ -340,7 +340,7 @@ namespace RaceAbsLogic.AbsAccess
                 int count = 0;
                 foreach (object item in items)
                 {
-                    if (Convert.ToString(item, CultureInfo.InvariantCulture) == value.Trim())
+                    if (Array.IndexOf(Convert.ToString(item, CultureInfo.InvariantCulture).Split('='), value.Trim()) >= 0)
                     {
                         return true;
                     }
@@ -403,7 +403,10 @@ namespace RaceAbsLogic.AbsAccess
 
         #region Definitions and the unit
 
-        /// <summary>The requests that read parameters, of every definition file the pages read.</summary>
+        /// <summary>
+        /// The requests that read parameters the unit can be given back, by their request or by
+        /// address, of every definition file the pages read; not those that start routines.
+        /// </summary>
         private List<ParameterRequest> ParameterRequests()
         {
             List<ParameterRequest> requests = new List<ParameterRequest>();
@@ -414,7 +417,8 @@ namespace RaceAbsLogic.AbsAccess
                     foreach (KeyValuePair<string, MemoryObj> request in definition.Value.ReadParameters)
                     {
                         List<MemoryObj> parameters;
-                        if (request.Value.Type == ParameterRequestType
+                        if (request.Value.Type != null && request.Value.Type.StartsWith(ParameterRequestType, StringComparison.Ordinal)
+                            && (request.Value.WriteRequest != null || request.Value.Request == null)
                             && definition.Value.ReadSeperateParameters.TryGetValue(request.Key, out parameters))
                         {
                             requests.Add(new ParameterRequest { Page = Path.GetFileNameWithoutExtension(definition.Key), Block = request.Value, Parameters = parameters });

@@ -113,7 +113,7 @@ namespace RaceAbs.Tests.Files
         {
             var number = new MemoryObj { DataType = "Double", Min = "0.004", Max = "10", Mantissa = 2 };
             var hex = new MemoryObj { DataType = "Hex", Min = "10", Max = "FF" };
-            var dropDown = new MemoryObj { DataType = "Byte", Min = "0", Max = "2", Display_Type = new DisplayType("Measurement_DropDown", new ObservableCollection<object> { "Off", "Road", "Race" }) };
+            var dropDown = new MemoryObj { DataType = "Byte", Min = "0", Max = "2", Display_Type = new DisplayType("Measurement_DropDown", new ObservableCollection<object> { "0=Off", "1=Road", "2=Race" }) };
 
             Assert.True(AbsAccessManager.IsWithinLimits(number, "0,00"));
             Assert.True(AbsAccessManager.IsWithinLimits(number, "10"));

@@ -486,6 +486,48 @@ namespace RaceAbsLogic.AbsAccess
             LoadedPedFile = null;
         }
 
+        /// <summary>
+        /// The request that reads the unit's vehicle application function information: the
+        /// "ReadVAFInfo" request of VAF\VAFInfo.xml in the data folder, whose parameters
+        /// "VAF_Version", "Device_OEM_ID" and "Device_Group_OEM_ID" <see cref="ApplyVAFInfo"/>
+        /// takes; null when the product has no such request.
+        /// </summary>
+        internal MemoryObj VAFInfoRequest()
+        {
+            string file = Path.Combine(_facade.ApplicationCommonPath(), "VAF", "VAFInfo.xml");
+            MemoryObj request = null;
+            if (File.Exists(file))
+            {
+                ReadParameterXmls(file, GetConnectedProtocol.ToString()).ReadParameters.TryGetValue("ReadVAFInfo", out request);
+            }
+
+            return request;
+        }
+
+        /// <summary>
+        /// Takes the unit's vehicle application function information from the block
+        /// <see cref="VAFInfoRequest"/> read: <see cref="VAF_Version"/>, <see cref="Device_OEM_ID"/>
+        /// and <see cref="Device_Group_OEM_ID"/>, each where the block holds it.
+        /// </summary>
+        internal void ApplyVAFInfo(MemoryObj block)
+        {
+            KeyValuePair<string, Action<int>>[] targets =
+            {
+                new KeyValuePair<string, Action<int>>("VAF_Version", value => VAF_Version = value),
+                new KeyValuePair<string, Action<int>>("Device_OEM_ID", value => Device_OEM_ID = value),
+                new KeyValuePair<string, Action<int>>("Device_Group_OEM_ID", value => Device_Group_OEM_ID = value)
+            };
+            foreach (KeyValuePair<string, Action<int>> target in targets)
+            {
+                ArraySegment<byte> segment;
+                MemoryLookup lookup;
+                if (block.DataSegments.TryGetValue(target.Key, out segment) && block.SubLookup.TryGetValue(target.Key, out lookup))
+                {
+                    target.Value(int.Parse(lookup.AbsConverter.EcuToUser(ref segment), NumberStyles.Integer, CultureInfo.InvariantCulture));
+                }
+            }
+        }
+
         /// <summary>The names of the OEM files in the data folder's "OEM" folder.</summary>
         public List<string> GetOEMFileNames
         {

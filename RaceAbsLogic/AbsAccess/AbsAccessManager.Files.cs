@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Globalization;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using RaceAbsLogic.CNT;
@@ -149,11 +149,14 @@ namespace RaceAbsLogic.AbsAccess
         public ImportHeader GetImportHeader { get; private set; } = new ImportHeader();
 
         /// <summary>
-        /// Loads a parameter file: imports it into the unit, or, with
-        /// <see cref="ImportMode.DeliveryCheck"/> or <see cref="ImportMode.ParameterCheck"/>,
-        /// checks it against the unit into <see cref="IntegrityHeader"/>. Returns "True", "False"
-        /// for a file that is not valid, or the error's text; the end of the import is reported
-        /// through <see cref="ImportListener"/>.
+        /// Loads a parameter file: imports it into the unit (without <paramref name="allParameters"/>
+        /// only the values the user level may change; with <paramref name="withHeader"/> its header
+        /// goes to <see cref="GetImportHeader"/>), or checks it into <see cref="IntegrityHeader"/>:
+        /// <see cref="ImportMode.DeliveryCheck"/> compares its values with the unit's,
+        /// <see cref="ImportMode.ParameterCheck"/> its application values with their limits.
+        /// Returns "True", "False" for a file that is not a parameter file of this program or is of
+        /// a newer one, or the error's text, which refuses a file of another protocol. The end of an
+        /// import is reported through <see cref="ImportListener"/> and the facade's ImportCompleted.
         /// </summary>
         public string Load(string fileName, bool allParameters = true, bool withHeader = true, ImportMode mode = ImportMode.Import)
         {

@@ -109,6 +109,34 @@ namespace RaceAbs.Tests.Files
         }
 
         [Fact]
+        public void A_parameter_check_passes_application_values_within_their_definitions_limits_and_names_the_others()
+        {
+            AbsAccessManager access = AbsAccessManager.Instance();
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            string definition = Path.Combine(folder, "Application#06.xml");
+            File.WriteAllText(definition, "<Definitions><Request Key='ReadParameter' Request='22 01 06' WriteRequest='2E 01 06'>"
+                + "<Parameter Name='SlipFront' Min='0' Max='20' />"
+                + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
+                + "</Request></Definitions>");
+            access.ReadParameterXmls(definition, "None");
+            var file = new ParameterFile { Protocol = "None" };
+            file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "SlipFront", Value = "12" });
+            file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "AbsMode", Value = "Race" });
+            string good = TempFile(".xml");
+            file.WriteXml(good);
+            file.Parameters[0].Value = "25";
+            string bad = TempFile(".xml");
+            file.WriteXml(bad);
+
+            Assert.Equal("True", access.Load(good, true, true, ImportMode.ParameterCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Success, IntegrityHeader.GetInstance().ParameterCheckResult);
+            Assert.Equal("True", access.Load(bad, true, true, ImportMode.ParameterCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Failed, IntegrityHeader.GetInstance().ParameterCheckResult);
+            Assert.Equal("1 of 2 application parameters fail:\nApplication#06.SlipFront = 25 is out of its limits", IntegrityHeader.GetInstance().Verification);
+        }
+
+        [Fact]
         public void Values_are_checked_against_the_limits_their_definitions_give()
         {
             var number = new MemoryObj { DataType = "Double", Min = "0.004", Max = "10", Mantissa = 2 };

@@ -238,7 +238,7 @@ namespace RaceAbsLogic.AbsAccess
                 NotifyOfflineUpdaters(writtenByFile);
             }
 
-            _facade.RaiseImportCompleted(new AbsCompletedEventArgs<MemoryObj>(written.ToArray(),
+            ProtocolFacade.RaiseImportCompleted(new AbsCompletedEventArgs<MemoryObj>(written.ToArray(),
                 error == null ? null : new IOException(error), false, null));
             ImportListener.Instance(this).RaiseGlobalImportCompleted(result, error);
         }

@@ -159,8 +159,9 @@ namespace RaceAbsLogic.AbsAccess
 
         /// <summary>
         /// Writes the file's values into the unit, a block at a time, with the user's name and the
-        /// file's date and user as trace information. Values out of their limits, above the user
-        /// level (without <paramref name="allParameters"/>) or not in the definitions are left out
+        /// file's date and user as trace information. Values out of their limits or refused by their
+        /// converter, above the user level (without <paramref name="allParameters"/>) or not in the
+        /// definitions are left out
         /// and listed in <see cref="GetImportHeader"/>. Offline the pages get the values; then
         /// <see cref="IFacade.ImportCompleted"/> and <see cref="ImportListener.GlobalImportCompleted"/>
         /// are raised.
@@ -184,9 +185,10 @@ namespace RaceAbsLogic.AbsAccess
                     List<MemoryObj> objs = new List<MemoryObj>();
                     foreach (KeyValuePair<MemoryObj, Parameter> value in request.Value)
                     {
-                        if (!IsWithinLimits(value.Key, value.Value.Value))
+                        string refusal = Refusal(value.Key, value.Value.Value);
+                        if (refusal != null)
                         {
-                            skipped.Add(Describe(value.Value) + ": out of its limits");
+                            skipped.Add(Describe(value.Value) + ": " + refusal);
                         }
                         else if (!allParameters && AccessLevelOf(request.Key.Block, value.Key) > GetUserLevel)
                         {
@@ -283,7 +285,7 @@ namespace RaceAbsLogic.AbsAccess
 
         /// <summary>
         /// Checks the values of the file's application pages (the position switch parameters)
-        /// against their definitions' limits.
+        /// against their definitions' limits and converters.
         /// </summary>
         private void ParameterCheck(ParameterFile file)
         {
@@ -293,8 +295,14 @@ namespace RaceAbsLogic.AbsAccess
             List<string> failed = new List<string>();
             foreach (List<KeyValuePair<MemoryObj, Parameter>> values in Resolve(application, unknown).Values)
             {
-                values.FindAll(value => !IsWithinLimits(value.Key, value.Value.Value))
-                    .ForEach(value => failed.Add(Describe(value.Value) + " = " + value.Value.Value + " is out of its limits"));
+                values.ForEach(value =>
+                {
+                    string refusal = Refusal(value.Key, value.Value.Value);
+                    if (refusal != null)
+                    {
+                        failed.Add(Describe(value.Value) + " = " + value.Value.Value + ": " + refusal);
+                    }
+                });
             }
 
             unknown.ForEach(value => failed.Add(Describe(value) + " is not in the definitions"));
@@ -371,6 +379,37 @@ namespace RaceAbsLogic.AbsAccess
                 || (TryNumber(text, out number)
                     && (!hasMin || number >= Math.Min(min, Math.Round(min, decimals)))
                     && (!hasMax || number <= Math.Max(max, Math.Round(max, decimals))));
+        }
+
+        /// <summary>
+        /// Why a value cannot be written: it is out of its definition's limits, or its converter
+        /// refuses it; null when it can.
+        /// </summary>
+        private static string Refusal(MemoryObj definition, string value)
+        {
+            if (!IsWithinLimits(definition, value))
+            {
+                return "out of its limits";
+            }
+
+            ArraySegment<byte> segment;
+            MemoryLookup lookup;
+            if (!definition.DataSegments.TryGetValue(definition.ParameterName, out segment)
+                || !definition.SubLookup.TryGetValue(definition.ParameterName, out lookup) || lookup.AbsConverter == null)
+            {
+                return null;
+            }
+
+            ArraySegment<byte> scratch = new ArraySegment<byte>(new byte[segment.Count]);
+            try
+            {
+                lookup.AbsConverter.UserToEcu(value, ref scratch);
+                return null;
+            }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+            {
+                return ex.Message;
+            }
         }
 
         /// <summary>True when the file's value and the unit's are the same text or the same number at the parameter's decimals.</summary>

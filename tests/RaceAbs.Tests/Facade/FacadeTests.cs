@@ -12,6 +12,7 @@ using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.CommandCodes;
 using RaceAbsLogic.Converter;
 using RaceAbsLogic.Flash;
+using RaceAbsLogic.ImportFiles;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsLogic.Transport;
@@ -218,6 +219,37 @@ namespace RaceAbs.Tests.Facade
             Facade.ResetOfflineBlockers();
             Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e),
                 () => _access.ReadParameter(new[] { read }, null, Facade.ReadSessionType)).Error);
+        }
+
+        [Fact]
+        public void ExportedParametersPassTheDeliveryCheckOnlyWhileTheUnitHoldsThemAndAnImportRestoresThem()
+        {
+            AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
+            Connect();
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "VehicleDataFILES.xml"), "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
+                + "<Parameter Name='Wheelbase' Converter='UInt16' Factor='0.01' Mantissa='2' Max='5' />"
+                + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
+                + "</Request></Definitions>");
+            _access.ReadParameterXmls(Path.Combine(folder, "VehicleDataFILES.xml"), _access.GetConnectedProtocol.ToString());
+            unit.Image.Write(0x3000, new byte[] { 0x00, 0xFF, 0x01 });
+            string exported = Path.Combine(folder, "RaceAbs.Export.CAN");
+            var imported = new TaskCompletionSource<GlobalImportResult>();
+            ImportListener.Instance(_access).GlobalImportCompleted += (s, e) => imported.TrySetResult((GlobalImportResult)s);
+
+            Assert.Equal("True", _access.Export(exported, true, true, "before the change"));
+            unit.Image.Write(0x3000, new byte[] { 0x01, 0x2C, 0x00 });
+            Assert.Equal("True", _access.Load(exported, true, true, ImportMode.DeliveryCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Failed, IntegrityHeader.GetInstance().DeliverCheckResult);
+            Assert.Contains("VehicleDataFILES.Wheelbase: file 2.55, unit 3.00, DIFFERENT", IntegrityHeader.GetInstance().DeliveryCheckString);
+
+            Assert.Equal("True", _access.Load(exported));
+            Assert.Equal(GlobalImportResult.Sucess, Await(imported.Task));
+            Assert.Equal(new byte[] { 0x00, 0xFF, 0x01 }, unit.Image.Read(0x3000, 3));
+            Assert.Equal("before the change", _access.GetImportHeader.Comment);
+            Assert.Equal("True", _access.Load(exported, true, true, ImportMode.DeliveryCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Success, IntegrityHeader.GetInstance().DeliverCheckResult);
         }
 
         /// <summary>Makes the product's facade on a new simulated adapter, as the program does at start; returns its unit.</summary>

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace RaceAbs.Tests.Files
 {
+    [Collection("AbsAccessManager")]
     public class FaultFileTests
     {
         private static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data");

@@ -8,8 +8,15 @@ using Xunit;
 
 namespace RaceAbs.Tests.Files
 {
+    [Collection("AbsAccessManager")]
     public class ParameterFileTests
     {
+        /// <summary>The protocol the access manager is connected with now, as files name it.</summary>
+        private static string Connected
+        {
+            get { return AbsAccessManager.Instance().GetConnectedProtocol.ToString(); }
+        }
+
         private static string TempFile(string extension)
         {
             return Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
@@ -76,11 +83,11 @@ namespace RaceAbs.Tests.Files
         public void A_file_from_another_protocol_is_refused()
         {
             string path = TempFile(".xml");
-            Sample("KWP").WriteXml(path);
+            Sample("EBS").WriteXml(path);
 
             string result = AbsAccessManager.Instance().Load(path);
 
-            Assert.Equal("The file was exported from a KWP unit and cannot be loaded into a None unit", result);
+            Assert.Equal("The file was exported from a EBS unit and cannot be loaded into a " + Connected + " unit", result);
         }
 
         [Fact]
@@ -89,9 +96,9 @@ namespace RaceAbs.Tests.Files
             AbsAccessManager access = AbsAccessManager.Instance();
             IntegrityHeader header = IntegrityHeader.GetInstance();
             string path = TempFile(".xml");
-            Sample("None").WriteXml(path);
+            Sample(Connected).WriteXml(path);
             string noApplication = TempFile(".xml");
-            ParameterFile vehicleOnly = Sample("None");
+            ParameterFile vehicleOnly = Sample(Connected);
             vehicleOnly.Parameters.RemoveAt(1);
             vehicleOnly.WriteXml(noApplication);
 
@@ -115,12 +122,12 @@ namespace RaceAbs.Tests.Files
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             string definition = Path.Combine(folder, "Application#06.xml");
-            File.WriteAllText(definition, "<Definitions><Request Key='ReadParameter' Request='22 01 06' WriteRequest='2E 01 06'>"
+            File.WriteAllText(definition, "<Definitions><Request Key='ReadParameter' Address='0x3100'>"
                 + "<Parameter Name='SlipFront' Min='0' Max='20' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
-            access.ReadParameterXmls(definition, "None");
-            var file = new ParameterFile { Protocol = "None" };
+            access.ReadParameterXmls(definition, Connected);
+            var file = new ParameterFile { Protocol = Connected };
             file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "SlipFront", Value = "12" });
             file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "AbsMode", Value = "Race" });
             string good = TempFile(".xml");
@@ -133,7 +140,7 @@ namespace RaceAbs.Tests.Files
             Assert.Equal(DeliveryCheckResult.Check_Success, IntegrityHeader.GetInstance().ParameterCheckResult);
             Assert.Equal("True", access.Load(bad, true, true, ImportMode.ParameterCheck));
             Assert.Equal(DeliveryCheckResult.Check_Failed, IntegrityHeader.GetInstance().ParameterCheckResult);
-            Assert.Equal("1 of 2 application parameters fail:\nApplication#06.SlipFront = 25 is out of its limits", IntegrityHeader.GetInstance().Verification);
+            Assert.Equal("1 of 2 application parameters fail:\nApplication#06.SlipFront = 25: out of its limits", IntegrityHeader.GetInstance().Verification);
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using AbsUnit;
 using RaceAbsLogic.AbsAccess;
+using RaceAbsModel.Devices;
+using RaceAbsModel.DeviceService;
 using Xunit;
 
 namespace RaceAbs.Tests.Files
@@ -42,6 +44,23 @@ namespace RaceAbs.Tests.Files
             {
                 Assert.NotNull(access.Fps.InnerFind((byte)(fault.Code >> 8), (byte)fault.Code).NAME);
             }
+        }
+
+        [Fact]
+        public void At_start_the_product_gets_the_fault_texts_of_the_data_folder()
+        {
+            AbsAccessManager access = AbsAccessManager.Instance();
+            string linked = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fps");
+            File.WriteAllText(linked, "31 00 Linked by the user");
+            access.readFpsFile(linked);
+
+            access.SetProtocol(RaceAbs_Protocol.RaceAbsM4);
+            access.SetCanInterface(DeviceTypes.DeviceType.PEAK);
+            access.InstantiateAccessManager();
+
+            Assert.Equal(Path.Combine(DataFolder, "RaceAbsM4.fps"), access.GetDiagFilePath);
+            Assert.Equal("WheelSpeedFL", access.Fps.InnerFind(0x31, 0x00).NAME);
+            Assert.Equal("02651020", access.GetUdsTkWinxErrors.BB);
         }
 
         [Fact]

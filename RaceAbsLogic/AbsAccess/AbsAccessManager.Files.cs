@@ -24,6 +24,7 @@ namespace RaceAbsLogic.AbsAccess
     {
         private readonly object _filesLock = new object();
         private readonly Dictionary<string, ReadParametersObjs> _definitions = new Dictionary<string, ReadParametersObjs>();
+        private readonly Dictionary<string, string> _definitionFolders = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _nameMap = new Dictionary<string, string>();
         private readonly Dictionary<string, MemoryObj> _wholeMemObjects = new Dictionary<string, MemoryObj>();
         private readonly List<Parameter> _metaData = new List<Parameter>();
@@ -49,6 +50,7 @@ namespace RaceAbsLogic.AbsAccess
             lock (_filesLock)
             {
                 _definitions[fileName] = objs;
+                _definitionFolders[fileName] = Path.GetDirectoryName(Path.GetFullPath(xmlPath));
                 _nameMap[Path.GetFileNameWithoutExtension(fileName)] = fileName;
             }
 

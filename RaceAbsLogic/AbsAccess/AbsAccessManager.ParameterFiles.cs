@@ -444,15 +444,30 @@ namespace RaceAbsLogic.AbsAccess
 
         /// <summary>
         /// The requests that read parameters the unit can be given back, by their request or by
-        /// address, of every definition file the pages read; not those that start routines.
+        /// address, of the definition files the pages read from the layout folder and the data
+        /// folder; not those that start routines.
         /// </summary>
         private List<ParameterRequest> ParameterRequests()
         {
             List<ParameterRequest> requests = new List<ParameterRequest>();
+            if (_facade == null)
+            {
+                return requests;
+            }
+
+            string layoutFolder = Path.GetFullPath(_facade.ApplicationPath);
+            string dataFolder = Path.GetFullPath(_facade.ApplicationCommonPath());
             lock (_filesLock)
             {
                 foreach (KeyValuePair<string, ReadParametersObjs> definition in _definitions)
                 {
+                    string folder = _definitionFolders[definition.Key];
+                    if (!string.Equals(folder, layoutFolder, StringComparison.OrdinalIgnoreCase)
+                        && !(folder + Path.DirectorySeparatorChar).StartsWith(dataFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
                     foreach (KeyValuePair<string, MemoryObj> request in definition.Value.ReadParameters)
                     {
                         List<MemoryObj> parameters;

@@ -232,6 +232,7 @@ namespace RaceAbs.Tests.Facade
                 + "<Parameter Name='Wheelbase' Converter='UInt16' Factor='0.01' Mantissa='2' Max='5' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
+            _access.SetApplicationPath(folder);
             _access.ReadParameterXmls(Path.Combine(folder, "VehicleDataFILES.xml"), _access.GetConnectedProtocol.ToString());
             unit.Image.Write(0x3000, new byte[] { 0x00, 0xFF, 0x01 });
             string exported = Path.Combine(folder, "RaceAbs.Export.CAN");

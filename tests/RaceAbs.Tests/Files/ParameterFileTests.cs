@@ -4,6 +4,8 @@ using System.IO;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.ImportFiles;
 using RaceAbsLogic.Response;
+using RaceAbsModel.Devices;
+using RaceAbsModel.DeviceService;
 using Xunit;
 
 namespace RaceAbs.Tests.Files
@@ -126,6 +128,10 @@ namespace RaceAbs.Tests.Files
                 + "<Parameter Name='SlipFront' Min='0' Max='20' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
+            access.SetProtocol(RaceAbs_Protocol.RaceAbs);
+            access.SetCanInterface(DeviceTypes.DeviceType.PEAK);
+            access.InstantiateAccessManager();
+            access.SetApplicationPath(folder);
             access.ReadParameterXmls(definition, Connected);
             var file = new ParameterFile { Protocol = Connected };
             file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "SlipFront", Value = "12" });

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Flash;
 using Xunit;
 
@@ -51,6 +52,20 @@ namespace RaceAbs.Tests.Flash
 
             byte[] expected = { 5, 6, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xAA, 0xBB, 0xFF, 0xFF };
             Assert.Equal(expected, hex.getDataBytesBig(0x10004, 16));
+        }
+
+        /// <summary>The flasher loads the drivers from the logic's resources; the unit takes a base driver of one segment only.</summary>
+        [Theory]
+        [InlineData("RaceAbsLogic.Drivers.0265R10209_TMSx70BaseDriver_generisch_v113.hex")]
+        [InlineData("RaceAbsLogic.Drivers.0265R10209_TMSx70FunctionDriver_v113.hex")]
+        [InlineData("RaceAbsLogic.Drivers.0265R10209_TMSx70FunctionDriver_XCP_v113.hex")]
+        public void DriverResourceIsOneSegmentOfHex(string resourceName)
+        {
+            using (Stream stream = AbsAccessManager.Instance().GetResourceStream(resourceName))
+            {
+                MemorySegment segment = Assert.Single(new HexParser().LoadStream(stream).MemorySegmentList);
+                Assert.Equal(0x08000000u, segment.Address & 0xFFFF0000);
+            }
         }
     }
 }

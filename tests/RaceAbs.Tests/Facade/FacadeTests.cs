@@ -219,6 +219,24 @@ namespace RaceAbs.Tests.Facade
                 () => _access.ReadParameter(new[] { read }, null, Facade.ReadSessionType)).Error);
         }
 
+        /// <summary>The shipped definitions read the unit's identification and vehicle data under each product's protocol.</summary>
+        [Theory]
+        [InlineData(RaceAbs_Protocol.RaceAbs, "VehicleDataABS.xml")]
+        [InlineData(RaceAbs_Protocol.RaceAbsM4, "VehicleDataABSM4.xml")]
+        [InlineData(RaceAbs_Protocol.EBS, "VehicleDataEBS.xml")]
+        public void ShippedPageReadsTheUnitsValues(RaceAbs_Protocol product, string vehicleData)
+        {
+            Start(product);
+            Assert.Null(Connect().Error);
+            string data = Path.Combine(AppContext.BaseDirectory, "Data");
+            string protocol = _access.GetConnectedProtocol.ToString();
+            MemoryObj[] reads = _access.ReadParameterXmls(Path.Combine(data, "EcuInfo.xml"), protocol).ReadSeperateParameters["ReadEcu0"]
+                .Concat(_access.ReadParameterXmls(Path.Combine(data, "_1", vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
+
+            Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e), () => _access.ReadParameter(reads, null, Facade.ReadSessionType)).Error);
+            Assert.Equal(new[] { "02651020", "2000" }, reads.Take(2).Select(r => r.ValueStr));
+        }
+
         /// <summary>Makes the product's facade on a new simulated adapter, as the program does at start; returns its unit.</summary>
         private AbsControlUnit Start(RaceAbs_Protocol product)
         {

@@ -444,8 +444,8 @@ namespace RaceAbsLogic.AbsAccess
 
         /// <summary>
         /// The requests that read parameters the unit can be given back, by their request or by
-        /// address, of the definition files the pages read from the layout folder and the data
-        /// folder; not those that start routines.
+        /// address, of the definition files the pages read from the current layout folder and the
+        /// data folder itself (not from other layouts' folders); not those that start routines.
         /// </summary>
         private List<ParameterRequest> ParameterRequests()
         {
@@ -463,7 +463,7 @@ namespace RaceAbsLogic.AbsAccess
                 {
                     string folder = _definitionFolders[definition.Key];
                     if (!string.Equals(folder, layoutFolder, StringComparison.OrdinalIgnoreCase)
-                        && !(folder + Path.DirectorySeparatorChar).StartsWith(dataFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        && !string.Equals(folder, dataFolder, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }

@@ -12,6 +12,7 @@ using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.CommandCodes;
 using RaceAbsLogic.Converter;
 using RaceAbsLogic.Flash;
+using RaceAbsLogic.ImportFiles;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsLogic.Transport;
@@ -131,6 +132,7 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
+            unit.Image.ClearFaults(fault => true);
             unit.Image.AddFault(0x5A1234, 0x09);
             unit.Image.AddFault(0x5B0001, 0x08);
             MemoryObj[] tiles = Enumerable.Range(1, 3).Select(i => new MemoryObj(0, 4) { Group = "FPS" + i, FileName = "EcuInfo.xml" }).ToArray();
@@ -217,6 +219,56 @@ namespace RaceAbs.Tests.Facade
             Facade.ResetOfflineBlockers();
             Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e),
                 () => _access.ReadParameter(new[] { read }, null, Facade.ReadSessionType)).Error);
+        }
+
+        [Fact]
+        public void ExportedParametersPassTheDeliveryCheckOnlyWhileTheUnitHoldsThemAndAnImportRestoresThem()
+        {
+            AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
+            Connect();
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "VehicleDataFILES.xml"), "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
+                + "<Parameter Name='Wheelbase' Converter='UInt16' Factor='0.01' Mantissa='2' Max='5' />"
+                + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
+                + "</Request></Definitions>");
+            _access.SetApplicationPath(folder);
+            _access.ReadParameterXmls(Path.Combine(folder, "VehicleDataFILES.xml"), _access.GetConnectedProtocol.ToString());
+            unit.Image.Write(0x3000, new byte[] { 0x00, 0xFF, 0x01 });
+            string exported = Path.Combine(folder, "RaceAbs.Export.CAN");
+            var imported = new TaskCompletionSource<GlobalImportResult>();
+            ImportListener.Instance(_access).GlobalImportCompleted += (s, e) => imported.TrySetResult((GlobalImportResult)s);
+
+            Assert.Equal("True", _access.Export(exported, true, true, "before the change"));
+            unit.Image.Write(0x3000, new byte[] { 0x01, 0x2C, 0x00 });
+            Assert.Equal("True", _access.Load(exported, true, true, ImportMode.DeliveryCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Failed, IntegrityHeader.GetInstance().DeliverCheckResult);
+            Assert.Contains("VehicleDataFILES.Wheelbase: file 2.55, unit 3.00, DIFFERENT", IntegrityHeader.GetInstance().DeliveryCheckString);
+
+            Assert.Equal("True", _access.Load(exported));
+            Assert.Equal(GlobalImportResult.Sucess, Await(imported.Task));
+            Assert.Equal(new byte[] { 0x00, 0xFF, 0x01 }, unit.Image.Read(0x3000, 3));
+            Assert.Equal("before the change", _access.GetImportHeader.Comment);
+            Assert.Equal("True", _access.Load(exported, true, true, ImportMode.DeliveryCheck));
+            Assert.Equal(DeliveryCheckResult.Check_Success, IntegrityHeader.GetInstance().DeliverCheckResult);
+        }
+
+        /// <summary>The shipped definitions read the unit's identification and vehicle data under each product's protocol.</summary>
+        [Theory]
+        [InlineData(RaceAbs_Protocol.RaceAbs, "VehicleDataABS.xml")]
+        [InlineData(RaceAbs_Protocol.RaceAbsM4, "VehicleDataABSM4.xml")]
+        [InlineData(RaceAbs_Protocol.EBS, "VehicleDataEBS.xml")]
+        public void ShippedPageReadsTheUnitsValues(RaceAbs_Protocol product, string vehicleData)
+        {
+            Start(product);
+            Assert.Null(Connect().Error);
+            string data = Path.Combine(AppContext.BaseDirectory, "Data");
+            string protocol = _access.GetConnectedProtocol.ToString();
+            MemoryObj[] reads = _access.ReadParameterXmls(Path.Combine(data, "EcuInfo.xml"), protocol).ReadSeperateParameters["ReadEcu0"]
+                .Concat(_access.ReadParameterXmls(Path.Combine(data, "_1", vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
+
+            Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e), () => _access.ReadParameter(reads, null, Facade.ReadSessionType)).Error);
+            Assert.Equal(new[] { "02651020", "2000" }, reads.Take(2).Select(r => r.ValueStr));
         }
 
         /// <summary>Makes the product's facade on a new simulated adapter, as the program does at start; returns its unit.</summary>

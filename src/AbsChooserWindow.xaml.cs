@@ -84,7 +84,7 @@ namespace RaceAbsViewMvvm
             DialogResult = true;
             // This depends on the enum's numeric order. Only protocols whose value is not below
             // RaceAbs open the baud-rate and interface chooser. For the others, _bdrate keeps
-            // Can1Mbps and SelectedCANIf keeps its default.
+            // _1M and SelectedCANIf keeps its default.
             if (_protocol >= RaceAbs_Protocol.RaceAbs)
             {
                 var crChooser = new CanBoardRate(_protocol);

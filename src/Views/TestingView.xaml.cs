@@ -296,10 +296,10 @@ namespace RaceAbsViewMvvm.Views
                         return;
                     }
                 }
-                // A response is applied only while the device is Busy or in BlockSensorMode;
+                // A response is applied only while the device is online or in disconnected mode;
                 // anything else is discarded.
-                if (_access.DeviceState != CommunicationState.Busy &&
-                    _access.DeviceState != CommunicationState.BlockSensorMode)
+                if (_access.DeviceState != CommunicationState.Online &&
+                    _access.DeviceState != CommunicationState.Offline)
                 {
                     return;
                 }

@@ -37,7 +37,7 @@ namespace RaceAbsViewMvvm.UserControls
         }
 
         /// <summary>
-        /// Visible only on a K_CAN connection. The value is read when the binding evaluates and
+        /// Visible only on a CAN connection. The value is read when the binding evaluates and
         /// there is no change notification, so later protocol changes are not reflected. Hidden
         /// still keeps the button's space in the panel.
         /// </summary>
@@ -45,7 +45,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
             get
             {
-                if (_access.GetConnectedProtocol == RaceAbs_Protocol.K_CAN)
+                if (_access.GetConnectedProtocol == RaceAbs_Protocol.CAN)
                 {
                     return System.Windows.Visibility.Visible;
                 }

@@ -104,9 +104,9 @@ namespace RaceAbsViewMvvm.Views
             _readObjseq_llrr = _access.ReadParameterXmls(_facade.GetAbsSeqPath_LLRR,
                 _access.GetConnectedProtocol.ToString());
 
-            // The offset-reset sequence exists only for RaceAbsII. The field stays null otherwise,
+            // The offset-reset sequence exists only for CAN. The field stays null otherwise,
             // and startWizard checks the protocol again before using it.
-            if (_access.GetConnectedProtocol == RaceAbs_Protocol.RaceAbsII)
+            if (_access.GetConnectedProtocol == RaceAbs_Protocol.CAN)
             {
                 _readObjseq_resetpressuresensoroffset = _access.ReadParameterXmls(_facade.GetAbsResetPressureSensorOffset,
                     _access.GetConnectedProtocol.ToString());
@@ -189,7 +189,7 @@ namespace RaceAbsViewMvvm.Views
                 StartWizardInteractive(new WizardControl(sequence, _readObjseq_llrr, wizzToken,
                     _facade.TestSessionType, intervallTimer));
             }
-            else if (sequence == SeqInterpreter.InternalSequences.Reset_Pressure_Sensor_Offset && _access.GetConnectedProtocol == RaceAbs_Protocol.RaceAbsII)
+            else if (sequence == SeqInterpreter.InternalSequences.Reset_Pressure_Sensor_Offset && _access.GetConnectedProtocol == RaceAbs_Protocol.CAN)
             {
                 // The non-interactive wizard is called without an interval, so it runs with the
                 // 100 ms default.

@@ -1195,8 +1195,8 @@ namespace RaceAbsViewMvvm.Views
 			// A running wizard's sensor token takes precedence over the view's own source.
 			if (ActiveWizzard != null)
 				token = ActiveWizzard.SensorTokenSource;
-			// Sensor reads are sent only over CAN.
-			if (_access.GetConnectedProtocol == RaceAbs_Protocol.CAN)
+			// Sensor reads are sent only over TCP, the EBS unit's connection.
+			if (_access.GetConnectedProtocol == RaceAbs_Protocol.TCP)
 				_access.TestingSensorParameter(_access.Sensors?.GetSensors(), token, SensorReadSession);
 		}
 
@@ -1411,7 +1411,7 @@ namespace RaceAbsViewMvvm.Views
 			// Blocks the UI thread for one second between cancelling sensor reads and sending the
 			// reset.
 			Thread.Sleep(1000);
-			if (_access.GetConnectedProtocol == RaceAbs_Protocol.CAN)
+			if (_access.GetConnectedProtocol == RaceAbs_Protocol.TCP)
 				_access.ExecuteGenericRequests("ECUSoftReset", "ECUSoftReset_TestingView_Completed", new[] { _readObj.ReadParameters["SoftReset"] }, pumpTokenSrc,Session_Control_Type.NONE);
 
 		}

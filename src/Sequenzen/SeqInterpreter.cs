@@ -668,6 +668,7 @@ namespace RaceAbsViewMvvm.Sequenzen
                case InternalSequences.Brake_Outlet_Valve_Actuation:
                         return assembly.GetManifestResourceStream("RaceAbsViewMvvm.Sequenzen.RACE_Actuator_BOV_All.RACE_Actuator_BOV_All.seq");
 
+               case InternalSequences.BSV:
                case InternalSequences.Backup_Seperation_Valve_Actuation:
                         return assembly.GetManifestResourceStream("RaceAbsViewMvvm.Sequenzen.RACE_Actuator_BSV.RACE_Actuator_BSV.seq");
 

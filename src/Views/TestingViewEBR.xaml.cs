@@ -313,6 +313,7 @@ namespace RaceAbsViewMvvm.Views
 			sequenceReadObjDictionary.Add(InternalSequences.Brake_Inlet_Valve_Actuation, _readObjBrakeInletValve);
 			sequenceReadObjDictionary.Add(InternalSequences.Brake_Outlet_Valve_Actuation, _readObjBrakeOutletValve);
 			sequenceReadObjDictionary.Add(InternalSequences.Backup_Seperation_Valve_Actuation, _readObjBackupSeperationValve);
+			sequenceReadObjDictionary.Add(InternalSequences.BSV, _readObjBackupSeperationValve);
 			sequenceReadObjDictionary.Add(InternalSequences.Simulator_Seperation_Valve_Actuation, _readObjSimulatorSeperationValve);
 			sequenceReadObjDictionary.Add(InternalSequences.BIVs, _readObjBIVs);
 			sequenceReadObjDictionary.Add(InternalSequences.BIVc1, _readObjBIVc1);

@@ -172,12 +172,13 @@ namespace RaceAbsViewMvvm.Views
         }
 
         /// <summary>
-        /// The PictureBox is read and written directly without the Dispatcher, so this must be used
-        /// from the UI thread.
+        /// The PictureBox is read directly, so the getter must be used from the UI thread; the
+        /// setter marshals to it, since the interpreter sets images from its timer and from the
+        /// facade's completion thread.
         /// </summary>
         public System.Drawing.Image StepImage { 
             get { return pictureBoxLoading.Image; }
-            set { pictureBoxLoading.Image = value; }
+            set { this.Dispatcher.Invoke(new Action(() => pictureBoxLoading.Image = value)); }
         }
 
         private string _previewText= String.Empty;

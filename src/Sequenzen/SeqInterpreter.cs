@@ -1055,8 +1055,10 @@ namespace RaceAbsViewMvvm.Sequenzen
                     }
                     else
                     {
-                        // Codes below 2 count as success and cancel the pending timeout.
+                        // Codes below 2 count as success and cancel the pending timeout, also one
+                        // that ran out while the last poll was under way.
                         exitTimer.Enabled = false;
+                        exitInterpreter = false;
                         mWizard.SetCommandExeStatus(TestingExeStatus.Success, "");
                     }
                 }

@@ -32,8 +32,8 @@ namespace RaceAbsViewMvvm.UserControls
         {
             this.InitializeComponent();
 
-            // Forwards the inner control's event with its original sender, so handlers see the
-            // calibration control as source.
+            // Forwards the inner control's event with this control's name as sender, so handlers
+            // see the sensor's name, as from a calibration control on the page itself.
             this.MeasurementCalibrationObj.CalibrateSensor += new EventHandler(MeasurementCalibrationObj_CalibrateSensor);
             // Needed for the DisableVisibility binding on the overlay.
             this.DataContext = this; 
@@ -42,7 +42,7 @@ namespace RaceAbsViewMvvm.UserControls
         void MeasurementCalibrationObj_CalibrateSensor(object sender, EventArgs e)
         {
             if (CalibrateSensor != null)
-                CalibrateSensor(sender, e);
+                CalibrateSensor(Name, e);
         }
 
         public UserLevel AccessLevel
@@ -211,7 +211,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         public void UpdateValueString(string value)
         {
-            throw new NotImplementedException();
+            this.MeasurementCalibrationObj.UpdateValueString(value);
         }
 
         public void UpdateWithCultureSpecific(string value)

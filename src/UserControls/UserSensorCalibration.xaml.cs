@@ -35,9 +35,9 @@ namespace RaceAbsViewMvvm.UserControls
 
         private void CalibObj_OnClick(object sender, RoutedEventArgs e)
         {
-            // The sender passed to CalibrateSensor is the measurement name string, not this
-            // control, so handlers must read it that way.
-            CalibrateSensor?.Invoke(MeasurementValueObj.MeasurementName, new EventArgs());
+            // The sender passed to CalibrateSensor is the sensor's name string (this control's
+            // Name, its parameter name), not this control, so handlers must read it that way.
+            CalibrateSensor?.Invoke(Name, new EventArgs());
         }
 
         public void UpdateValue(ref ArraySegment<byte> dataSegment)

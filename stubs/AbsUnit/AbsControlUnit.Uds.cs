@@ -50,7 +50,8 @@ namespace AbsUnit
                     response = new byte[] { 0x51, sub };
                     break;
                 case 0x31:
-                    NeedSession(_session != Session.Default);
+                    // Served in every session, as the EBS testing page starts its routines in the
+                    // one the unit is in; the flash routines ask for the programming session.
                     NeedLength(request, 4, false);
                     uint routine = BigEndian(request, 2, 2);
                     byte[] result;

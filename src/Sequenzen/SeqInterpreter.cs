@@ -668,6 +668,7 @@ namespace RaceAbsViewMvvm.Sequenzen
                case InternalSequences.Brake_Outlet_Valve_Actuation:
                         return assembly.GetManifestResourceStream("RaceAbsViewMvvm.Sequenzen.RACE_Actuator_BOV_All.RACE_Actuator_BOV_All.seq");
 
+               case InternalSequences.BSV:
                case InternalSequences.Backup_Seperation_Valve_Actuation:
                         return assembly.GetManifestResourceStream("RaceAbsViewMvvm.Sequenzen.RACE_Actuator_BSV.RACE_Actuator_BSV.seq");
 
@@ -1054,8 +1055,10 @@ namespace RaceAbsViewMvvm.Sequenzen
                     }
                     else
                     {
-                        // Codes below 2 count as success and cancel the pending timeout.
+                        // Codes below 2 count as success and cancel the pending timeout, also one
+                        // that ran out while the last poll was under way.
                         exitTimer.Enabled = false;
+                        exitInterpreter = false;
                         mWizard.SetCommandExeStatus(TestingExeStatus.Success, "");
                     }
                 }

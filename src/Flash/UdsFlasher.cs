@@ -435,7 +435,9 @@ namespace RaceAbsViewMvvm.Flash
             }
             catch (Exception ex)
             {
-                //Log the error and use it at the time of FlashStart()
+                // A refused file unloads the previous one: FlashStart() then flashes nothing and
+                // asks for a file.
+                this.appHex = null;
                 LastFlashError = Environment.NewLine + ex.Message;
             }
             finally
@@ -1104,11 +1106,11 @@ namespace RaceAbsViewMvvm.Flash
                         uint packagesize = 1026;//app driver download paylaod 1026
                         byte blockCounter = 0;
                         uint address = sector.StartAddress;
-                        // Last address of the sector, inclusive. The loop runs while address is
-                        // below it.
+                        // Last address of the sector, inclusive. The loop runs until address has
+                        // passed it, so a last block of one byte is sent too.
                         uint end = (uint)(address + sector.Size - 1);
                         //Downloading app driver
-                        while (address < end)
+                        while (address <= end)
                         {
                             // The counter starts at 0 and is incremented before use, so the first
                             // block of each sector is 1. After 255 it wraps to 0, giving 1..255,

@@ -1452,14 +1452,6 @@ namespace RaceAbsViewMvvm.Flash
                         {
                             if (!string.IsNullOrEmpty(cmd.Description))
                             {
-                                // Any successful named step resets the round count. The user
-                                // prompt in StartFlash therefore comes only after MaxRetryCount
-                                // failed rounds with no named step succeeding in between.
-                                criticalSectionCount = 0;
-                            }
-
-                            if (!string.IsNullOrEmpty(cmd.Description))
-                            {
                                 mylog.Info("Step - " + cmd.Description + " Completed successfully");
                                 if (cmd.DisplayDescription)
                                 {
@@ -1496,6 +1488,7 @@ namespace RaceAbsViewMvvm.Flash
             {
                 ClearView?.Invoke(this, null);
                 CriticalEraseStarted = false;
+                criticalSectionCount = 1;
                 _access.WarningHighLightMessage = HighlightWarningMsg;
                 _autoResetEvent.Reset();
                 // Cleared so that a driver loaded for an earlier file cannot be reused when the
@@ -1838,7 +1831,6 @@ namespace RaceAbsViewMvvm.Flash
                                 // Repeats the critical section from the first erase, with progress
                                 // rolled back.
                                 RaiseLogEvent(new Log("Flash process step failed, retrying Critical section --> " + LastFlashError, LogLevel.Fatal));
-                                abortFlashing = false;
                                 MainProgress = backupProgress;
                                 criticalSectionCount++;
                             }

@@ -435,7 +435,9 @@ namespace RaceAbsViewMvvm.Flash
             }
             catch (Exception ex)
             {
-                //Log the error and use it at the time of FlashStart()
+                // A refused file unloads the previous one: FlashStart() then flashes nothing and
+                // asks for a file.
+                this.appHex = null;
                 LastFlashError = Environment.NewLine + ex.Message;
             }
             finally
@@ -1104,11 +1106,11 @@ namespace RaceAbsViewMvvm.Flash
                         uint packagesize = 1026;//app driver download paylaod 1026
                         byte blockCounter = 0;
                         uint address = sector.StartAddress;
-                        // Last address of the sector, inclusive. The loop runs while address is
-                        // below it.
+                        // Last address of the sector, inclusive. The loop runs until address has
+                        // passed it, so a last block of one byte is sent too.
                         uint end = (uint)(address + sector.Size - 1);
                         //Downloading app driver
-                        while (address < end)
+                        while (address <= end)
                         {
                             // The counter starts at 0 and is incremented before use, so the first
                             // block of each sector is 1. After 255 it wraps to 0, giving 1..255,
@@ -1450,14 +1452,6 @@ namespace RaceAbsViewMvvm.Flash
                         {
                             if (!string.IsNullOrEmpty(cmd.Description))
                             {
-                                // Any successful named step resets the round count. The user
-                                // prompt in StartFlash therefore comes only after MaxRetryCount
-                                // failed rounds with no named step succeeding in between.
-                                criticalSectionCount = 0;
-                            }
-
-                            if (!string.IsNullOrEmpty(cmd.Description))
-                            {
                                 mylog.Info("Step - " + cmd.Description + " Completed successfully");
                                 if (cmd.DisplayDescription)
                                 {
@@ -1494,6 +1488,7 @@ namespace RaceAbsViewMvvm.Flash
             {
                 ClearView?.Invoke(this, null);
                 CriticalEraseStarted = false;
+                criticalSectionCount = 1;
                 _access.WarningHighLightMessage = HighlightWarningMsg;
                 _autoResetEvent.Reset();
                 // Cleared so that a driver loaded for an earlier file cannot be reused when the
@@ -1836,7 +1831,6 @@ namespace RaceAbsViewMvvm.Flash
                                 // Repeats the critical section from the first erase, with progress
                                 // rolled back.
                                 RaiseLogEvent(new Log("Flash process step failed, retrying Critical section --> " + LastFlashError, LogLevel.Fatal));
-                                abortFlashing = false;
                                 MainProgress = backupProgress;
                                 criticalSectionCount++;
                             }

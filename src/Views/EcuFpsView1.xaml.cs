@@ -191,7 +191,7 @@ namespace RaceAbsViewMvvm.Views
             else
             {
                 mylog.Error("generic request error : ", e.Error,nameof(_facade_GenericRequestCompleted));
-                if (e.GenericRequest.Contains("ECUSoftReset_Completed"))
+                if (e.GenericRequest.Contains("ECUSoftReset_ECU_Completed"))
                 {
                     MessageBox.Show(e.Error.Message, "RaceABS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -404,7 +404,7 @@ namespace RaceAbsViewMvvm.Views
 
                 // This path returns before the focus check and does not stop the timer, so ticks
                 // keep arriving during the read. ReadFps runs even if the EcuInfo wait timed out.
-                if (_access.GetConnectedProtocol == RaceAbs_Protocol.NOT_RACEABS)
+                if (_access.GetConnectedProtocol <= RaceAbs_Protocol.NOT_RACEABS)
                 {
                     PerformanceUtils.DoAsync(() =>
                     {
@@ -646,7 +646,7 @@ namespace RaceAbsViewMvvm.Views
                     }
                 }
 
-                if (_access.GetConnectedProtocol == RaceAbs_Protocol.NOT_RACEABS)
+                if (_access.GetConnectedProtocol <= RaceAbs_Protocol.NOT_RACEABS)
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {

@@ -278,7 +278,7 @@ namespace RaceAbsViewMvvm.UserControls
                     //KWP
                     if (key.StartsWith("panFps"))
                     {
-                        //DataSegment relative to max instead of current index
+                        // The segment's first two bytes: the fault code and the fault type.
                         if (dataSeg.Count < 2)
                         {
                             // This returns from the whole method, so no segment after a short one
@@ -288,7 +288,7 @@ namespace RaceAbsViewMvvm.UserControls
 
                         if (!token.IsCancellationRequested)
                         {
-                            UpdateErrorTextForKwp(new byte[] { dataSeg.Array[0], dataSeg.Array[1] });
+                            UpdateErrorTextForKwp(new byte[] { dataSeg.Array[dataSeg.Offset], dataSeg.Array[dataSeg.Offset + 1] });
                         }
                     }
 

@@ -26,7 +26,7 @@ namespace RaceAbs.Tests.AbsAccess
         /// </summary>
         [Theory]
         [InlineData("EcuInfo.xml", "CAN TCP", Fps, "Common FPS1 FPS6", "meaSoftwareNumber meaSoftwareVersion meaBuildName meaBuildDate meaIgnitionCycleCounter meaFpsFPath meaFpsFType RTAReset")]
-        [InlineData("EcuInfo.xml", "KWP", Fps, "Common FPS1 FPS6", "meaSoftwareNumber meaSoftwareVersion meaBuildName meaBuildDate meaIgnitionCycleCounter panFpsFPath panFpsFType RTAReset")]
+        [InlineData("EcuInfo.xml", "KWP", Fps, "Common FPS1 FPS6", "meaSoftwareNumber meaSoftwareVersion meaBuildName meaBuildDate meaIgnitionCycleCounter meaFpsFPath meaFpsFType panFpsFault RTAReset")]
         [InlineData("UdsFlash.xml", "CAN TCP", "ReadDeviceType ReadBB ReadUnlockCode ResetBaseOs SoftReset", "", "")]
         [InlineData("CanConfiguration.xml", "CAN KWP TCP", Switches, "Configuration MultiSwitch WheelSpeadSensor PwmOffset",
             "OffPostion DefaultPostion EBRType Can1BaudrateSwitch Can2BaudrateSwitch PressureSensorMonitor MCUCanMonitoring Can1GenericCycleTime FailureInfoOnCan")]

@@ -20,7 +20,7 @@ namespace RaceAbs.Tests.Files
 
             access.ReadTkWinxErrors(Path.Combine(DataFolder, "UdsFps.xml"));
 
-            Assert.Equal("02651020", access.GetUdsTkWinxErrors.BB);
+            Assert.Equal("2651020", access.GetUdsTkWinxErrors.BB);
             Assert.Equal("010000", access.GetUdsTkWinxErrors.Version);
             Assert.Equal("C0031", access.GetUdsTkWinxErrors.TKWinxErrorDict[0x4031].Name);
             Assert.Equal("Hydraulic unit", access.GetUdsTkWinxErrors.TKWinxErrorDict[0x4121].Node);
@@ -60,7 +60,7 @@ namespace RaceAbs.Tests.Files
 
             Assert.Equal(Path.Combine(DataFolder, "RaceAbsM4.fps"), access.GetDiagFilePath);
             Assert.Equal("WheelSpeedFL", access.Fps.InnerFind(0x31, 0x00).NAME);
-            Assert.Equal("02651020", access.GetUdsTkWinxErrors.BB);
+            Assert.Equal("2651020", access.GetUdsTkWinxErrors.BB);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace RaceAbs.Tests.Files
 
             Assert.Contains("line 3", fpsError.Message);
             Assert.Equal("PumpMotor", access.Fps.InnerFind(0x21, 0x00).NAME);
-            Assert.Equal("02651020", access.GetUdsTkWinxErrors.BB);
+            Assert.Equal("2651020", access.GetUdsTkWinxErrors.BB);
         }
     }
 }

@@ -97,12 +97,12 @@ namespace RaceAbsViewMvvm
 
                 // Re-reads the build info so the display and the cached values on _access reflect
                 // what was written. The wait of up to 5000 ms happens only while the device is
-                // Busy.
+                // Online.
                 if (e.MemoryData.Length > 0)
                 {
                     _access.ReadParameter(
                         new[] { _ecuInfoMemoryObjs.ReadParameters["ReadParameter0"] }, TokenSrc(), _facade.ReadSessionType);
-                    if (_access.DeviceState == CommunicationState.Busy)
+                    if (_access.DeviceState == CommunicationState.Online)
                     {
                         reset.WaitOne(5000);
                     }
@@ -141,8 +141,8 @@ namespace RaceAbsViewMvvm
             {
                 if (e.Error == null)
                 {
-                    // Results are ignored unless the device is Busy or Observe.
-                    if (!(_access.DeviceState == CommunicationState.Busy || _access.DeviceState == CommunicationState.Observe))
+                    // Results are ignored unless the device is Online or Offline.
+                    if (!(_access.DeviceState == CommunicationState.Online || _access.DeviceState == CommunicationState.Offline))
                             return;
 
                     foreach (var mem in e.MemoryData)
@@ -266,10 +266,10 @@ namespace RaceAbsViewMvvm
                         new MemoryObj(0x00000110, 0x40, 0x00) { FileName = _ecuFile }, exportDate,exportDate, "", "",
                         TokenSrc(), _facade.WriteSessionType, true);
                 });
-            // This is checked right after queuing, not after the write completes. In Observe state
-            // the cached values are set here directly. The date is stored as local time in the
+            // This is checked right after queuing, not after the write completes. Offline the
+            // cached values are set here directly. The date is stored as local time in the
             // current culture, while the unit receives UTC ticks.
-            if (_access.DeviceState == CommunicationState.Observe)
+            if (_access.DeviceState == CommunicationState.Offline)
             {
                 _access.BuildName = BuildName.Text;
                 _access.BuildDate = exportDate.ToLocalTime().ToString(System.Globalization.CultureInfo.CurrentCulture);

@@ -1103,6 +1103,7 @@ namespace RaceAbsViewMvvm.Views
                     ImportListener.Instance(_access).GlobalImportCompleted -= RibbonView_GlobalImportCompleted;
                     ImportListener.Instance(_access).GlobalImportCompleted += RibbonView_GlobalImportCompleted;
                     result = _access.Load(Dialog.FileName);
+                    loadImportResult = result;
                     // Load returns "True" on success and "False" for a rejected file. Any other
                     // text is an error message, which is shown with a retry hint.
                     if (!result.Equals("True", StringComparison.OrdinalIgnoreCase))
@@ -1127,13 +1128,10 @@ namespace RaceAbsViewMvvm.Views
             }
             catch (System.Exception exp)
             {
-                result = "False";
+                loadImportResult = "False";
                 _mylog.Error(exp.Message, exp);
                 CloseSafeSplashScreen();
             }
-
-            loadImportResult = result;
-             
         }
 
         /// <summary>
@@ -1220,9 +1218,9 @@ namespace RaceAbsViewMvvm.Views
             }
             else if (loadImportResult.Equals("True", StringComparison.OrdinalIgnoreCase))
             {
-                // The summary and result box appear only for success or a user cancel. The success
-                // text is used only when the header carries no ImportResult of its own.
-                if (importResult == GlobalImportResult.Sucess || importResult == GlobalImportResult.Cancelled)
+                // The summary and result box appear for success, a user cancel or a rejected file.
+                // The success text is used only when the header carries no ImportResult of its own.
+                if (importResult == GlobalImportResult.Sucess || importResult == GlobalImportResult.Cancelled || importResult == GlobalImportResult.Rejected)
                 {
                     StringBuilder exportedResult = new StringBuilder();
                     if (_access.GetUserLevel == UserLevel.Base)
@@ -1509,9 +1507,9 @@ namespace RaceAbsViewMvvm.Views
         }
 
         /// <summary>
-        /// With protocol Unknown, FPS files are read through readFpsFile; otherwise XML diagnostic
-        /// files go through ReadTkWinxErrors. Cancelling returns without touching the result
-        /// labels.
+        /// With a protocol up to NOT_RACEABS (the KWP units), FPS files are read through readFpsFile;
+        /// otherwise XML diagnostic files go through ReadTkWinxErrors. Cancelling returns without
+        /// touching the result labels.
         /// </summary>
         private void bFps_ItemClick(object sender, ItemClickEventArgs e)
         {
@@ -1519,7 +1517,7 @@ namespace RaceAbsViewMvvm.Views
             try
             {
                 Dialog.InitialDirectory = Path.GetDirectoryName(_access.GetDiagFilePath.GetCorrectFullPath());
-                if (_access.GetConnectedProtocol == RaceAbsModel.DeviceService.RaceAbs_Protocol.Unknown)
+                if (_access.GetConnectedProtocol <= RaceAbsModel.DeviceService.RaceAbs_Protocol.NOT_RACEABS)
                 {
                     Dialog.FileName = Path.GetFileName(_access.GetDiagFilePath);
                     Dialog.Multiselect = false;
@@ -1770,6 +1768,7 @@ namespace RaceAbsViewMvvm.Views
                         ImportListener.Instance(_access).GlobalImportCompleted -= RibbonView_GlobalImportCompleted;
                         ImportListener.Instance(_access).GlobalImportCompleted += RibbonView_GlobalImportCompleted;
                         result = _access.ImportXl(Dialog.FileName);
+                        loadImportResult = result;
                         if (result.Equals("False", StringComparison.OrdinalIgnoreCase))
                         {
                             ImportResult = "Result : \nParameters cannot be imported";
@@ -1799,12 +1798,10 @@ namespace RaceAbsViewMvvm.Views
                 }
                 catch (System.Exception exp)
                 {
-                    result = "False";
+                    loadImportResult = "False";
                     CloseSafeSplashScreen();
                     _mylog.Error(exp.Message, exp);
                 }
-
-                loadImportResult = result;
             }
         }
 

@@ -17,14 +17,18 @@ namespace RaceAbs.Tests.Facade
     /// <summary>The fault page and the ribbon's File group against the simulated unit, with the shipped data.</summary>
     public partial class FacadeTests
     {
-        private static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
+        /// <summary>The shipped unit information and fault page definitions, read as the fault page reads them.</summary>
+        private ReadParametersObjs EcuInfo()
+        {
+            return _access.ReadParameterXmls(Path.Combine(AppContext.BaseDirectory, "Data", "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
+        }
 
         [Fact]
         public void FaultPageShowsTheUnitsFaultsWithTheShippedTextsClearsThemAndWritesTheBuildInfo()
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
-            ReadParametersObjs ecuInfo = _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
+            ReadParametersObjs ecuInfo = EcuInfo();
             MemoryObj[] tiles = ecuInfo.ReadParameters.Where(r => r.Key.StartsWith("ReadFps")).Select(r => r.Value).ToArray();
             MemoryObj[] identity = ecuInfo.ReadSeperateParameters["ReadEcu0"].Concat(ecuInfo.ReadSeperateParameters["ReadEcu1"]).ToArray();
             unit.Image.ClearFaults(fault => true);
@@ -72,8 +76,7 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbsM4);
             Connect();
-            MemoryObj[] tiles = _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), _access.GetConnectedProtocol.ToString())
-                .ReadParameters.Where(r => r.Key.StartsWith("ReadFps")).Select(r => r.Value).ToArray();
+            MemoryObj[] tiles = EcuInfo().ReadParameters.Where(r => r.Key.StartsWith("ReadFps")).Select(r => r.Value).ToArray();
             unit.Image.ClearFaults(fault => true);
             unit.Image.AddFault(0x403400, 0x09);
             unit.Image.AddFault(0x40AB00, 0x09);
@@ -92,7 +95,7 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
-            _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
+            EcuInfo();
             string xls = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xls");
             var imported = new TaskCompletionSource<GlobalImportResult>();
             ImportListener.Instance(_access).GlobalImportCompleted += (s, e) => imported.TrySetResult((GlobalImportResult)s);
@@ -112,7 +115,7 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
-            _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
+            EcuInfo();
             var file = new ParameterFile { Protocol = _access.GetConnectedProtocol.ToString() };
             file.Parameters.Add(new Parameter { Namespace = "EcuInfo", Name = "meaBuildCanActive", Value = "7" });
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");

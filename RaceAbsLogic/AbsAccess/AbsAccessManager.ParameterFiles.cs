@@ -455,7 +455,7 @@ namespace RaceAbsLogic.AbsAccess
                 return requests;
             }
 
-            string layoutFolder = Path.GetFullPath(_facade.ApplicationPath);
+            string layoutFolder = string.IsNullOrEmpty(_facade.ApplicationPath) ? null : Path.GetFullPath(_facade.ApplicationPath);
             string dataFolder = Path.GetFullPath(_facade.ApplicationCommonPath());
             lock (_filesLock)
             {

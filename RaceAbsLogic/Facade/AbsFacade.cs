@@ -69,7 +69,6 @@ namespace RaceAbsLogic.Facade
             _services = GetConnectedProtocol == RaceAbs_Protocol.KWP ? ServiceSet.Kwp : ServiceSet.Uds;
             _deviceName = _versionName.Replace(" ", string.Empty).ToLowerInvariant();
             _tcpEndPoint = tcpEndPoint;
-            _applicationPath = ApplicationCommonPath();
             _testerTimer = new System.Threading.Timer(TesterPresentTick);
         }
 
@@ -214,7 +213,7 @@ namespace RaceAbsLogic.Facade
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
         }
 
-        /// <summary>The layout folder; the data folder until a layout is chosen. A change raises <see cref="ApplicationPathChanged"/>.</summary>
+        /// <summary>The layout folder; null until a layout is chosen. A change raises <see cref="ApplicationPathChanged"/>.</summary>
         public string ApplicationPath
         {
             get

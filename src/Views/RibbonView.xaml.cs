@@ -424,8 +424,9 @@ namespace RaceAbsViewMvvm.Views
         #region Properties
 
         /// <summary>
-        /// Selecting an item while offline also makes its layout id the active SWLayoutMapId;
-        /// online, the device's id is kept. The change notification is raised in both states.
+        /// Selecting an item while offline makes its layout id the active SWLayoutMapId, raises
+        /// the change notification and moves the application path to the layout's folder;
+        /// online, or with no item, only the selection is kept.
         /// </summary>
         public VersionMap VersionMapItem
         {
@@ -437,15 +438,16 @@ namespace RaceAbsViewMvvm.Views
             {
                 _versionMapItem = value;
                 if (_access.DeviceState == CommunicationState.Offline && value != null)
-                
+                {
                     _access.SWLayoutMapId = value.Layout_Id.ToString();
                     RaisePropertyChanged("VersionMapItem");
-                // The application path follows the selected layout: common path plus "_" +
-                // Layout_Id, so id 3 gives "...\_3". The path is set only when it differs, so
-                // choosing the current layout again leaves the path untouched.
-                if (!_access.GetConnectedProtocolFacade().ApplicationPath.Equals(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + value.Layout_Id.ToString())))
-                {
-                    _access.SetApplicationPath(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + value.Layout_Id.ToString()));
+                    // The application path follows the selected layout: common path plus "_" +
+                    // Layout_Id, so id 3 gives "...\_3". The path is set only when it differs, so
+                    // choosing the current layout again leaves the path untouched.
+                    if (!_access.GetConnectedProtocolFacade().ApplicationPath.Equals(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + value.Layout_Id.ToString())))
+                    {
+                        _access.SetApplicationPath(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + value.Layout_Id.ToString()));
+                    }
                 }
             }
         }

@@ -723,6 +723,7 @@ namespace RaceAbsViewMvvm.Views
 
 
                         ConstructABSPage();
+                        ConstructASRPage();
                         ConstructTabApplicationItems();
 
                         this.Application_TabControl.GotKeyboardFocus += ApplicationData_GotKeyboardFocus;
@@ -918,9 +919,8 @@ namespace RaceAbsViewMvvm.Views
                         }
 
                         // Clearing removes every Vehicle Data tab, including the ASR tab, so
-                        // ConstructASRPage must run after this method. The constructor calls them
-                        // in that order, but a layout reload rebuilds only this page and leaves no
-                        // ASR tab.
+                        // ConstructASRPage must run after this method, as the constructor and a
+                        // layout reload call them.
                         this.VehicleData_TabControl.Items.Clear();
                         this.VehicleData_TabControl.Items.Add(tab1);
 

@@ -120,15 +120,16 @@ namespace RaceAbsLogic.Response
         }
 
         /// <summary>
-        /// Copies <paramref name="count"/> bytes of <paramref name="array"/> from
-        /// <paramref name="offset"/> on to the same place in <see cref="Data"/>, which grows to hold
-        /// them, and names them.
+        /// Copies <paramref name="array"/>, the block a segment was read in, to the same places in
+        /// <see cref="Data"/>, which grows to hold it, and names <paramref name="count"/> bytes
+        /// from <paramref name="offset"/> on. The other values of the block are kept with it, so
+        /// a write of the block from this object leaves them as read.
         /// </summary>
         public void AddDataSegment(string name, byte[] array, int offset, int count)
         {
-            if (Data.Length < offset + count)
+            if (Data.Length < array.Length)
             {
-                byte[] grown = new byte[offset + count];
+                byte[] grown = new byte[array.Length];
                 Buffer.BlockCopy(Data, 0, grown, 0, Data.Length);
                 foreach (KeyValuePair<string, ArraySegment<byte>> segment in new List<KeyValuePair<string, ArraySegment<byte>>>(DataSegments))
                 {
@@ -138,7 +139,7 @@ namespace RaceAbsLogic.Response
                 Data = grown;
             }
 
-            Buffer.BlockCopy(array, offset, Data, offset, count);
+            Buffer.BlockCopy(array, 0, Data, 0, array.Length);
             AddDataSegment(name, offset, count);
         }
 

@@ -40,8 +40,8 @@ namespace RaceAbsLogic.AbsAccess
             _currentState = Initialstate;
             BaudRateMap = new Dictionary<string, Baudrates>
             {
-                { "500 kbit/s", Baudrates._500k },
-                { "1 Mbit/s", Baudrates._1M }
+                { "0", Baudrates._500k },
+                { "1", Baudrates._1M }
             };
         }
 
@@ -170,7 +170,7 @@ namespace RaceAbsLogic.AbsAccess
             get { return CurrentHardware; }
         }
 
-        /// <summary>The display values of the unit's baud rate switch and their rates.</summary>
+        /// <summary>The values of the unit's baud rate switch, as its page hands them on, and their rates.</summary>
         public Dictionary<string, Baudrates> BaudRateMap { get; }
 
         #endregion

@@ -61,9 +61,11 @@ namespace RaceAbsViewMvvm.Views
             ConstructParameters();
             _access.RegisterObserver(this);
             UpdateUserLevel(_access.GetUserLevel);
-            // Unloaded only unregisters the observer; the facade event handlers stay attached
-            // until DisposeSubControls runs.
+            // Unloaded unregisters the observer and Loaded registers it again, as a tab switch
+            // unloads the page; the facade event handlers stay attached until DisposeSubControls
+            // runs.
             this.Unloaded += VehicleDataAbsView_Unloaded;
+            this.Loaded += (s, e) => _access?.RegisterObserver(this);
             this.DataContext = this;
         }
 

@@ -28,7 +28,7 @@ namespace RaceAbs.Tests.Facade
     /// tests that use it run one after the other.
     /// </summary>
     [Collection("AbsAccessManager")]
-    public class FacadeTests : IDisposable
+    public partial class FacadeTests : IDisposable
     {
         private const int WaitMs = 5000;
         private readonly AbsAccessManager _access = AbsAccessManager.Instance();

@@ -10,8 +10,11 @@ namespace RaceAbs.Tests.Files
 {
     public class PageXmlTests
     {
-        /// <summary>Writes a page's XML as BaseUserControl.MenuItem_SaveClick does.</summary>
-        private static XPathDocument SavePage(string pageName, DateTime exported)
+        /// <summary>The parameters of the saved pages: name, value and caption of each.</summary>
+        private static readonly string[] Values = { "Wheelbase", "2.55", "Wheel base", "AbsMode", "Race", "ABS mode" };
+
+        /// <summary>Writes a page's XML as BaseUserControl.MenuItem_SaveClick does: name, value and caption of each parameter.</summary>
+        internal static XPathDocument SavePage(string pageName, DateTime exported, params string[] parameters)
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             using (var writer = new XmlTextWriter(new FileStream(file, FileMode.Create), Encoding.UTF8))
@@ -30,14 +33,14 @@ namespace RaceAbs.Tests.Files
                 writer.WriteString(exported.Ticks.ToString());
                 writer.WriteEndElement();
                 writer.WriteStartElement(pageName);
-                writer.WriteStartElement("Wheelbase");
-                writer.WriteAttributeString("value", "2.55");
-                writer.WriteAttributeString("caption", "Wheel base");
-                writer.WriteEndElement();
-                writer.WriteStartElement("AbsMode");
-                writer.WriteAttributeString("value", "Race");
-                writer.WriteAttributeString("caption", "ABS mode");
-                writer.WriteEndElement();
+                for (int i = 0; i < parameters.Length; i += 3)
+                {
+                    writer.WriteStartElement(parameters[i]);
+                    writer.WriteAttributeString("value", parameters[i + 1]);
+                    writer.WriteAttributeString("caption", parameters[i + 2]);
+                    writer.WriteEndElement();
+                }
+
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
             }
@@ -50,7 +53,7 @@ namespace RaceAbs.Tests.Files
         {
             DateTime exported = new DateTime(2026, 3, 1, 10, 30, 0, DateTimeKind.Utc);
 
-            DeserializedObj page = AbsAccessManager.Instance().DeserializeXml(SavePage("VehicleData", exported), "userControlVehicleDataABS", "VehicleData");
+            DeserializedObj page = AbsAccessManager.Instance().DeserializeXml(SavePage("VehicleData", exported, Values), "userControlVehicleDataABS", "VehicleData");
 
             Assert.Equal("CAN", page.Protocol);
             Assert.Equal("VehicleData", page.PageName);
@@ -66,8 +69,8 @@ namespace RaceAbs.Tests.Files
             AbsAccessManager access = AbsAccessManager.Instance();
             DateTime exported = DateTime.UtcNow;
 
-            Assert.Equal(2, access.DeserializeXml(SavePage("userControlVehicleDataABS", exported), "userControlVehicleDataABS", "VehicleData").DeserializedList.Count);
-            Assert.Null(access.DeserializeXml(SavePage("Configuration", exported), "userControlVehicleDataABS", "VehicleData"));
+            Assert.Equal(2, access.DeserializeXml(SavePage("userControlVehicleDataABS", exported, Values), "userControlVehicleDataABS", "VehicleData").DeserializedList.Count);
+            Assert.Null(access.DeserializeXml(SavePage("Configuration", exported, Values), "userControlVehicleDataABS", "VehicleData"));
         }
     }
 }

@@ -20,7 +20,7 @@ namespace RaceAbs.Tests.Facade
         /// <summary>The shipped unit information and fault page definitions, read as the fault page reads them.</summary>
         private ReadParametersObjs EcuInfo()
         {
-            return _access.ReadParameterXmls(Path.Combine(AppContext.BaseDirectory, "Data", "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
+            return _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), _access.GetConnectedProtocol.ToString());
         }
 
         [Fact]

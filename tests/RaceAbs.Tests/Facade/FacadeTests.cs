@@ -31,6 +31,7 @@ namespace RaceAbs.Tests.Facade
     public partial class FacadeTests : IDisposable
     {
         private const int WaitMs = 5000;
+        private static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
         private readonly AbsAccessManager _access = AbsAccessManager.Instance();
 
         private IFacade Facade
@@ -262,10 +263,9 @@ namespace RaceAbs.Tests.Facade
         {
             Start(product);
             Assert.Null(Connect().Error);
-            string data = Path.Combine(AppContext.BaseDirectory, "Data");
             string protocol = _access.GetConnectedProtocol.ToString();
-            MemoryObj[] reads = _access.ReadParameterXmls(Path.Combine(data, "EcuInfo.xml"), protocol).ReadSeperateParameters["ReadEcu0"]
-                .Concat(_access.ReadParameterXmls(Path.Combine(data, "_1", vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
+            MemoryObj[] reads = _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), protocol).ReadSeperateParameters["ReadEcu0"]
+                .Concat(_access.ReadParameterXmls(Path.Combine(DataFolder, "_1", vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
 
             Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e), () => _access.ReadParameter(reads, null, Facade.ReadSessionType)).Error);
             Assert.Equal(new[] { "02651020", "2000" }, reads.Take(2).Select(r => r.ValueStr));

@@ -45,7 +45,7 @@ namespace RaceAbs.Tests.Facade
                 }
 
                 DataFileHex app = new HexParser().LoadStream(new MemoryStream(Encoding.ASCII.GetBytes(hex + Record(1, 0, new byte[0]))));
-                ReadParametersObjs definitions = _access.ReadParameterXmls(Path.Combine(AppContext.BaseDirectory, "Data", "UdsFlash.xml"), _access.GetConnectedProtocol.ToString());
+                ReadParametersObjs definitions = _access.ReadParameterXmls(Path.Combine(DataFolder, "UdsFlash.xml"), _access.GetConnectedProtocol.ToString());
                 MemoryObj deviceType = definitions.ReadParameters["ReadDeviceType"];
                 Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e),
                     () => _access.ReadParameter(new[] { deviceType }, new CancellationTokenSource(), Facade.ProgrammingSessionType)).Error);

@@ -20,7 +20,6 @@ namespace RaceAbs.Tests.Facade
     /// </summary>
     public partial class FacadeTests
     {
-        private static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
 
         [Fact]
         public void EbsSensorsAreReadConverted()

@@ -36,6 +36,17 @@ namespace RaceAbsLogic.AbsAccess
 
         #region Parameter definitions
 
+        /// <summary>Drops the definitions read for the facade before: a new facade reads its own.</summary>
+        private void ForgetDefinitions()
+        {
+            lock (_filesLock)
+            {
+                _definitions.Clear();
+                _definitionFolders.Clear();
+                _nameMap.Clear();
+            }
+        }
+
         /// <summary>
         /// Reads a parameter definition file into memory objects, for the protocol named
         /// <paramref name="protocolName"/>, and keeps it for <see cref="GetParameterUserLevel"/>

@@ -117,6 +117,7 @@ namespace RaceAbsLogic.AbsAccess
             ReadLicense(false);
             CurrentHardware = new CanHardware(_canInterface, CreateAdapter(_canInterface), _baudRate);
             _facade = CreateFacade(_product);
+            ForgetDefinitions();
             _facade.CheckAndAssignHardware(CurrentHardware);
             LinkDefaultFaultFiles();
             _log.Status("Access manager ready for " + _product + " on " + _canInterface + " at " + _baudRate);
@@ -329,6 +330,26 @@ namespace RaceAbsLogic.AbsAccess
         }
 
         /// <summary>The layout folders ("_1", "_7", ...) in the facade's data folder.</summary>
+        /// <summary>
+        /// Points the application path at the connected unit's layout. The protocols before ASAM
+        /// have no layouts: their pages are in the data folder itself. From ASAM on, online, the
+        /// unit's layout id names the layout folder, and a unit whose layout the program does not
+        /// know gets the default layout 1; offline the ribbon picks the layout marked "*".
+        /// </summary>
+        internal void SelectDeviceLayout(bool online)
+        {
+            string commonPath = _facade.ApplicationCommonPath();
+            if (GetConnectedProtocol < RaceAbs_Protocol.ASAM)
+            {
+                SetApplicationPath(commonPath);
+            }
+            else if (online)
+            {
+                string unitLayout = Path.Combine(commonPath, "_" + SWLayoutMapId);
+                SetApplicationPath(!string.IsNullOrEmpty(SWLayoutMapId) && Directory.Exists(unitLayout) ? unitLayout : Path.Combine(commonPath, "_1"));
+            }
+        }
+
         public string[] GetLayoutList()
         {
             string commonPath = _facade.ApplicationCommonPath();

@@ -112,7 +112,8 @@ namespace RaceAbsLogic.Facade
 
         /// <summary>
         /// Starts the connection's session, reads the unit's identification into the access
-        /// manager and starts tester present: <see cref="StartDiagnosticSessionCompleted"/>.
+        /// manager, points the application path at the unit's layout and starts tester present:
+        /// <see cref="StartDiagnosticSessionCompleted"/>.
         /// </summary>
         internal void StartDiagnosticSession(CancellationTokenSource src)
         {
@@ -128,6 +129,8 @@ namespace RaceAbsLogic.Facade
                 {
                     _log.Warn("The unit's identification was not read: " + ex.Message, ex);
                 }
+
+                _access.SelectDeviceLayout(true);
 
                 _testerTimer.Change(TesterPresentPeriodMs, Timeout.Infinite);
             }, (error, cancelled) => StartDiagnosticSessionCompleted?.Invoke(this, new StartDiagnosticSessionCompletedEventArgs(error, cancelled, null)));
@@ -155,6 +158,7 @@ namespace RaceAbsLogic.Facade
                 _access.CurrentSessionType = session;
             }
 
+            _access.SelectDeviceLayout(false);
             _log.Info("Offline mock-up device of " + protocol + " connected");
         }
 

@@ -265,7 +265,7 @@ namespace RaceAbs.Tests.Facade
             Assert.Null(Connect().Error);
             string protocol = _access.GetConnectedProtocol.ToString();
             MemoryObj[] reads = _access.ReadParameterXmls(Path.Combine(DataFolder, "EcuInfo.xml"), protocol).ReadSeperateParameters["ReadEcu0"]
-                .Concat(_access.ReadParameterXmls(Path.Combine(DataFolder, "_1", vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
+                .Concat(_access.ReadParameterXmls(Path.Combine(Facade.ApplicationPath, vehicleData), protocol).ReadSeperateParameters["ReadParameter"]).ToArray();
 
             Assert.Null(Run(h => Facade.ReadParameterCompleted += (s, e) => h(e), () => _access.ReadParameter(reads, null, Facade.ReadSessionType)).Error);
             Assert.Equal(new[] { "02651020", "2000" }, reads.Take(2).Select(r => r.ValueStr));

@@ -191,33 +191,53 @@ namespace RaceAbsLogic.Facade
             _channel?.Close();
         }
 
-        /// <summary>Runs a connection step on a worker thread and reports its end there.</summary>
-        private void RunStep(CancellationTokenSource src, Action<CancellationToken> step, Action<Exception, bool> complete)
+        /// <summary>
+        /// Runs a step on a worker thread and reports its end there: a cancelled token as cancelled,
+        /// a failure as its error, logged as a failure of <paramref name="what"/>.
+        /// </summary>
+        private void RunStep(CancellationTokenSource src, Action<CancellationToken> step, Action<Exception, bool> complete,
+            string what = "Connection step")
         {
-            CancellationToken token = src != null ? src.Token : CancellationToken.None;
+            RunLocked(src != null ? src.Token : CancellationToken.None, step, error =>
+            {
+                if (error is OperationCanceledException)
+                {
+                    complete(null, true);
+                    return;
+                }
+
+                if (error != null)
+                {
+                    _log.Error(what + " failed: " + error.Message, error);
+                }
+
+                complete(error, false);
+            });
+        }
+
+        /// <summary>
+        /// Runs <paramref name="work"/> on a worker thread under the request lock, unless the token
+        /// is cancelled before, and hands <paramref name="complete"/> there what it threw, or null.
+        /// </summary>
+        private void RunLocked(CancellationToken token, Action<CancellationToken> work, Action<Exception> complete)
+        {
             Task.Run(() =>
             {
                 Exception error = null;
-                bool cancelled = false;
                 try
                 {
                     token.ThrowIfCancellationRequested();
                     lock (_requestLock)
                     {
-                        step(token);
+                        work(token);
                     }
-                }
-                catch (OperationCanceledException)
-                {
-                    cancelled = true;
                 }
                 catch (Exception ex)
                 {
                     error = ex;
-                    _log.Error("Connection step failed: " + ex.Message, ex);
                 }
 
-                complete(error, cancelled);
+                complete(error);
             });
         }
 
@@ -235,10 +255,16 @@ namespace RaceAbsLogic.Facade
 
         /// <summary>
         /// Brings the unit into the session a request needs (NONE keeps the session, as does
-        /// <see cref="BlockSessionMonitor"/>) and unlocks it again after a reset locked it.
+        /// <see cref="BlockSessionMonitor"/>) and unlocks it again after a reset locked it. The
+        /// offline mock-up device has no session.
         /// </summary>
         private void EnsureSession(Session_Control_Type session, bool testing, CancellationToken token)
         {
+            if (_offline)
+            {
+                return;
+            }
+
             Session_Control_Type wanted = Normalized(session);
             if (wanted != Session_Control_Type.NONE && wanted != _unitSession && !BlockSessionMonitor)
             {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsLogic.Transport;
@@ -68,39 +67,19 @@ namespace RaceAbsLogic.Facade
             Action<CancellationToken> work, string genericRequest = null)
         {
             CancellationToken token = src != null ? src.Token : CancellationToken.None;
-            Task.Run(() =>
+            RunStep(src, t =>
             {
-                Exception error = null;
-                bool cancelled = false;
-                try
+                EnsureSession(session, completion == Completion.TestingParameter, t);
+                work(t);
+            }, (error, cancelled) =>
+            {
+                if (error is TimeoutException)
                 {
-                    token.ThrowIfCancellationRequested();
-                    lock (_requestLock)
-                    {
-                        if (!_offline)
-                        {
-                            EnsureSession(session, completion == Completion.TestingParameter, token);
-                        }
-
-                        work(token);
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                    cancelled = true;
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                    _log.Error(completion + " " + genericRequest + " failed: " + ex.Message, ex);
-                    if (ex is TimeoutException)
-                    {
-                        DeviceNotAckowledging?.Invoke(this, ex.Message);
-                    }
+                    DeviceNotAckowledging?.Invoke(this, error.Message);
                 }
 
                 Raise(completion, new AbsCompletedEventArgs<MemoryObj>(objs, error, cancelled, null, genericRequest, token));
-            });
+            }, completion + " " + genericRequest);
         }
 
         /// <summary>
@@ -109,34 +88,22 @@ namespace RaceAbsLogic.Facade
         /// </summary>
         internal void FlashStep(byte[] request, Session_Control_Type session, CancellationToken token)
         {
-            Task.Run(() =>
+            DeviceResponse response = null;
+            RunLocked(token, t =>
             {
-                DeviceResponse response = null;
-                Exception error = null;
-                try
+                EnsureSession(session, false, t);
+                response = new DeviceResponse(Exchange(request, t));
+            }, error =>
+            {
+                var refusal = error as NegativeResponseException;
+                if (refusal != null)
                 {
-                    token.ThrowIfCancellationRequested();
-                    lock (_requestLock)
-                    {
-                        if (!_offline)
-                        {
-                            EnsureSession(session, false, token);
-                        }
-
-                        response = new DeviceResponse(Exchange(request, token));
-                    }
+                    response = new DeviceResponse(new byte[] { 0x7F, refusal.ServiceId, refusal.ResponseCode });
+                    error = null;
                 }
-                catch (NegativeResponseException ex)
+                else if (error is TimeoutException)
                 {
-                    response = new DeviceResponse(new byte[] { 0x7F, ex.ServiceId, ex.ResponseCode });
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                    if (ex is TimeoutException)
-                    {
-                        DeviceNotAckowledging?.Invoke(this, ex.Message);
-                    }
+                    DeviceNotAckowledging?.Invoke(this, error.Message);
                 }
 
                 FlashStepCompleted?.Invoke(this, new FlashStepCompletedEventArgs(response, error));

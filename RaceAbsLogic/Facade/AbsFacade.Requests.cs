@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using RaceAbsLogic.Converter;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
 using RaceAbsLogic.Transport;
@@ -291,7 +292,7 @@ namespace RaceAbsLogic.Facade
             return obj.Request != null ? BitConverter.ToString(obj.Request) : obj.MemoryAddress.ToString("X8", CultureInfo.InvariantCulture);
         }
 
-        private static void TakeResponse(MemoryObj obj, byte[] data)
+        private void TakeResponse(MemoryObj obj, byte[] data)
         {
             if (obj.Data.Length == 0)
             {
@@ -303,12 +304,11 @@ namespace RaceAbsLogic.Facade
             }
 
             obj.ResponseData = data;
-            MemoryLookup lookup;
+            IAbsConverter converter = GetAbsConverter(obj);
             ArraySegment<byte> segment;
-            if (obj.ParameterName != null && obj.SubLookup.TryGetValue(obj.ParameterName, out lookup) && lookup.AbsConverter != null
-                && obj.DataSegments.TryGetValue(obj.ParameterName, out segment))
+            if (converter != null && obj.DataSegments.TryGetValue(obj.ParameterName, out segment))
             {
-                obj.ValueStr = lookup.AbsConverter.EcuToUser(ref segment, obj.Mantissa);
+                obj.ValueStr = converter.EcuToUser(ref segment, obj.Mantissa);
             }
         }
 

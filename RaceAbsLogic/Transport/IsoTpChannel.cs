@@ -89,20 +89,15 @@ namespace RaceAbsLogic.Transport
             }
         }
 
-        public bool Flush()
-        {
-            FlushPendingCFFrames();
-            return IsOpen;
-        }
-
         /// <summary>
         /// Drops a half-received or half-sent multi-frame message: an exchange still running ends
         /// with an <see cref="IOException"/>, and the frames waiting in the adapter are discarded.
         /// </summary>
-        public void FlushPendingCFFrames()
+        public bool Flush()
         {
             Interlocked.Increment(ref _flushes);
             _log.Debug("ISO-TP flushed, frames dropped: " + DropReceivedFrames());
+            return IsOpen;
         }
 
         /// <summary>Discards what an earlier exchange left behind; returns the flush count the exchange runs under.</summary>

@@ -323,13 +323,13 @@ namespace AbsUnit
 
         private byte[] ReadMemory(uint address, uint length)
         {
-            NeedMemory(address, length);
+            uint at = NeedMemory(address, length);
             if (length == 0 || length > MaxReadLength)
             {
                 throw new Refusal(RequestOutOfRange);
             }
 
-            return Image.Read(address & AddressMask, (int)length);
+            return Image.Read(at, (int)length);
         }
 
         private void WriteMemory(uint address, byte[] data)
@@ -339,9 +339,15 @@ namespace AbsUnit
             Image.Write(at, data);
         }
 
+        /// <summary>The flasher's routines, which the programming session serves; the others come from the image's table.</summary>
+        private static bool IsFlashRoutine(uint routine)
+        {
+            return routine == EraseBlock || routine == CheckDeviceId || routine == VerifyCrc || routine == StartDriver;
+        }
+
         private byte[] StartRoutine(uint routine, byte[] record, List<byte[]> answers)
         {
-            bool flashRoutine = routine == EraseBlock || routine == CheckDeviceId || routine == VerifyCrc || routine == StartDriver;
+            bool flashRoutine = IsFlashRoutine(routine);
             if (!flashRoutine && !Image.HasRoutine(routine))
             {
                 throw new Refusal(RequestOutOfRange);
@@ -413,7 +419,7 @@ namespace AbsUnit
                 return result;
             }
 
-            bool known = routine == EraseBlock || routine == CheckDeviceId || routine == VerifyCrc || routine == StartDriver || Image.HasRoutine(routine);
+            bool known = IsFlashRoutine(routine) || Image.HasRoutine(routine);
             throw new Refusal(known ? RequestSequenceError : RequestOutOfRange);
         }
 

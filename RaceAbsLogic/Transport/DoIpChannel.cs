@@ -94,15 +94,6 @@ namespace RaceAbsLogic.Transport
             }
         }
 
-        public void Send(byte[] request)
-        {
-            lock (_exchangeLock)
-            {
-                BeginExchange();
-                WriteDiagnosticMessage(request);
-            }
-        }
-
         /// <summary>Drops the messages that wait unread.</summary>
         public bool Flush()
         {

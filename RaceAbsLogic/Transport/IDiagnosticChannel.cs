@@ -26,9 +26,6 @@ namespace RaceAbsLogic.Transport
         /// <exception cref="System.TimeoutException">The unit did not answer in time.</exception>
         byte[] Request(byte[] request, int timeoutMs, CancellationToken token);
 
-        /// <summary>Sends a request whose answer is not awaited (tester present).</summary>
-        void Send(byte[] request);
-
         /// <summary>Drops what is left of an interrupted exchange; true when the channel is usable.</summary>
         bool Flush();
     }

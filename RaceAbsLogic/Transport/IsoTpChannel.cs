@@ -81,14 +81,6 @@ namespace RaceAbsLogic.Transport
             }
         }
 
-        public void Send(byte[] request)
-        {
-            lock (_exchangeLock)
-            {
-                SendMessage(request, BeginExchange(), CancellationToken.None);
-            }
-        }
-
         /// <summary>
         /// Drops a half-received or half-sent multi-frame message: an exchange still running ends
         /// with an <see cref="IOException"/>, and the frames waiting in the adapter are discarded.

@@ -329,7 +329,6 @@ namespace RaceAbsLogic.AbsAccess
             PreviousApplicationPath = _facade.ApplicationPath;
         }
 
-        /// <summary>The layout folders ("_1", "_7", ...) in the facade's data folder.</summary>
         /// <summary>
         /// Points the application path at the connected unit's layout. The protocols before ASAM
         /// have no layouts: their pages are in the data folder itself. From ASAM on, online, the
@@ -350,6 +349,7 @@ namespace RaceAbsLogic.AbsAccess
             }
         }
 
+        /// <summary>The layout folders ("_1", "_7", ...) in the facade's data folder.</summary>
         public string[] GetLayoutList()
         {
             string commonPath = _facade.ApplicationCommonPath();

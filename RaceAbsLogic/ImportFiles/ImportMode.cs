@@ -11,7 +11,7 @@ namespace RaceAbsLogic.ImportFiles
         /// <summary>Checks that the unit holds the values of the delivered file.</summary>
         DeliveryCheck,
 
-        /// <summary>Checks the file's values against the unit's.</summary>
+        /// <summary>Checks the values of the file's application pages against their definitions' limits and converters.</summary>
         ParameterCheck
     }
 }

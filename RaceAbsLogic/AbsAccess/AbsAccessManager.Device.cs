@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using RaceAbsLogic.Converter;
 using RaceAbsLogic.Facade;
 using RaceAbsLogic.Fps;
 using RaceAbsLogic.Response;
@@ -112,12 +113,7 @@ namespace RaceAbsLogic.AbsAccess
             ProtocolFacade.ReadBlock(info, token);
             foreach (KeyValuePair<string, ArraySegment<byte>> fact in info.DataSegments)
             {
-                int value = 0;
-                for (int i = 0; i < fact.Value.Count; i++)
-                {
-                    value = (value << 8) | fact.Value.Array[fact.Value.Offset + i];
-                }
-
+                int value = (int)AbsConverter.ReadUnsigned(fact.Value, 0, fact.Value.Count);
                 switch (fact.Key)
                 {
                     case nameof(CurrentDeviceVersion): CurrentDeviceVersion = value; break;

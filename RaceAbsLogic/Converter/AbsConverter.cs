@@ -34,7 +34,7 @@ namespace RaceAbsLogic.Converter
         protected abstract string ToUser(ref ArraySegment<byte> data, int mantissa);
 
         /// <summary>The unsigned number in <paramref name="size"/> bytes from <paramref name="index"/> of the segment on.</summary>
-        protected static ulong ReadUnsigned(ArraySegment<byte> data, int index, int size)
+        protected internal static ulong ReadUnsigned(ArraySegment<byte> data, int index, int size)
         {
             ulong value = 0;
             for (int i = 0; i < size; i++)

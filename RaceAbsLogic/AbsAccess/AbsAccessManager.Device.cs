@@ -48,19 +48,10 @@ namespace RaceAbsLogic.AbsAccess
             ProtocolFacade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
             {
                 ProtocolFacade.ReadBlock(build, token);
-                BuildName = BuildInfoValue(build, "meaBuildName") ?? BuildName;
-                BuildDate = BuildInfoValue(build, "meaBuildDate") ?? BuildDate;
-                BuildCanActive = BuildInfoValue(build, "meaBuildCanActive") ?? BuildCanActive;
+                BuildName = ValueOf(build, "meaBuildName", 0) ?? BuildName;
+                BuildDate = ValueOf(build, "meaBuildDate", 0) ?? BuildDate;
+                BuildCanActive = ValueOf(build, "meaBuildCanActive", 0) ?? BuildCanActive;
             });
-        }
-
-        private static string BuildInfoValue(MemoryObj build, string name)
-        {
-            ArraySegment<byte> segment;
-            MemoryLookup lookup;
-            return build.DataSegments.TryGetValue(name, out segment) && build.SubLookup.TryGetValue(name, out lookup)
-                ? lookup.AbsConverter.EcuToUser(ref segment, 0)
-                : null;
         }
 
         #endregion

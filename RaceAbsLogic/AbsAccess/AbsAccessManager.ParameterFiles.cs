@@ -114,7 +114,7 @@ namespace RaceAbsLogic.AbsAccess
                     readPages.Add(request.Page);
                     foreach (MemoryObj parameter in request.Parameters)
                     {
-                        string value = ValueOf(block, parameter);
+                        string value = ValueOf(block, parameter.ParameterName, parameter.Mantissa);
                         if (value != null && (allParameters || AccessLevelOf(block, parameter) <= GetUserLevel))
                         {
                             file.Parameters.Add(new Parameter { Namespace = request.Page, Name = parameter.ParameterName, Text = parameter.DisplayName, Value = value });
@@ -265,7 +265,7 @@ namespace RaceAbsLogic.AbsAccess
                 MemoryObj block = ReadBlock(request.Key.Block, src);
                 foreach (KeyValuePair<MemoryObj, Parameter> value in request.Value)
                 {
-                    string unitValue = ValueOf(block, value.Key);
+                    string unitValue = ValueOf(block, value.Key.ParameterName, value.Key.Mantissa);
                     bool equal = SameValue(value.Value.Value, unitValue, value.Key.Mantissa);
                     same += equal ? 1 : 0;
                     report.AppendLine(Describe(value.Value) + ": file " + value.Value.Value + ", unit " + unitValue + (equal ? ", equal" : ", DIFFERENT"));
@@ -521,18 +521,18 @@ namespace RaceAbsLogic.AbsAccess
             return resolved;
         }
 
-        /// <summary>A parameter's value in a block read from the unit, as its converter shows it; null when the block lacks it.</summary>
-        private static string ValueOf(MemoryObj block, MemoryObj parameter)
+        /// <summary>The value of the segment <paramref name="name"/> of a block read from the unit, as its converter shows it; null when the block lacks it.</summary>
+        private static string ValueOf(MemoryObj block, string name, int mantissa)
         {
             ArraySegment<byte> segment;
             MemoryLookup lookup;
-            if (!block.DataSegments.TryGetValue(parameter.ParameterName, out segment)
-                || !block.SubLookup.TryGetValue(parameter.ParameterName, out lookup) || lookup.AbsConverter == null)
+            if (!block.DataSegments.TryGetValue(name, out segment)
+                || !block.SubLookup.TryGetValue(name, out lookup) || lookup.AbsConverter == null)
             {
                 return null;
             }
 
-            return lookup.AbsConverter.EcuToUser(ref segment, parameter.Mantissa);
+            return lookup.AbsConverter.EcuToUser(ref segment, mantissa);
         }
 
         private static UserLevel AccessLevelOf(MemoryObj block, MemoryObj parameter)

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using RaceAbsLogic.CNT;
@@ -180,8 +179,7 @@ namespace RaceAbsLogic.AbsAccess
                 string end = (string)map.Attribute("Version_Number_End");
                 if (!int.TryParse((string)map.Attribute("Layout_Id"), NumberStyles.None, CultureInfo.InvariantCulture, out layoutId) || string.IsNullOrEmpty(end))
                 {
-                    throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)map).LineNumber
-                        + ": a VersionMap needs a whole number Layout_Id and a Version_Number_End.");
+                    throw DefinitionReader.Error(Path.GetFileName(path), map, "a VersionMap needs a whole number Layout_Id and a Version_Number_End.");
                 }
 
                 maps.Add(new VersionMap(layoutId, end));
@@ -196,16 +194,7 @@ namespace RaceAbsLogic.AbsAccess
         /// </summary>
         internal static IEnumerable<XElement> ReadDataFile(string path, string rootName, string itemName)
         {
-            XDocument document;
-            try
-            {
-                document = XDocument.Load(path, LoadOptions.SetLineInfo);
-            }
-            catch (XmlException e)
-            {
-                throw new InvalidDataException(Path.GetFileName(path) + " is not well-formed XML: " + e.Message, e);
-            }
-
+            XDocument document = DefinitionReader.Load(path);
             if (document.Root.Name != rootName || document.Root.Elements().Any(e => e.Name != itemName))
             {
                 throw new InvalidDataException(Path.GetFileName(path) + ": the root element must be " + rootName + " with " + itemName + " elements.");

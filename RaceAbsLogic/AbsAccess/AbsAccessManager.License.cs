@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Xml;
 using System.Xml.Linq;
 using RaceAbsLogic.ACX;
 
@@ -218,7 +217,7 @@ namespace RaceAbsLogic.AbsAccess
                 {
                     if (group.Name != "Group")
                     {
-                        throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)group).LineNumber + ": an Oem holds Group elements.");
+                        throw DefinitionReader.Error(Path.GetFileName(path), group, "an Oem holds Group elements.");
                     }
 
                     groupNames[oemId][ReadOemId(path, group)] = (string)group.Attribute("Name");
@@ -231,8 +230,7 @@ namespace RaceAbsLogic.AbsAccess
             int id;
             if (!int.TryParse((string)element.Attribute("Id"), NumberStyles.None, CultureInfo.InvariantCulture, out id) || element.Attribute("Name") == null)
             {
-                throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)element).LineNumber
-                    + ": an " + element.Name + " needs a whole number Id and a Name.");
+                throw DefinitionReader.Error(Path.GetFileName(path), element, "an " + element.Name + " needs a whole number Id and a Name.");
             }
 
             return id;

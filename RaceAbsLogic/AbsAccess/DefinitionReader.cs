@@ -123,17 +123,7 @@ namespace RaceAbsLogic.AbsAccess
         internal static ReadParametersObjs Read(string xmlPath, string protocolName)
         {
             string fileName = Path.GetFileName(xmlPath);
-            XDocument document;
-            try
-            {
-                document = XDocument.Load(xmlPath, LoadOptions.SetLineInfo);
-            }
-            catch (XmlException e)
-            {
-                throw new InvalidDataException(fileName + " is not well-formed XML: " + e.Message, e);
-            }
-
-            XElement root = document.Root;
+            XElement root = Load(xmlPath).Root;
             if (root.Name != "Definitions")
             {
                 throw Error(fileName, root, "the root element must be Definitions, not " + root.Name + ".");
@@ -178,6 +168,20 @@ namespace RaceAbsLogic.AbsAccess
             }
 
             return objs;
+        }
+
+        /// <summary>An XML data file of the program, with the line of each element for <see cref="Error"/>.</summary>
+        /// <exception cref="InvalidDataException">The file is not well-formed XML.</exception>
+        internal static XDocument Load(string path)
+        {
+            try
+            {
+                return XDocument.Load(path, LoadOptions.SetLineInfo);
+            }
+            catch (XmlException e)
+            {
+                throw new InvalidDataException(Path.GetFileName(path) + " is not well-formed XML: " + e.Message, e);
+            }
         }
 
         private static void AddRequest(string fileName, XElement element, HashSet<string> section, Dictionary<string, XElement> requests)
@@ -578,7 +582,8 @@ namespace RaceAbsLogic.AbsAccess
             return bytes;
         }
 
-        private static InvalidDataException Error(string fileName, XElement element, string message)
+        /// <summary>The refusal of a data file at the line of <paramref name="element"/>.</summary>
+        internal static InvalidDataException Error(string fileName, XElement element, string message)
         {
             return new InvalidDataException(fileName + ", line " + ((IXmlLineInfo)element).LineNumber + ": " + message);
         }

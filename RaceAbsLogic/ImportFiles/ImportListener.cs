@@ -9,28 +9,20 @@ namespace RaceAbsLogic.ImportFiles
     /// </summary>
     public class ImportListener
     {
-        private static ImportListener _instance;
+        private static readonly ImportListener _instance = new ImportListener();
 
-        private ImportListener(AbsAccessManager access)
+        private ImportListener()
         {
-            Access = access;
         }
 
         public event EventHandler GlobalImportCompleted;
 
-        /// <summary>The access manager whose imports are reported.</summary>
-        public AbsAccessManager Access { get; }
-
         /// <summary>Why the last import failed; empty when it did not.</summary>
         public string ImportError { get; private set; }
 
+        /// <summary>The one listener; the program's imports all run through its one access manager.</summary>
         public static ImportListener Instance(AbsAccessManager access)
         {
-            if (_instance == null)
-            {
-                _instance = new ImportListener(access);
-            }
-
             return _instance;
         }
 

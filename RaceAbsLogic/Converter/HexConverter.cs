@@ -9,17 +9,16 @@ namespace RaceAbsLogic.Converter
     /// </summary>
     public class HexConverter : AbsConverter
     {
+        private readonly ulong? _minimum;
+        private readonly ulong? _maximum;
+
         /// <param name="minimum">The lowest number the user may write; null for 0.</param>
         /// <param name="maximum">The highest number the user may write; null for the segment's largest.</param>
         public HexConverter(ulong? minimum, ulong? maximum)
         {
-            Minimum = minimum;
-            Maximum = maximum;
+            _minimum = minimum;
+            _maximum = maximum;
         }
-
-        public ulong? Minimum { get; }
-
-        public ulong? Maximum { get; }
 
         protected override string ToUser(ref ArraySegment<byte> data, int mantissa)
         {
@@ -32,10 +31,10 @@ namespace RaceAbsLogic.Converter
         {
             CheckLength(data, 1, 8);
             ulong number = ParseHex(value);
-            if (number < (Minimum ?? 0) || number > (Maximum ?? ulong.MaxValue))
+            if (number < (_minimum ?? 0) || number > (_maximum ?? ulong.MaxValue))
             {
                 throw new ArgumentOutOfRangeException("value", string.Format(CultureInfo.InvariantCulture,
-                    "{0} is outside {1:X} to {2:X}.", value, Minimum ?? 0, Maximum ?? MaxUnsigned(data.Count)));
+                    "{0} is outside {1:X} to {2:X}.", value, _minimum ?? 0, _maximum ?? MaxUnsigned(data.Count)));
             }
 
             CheckFits(value, number, data);

@@ -6,11 +6,14 @@ namespace RaceAbsLogic.Converter
 {
     /// <summary>
     /// Signed or unsigned integers of 1, 2 or 4 bytes, big-endian, scaled to the user's value:
-    /// value = raw * <see cref="Factor"/> + <see cref="ValueOffset"/>. A segment of several
+    /// value = raw * factor + value offset. A segment of several
     /// integers (a curve) is a list of values separated by spaces.
     /// </summary>
     public class NumberConverter : AbsConverter
     {
+        private readonly int _size;
+        private readonly decimal _factor;
+        private readonly decimal _valueOffset;
         private readonly long _rawMin;
         private readonly long _rawMax;
         private readonly bool _integral;
@@ -33,9 +36,9 @@ namespace RaceAbsLogic.Converter
                 throw new ArgumentOutOfRangeException("factor", "The factor must not be 0.");
             }
 
-            Size = size;
-            Factor = factor;
-            ValueOffset = valueOffset;
+            _size = size;
+            _factor = factor;
+            _valueOffset = valueOffset;
             _rawMin = signed ? -(1L << (8 * size - 1)) : 0;
             _rawMax = signed ? (1L << (8 * size - 1)) - 1 : (long)MaxUnsigned(size);
             _integral = factor == decimal.Truncate(factor) && valueOffset == decimal.Truncate(valueOffset);
@@ -44,13 +47,6 @@ namespace RaceAbsLogic.Converter
             Minimum = minimum ?? Math.Min(low, high);
             Maximum = maximum ?? Math.Max(low, high);
         }
-
-        /// <summary>Bytes of one integer.</summary>
-        public int Size { get; }
-
-        public decimal Factor { get; }
-
-        public decimal ValueOffset { get; }
 
         /// <summary>The lowest value the user may write.</summary>
         public decimal Minimum { get; }
@@ -68,9 +64,9 @@ namespace RaceAbsLogic.Converter
             StringBuilder text = new StringBuilder();
             for (int i = 0; i < count; i++)
             {
-                ulong bits = ReadUnsigned(data, i * Size, Size);
-                long raw = bits > (ulong)_rawMax ? (long)bits - (long)MaxUnsigned(Size) - 1 : (long)bits;
-                decimal value = raw * Factor + ValueOffset;
+                ulong bits = ReadUnsigned(data, i * _size, _size);
+                long raw = bits > (ulong)_rawMax ? (long)bits - (long)MaxUnsigned(_size) - 1 : (long)bits;
+                decimal value = raw * _factor + _valueOffset;
                 if (i > 0)
                 {
                     text.Append(' ');
@@ -120,7 +116,7 @@ namespace RaceAbsLogic.Converter
                         "{0} is outside {1} to {2}.", parts[i], Minimum, Maximum));
                 }
 
-                decimal raw = decimal.Round((number - ValueOffset) / Factor, 0, MidpointRounding.AwayFromZero);
+                decimal raw = decimal.Round((number - _valueOffset) / _factor, 0, MidpointRounding.AwayFromZero);
                 if (raw < _rawMin || raw > _rawMax)
                 {
                     throw new ArgumentOutOfRangeException("value", string.Format(CultureInfo.InvariantCulture,
@@ -132,18 +128,18 @@ namespace RaceAbsLogic.Converter
 
             for (int i = 0; i < count; i++)
             {
-                WriteUnsigned(data, i * Size, Size, unchecked((ulong)raws[i]));
+                WriteUnsigned(data, i * _size, _size, unchecked((ulong)raws[i]));
             }
         }
 
         private int CountOf(ArraySegment<byte> data)
         {
-            if (data.Count == 0 || data.Count % Size != 0)
+            if (data.Count == 0 || data.Count % _size != 0)
             {
-                throw new ArgumentException("A segment of " + data.Count + " bytes does not hold " + Size + "-byte integers.", "data");
+                throw new ArgumentException("A segment of " + data.Count + " bytes does not hold " + _size + "-byte integers.", "data");
             }
 
-            return data.Count / Size;
+            return data.Count / _size;
         }
     }
 }

@@ -55,7 +55,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <exception cref="InvalidDataException">The file is not a definition file.</exception>
         public ReadParametersObjs ReadParameterXmls(string xmlPath, string protocolName)
         {
-            ReadParametersObjs objs = ReadDefinitionFile(xmlPath, protocolName);
+            ReadParametersObjs objs = DefinitionReader.Read(xmlPath, protocolName);
             string fileName = Path.GetFileName(xmlPath);
             lock (_filesLock)
             {
@@ -71,12 +71,6 @@ namespace RaceAbsLogic.AbsAccess
             }
 
             return objs;
-        }
-
-        /// <summary>The requests, parameters and groups of one definition file; its format: <see cref="DefinitionReader"/>.</summary>
-        private static ReadParametersObjs ReadDefinitionFile(string xmlPath, string protocolName)
-        {
-            return DefinitionReader.Read(xmlPath, protocolName);
         }
 
         /// <summary>

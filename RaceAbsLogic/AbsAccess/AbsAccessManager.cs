@@ -115,18 +115,12 @@ namespace RaceAbsLogic.AbsAccess
         public void InstantiateAccessManager()
         {
             ReadLicense(false);
-            CurrentHardware = new CanHardware(_canInterface, CreateAdapter(_canInterface), _baudRate);
+            CurrentHardware = new CanHardware(_canInterface, CanAdapters.Create(_canInterface), _baudRate);
             _facade = CreateFacade(_product);
             ForgetDefinitions();
             _facade.CheckAndAssignHardware(CurrentHardware);
             LinkDefaultFaultFiles();
             _log.Status("Access manager ready for " + _product + " on " + _canInterface + " at " + _baudRate);
-        }
-
-        /// <summary>The adapter of the chosen CAN interface.</summary>
-        private static ICanAdapter CreateAdapter(DeviceTypes.DeviceType canInterface)
-        {
-            return CanAdapters.Create(canInterface);
         }
 
         /// <summary>

@@ -257,11 +257,7 @@ namespace RaceAbsLogic.AbsAccess
                     {
                         parameter.Lookup.AbsConverter.UserToEcu(parameter.Obj.ValueStr, ref segment);
                     }
-                    catch (ArgumentException e)
-                    {
-                        throw Error(fileName, parameter.Element, "the Value of " + name + " is refused: " + e.Message);
-                    }
-                    catch (FormatException e)
+                    catch (Exception e) when (e is ArgumentException || e is FormatException)
                     {
                         throw Error(fileName, parameter.Element, "the Value of " + name + " is refused: " + e.Message);
                     }

@@ -17,7 +17,7 @@ namespace RaceAbsLogic.ImportFiles
 
         public event EventHandler GlobalImportCompleted;
 
-        /// <summary>Why the last import failed; empty when it did not.</summary>
+        /// <summary>Why the last import failed; null when it did not.</summary>
         public string ImportError { get; private set; }
 
         /// <summary>The one listener; the program's imports all run through its one access manager.</summary>

@@ -53,8 +53,9 @@ namespace RaceAbs.Tests.Helpers
             ConnectionHelper.GetConnectionHelper().InitializeConnection();
 
             Await(CommunicationState.Online);
-            Assert.Same(_access.Onlinestate, _access.State);
+            // The helper takes the online state after it raised Online and before it tells the pages.
             Assert.True(_observer.Updated.Wait(WaitMs));
+            Assert.Same(_access.Onlinestate, _access.State);
         }
 
         [Fact]

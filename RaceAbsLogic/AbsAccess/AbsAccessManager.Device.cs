@@ -45,9 +45,9 @@ namespace RaceAbsLogic.AbsAccess
                 return;
             }
 
-            ProtocolFacade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
+            _facade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
             {
-                ProtocolFacade.ReadBlock(build, token);
+                _facade.ReadBlock(build, token);
                 BuildName = ValueOf(build, "meaBuildName", 0) ?? BuildName;
                 BuildDate = ValueOf(build, "meaBuildDate", 0) ?? BuildDate;
                 BuildCanActive = ValueOf(build, "meaBuildCanActive", 0) ?? BuildCanActive;
@@ -82,7 +82,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the unit's vehicle application function version into <see cref="VAF_Version"/>.</summary>
         public void ReadVAFInfo(CancellationTokenSource src)
         {
-            ProtocolFacade.Request(Completion.None, null, src, Session_Control_Type.NONE, ReadDeviceFacts);
+            _facade.Request(Completion.None, null, src, Session_Control_Type.NONE, ReadDeviceFacts);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace RaceAbsLogic.AbsAccess
                 return;
             }
 
-            ProtocolFacade.ReadBlock(info, token);
+            _facade.ReadBlock(info, token);
             foreach (KeyValuePair<string, ArraySegment<byte>> fact in info.DataSegments)
             {
                 int value = (int)AbsConverter.ReadUnsigned(fact.Value, 0, fact.Value.Count);

@@ -240,7 +240,7 @@ namespace RaceAbsLogic.AbsAccess
                 NotifyOfflineUpdaters(writtenByFile);
             }
 
-            ProtocolFacade.RaiseImportCompleted(new AbsCompletedEventArgs<MemoryObj>(written.ToArray(),
+            _facade.RaiseImportCompleted(new AbsCompletedEventArgs<MemoryObj>(written.ToArray(),
                 error == null ? null : new IOException(error), false, null));
             ImportListener.Instance(this).RaiseGlobalImportCompleted(result, error);
         }

@@ -37,25 +37,25 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Opens the channel to the unit: facade EstablishConnectionCompleted.</summary>
         public void EstablishConnection(object userState, CancellationTokenSource src)
         {
-            ProtocolFacade.EstablishConnection(userState, src);
+            _facade.EstablishConnection(userState, src);
         }
 
         /// <summary>Unlocks the unit with the key for its seed: facade SecurityEcuAccessCompleted.</summary>
         public void SecurityEcuAccess(CancellationTokenSource src)
         {
-            ProtocolFacade.SecurityEcuAccess(src);
+            _facade.SecurityEcuAccess(src);
         }
 
         /// <summary>Starts the diagnostic session of the connection: facade StartDiagnosticSessionCompleted.</summary>
         public void StartDiagnosticSession(CancellationTokenSource src)
         {
-            ProtocolFacade.StartDiagnosticSession(src);
+            _facade.StartDiagnosticSession(src);
         }
 
         /// <summary>Closes the channel to the unit: facade CloseConnectionCompleted.</summary>
         public void CloseConnection(object userState, CancellationTokenSource src)
         {
-            ProtocolFacade.CloseConnection(userState, src);
+            _facade.CloseConnection(userState, src);
         }
 
         #endregion
@@ -65,7 +65,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the objects' memory: facade ReadParameterCompleted.</summary>
         public void ReadParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ReadParameter, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
+            _facade.Request(Completion.ReadParameter, objs, src, session, token => _facade.ReadAll(objs, token));
         }
 
         /// <summary>
@@ -85,19 +85,19 @@ namespace RaceAbsLogic.AbsAccess
                 { "WriteUser", writeUser },
                 { "ModifiedUser", modifiedUser }
             };
-            ProtocolFacade.Request(Completion.WriteParameter, objs, src, session, token => ProtocolFacade.WriteParameters(objs, wholeObj, trace, token));
+            _facade.Request(Completion.WriteParameter, objs, src, session, token => _facade.WriteParameters(objs, wholeObj, trace, token));
         }
 
         /// <summary>Reads sensor values: facade ReadSensorCompleted.</summary>
         public void ReadSensor(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ReadSensor, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
+            _facade.Request(Completion.ReadSensor, objs, src, session, token => _facade.ReadAll(objs, token));
         }
 
         /// <summary>Reads the unit's feature word: facade ReadFeaturesCompleted.</summary>
         public void ReadFeature(MemoryObj[] objs, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ReadFeatures, objs, null, session, token => ProtocolFacade.ReadAll(objs, token));
+            _facade.Request(Completion.ReadFeatures, objs, null, session, token => _facade.ReadAll(objs, token));
         }
 
         /// <summary>True when <paramref name="actual"/> has every feature of <paramref name="wanted"/>.</summary>
@@ -120,19 +120,19 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the unit's identification: facade ReadEcuCompleted.</summary>
         public void ReadEcu(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ReadEcu, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
+            _facade.Request(Completion.ReadEcu, objs, src, session, token => _facade.ReadAll(objs, token));
         }
 
         /// <summary>Reads the fault memory: facade ReadFpsCompleted.</summary>
         public void ReadFps(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ReadFps, objs, src, session, token => ProtocolFacade.ReadFaults(objs, token));
+            _facade.Request(Completion.ReadFps, objs, src, session, token => _facade.ReadFaults(objs, token));
         }
 
         /// <summary>Clears the fault memory: facade ClearDiagInfoCompleted.</summary>
         public void ClearDiagInfo(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.ClearDiagInfo, objs, src, session, ProtocolFacade.ClearFaults);
+            _facade.Request(Completion.ClearDiagInfo, objs, src, session, _facade.ClearFaults);
         }
 
         #endregion
@@ -142,7 +142,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Runs test requests (IO control): facade TestingParameterCompleted.</summary>
         public void TestingParameter(MemoryObj[] objs, CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.Request(Completion.TestingParameter, objs, src, session, token => ProtocolFacade.ReadAll(objs, token));
+            _facade.Request(Completion.TestingParameter, objs, src, session, token => _facade.ReadAll(objs, token));
         }
 
         /// <summary>Reads sensors during a test: facade TestingParameterCompleted.</summary>
@@ -164,26 +164,26 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Request download of <paramref name="size"/> (3 bytes) bytes at <paramref name="address"/> (4 bytes): facade FlashStepCompleted.</summary>
         public void Request_Download(byte[] address, byte[] size, Session_Control_Type session, CancellationToken token)
         {
-            ProtocolFacade.FlashStep(ProtocolFacade.Services.RequestDownload(address, size), session, token);
+            _facade.FlashStep(_facade.Services.RequestDownload(address, size), session, token);
         }
 
         /// <summary>Transfers one block of a download: facade FlashStepCompleted.</summary>
         public void Transfer_Data_Download(byte blockCounter, byte[] data, Session_Control_Type session, CancellationToken token)
         {
-            ProtocolFacade.FlashStep(ProtocolFacade.Services.TransferData(blockCounter, data), session, token);
+            _facade.FlashStep(_facade.Services.TransferData(blockCounter, data), session, token);
         }
 
         /// <summary>Ends a download: facade FlashStepCompleted.</summary>
         public void Request_Transferexit(Session_Control_Type session, CancellationToken token)
         {
-            ProtocolFacade.FlashStep(ProtocolFacade.Services.TransferExit(), session, token);
+            _facade.FlashStep(_facade.Services.TransferExit(), session, token);
         }
 
         /// <summary>Routine control with the routine's payload: facade FlashStepCompleted.</summary>
         public void RoutineControl(Routine_Control routine, RoutineControl_SubFunction subFunction, byte[] payload,
             CancellationTokenSource src, Session_Control_Type session)
         {
-            ProtocolFacade.FlashStep(ProtocolFacade.Services.RoutineControl(routine, subFunction, payload), session,
+            _facade.FlashStep(_facade.Services.RoutineControl(routine, subFunction, payload), session,
                 src != null ? src.Token : CancellationToken.None);
         }
 

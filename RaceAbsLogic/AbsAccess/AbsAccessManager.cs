@@ -25,7 +25,7 @@ namespace RaceAbsLogic.AbsAccess
         private RaceAbs_Protocol _product;
         private Baudrates _baudRate = Baudrates._1M;
         private DeviceTypes.DeviceType _canInterface;
-        private IFacade _facade;
+        private AbsFacade _facade;
         private State _currentState;
         private CommunicationState _deviceState;
         private string _warningHighLightMessage = string.Empty;
@@ -127,7 +127,7 @@ namespace RaceAbsLogic.AbsAccess
         /// The facade of the chosen product: RaceAbs speaks UDS over CAN, RaceAbsM4 KWP2000 over
         /// CAN, EBS UDS over TCP.
         /// </summary>
-        private IFacade CreateFacade(RaceAbs_Protocol product)
+        private AbsFacade CreateFacade(RaceAbs_Protocol product)
         {
             return new AbsFacade(this, product, TcpEndPoint);
         }
@@ -142,12 +142,6 @@ namespace RaceAbsLogic.AbsAccess
         public IFacade GetConnectedProtocolFacade()
         {
             return _facade;
-        }
-
-        /// <summary>The facade, for the requests the access manager hands to it.</summary>
-        private AbsFacade ProtocolFacade
-        {
-            get { return (AbsFacade)_facade; }
         }
 
         /// <summary>The protocol the facade speaks; <see cref="RaceAbs_Protocol.None"/> before there is one.</summary>

@@ -12,11 +12,18 @@ namespace RaceAbs.Tests.Logging
         public void EntryReachesFileAndListenersWithLevelAndText()
         {
             var seen = new List<Log>();
-            EventHandler<LogEvent> handler = (s, e) => seen.Add(e.LogObject);
+            string marker = Guid.NewGuid().ToString("N");
+            // Other tests log on their own threads meanwhile; only this test's entry is kept.
+            EventHandler<LogEvent> handler = (s, e) =>
+            {
+                if (e.LogObject.Message.Contains(marker))
+                {
+                    seen.Add(e.LogObject);
+                }
+            };
             Logger.LogCreated += handler;
             try
             {
-                string marker = Guid.NewGuid().ToString("N");
                 Logger.GetLogger().Warn("pump " + marker, new InvalidOperationException("valve stuck"));
 
                 Log log = Assert.Single(seen, l => l.Message.Contains(marker));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using RaceAbsLogic.Converter;
 using RaceAbsLogic.Facade;
 using RaceAbsLogic.Fps;
 using RaceAbsLogic.Response;
@@ -44,22 +45,13 @@ namespace RaceAbsLogic.AbsAccess
                 return;
             }
 
-            ProtocolFacade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
+            _facade.Request(Completion.None, new[] { build }, src, Session_Control_Type.NONE, token =>
             {
-                ProtocolFacade.ReadBlock(build, token);
-                BuildName = BuildInfoValue(build, "meaBuildName") ?? BuildName;
-                BuildDate = BuildInfoValue(build, "meaBuildDate") ?? BuildDate;
-                BuildCanActive = BuildInfoValue(build, "meaBuildCanActive") ?? BuildCanActive;
+                _facade.ReadBlock(build, token);
+                BuildName = ValueOf(build, "meaBuildName", 0) ?? BuildName;
+                BuildDate = ValueOf(build, "meaBuildDate", 0) ?? BuildDate;
+                BuildCanActive = ValueOf(build, "meaBuildCanActive", 0) ?? BuildCanActive;
             });
-        }
-
-        private static string BuildInfoValue(MemoryObj build, string name)
-        {
-            ArraySegment<byte> segment;
-            MemoryLookup lookup;
-            return build.DataSegments.TryGetValue(name, out segment) && build.SubLookup.TryGetValue(name, out lookup)
-                ? lookup.AbsConverter.EcuToUser(ref segment, 0)
-                : null;
         }
 
         #endregion
@@ -90,7 +82,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>Reads the unit's vehicle application function version into <see cref="VAF_Version"/>.</summary>
         public void ReadVAFInfo(CancellationTokenSource src)
         {
-            ProtocolFacade.Request(Completion.None, null, src, Session_Control_Type.NONE, ReadDeviceFacts);
+            _facade.Request(Completion.None, null, src, Session_Control_Type.NONE, ReadDeviceFacts);
         }
 
         /// <summary>
@@ -109,15 +101,10 @@ namespace RaceAbsLogic.AbsAccess
                 return;
             }
 
-            ProtocolFacade.ReadBlock(info, token);
+            _facade.ReadBlock(info, token);
             foreach (KeyValuePair<string, ArraySegment<byte>> fact in info.DataSegments)
             {
-                int value = 0;
-                for (int i = 0; i < fact.Value.Count; i++)
-                {
-                    value = (value << 8) | fact.Value.Array[fact.Value.Offset + i];
-                }
-
+                int value = (int)AbsConverter.ReadUnsigned(fact.Value, 0, fact.Value.Count);
                 switch (fact.Key)
                 {
                     case nameof(CurrentDeviceVersion): CurrentDeviceVersion = value; break;

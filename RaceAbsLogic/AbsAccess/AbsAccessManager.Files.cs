@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using RaceAbsLogic.CNT;
@@ -56,7 +55,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <exception cref="InvalidDataException">The file is not a definition file.</exception>
         public ReadParametersObjs ReadParameterXmls(string xmlPath, string protocolName)
         {
-            ReadParametersObjs objs = ReadDefinitionFile(xmlPath, protocolName);
+            ReadParametersObjs objs = DefinitionReader.Read(xmlPath, protocolName);
             string fileName = Path.GetFileName(xmlPath);
             lock (_filesLock)
             {
@@ -72,12 +71,6 @@ namespace RaceAbsLogic.AbsAccess
             }
 
             return objs;
-        }
-
-        /// <summary>The requests, parameters and groups of one definition file; its format: <see cref="DefinitionReader"/>.</summary>
-        private static ReadParametersObjs ReadDefinitionFile(string xmlPath, string protocolName)
-        {
-            return DefinitionReader.Read(xmlPath, protocolName);
         }
 
         /// <summary>
@@ -180,8 +173,7 @@ namespace RaceAbsLogic.AbsAccess
                 string end = (string)map.Attribute("Version_Number_End");
                 if (!int.TryParse((string)map.Attribute("Layout_Id"), NumberStyles.None, CultureInfo.InvariantCulture, out layoutId) || string.IsNullOrEmpty(end))
                 {
-                    throw new InvalidDataException(Path.GetFileName(path) + ", line " + ((IXmlLineInfo)map).LineNumber
-                        + ": a VersionMap needs a whole number Layout_Id and a Version_Number_End.");
+                    throw DefinitionReader.Error(Path.GetFileName(path), map, "a VersionMap needs a whole number Layout_Id and a Version_Number_End.");
                 }
 
                 maps.Add(new VersionMap(layoutId, end));
@@ -196,16 +188,7 @@ namespace RaceAbsLogic.AbsAccess
         /// </summary>
         internal static IEnumerable<XElement> ReadDataFile(string path, string rootName, string itemName)
         {
-            XDocument document;
-            try
-            {
-                document = XDocument.Load(path, LoadOptions.SetLineInfo);
-            }
-            catch (XmlException e)
-            {
-                throw new InvalidDataException(Path.GetFileName(path) + " is not well-formed XML: " + e.Message, e);
-            }
-
+            XDocument document = DefinitionReader.Load(path);
             if (document.Root.Name != rootName || document.Root.Elements().Any(e => e.Name != itemName))
             {
                 throw new InvalidDataException(Path.GetFileName(path) + ": the root element must be " + rootName + " with " + itemName + " elements.");

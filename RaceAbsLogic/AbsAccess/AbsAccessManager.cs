@@ -25,7 +25,7 @@ namespace RaceAbsLogic.AbsAccess
         private RaceAbs_Protocol _product;
         private Baudrates _baudRate = Baudrates._1M;
         private DeviceTypes.DeviceType _canInterface;
-        private IFacade _facade;
+        private AbsFacade _facade;
         private State _currentState;
         private CommunicationState _deviceState;
         private string _warningHighLightMessage = string.Empty;
@@ -115,7 +115,7 @@ namespace RaceAbsLogic.AbsAccess
         public void InstantiateAccessManager()
         {
             ReadLicense(false);
-            CurrentHardware = new CanHardware(_canInterface, CreateAdapter(_canInterface), _baudRate);
+            CurrentHardware = new CanHardware(_canInterface, CanAdapters.Create(_canInterface), _baudRate);
             _facade = CreateFacade(_product);
             ForgetDefinitions();
             _facade.CheckAndAssignHardware(CurrentHardware);
@@ -123,17 +123,11 @@ namespace RaceAbsLogic.AbsAccess
             _log.Status("Access manager ready for " + _product + " on " + _canInterface + " at " + _baudRate);
         }
 
-        /// <summary>The adapter of the chosen CAN interface.</summary>
-        private static ICanAdapter CreateAdapter(DeviceTypes.DeviceType canInterface)
-        {
-            return CanAdapters.Create(canInterface);
-        }
-
         /// <summary>
         /// The facade of the chosen product: RaceAbs speaks UDS over CAN, RaceAbsM4 KWP2000 over
         /// CAN, EBS UDS over TCP.
         /// </summary>
-        private IFacade CreateFacade(RaceAbs_Protocol product)
+        private AbsFacade CreateFacade(RaceAbs_Protocol product)
         {
             return new AbsFacade(this, product, TcpEndPoint);
         }
@@ -148,12 +142,6 @@ namespace RaceAbsLogic.AbsAccess
         public IFacade GetConnectedProtocolFacade()
         {
             return _facade;
-        }
-
-        /// <summary>The facade, for the requests the access manager hands to it.</summary>
-        private AbsFacade ProtocolFacade
-        {
-            get { return (AbsFacade)_facade; }
         }
 
         /// <summary>The protocol the facade speaks; <see cref="RaceAbs_Protocol.None"/> before there is one.</summary>
@@ -329,7 +317,6 @@ namespace RaceAbsLogic.AbsAccess
             PreviousApplicationPath = _facade.ApplicationPath;
         }
 
-        /// <summary>The layout folders ("_1", "_7", ...) in the facade's data folder.</summary>
         /// <summary>
         /// Points the application path at the connected unit's layout. The protocols before ASAM
         /// have no layouts: their pages are in the data folder itself. From ASAM on, online, the
@@ -350,6 +337,7 @@ namespace RaceAbsLogic.AbsAccess
             }
         }
 
+        /// <summary>The layout folders ("_1", "_7", ...) in the facade's data folder.</summary>
         public string[] GetLayoutList()
         {
             string commonPath = _facade.ApplicationCommonPath();

@@ -145,8 +145,8 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>True when the unit has the electronic brake force distribution parameters.</summary>
         public bool IsEbdSupported { get; internal set; }
 
-        /// <summary>True while the unit's pump is locked.</summary>
-        public bool IsPumpLocked { get; internal set; }
+        /// <summary>True while the unit's pump is locked, as the testing page last read it.</summary>
+        public bool IsPumpLocked { get; set; }
 
         /// <summary>The sensor reads of the testing definitions.</summary>
         public Sensors Sensors { get; private set; }

@@ -1299,6 +1299,7 @@ namespace RaceAbsViewMvvm.Views
 
 		private void UpdatePumpLockStatus(bool IsPumpLocked)
 		{
+			_access.IsPumpLocked = IsPumpLocked;
 			this.Dispatcher.Invoke(() =>
 			{
 				// Lock and unlock are mutually exclusive, and pressure decrease is offered only

@@ -327,7 +327,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         private void _access_CommunicationStateChanged(object sender, DeviceStateArgs e)
         {
-            // The device counts as online only in Start state; every other state marks it offline.
+            // The device counts as online only in Online state; every other state marks it offline.
             if (_access.DeviceState == CommunicationState.Online && (bool)this.FindName("uc_vaf_id") == true)
             {
                 this.IsDeviceOffline = false;
@@ -348,7 +348,7 @@ namespace RaceAbsViewMvvm.Views
                 // sometimes an exception might be occurred during an ongoing read event.
                 if (e.Error == null)
                 {
-                    // A successful result is dropped unless the device is in Start state, which
+                    // A successful result is dropped unless the device is in Online state, which
                     // also leaves the offline flag unchanged.
                     if (_access == null || this._access.DeviceState != CommunicationState.Online)
                     {

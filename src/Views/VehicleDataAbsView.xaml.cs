@@ -167,7 +167,8 @@ namespace RaceAbsViewMvvm.Views
                 // in 251 whole read update all paramters and not only written values
                 if (atleastOneTrue)
                 {
-                    // The whole block is read again only for KWP or later with the device Online, so every control reflects the unit after the write.
+                    // The whole block is read again only for KWP or later with the device in Online
+                    // state, so every control reflects the unit after the write.
                     if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online)
                     {
                         // This throws KeyNotFoundException when the set has no "ReadParameter"
@@ -254,7 +255,8 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (e.Error == null)
                 {
-                    // Successful results are accepted Online; in any other state they are dropped.
+                    // Successful results are accepted in Online state; in any other
+                    // state they are dropped.
                     if (this._access == null || this._access.DeviceState != CommunicationState.Online)
                     {
                         return;
@@ -603,7 +605,7 @@ namespace RaceAbsViewMvvm.Views
             this._access.SetRibbonStatus(true);
             this._access.SetTerminalStatus(true);
 
-            // Outside Start state nothing is read when the tab gets focus.
+            // Outside Online state nothing is read when the tab gets focus.
             if (this._access.DeviceState == CommunicationState.Online)
             {
                 // For KWP or later, when no whole write object exists yet, all observers are asked

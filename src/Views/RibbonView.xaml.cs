@@ -807,8 +807,12 @@ namespace RaceAbsViewMvvm.Views
 
         public bool RibbonTerminalDisplayStatus
         {
-            get { return RibbonTermianlDisplayStatus; }
-            set { RibbonTermianlDisplayStatus = value; }
+            get { return _licenseDisplay; }
+            set
+            {
+                _licenseDisplay = value;
+                RaisePropertyChanged("RibbonLicenseDisplayStatus");
+            }
         }
 
 

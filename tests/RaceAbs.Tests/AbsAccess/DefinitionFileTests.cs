@@ -10,6 +10,7 @@ using Xunit;
 
 namespace RaceAbs.Tests.AbsAccess
 {
+    [Collection("AbsAccessManager")]
     public class DefinitionFileTests
     {
         private const string Definitions = @"<Definitions>

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace RaceAbs.Tests.AbsAccess
 {
+    [Collection("AbsAccessManager")]
     public class ShippedDefinitionTests
     {
         private const string Bleeding = "ReadParameterBleedFrontCircuit ReadParameterBleedRearCircuit";

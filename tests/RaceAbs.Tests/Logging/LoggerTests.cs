@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using RaceAbsLogging;
 using Xunit;
@@ -11,8 +11,8 @@ namespace RaceAbs.Tests.Logging
         [Fact]
         public void EntryReachesFileAndListenersWithLevelAndText()
         {
-            var seen = new List<Log>();
-            EventHandler<LogEvent> handler = (s, e) => seen.Add(e.LogObject);
+            var seen = new ConcurrentQueue<Log>();
+            EventHandler<LogEvent> handler = (s, e) => seen.Enqueue(e.LogObject);
             Logger.LogCreated += handler;
             try
             {

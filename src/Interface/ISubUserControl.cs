@@ -29,9 +29,6 @@ namespace RaceAbsViewMvvm.Interface
         /// <summary>The value as shown.</summary>
         string GetParameterValue { get; }
 
-        /// <summary>The converter between the unit's bytes and the shown value.</summary>
-        IAbsConverter GetConverter { get; }
-
         /// <summary>The name shown to the user.</summary>
         string GetCaption { get; }
 
@@ -40,8 +37,6 @@ namespace RaceAbsViewMvvm.Interface
 
         /// <summary>False when the unit's version does not support the parameter.</summary>
         bool VersionAllowed { get; }
-
-        void Update(string parameter);
 
         void UpdateConverter(IAbsConverter converter);
 
@@ -60,8 +55,6 @@ namespace RaceAbsViewMvvm.Interface
         /// <summary>Shows whether the last write of the value succeeded.</summary>
         void WriteResult(bool result);
 
-        void SetAccessLevel(UserLevel level);
-
         /// <summary>The DCM block type of the value, e.g. FESTWERT.</summary>
         string GetCustomControlType();
 
@@ -69,8 +62,6 @@ namespace RaceAbsViewMvvm.Interface
 
         /// <summary>Takes back the marks of changed and written values.</summary>
         void ResetProperties();
-
-        void UpdateWithCultureSpecific(string value);
 
         void ClearDiagInfo();
 

@@ -116,15 +116,9 @@ namespace RaceAbsViewMvvm.UserControls
 
         public string GetParameterCultureInvariantValue => GetParameterValue;
 
-        public IAbsConverter GetConverter => Converter;
-
         public string GetCaption => MeasurementName;
 
         public bool VersionAllowed => _versionAllowed;
-
-        public void Update(string parameter)
-        {
-        }
 
         public void UpdateConverter(IAbsConverter converter)
         {
@@ -218,11 +212,6 @@ namespace RaceAbsViewMvvm.UserControls
             }));
         }
 
-        public void SetAccessLevel(UserLevel level)
-        {
-            _accessLevel = level;
-        }
-
         /// <summary>The DCM block type of a curve.</summary>
         public string GetCustomControlType()
         {
@@ -238,10 +227,6 @@ namespace RaceAbsViewMvvm.UserControls
         public void ResetProperties()
         {
             Dispatcher.BeginInvoke(new Action(() => SetBackground(Brushes.White, "")));
-        }
-
-        public void UpdateWithCultureSpecific(string value)
-        {
         }
 
         public void ClearDiagInfo()

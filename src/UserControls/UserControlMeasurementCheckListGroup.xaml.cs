@@ -381,11 +381,6 @@ namespace RaceAbsViewMvvm.UserControls
             UpdateValueinControl(byte.Parse(value, System.Globalization.NumberStyles.HexNumber));
         }
 
-        public void SetAccessLevel(UserLevel level)
-        {
-            _allowedLevel = level;
-        }
-
         public void SetEnable(bool status)
         {
             Dispatcher.BeginInvoke(new Action(() => this.IsEnabled = status));
@@ -395,19 +390,11 @@ namespace RaceAbsViewMvvm.UserControls
         {
         }
 
-        public void Update(string parameter)
-        {
-        }
-
         public void UpdateSubSubControls(MemoryObj objs, System.Threading.CancellationToken token)
         {
         }
 
         public void UpdateValue(List<MemoryObj> uplist)
-        {
-        }
-
-        public void UpdateWithCultureSpecific(string value)
         {
         }
 

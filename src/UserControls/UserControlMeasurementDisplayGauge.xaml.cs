@@ -108,8 +108,6 @@ namespace RaceAbsViewMvvm.UserControls
 
         public string GetParameterCultureInvariantValue => MeasurementValueObj.GetParameterCultureInvariantValue;
 
-        public IAbsConverter GetConverter => MeasurementValueObj.GetConverter;
-
         public string GetCaption => MeasurementValueObj.GetCaption;
 
         public bool VersionAllowed => MeasurementValueObj.VersionAllowed;
@@ -129,8 +127,6 @@ namespace RaceAbsViewMvvm.UserControls
         /// <summary>The number shows the text, e.g. "-" when the unit sent no value; the gauge keeps its needle.</summary>
         public void UpdateValueString(string value) => MeasurementValueObj.UpdateValueString(value);
 
-        public void Update(string parameter) => MeasurementValueObj.Update(parameter);
-
         public void UpdateSubSubControls(MemoryObj obj, CancellationToken token) => MeasurementValueObj.UpdateSubSubControls(obj, token);
 
         public void UpdateValue(List<MemoryObj> uplist) => MeasurementValueObj.UpdateValue(uplist);
@@ -141,15 +137,11 @@ namespace RaceAbsViewMvvm.UserControls
 
         public void WriteResult(bool result) => MeasurementValueObj.WriteResult(result);
 
-        public void SetAccessLevel(UserLevel level) => MeasurementValueObj.SetAccessLevel(level);
-
         public string GetCustomControlType() => MeasurementValueObj.GetCustomControlType();
 
         public void UpdateOfflineValueString(string value, MemoryObj obj) => MeasurementValueObj.UpdateOfflineValueString(value, obj);
 
         public void ResetProperties() => MeasurementValueObj.ResetProperties();
-
-        public void UpdateWithCultureSpecific(string value) => MeasurementValueObj.UpdateWithCultureSpecific(value);
 
         public void ClearDiagInfo() => MeasurementValueObj.ClearDiagInfo();
 

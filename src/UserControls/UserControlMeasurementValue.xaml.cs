@@ -639,10 +639,6 @@ namespace RaceAbsViewMvvm.UserControls
         {
         }
 
-        public void Update(string parameter)
-        {
-        }
-
         public void UpdateSubSubControls(MemoryObj objs, CancellationToken token)
         {
         }

@@ -174,15 +174,9 @@ namespace RaceAbsViewMvvm.UserControls
 
         public void UpdateOfflineValueString(string value, MemoryObj obj) => this.MeasurementValueObj.UpdateOfflineValueString(value, obj);
 
-        public void UpdateWithCultureSpecific(string value) => this.MeasurementValueObj.UpdateWithCultureSpecific(value);
-
         public void WriteResult(bool result) => this.MeasurementValueObj.WriteResult(result);
 
         public void ResetProperties() => this.MeasurementValueObj.ResetProperties();
-
-        public void SetAccessLevel(UserLevel level) => this.MeasurementValueObj.SetAccessLevel(level);
-
-        public void Update(string parameter) => this.MeasurementValueObj.Update(parameter);
 
         public void UpdateSubSubControls(MemoryObj objs, CancellationToken token) => this.MeasurementValueObj.UpdateSubSubControls(objs, token);
 

@@ -221,7 +221,6 @@ namespace RaceAbsViewMvvm
                     if (index >= 0)
                     {
                         blk[index] = new DataBlock(obj.MemoryAddress, obj.Data);
-                        lastread = ToHex(obj.Data);
                     }
                 }
                 ShowBlocks();
@@ -249,8 +248,7 @@ namespace RaceAbsViewMvvm
             if (row != null)
             {
                 selectedDataBlock = blk[row.GetIndex()];
-                _byteArrayString = ToHex(selectedDataBlock.Data);
-                EEPROM_TextEdit.Text = _byteArrayString;
+                EEPROM_TextEdit.Text = ToHex(selectedDataBlock.Data);
                 Remaing_Space.Content = "0 bytes remaining";
             }
         }
@@ -272,14 +270,12 @@ namespace RaceAbsViewMvvm
             }
             else
             {
-                _byteArrayString = ToHex(bytes);
                 Remaing_Space.Content = selectedDataBlock == null ? string.Empty : (selectedDataBlock.Data.Length - bytes.Length) + " bytes remaining";
             }
         }
 
         private void Clear_Click(object sender, RoutedEventArgs e)
         {
-            _byteArrayString = string.Empty;
             EEPROM_TextEdit.Text = string.Empty;
             Remaing_Space.Content = selectedDataBlock == null ? string.Empty : selectedDataBlock.Data.Length + " bytes remaining";
         }

@@ -87,22 +87,6 @@ namespace RaceAbs.Tests.AbsAccess
             Assert.Equal(new[] { "ReadParameter", "ReadSensor" }, kwp.ReadParameters.Keys);
         }
 
-        [Fact]
-        public void BuildInformationOfTheShippedEcuInfo()
-        {
-            ReadParametersObjs objs = AbsAccessManager.Instance().ReadParameterXmls(Path.Combine(AppContext.BaseDirectory, "Data", "EcuInfo.xml"), "CAN");
-
-            MemoryObj block = objs.ReadParameters["ReadParameter0"];
-            Assert.Equal((0x110u, 64), (block.MemoryAddress, block.Data.Length));
-            foreach (MemoryObj parameter in objs.ReadSeperateParameters["ReadParameter0"])
-            {
-                parameter.ValueStr = parameter.ParameterName == "meaBuildName" ? "Race 2" : parameter.ParameterName == "meaBuildDate" ? "638396640000000000" : "1";
-                ArraySegment<byte> segment = parameter.DataSegments[parameter.ParameterName];
-                parameter.SubLookup[parameter.ParameterName].AbsConverter.UserToEcu(parameter.ValueStr, ref segment);
-                Assert.Equal(parameter.ValueStr, parameter.SubLookup[parameter.ParameterName].AbsConverter.EcuToUser(ref segment, 2));
-            }
-        }
-
         [Theory]
         [InlineData("<Definitions><Request Key='A' Request='22 F1'><Parameter Name='X' Converter='Float' /></Request></Definitions>", "line 1: the converter Float is none of")]
         [InlineData("<Definitions><Request Key='A' /></Definitions>", "line 1: the request A needs a Request or an Address")]

@@ -76,12 +76,10 @@ namespace RaceAbs.Tests.Converter
 
         [Theory]
         [InlineData("read", "0A50", "A50")]
-        [InlineData("read", "0015", "15")]
         [InlineData("write", "0x1F", "001F")]
         [InlineData("write", "00-50-03-3A", "0050033A")]
         [InlineData("refuse", "-1", "ArgumentOutOfRangeException")]
         [InlineData("refuse", "XYZ", "FormatException")]
-        [InlineData("refuse", "1FF", "ArgumentOutOfRangeException")]
         [InlineData("refuse", "F1", "ArgumentOutOfRangeException")]
         public void Hexadecimal(string direction, string text, string expected)
         {

@@ -53,8 +53,8 @@ namespace RaceAbs.Tests.Helpers
             ConnectionHelper.GetConnectionHelper().InitializeConnection();
 
             Await(CommunicationState.Online);
-            Assert.Same(_access.Onlinestate, _access.State);
             Assert.True(_observer.Updated.Wait(WaitMs));
+            Assert.Same(_access.Onlinestate, _access.State);
         }
 
         [Fact]

@@ -38,7 +38,8 @@ namespace RaceAbs.Tests.AbsAccess
   </Protocol>
 </Definitions>";
 
-        private static string WriteFile(string name, string content)
+        /// <summary>Writes a file of that name and content into a new folder of its own; returns its path.</summary>
+        internal static string WriteFile(string name, string content)
         {
             string directory = Path.Combine(Path.GetTempPath(), "RaceAbsDefinitions" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);

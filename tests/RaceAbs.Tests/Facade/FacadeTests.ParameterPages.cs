@@ -88,9 +88,7 @@ namespace RaceAbs.Tests.Facade
         public void OfflineTheStarLayoutIsChosenAndItsDefinitionsAreRead()
         {
             Start(RaceAbs_Protocol.RaceAbs);
-            string before = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "VehicleDataABS.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(before));
-            File.WriteAllText(before, "<Definitions><Request Key='ReadSensor' Request='22 01 01'><Parameter Name='BatteryVoltage' /></Request></Definitions>");
+            string before = AbsAccess.DefinitionFileTests.WriteFile("VehicleDataABS.xml", "<Definitions><Request Key='ReadSensor' Request='22 01 01'><Parameter Name='BatteryVoltage' /></Request></Definitions>");
             _access.ReadParameterXmls(before, "CAN");
             Facade.ApplicationPathChanged += (s, e) => Facade.UpdateBackendXmls();
 

@@ -227,14 +227,13 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "VehicleDataFILES.xml"), "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
+            string definition = AbsAccess.DefinitionFileTests.WriteFile("VehicleDataFILES.xml", "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
                 + "<Parameter Name='Wheelbase' Converter='UInt16' Factor='0.01' Mantissa='2' Max='5' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
+            string folder = Path.GetDirectoryName(definition);
             _access.SetApplicationPath(folder);
-            _access.ReadParameterXmls(Path.Combine(folder, "VehicleDataFILES.xml"), _access.GetConnectedProtocol.ToString());
+            _access.ReadParameterXmls(definition, _access.GetConnectedProtocol.ToString());
             unit.Image.Write(0x3000, new byte[] { 0x00, 0xFF, 0x01 });
             string exported = Path.Combine(folder, "RaceAbs.Export.CAN");
             var imported = new TaskCompletionSource<GlobalImportResult>();

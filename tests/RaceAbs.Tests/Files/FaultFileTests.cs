@@ -50,8 +50,7 @@ namespace RaceAbs.Tests.Files
         public void At_start_the_product_gets_the_fault_texts_of_the_data_folder()
         {
             AbsAccessManager access = AbsAccessManager.Instance();
-            string linked = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fps");
-            File.WriteAllText(linked, "31 00 Linked by the user");
+            string linked = AbsAccess.DefinitionFileTests.WriteFile("Linked.fps", "31 00 Linked by the user");
             access.readFpsFile(linked);
 
             access.SetProtocol(RaceAbs_Protocol.RaceAbsM4);
@@ -67,10 +66,8 @@ namespace RaceAbs.Tests.Files
         public void A_malformed_fault_file_is_refused_with_its_line_and_the_linked_file_stays()
         {
             AbsAccessManager access = AbsAccessManager.Instance();
-            string fps = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fps");
-            File.WriteAllLines(fps, new[] { "SoftwareVersion=01.00.00", "31 00 WheelSpeedFL no signal", "3X 00 Broken entry" });
-            string xml = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            File.WriteAllText(xml, "<TKWinXErrors BB=\"1\" Version=\"01\"><Error Code=\"G1\" Name=\"x\" /></TKWinXErrors>");
+            string fps = AbsAccess.DefinitionFileTests.WriteFile("Broken.fps", "SoftwareVersion=01.00.00\n31 00 WheelSpeedFL no signal\n3X 00 Broken entry\n");
+            string xml = AbsAccess.DefinitionFileTests.WriteFile("Broken.xml", "<TKWinXErrors BB=\"1\" Version=\"01\"><Error Code=\"G1\" Name=\"x\" /></TKWinXErrors>");
             access.readFpsFile(Path.Combine(DataFolder, "RaceAbsM4.fps"));
             access.ReadTkWinxErrors(Path.Combine(DataFolder, "UdsFps.xml"));
 

@@ -121,17 +121,14 @@ namespace RaceAbs.Tests.Files
         public void A_parameter_check_passes_application_values_within_their_definitions_limits_and_names_the_others()
         {
             AbsAccessManager access = AbsAccessManager.Instance();
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            string definition = Path.Combine(folder, "Application#06.xml");
-            File.WriteAllText(definition, "<Definitions><Request Key='ReadParameter' Address='0x3100'>"
+            string definition = AbsAccess.DefinitionFileTests.WriteFile("Application#06.xml", "<Definitions><Request Key='ReadParameter' Address='0x3100'>"
                 + "<Parameter Name='SlipFront' Min='0' Max='20' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
             access.SetProtocol(RaceAbs_Protocol.RaceAbs);
             access.SetCanInterface(DeviceTypes.DeviceType.PEAK);
             access.InstantiateAccessManager();
-            access.SetApplicationPath(folder);
+            access.SetApplicationPath(Path.GetDirectoryName(definition));
             access.ReadParameterXmls(definition, Connected);
             var file = new ParameterFile { Protocol = Connected };
             file.Parameters.Add(new Parameter { Namespace = "Application#06", Name = "SlipFront", Value = "12" });

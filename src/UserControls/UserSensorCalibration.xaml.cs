@@ -1,11 +1,11 @@
 using System;
+using RaceAbsLogic.Response;
 using RaceAbsViewMvvm.Interface;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using RaceAbsLogic.AbsAccess;
 using RaceAbsLogic.Converter;
-using RaceAbsLogic.Response;
 using System.Collections.Generic;
 using System.Threading;
 

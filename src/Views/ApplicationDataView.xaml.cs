@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using RaceAbsLogging;
 using Microsoft.Win32;
 using RaceAbsLogic.AbsAccess;
-using RaceAbsViewMvvm.UserControls;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using RaceAbsLogic.Interfaces;
 using RaceAbsLogic.Response;
+using RaceAbsViewMvvm.UserControls;
 using RaceAbsViewMvvm.Interface;
 
 namespace RaceAbsViewMvvm.Views

@@ -164,16 +164,11 @@ namespace RaceAbs.Tests.Facade
 
             DataFileHex file = new HexParser().LoadStream(new MemoryStream(Encoding.ASCII.GetBytes(hex + Record(1, 0, new byte[0]))));
             MemorySegment segment = file.MemorySegmentList.Single();
-            byte[] address = { 0x80, 0x02, 0x00, 0x00 };
-            byte[] size = { 0x00, 0x05, 0xDC };
             uint crc = Crypt.Crc32.CRC32(file.getDataBytesBig(segment.Address, segment.Size), segment.Size, 0);
-            byte[] crcPayload = new byte[] { 0x00, 0x02, 0x00, 0x00 }.Concat(size).Concat(new byte[4]).Concat(BitConverter.GetBytes(crc).Reverse()).ToArray();
+            byte[] crcPayload = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x05, 0xDC }.Concat(new byte[4]).Concat(BitConverter.GetBytes(crc).Reverse()).ToArray();
 
-            Assert.True(Flash(() => _access.Request_Download(address, size, Facade.ProgrammingSessionType, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Transfer_Data_Download(1, segment.getDataBytes(0, 1024), Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Transfer_Data_Download(2, segment.getDataBytes(1024, 1024), Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Request_Transferexit(Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.RoutineControl(Routine_Control.Verify_CRC, RoutineControl_SubFunction.start, crcPayload, new CancellationTokenSource(), Session_Control_Type.Programming_Session)).IsPositiveResponse);
+            Download(0x80020000, segment.getDataBytes(0, 1500), 1024);
+            FlashStep(() => _access.RoutineControl(Routine_Control.Verify_CRC, RoutineControl_SubFunction.start, crcPayload, new CancellationTokenSource(), Session_Control_Type.Programming_Session));
             Assert.Equal(image, unit.Image.Read(0x00020000, image.Length));
 
             crcPayload[crcPayload.Length - 1] ^= 0x01;

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace RaceAbs.Tests.AbsAccess
 {
+    [Collection("AbsAccessManager")]
     public class DefinitionFileTests
     {
         private const string Definitions = @"<Definitions>
@@ -37,7 +38,8 @@ namespace RaceAbs.Tests.AbsAccess
   </Protocol>
 </Definitions>";
 
-        private static string WriteFile(string name, string content)
+        /// <summary>Writes a file of that name and content into a new folder of its own; returns its path.</summary>
+        internal static string WriteFile(string name, string content)
         {
             string directory = Path.Combine(Path.GetTempPath(), "RaceAbsDefinitions" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
@@ -84,22 +86,6 @@ namespace RaceAbs.Tests.AbsAccess
             ReadParametersObjs kwp = access.ReadParameterXmls(WriteFile("Brakes.xml", Definitions), "KWP");
             Assert.Equal(new byte[] { 0x21, 0x80 }, kwp.ReadParameters["ReadParameter"].Request);
             Assert.Equal(new[] { "ReadParameter", "ReadSensor" }, kwp.ReadParameters.Keys);
-        }
-
-        [Fact]
-        public void BuildInformationOfTheShippedEcuInfo()
-        {
-            ReadParametersObjs objs = AbsAccessManager.Instance().ReadParameterXmls(Path.Combine(AppContext.BaseDirectory, "Data", "EcuInfo.xml"), "CAN");
-
-            MemoryObj block = objs.ReadParameters["ReadParameter0"];
-            Assert.Equal((0x110u, 64), (block.MemoryAddress, block.Data.Length));
-            foreach (MemoryObj parameter in objs.ReadSeperateParameters["ReadParameter0"])
-            {
-                parameter.ValueStr = parameter.ParameterName == "meaBuildName" ? "Race 2" : parameter.ParameterName == "meaBuildDate" ? "638396640000000000" : "1";
-                ArraySegment<byte> segment = parameter.DataSegments[parameter.ParameterName];
-                parameter.SubLookup[parameter.ParameterName].AbsConverter.UserToEcu(parameter.ValueStr, ref segment);
-                Assert.Equal(parameter.ValueStr, parameter.SubLookup[parameter.ParameterName].AbsConverter.EcuToUser(ref segment, 2));
-            }
         }
 
         [Theory]

@@ -164,16 +164,11 @@ namespace RaceAbs.Tests.Facade
 
             DataFileHex file = new HexParser().LoadStream(new MemoryStream(Encoding.ASCII.GetBytes(hex + Record(1, 0, new byte[0]))));
             MemorySegment segment = file.MemorySegmentList.Single();
-            byte[] address = { 0x80, 0x02, 0x00, 0x00 };
-            byte[] size = { 0x00, 0x05, 0xDC };
             uint crc = Crypt.Crc32.CRC32(file.getDataBytesBig(segment.Address, segment.Size), segment.Size, 0);
-            byte[] crcPayload = new byte[] { 0x00, 0x02, 0x00, 0x00 }.Concat(size).Concat(new byte[4]).Concat(BitConverter.GetBytes(crc).Reverse()).ToArray();
+            byte[] crcPayload = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x05, 0xDC }.Concat(new byte[4]).Concat(BitConverter.GetBytes(crc).Reverse()).ToArray();
 
-            Assert.True(Flash(() => _access.Request_Download(address, size, Facade.ProgrammingSessionType, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Transfer_Data_Download(1, segment.getDataBytes(0, 1024), Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Transfer_Data_Download(2, segment.getDataBytes(1024, 1024), Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.Request_Transferexit(Session_Control_Type.Programming_Session, CancellationToken.None)).IsPositiveResponse);
-            Assert.True(Flash(() => _access.RoutineControl(Routine_Control.Verify_CRC, RoutineControl_SubFunction.start, crcPayload, new CancellationTokenSource(), Session_Control_Type.Programming_Session)).IsPositiveResponse);
+            Download(0x80020000, segment.getDataBytes(0, 1500), 1024);
+            FlashStep(() => _access.RoutineControl(Routine_Control.Verify_CRC, RoutineControl_SubFunction.start, crcPayload, new CancellationTokenSource(), Session_Control_Type.Programming_Session));
             Assert.Equal(image, unit.Image.Read(0x00020000, image.Length));
 
             crcPayload[crcPayload.Length - 1] ^= 0x01;
@@ -227,14 +222,13 @@ namespace RaceAbs.Tests.Facade
         {
             AbsControlUnit unit = Start(RaceAbs_Protocol.RaceAbs);
             Connect();
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "VehicleDataFILES.xml"), "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
+            string definition = AbsAccess.DefinitionFileTests.WriteFile("VehicleDataFILES.xml", "<Definitions><Request Key='ReadParameter' Address='0x3000'>"
                 + "<Parameter Name='Wheelbase' Converter='UInt16' Factor='0.01' Mantissa='2' Max='5' />"
                 + "<Parameter Name='AbsMode' Converter='Enum' Display='Measurement_DropDown'><Item Value='0'>Off</Item><Item Value='1'>Race</Item></Parameter>"
                 + "</Request></Definitions>");
+            string folder = Path.GetDirectoryName(definition);
             _access.SetApplicationPath(folder);
-            _access.ReadParameterXmls(Path.Combine(folder, "VehicleDataFILES.xml"), _access.GetConnectedProtocol.ToString());
+            _access.ReadParameterXmls(definition, _access.GetConnectedProtocol.ToString());
             unit.Image.Write(0x3000, new byte[] { 0x00, 0xFF, 0x01 });
             string exported = Path.Combine(folder, "RaceAbs.Export.CAN");
             var imported = new TaskCompletionSource<GlobalImportResult>();

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO;
 using RaceAbsLogging;
 using Xunit;
@@ -11,19 +11,12 @@ namespace RaceAbs.Tests.Logging
         [Fact]
         public void EntryReachesFileAndListenersWithLevelAndText()
         {
-            var seen = new List<Log>();
-            string marker = Guid.NewGuid().ToString("N");
-            // Other tests log on their own threads meanwhile; only this test's entry is kept.
-            EventHandler<LogEvent> handler = (s, e) =>
-            {
-                if (e.LogObject.Message.Contains(marker))
-                {
-                    seen.Add(e.LogObject);
-                }
-            };
+            var seen = new ConcurrentQueue<Log>();
+            EventHandler<LogEvent> handler = (s, e) => seen.Enqueue(e.LogObject);
             Logger.LogCreated += handler;
             try
             {
+                string marker = Guid.NewGuid().ToString("N");
                 Logger.GetLogger().Warn("pump " + marker, new InvalidOperationException("valve stuck"));
 
                 Log log = Assert.Single(seen, l => l.Message.Contains(marker));

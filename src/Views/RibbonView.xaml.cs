@@ -807,12 +807,8 @@ namespace RaceAbsViewMvvm.Views
 
         public bool RibbonTerminalDisplayStatus
         {
-            get { return _licenseDisplay; }
-            set
-            {
-                _licenseDisplay = value;
-                RaisePropertyChanged("RibbonLicenseDisplayStatus");
-            }
+            get { return RibbonTermianlDisplayStatus; }
+            set { RibbonTermianlDisplayStatus = value; }
         }
 
 

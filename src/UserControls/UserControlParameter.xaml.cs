@@ -463,7 +463,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         public void SetEnable(bool status)
         {
-            this.IsEnabled = status;
+            this.Dispatcher.Invoke(new Action(() => this.IsEnabled = status));
         }
 
         /// <summary>

@@ -181,7 +181,8 @@ namespace RaceAbsLogic.Facade
         /// <summary>
         /// Converts each object's ValueStr into the block and writes it where the first object's
         /// definition says, with its length; the trace values go into the segments of those names
-        /// the whole object has. Without a whole object each object is written by itself.
+        /// the whole object has. Without a whole object each object is written by itself, into
+        /// its block as the unit holds it.
         /// </summary>
         internal void WriteParameters(MemoryObj[] objs, MemoryObj wholeObj, IDictionary<string, string> trace, CancellationToken token)
         {
@@ -189,7 +190,10 @@ namespace RaceAbsLogic.Facade
             {
                 foreach (MemoryObj obj in objs)
                 {
-                    ToEcu(obj, obj.ParameterName, obj.ValueStr, obj.Data);
+                    string value = obj.ValueStr;
+                    ReadBlock(obj, token);
+                    obj.ValueStr = value;
+                    ToEcu(obj, obj.ParameterName, value, obj.Data);
                     WriteBlock(obj, obj.Data, token);
                 }
 

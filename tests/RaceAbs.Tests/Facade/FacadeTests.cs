@@ -207,6 +207,13 @@ namespace RaceAbs.Tests.Facade
                 () => _access.ReadParameter(new[] { read }, null, Facade.ReadSessionType)).Error);
             Assert.Equal("77", read.ValueStr);
             Assert.Equal(new byte[] { 0xFF, 0xFF }, unit.Image.Read(0x1000, 2));
+            // Without a whole object a value goes into the block as it is held, beside the others.
+            MemoryObj high = Parameter("meaHigh", 0x1000, 2, 0, 1);
+            high.ValueStr = "1";
+            Run(h => Facade.WriteParameterCompleted += (s, e) => h(e),
+                () => _access.WriteParameter(new[] { high }, null, DateTime.UtcNow, DateTime.UtcNow, "", "", null, Facade.WriteSessionType));
+            Run(h => Facade.ReadParameterCompleted += (s, e) => h(e), () => _access.ReadParameter(new[] { read }, null, Facade.ReadSessionType));
+            Assert.Equal("333", read.ValueStr);
 
             Assert.IsType<TimeoutException>(Run(h => Facade.GenericRequestCompleted += (s, e) => h(e),
                 () => _access.ExecuteGenericRequests("ECUSoftReset", "Reset", new[] { new MemoryObj() }, null, Session_Control_Type.NONE)).Error);

@@ -48,7 +48,7 @@ namespace RaceAbsLogic.Facade
         /// "Read_MemorybyAddress", "Read_MemoryPDM", "IO_Identifier": the objects' reads;
         /// "Write_MemorybyAddress": the objects' writes; "ECUSoftReset": the object's reset
         /// request (ECU reset when it has none); "Write_TerminalData": each object's Data is sent
-        /// as it is and the unit's response comes back in Data. GenericRequestCompleted carries
+        /// as it is and the unit's response, a refusal's 7F bytes too, comes back in Data. GenericRequestCompleted carries
         /// <paramref name="completedKey"/>; "Read_MemorybyAddress", the fault page's read, also
         /// ends with ReadFpsCompleted.
         /// </summary>
@@ -256,7 +256,15 @@ namespace RaceAbsLogic.Facade
                 case "Write_TerminalData":
                     foreach (MemoryObj obj in objs)
                     {
-                        obj.Data = Exchange(obj.Data, token);
+                        try
+                        {
+                            obj.Data = Exchange(obj.Data, token);
+                        }
+                        catch (NegativeResponseException refusal)
+                        {
+                            obj.Data = new byte[] { 0x7F, refusal.ServiceId, refusal.ResponseCode };
+                        }
+
                         obj.ResponseData = obj.Data;
                     }
 

@@ -125,7 +125,8 @@ namespace RaceAbs.Tests.Facade
             terminal.Data = new byte[] { 0xBA, 0x01 };
             e = Run(h => Facade.GenericRequestCompleted += (s, a) => h(a),
                 () => Facade.ExecuteGenericRequests("Write_TerminalData", "Write_TerminalCompleted", new[] { terminal }, new CancellationTokenSource(), _access.CurrentSessionType));
-            Assert.Equal(0x11, Assert.IsType<NegativeResponseException>(e.Error).ResponseCode);
+            Assert.Null(e.Error);
+            Assert.Equal(new byte[] { 0x7F, 0xBA, 0x11 }, terminal.Data);
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace RaceAbsLogic.AbsAccess
         /// <summary>The name of the calibration build written to the unit.</summary>
         public string BuildName { get; set; } = string.Empty;
 
-        /// <summary>The date of the build, as the unit holds it.</summary>
+        /// <summary>The date of the build, as local date text.</summary>
         public string BuildDate { get; set; } = string.Empty;
 
         /// <summary>"1" when the build has CAN active, "0" otherwise.</summary>
@@ -49,7 +49,9 @@ namespace RaceAbsLogic.AbsAccess
             {
                 _facade.ReadBlock(build, token);
                 BuildName = ValueOf(build, "meaBuildName", 0) ?? BuildName;
-                BuildDate = ValueOf(build, "meaBuildDate", 0) ?? BuildDate;
+                string ticks = ValueOf(build, "meaBuildDate", 0);
+                // The local date text, as the fault page's header makes it from the unit's tick count.
+                BuildDate = ticks == null ? BuildDate : new DateTime(Convert.ToInt64(ticks, CultureInfo.InvariantCulture)).ToLocalTime().ToString(CultureInfo.CurrentCulture);
                 BuildCanActive = ValueOf(build, "meaBuildCanActive", 0) ?? BuildCanActive;
             });
         }

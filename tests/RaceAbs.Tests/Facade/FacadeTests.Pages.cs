@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using AbsUnit;
 using RaceAbsLogic.AbsAccess;
@@ -68,6 +69,9 @@ namespace RaceAbs.Tests.Facade
                 ArraySegment<byte> segment = read.DataSegments[name];
                 return read.SubLookup[name].AbsConverter.EcuToUser(ref segment, 2);
             }));
+            _access.ReadBuildInfo(null);
+            string date = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc).ToLocalTime().ToString(CultureInfo.CurrentCulture);
+            Assert.True(SpinWait.SpinUntil(() => _access.BuildDate == date, WaitMs), _access.BuildDate);
         }
 
         /// <summary>The KWP unit's fault records give the code and type that its .fps file names the faults by.</summary>

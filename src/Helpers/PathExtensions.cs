@@ -13,7 +13,7 @@ namespace RaceAbsViewMvvm.Helpers
         {
             if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
             {
-                path = path.Substring(8); // get rid of "\\?\UNC\" prefix
+                path = @"\\" + path.Substring(8); // "\\?\UNC\server\share" becomes "\\server\share"
             }
             else if (path.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase))
             {

@@ -113,9 +113,16 @@ namespace RaceAbsViewMvvm.Models
             queueLimit = limit;
         }
 
+        /// <summary>
+        /// Enumerates a copy taken under the lock, so items enqueued meanwhile on another thread
+        /// do not break the enumeration.
+        /// </summary>
         public IEnumerator<T> GetEnumerator()
         {
-            return queue.GetEnumerator();
+            lock (lockobj)
+            {
+                return new List<T>(queue).GetEnumerator();
+            }
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

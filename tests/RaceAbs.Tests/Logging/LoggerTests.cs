@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Threading.Tasks;
 using RaceAbsLogging;
+using RaceAbsViewMvvm.Models;
 using Xunit;
 
 namespace RaceAbs.Tests.Logging
@@ -31,6 +33,26 @@ namespace RaceAbs.Tests.Logging
             {
                 Logger.LogCreated -= handler;
             }
+        }
+
+        /// <summary>
+        /// The log view's queue, read through as its grid does while entries come in on another
+        /// thread.
+        /// </summary>
+        [Fact]
+        public void LogViewQueueReadsWhileEntriesComeIn()
+        {
+            var queue = new ObservableQueue<Log>();
+            queue.EnqueueRange(new[] { new Log("first", LogLevel.Info), new Log("second", LogLevel.Info) });
+
+            int read = 0;
+            foreach (Log log in queue)
+            {
+                Task.Run(() => queue.EnqueueRange(new[] { new Log("later", LogLevel.Info) })).Wait();
+                read++;
+            }
+
+            Assert.Equal(2, read);
         }
     }
 }

@@ -108,9 +108,22 @@ namespace RaceAbsViewMvvm.Models
 
         public void SetQueueLimit(int limit)
         {
-            // A lower limit trims nothing now; each later Enqueue drops only one item, so the
-            // count stays above it.
-            queueLimit = limit;
+            // A lower limit drops the oldest items at once, so the queue keeps to it from now on.
+            NotifyCollectionChangedEventHandler handler;
+            lock (lockobj)
+            {
+                queueLimit = limit;
+                while (queue.Count > queueLimit)
+                {
+                    queue.Dequeue();
+                }
+                handler = CollectionChanged;
+            }
+
+            if (handler != null)
+            {
+                handler(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            }
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace RaceAbsViewMvvm.Helpers
         public static Dictionary<string,string> DataTypeDict = new Dictionary<string, string>
         {
             {"Double", @"^[0-9]([.,][0-9]{1,3})?$" },
-            {"Hex", @"^[0-9a-fA-F\-]?$" }
+            {"Hex", @"^[0-9a-fA-F\-]*$" }
         };
     }
 }

@@ -1,0 +1,20 @@
+using System.Text.RegularExpressions;
+using RaceAbsViewMvvm.Helpers;
+using Xunit;
+
+namespace RaceAbs.Tests.Helpers
+{
+    /// <summary>
+    /// The value patterns of the data types, against values as the parameter pages show them.
+    /// </summary>
+    public class StaticHelperTests
+    {
+        [Theory]
+        [InlineData("3A")]
+        [InlineData("00-50-03-3A")]
+        public void HexPatternTakesValuesOfSeveralDigits(string value)
+        {
+            Assert.Matches(new Regex(StaticHelper.DataTypeDict["Hex"]), value);
+        }
+    }
+}

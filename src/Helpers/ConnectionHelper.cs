@@ -28,7 +28,7 @@ namespace RaceAbsViewMvvm.Helpers
         /// <summary>
         /// One slot guards connect and close so only one runs at a time. It is taken in
         /// InitializeConnection or CloseConnection and freed in the establish or close completion
-        /// handler.
+        /// handler, or at once when InitializeConnection throws before the reconnect is under way.
         /// </summary>
         private readonly SemaphoreSlim beginConnectionLockObj = new SemaphoreSlim(maxConnectThreads, maxConnectThreads);
 
@@ -175,12 +175,22 @@ namespace RaceAbsViewMvvm.Helpers
                         // caller logs and returns instead of queueing.
                         if (await beginConnectionLockObj.WaitAsync(0))
                         {
-                            mylog.Info("Begin Initializing Connection from Helper", "InitializeConnection", 156);
-                            _access.RaiseCommunicationStateChanged(CommunicationState.TryToConnect);
-                            _access.State = _access.Initialstate;
-                            _facade.CheckAndAssignHardware(_access.CurrentHardware);
-                            _facade.SetWaitingTime(waiTime: 3000);
-                            _facade.ReConnectDevice(_access.CurrentSessionType, _access.GetConnectTokenSrc());
+                            try
+                            {
+                                mylog.Info("Begin Initializing Connection from Helper", "InitializeConnection", 156);
+                                _access.RaiseCommunicationStateChanged(CommunicationState.TryToConnect);
+                                _access.State = _access.Initialstate;
+                                _facade.CheckAndAssignHardware(_access.CurrentHardware);
+                                _facade.SetWaitingTime(waiTime: 3000);
+                                _facade.ReConnectDevice(_access.CurrentSessionType, _access.GetConnectTokenSrc());
+                            }
+                            catch
+                            {
+                                // No completion handler will free the slot after a start that
+                                // threw here, so it is freed before the catch below logs.
+                                beginConnectionLockObj.Release();
+                                throw;
+                            }
                         }
                         else
                         {

@@ -93,6 +93,19 @@ namespace RaceAbs.Tests.Helpers
             Await(CommunicationState.Error);
         }
 
+        [Fact]
+        public void ConnectionStartsAgainAfterAStartThatThrew()
+        {
+            // A page that fails on the connection attempt's state change throws out of the start.
+            System.EventHandler<DeviceStateArgs> failing = (s, e) => throw new System.InvalidOperationException("page not ready");
+            _access.CommunicationStateChanged += failing;
+            ConnectionHelper.GetConnectionHelper().InitializeConnection();
+            _access.CommunicationStateChanged -= failing;
+
+            ConnectionHelper.GetConnectionHelper().InitializeConnection();
+            Await(CommunicationState.Online);
+        }
+
         private void Await(CommunicationState state)
         {
             Assert.True(SpinWait.SpinUntil(() => _access.DeviceState == state, WaitMs), "State " + _access.DeviceState + " instead of " + state);

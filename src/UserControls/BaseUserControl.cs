@@ -315,7 +315,9 @@ namespace RaceAbsViewMvvm.UserControls
 
             if (dlg.ShowDialog().GetValueOrDefault())
             {
-                var stream = new FileStream(dlg.FileName, FileMode.Open);
+                // Opened for reading only, sharing it with a program that has it open, so a
+                // read-only file or one open elsewhere can be imported.
+                var stream = new FileStream(dlg.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var xmlTextReader = new XmlTextReader(stream);
                 // A null resolver keeps the reader from fetching external DTDs or entities named
                 // in the file.
@@ -381,9 +383,14 @@ namespace RaceAbsViewMvvm.UserControls
 
                 catch (Exception ex)
                 {
-                    // Failures are only logged, and no message is shown. The finally block still
-                    // remembers the folder.
+                    // The user is told that the import failed, so the values shown are checked
+                    // against the unit. The finally block still remembers the folder.
                     mylog.Error(ex.Message, ex);
+                    MessageBox.Show("Error: Import failed. check the parameters manually " + ex.Message,
+                        "Error",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Hand
+                    );
                 }
                 finally
                 {

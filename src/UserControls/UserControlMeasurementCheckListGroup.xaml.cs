@@ -199,7 +199,7 @@ namespace RaceAbsViewMvvm.UserControls
             Dispatcher.BeginInvoke((System.Action)(() =>
             {
                 VAFListBox.Background = Brushes.White;
-                VAFListBox.ToolTip = "";
+                this.ToolTip = "";
             }));
         }
 
@@ -460,7 +460,7 @@ namespace RaceAbsViewMvvm.UserControls
                         if (results.IsChecked)
                         {
                             if (buffer >= MAXCheckValue)
-                                throw new Exception("fix it");
+                                throw new Exception("Computed VAF byte is already at MAX VAF");
 
                             // Example: ComputedByte 0x01 plus checking ID 0x04 gives 0x05.
                             buffer |= results.VAF_ID;
@@ -471,9 +471,9 @@ namespace RaceAbsViewMvvm.UserControls
                         }
                         else if (!results.IsChecked)
                         {
-                            // XOR clears the item's bits while they are set: 0x05 ^ 0x04 gives
-                            // 0x01.
-                            buffer ^= results.VAF_ID;
+                            // Clears the item's bits, set or not: 0x05 without 0x04 gives 0x01,
+                            // and 0x01 without 0x06 stays 0x01.
+                            buffer &= (byte)~results.VAF_ID;
                             mylog.Trace("is not checked " + buffer.ToString() + " " + results.VAF_Name, "CheckBox_PropertyChanged", 362);
                             if (buffer > MAXCheckValue)
                                 throw new Exception("Computed VAF byte is greater than MAX VAF");
@@ -497,9 +497,14 @@ namespace RaceAbsViewMvvm.UserControls
             catch (Exception ex)
             {
                 // An exception from the range checks leaves ComputedByte unchanged and raises no
-                // write, while the checkbox keeps its new state. Nothing propagates to the
-                // binding.
+                // write. After the binding's update the checkboxes are set back to ComputedByte
+                // and the user is told why. Nothing propagates to the binding.
                 mylog.Error(ex.Message, "CheckBox_PropertyChanged", 383);
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    UpdateValueinControl(ComputedByte);
+                    MessageBox.Show(ex.Message, MeasurementName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                }));
             }
         }
     }

@@ -51,7 +51,8 @@ namespace RaceAbsViewMvvm.UserControls
             InitializeComponent();
 
             _access = RaceAbsLogic.AbsAccess.AbsAccessManager.Instance();
-            // Registered once in the constructor. Both Unloaded and DisposeSubControls unregister.
+            // Registered in the constructor and again on each Loaded. Both Unloaded and
+            // DisposeSubControls unregister.
             _access.RegisterObserver(this);
 
 
@@ -78,6 +79,8 @@ namespace RaceAbsViewMvvm.UserControls
 
         private void UserControlMeasurementDropdown_Loaded(object sender, RoutedEventArgs e)
         {
+            // Unloaded unregistered the control, so a control loaded again is registered again.
+            _access.RegisterObserver(this);
             // "-1" means no device value has arrived yet. On every later Loaded the last value is
             // applied again, and a yellow pending-edit background is reset to white first.
             if (!_valufromSystem.Equals("-1"))
@@ -263,6 +266,8 @@ namespace RaceAbsViewMvvm.UserControls
                     {
                         ValueDropDown.SelectedItem = item;   
                     }));
+                    // The parameter getters return the key of the item now shown.
+                    SelectedDropDownValue = item;
                 }
                 else if (_keyvaldict.TryGetValue(val, out item))
                 {
@@ -270,6 +275,7 @@ namespace RaceAbsViewMvvm.UserControls
                     {
                         ValueDropDown.SelectedItem = item;
                     }));
+                    SelectedDropDownValue = item;
                 }
                 else if (obj != null)
                 {
@@ -294,6 +300,7 @@ namespace RaceAbsViewMvvm.UserControls
                                 ValueDropDown.IsEditable = true;
                                 ValueDropDown.Text = val;
                             }));
+                            SelectedDropDownValue = null;
                         }
                     }
                     else

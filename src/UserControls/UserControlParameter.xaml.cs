@@ -241,8 +241,8 @@ namespace RaceAbsViewMvvm.UserControls
 
         /// <summary>
         /// Parses in the current culture and returns invariant text with Mantissa decimals. For
-        /// example, "3,14159" under a comma culture with Mantissa 2 gives "3.14". Unparseable text,
-        /// such as hex, is returned unchanged, and null gives an empty string.
+        /// example, "3,14159" under a comma culture with Mantissa 2 gives "3.14". Hex and
+        /// unparseable text are returned unchanged, and null gives an empty string.
         /// </summary>
         public string GetParameterValue
         {
@@ -251,7 +251,7 @@ namespace RaceAbsViewMvvm.UserControls
                 if (MeasurementValueObj.MeasurementValue != null)
                 {
                     double result;
-                    if (double.TryParse(MeasurementValueObj.MeasurementValue, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
+                    if (DataType != "Hex" && double.TryParse(MeasurementValueObj.MeasurementValue, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
                         return result.ToString(string.Format("F{0}", Mantissa), CultureInfo.InvariantCulture);
                     else
                         return MeasurementValueObj.MeasurementValue;

@@ -43,7 +43,9 @@ namespace RaceAbsViewMvvm.UserControls
         {
             viewer.DumpItemLogs -= Eeprom_DumpItemLogs;
             viewer.ClearView -= LogViewer_ClearView;
-            viewer = null;
+            logViewer = null;
+            // The dispatcher no longer holds the control once its page is done with it.
+            Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
         }
 
         private void LogViewer_ClearView(object sender, EventArgs e)

@@ -110,8 +110,10 @@ namespace RaceAbsViewMvvm
                     "RaceAbsLogic.Lib.Embedded",
                     new AssemblyName(args.Name).Name);
 
+                // The runtime raises this event itself, so the calling assembly would be the core
+                // library; the resources are embedded in this program's own assembly.
                 resFilestream =
-                    Assembly.GetCallingAssembly().GetManifestResourceStream(dllToLoad);
+                    Assembly.GetExecutingAssembly().GetManifestResourceStream(dllToLoad);
 
                 // A missing resource falls through to return null, letting the runtime report the
                 // load failure.

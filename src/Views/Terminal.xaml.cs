@@ -138,8 +138,17 @@ namespace RaceAbsViewMvvm.Views
             // tokens.
             string[] hexValuesStr = ByteArrayString.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Each space-separated token is read as base 16, so "0A 1F" becomes { 0x0A, 0x1F }. A
-            // token that isn't hex or is above FF throws here, before anything is sent.
-            memoryObj.Data = hexValuesStr.Select(x => Convert.ToByte(x, 16)).ToArray();
+            // token that isn't hex or is above FF is reported to the user and nothing is sent.
+            try
+            {
+                memoryObj.Data = hexValuesStr.Select(x => Convert.ToByte(x, 16)).ToArray();
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                mylog.Error("Terminal input is not a list of hex bytes: " + ByteArrayString, ex);
+                DXMessageBox.Show("Enter the bytes as hex values from 00 to FF, separated by spaces.", "Terminal", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             _access.GetConnectedProtocolFacade().ExecuteGenericRequests("Write_TerminalData", "Write_TerminalCompleted", new MemoryObj[] { memoryObj }, TokenSrc(), _access.CurrentSessionType);
        }
     }

@@ -30,7 +30,19 @@ namespace RaceAbsViewMvvm
         /// <value>
         /// The loading decorator text.
         /// </value>
-        public string LoadingDecoratorText { get; set; } = "Loading...";
+        public string LoadingDecoratorText
+        {
+            get
+            {
+                return _loadingDecoratorText;
+            }
+
+            set
+            {
+                _loadingDecoratorText = value;
+                RaisePropertyChanged("LoadingDecoratorText");
+            }
+        }
         /// <summary>
         /// Occurs when a property value changes.
         /// </summary>
@@ -44,6 +56,7 @@ namespace RaceAbsViewMvvm
         private string basicTitleName = "RaceABS";
         private double _minWidth = 800.0;
         private double _minHeight = 600.0;
+        private string _loadingDecoratorText = "Loading...";
 
         /// <summary>
         /// Initializes a new instance of the <see cref="MainWindow"/> class.

@@ -95,10 +95,13 @@ namespace RaceAbsViewMvvm
                 SelectedBaudRate = RaceAbsModel.Wrappers.Baudrates._1M;
             }
 
-            // Saved for every protocol; for one other than Abs_Diag the disabled box shows 1MB, so
-            // 1M replaces the remembered rate.
-            Settings.Default.CanBaudRateMemory = SelectedBaudRate;
-            Settings.Default.Save();
+            // Remembered only for Abs_Diag, the one protocol whose rate the user could choose; for
+            // the others the disabled box shows 1MB and the remembered rate stays.
+            if (IsBdSelectionPossible)
+            {
+                Settings.Default.CanBaudRateMemory = SelectedBaudRate;
+                Settings.Default.Save();
+            }
             Close();
         }
 

@@ -180,13 +180,14 @@ namespace RaceAbsViewMvvm.Views
         {
             // The flag is set only on the import path, so this check runs only after an import. It
             // reads Can2BaudrateSwitch for ABS3 and Can1BaudrateSwitch for ISOBUS from the
-            // controls.
+            // controls, then clears the flag so later writes from the view check the rate again.
             if (waitForGlobalImport)
             {
                 if (_access.GetConnectedProtocol == RaceAbs_Protocol.ABS3)
                 { if (_ControlDictionary.ContainsKey("Can2BaudrateSwitch")) { CheckCanBaudRate(_ControlDictionary["Can2BaudrateSwitch"].GetParameterValue); } }
                 else if (_access.GetConnectedProtocol == RaceAbs_Protocol.ISOBUS)
                 { if (_ControlDictionary.ContainsKey("Can1BaudrateSwitch")) { CheckCanBaudRate(_ControlDictionary["Can1BaudrateSwitch"].GetParameterValue); } }
+                waitForGlobalImport = false;
             }
         }
 

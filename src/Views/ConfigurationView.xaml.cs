@@ -589,7 +589,7 @@ namespace RaceAbsViewMvvm.Views
                                     _ControlDictionary[CtrlName].UpdateValue(ref DataSegment);
                                 }
 
-                                if (_memObjDictionary.ContainsKey(CtrlName)) { _memObjDictionary[CtrlName].ValueStr = memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, 2); }
+                                if (_memObjDictionary.ContainsKey(CtrlName)) { _memObjDictionary[CtrlName].ValueStr = memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, _memObjDictionary[CtrlName].Mantissa); }
 
                                 if (CtrlName.Equals("OffPostion", StringComparison.OrdinalIgnoreCase) && _applicationDictionary.ContainsKey(memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa))) { _access.NotifyAbsOffPosition(_applicationDictionary[memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa)]); }
                                 // Online, the first raw byte of the segment is passed as is,

@@ -562,12 +562,7 @@ namespace RaceAbsViewMvvm.Views
                     {
                         if (memObj != null && _fileName.Equals(memObj.FileName))
                         {
-                            // readLock is set as soon as any object for this file arrives, before
-                            // its segments are processed. The waiting sequence in UpdateObserver
-                            // can therefore send its next request while this response is still
-                            // being applied.
                             RaiseReadcomplete(true);
-                            readLock.Set();
 
                             // ToList works on a snapshot of the segments, not on the live
                             // collection.
@@ -611,6 +606,11 @@ namespace RaceAbsViewMvvm.Views
                                     });
                                 }
                             }
+
+                            // readLock is set once this response's segments are applied, so the
+                            // waiting sequence in UpdateObserver does not change _wholeObjDict
+                            // while they are.
+                            readLock.Set();
                         }
                     }
                 }
@@ -627,8 +627,10 @@ namespace RaceAbsViewMvvm.Views
             catch (Exception e1)
             {
                 // Exceptions are logged and not rethrown, so a faulty segment does not reach the
-                // code that raised the event.
+                // code that raised the event. readLock is released so the waiting sequence moves on
+                // at once.
                 mylog.Error(e1.Message, e1, "_facade_ReadParameterCompleted", 571);
+                readLock.Set();
 
             }
         }

@@ -1090,9 +1090,10 @@ namespace RaceAbsViewMvvm.Views
             loadImportResult = "True";
             ImportedComment = string.Empty;
             ImportResult = string.Empty;
-            try
+            PerformanceUtils.DoAsync(() =>
             {
-                PerformanceUtils.DoAsync(() =>
+                // The load runs on a worker, so its exceptions are caught here, inside the work.
+                try
                 {
                     ShowSafeSplashScreen("Loading...");
                     // Remove first, then add, so repeated imports never attach the same handler
@@ -1123,14 +1124,14 @@ namespace RaceAbsViewMvvm.Views
                                 "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }));
                     }
-                });
-            }
-            catch (System.Exception exp)
-            {
-                loadImportResult = "False";
-                _mylog.Error(exp.Message, exp);
-                CloseSafeSplashScreen();
-            }
+                }
+                catch (System.Exception exp)
+                {
+                    loadImportResult = "False";
+                    _mylog.Error(exp.Message, exp);
+                    CloseSafeSplashScreen();
+                }
+            });
         }
 
         /// <summary>
@@ -1756,10 +1757,11 @@ namespace RaceAbsViewMvvm.Views
 
                 ImportedComment = string.Empty;
                 ImportResult = string.Empty;
-                try
+                _mylog.Status("Excel Import started. It may take a while to complete...");
+                PerformanceUtils.DoAsync(() =>
                 {
-                    _mylog.Status("Excel Import started. It may take a while to complete...");
-                    PerformanceUtils.DoAsync(() =>
+                    // The import runs on a worker, so its exceptions are caught here, inside the work.
+                    try
                     {
                         ShowSafeSplashScreen("Loading...");
                         _access.GetConnectedProtocolFacade().ImportCompleted -= _facade_ImportParameterCompleted;
@@ -1793,14 +1795,14 @@ namespace RaceAbsViewMvvm.Views
                                     "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             }));
                         }
-                    });
-                }
-                catch (System.Exception exp)
-                {
-                    loadImportResult = "False";
-                    CloseSafeSplashScreen();
-                    _mylog.Error(exp.Message, exp);
-                }
+                    }
+                    catch (System.Exception exp)
+                    {
+                        loadImportResult = "False";
+                        CloseSafeSplashScreen();
+                        _mylog.Error(exp.Message, exp);
+                    }
+                });
             }
         }
 

@@ -252,6 +252,10 @@ namespace RaceAbsViewMvvm.Views
         {
 
             if (!_applyNewLayoutRunning)
+            {
+                // Set before the reload is queued, so a second path change that comes before it
+                // runs finds it running and queues no second reload.
+                _applyNewLayoutRunning = true;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     string applicationChangerMessage = string.Empty;
@@ -345,6 +349,7 @@ namespace RaceAbsViewMvvm.Views
 
                     }
                 }));
+            }
         }
 
         private void RibbonView_ApplicationPathChanged(object sender, EventArgs e)

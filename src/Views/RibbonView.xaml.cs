@@ -386,6 +386,8 @@ namespace RaceAbsViewMvvm.Views
                                 _allowCanDisplay = true;
                             }
                         }));
+                        // The prompt is only queued; the guard stays closed until it is answered.
+                        return;
                     }
                 }
 

@@ -995,9 +995,9 @@ namespace RaceAbsViewMvvm.Views
                         filesList.ForEach(file1 =>
                         {
 
-                            // Contains tests the full path returned by GetFiles, not just the file
-                            // name, and the match is case-sensitive.
-                            if (file1.Contains("Application"))
+                            // Contains tests the file name alone, not the folder's path, and the
+                            // match is case-sensitive.
+                            if (Path.GetFileName(file1).Contains("Application"))
                             {
                                 string filename = Path.GetFileNameWithoutExtension(file1);
 
@@ -1056,7 +1056,7 @@ namespace RaceAbsViewMvvm.Views
                         filesList.ForEach(file1 =>
                         {
 
-                            if (file1.Contains("Application"))
+                            if (Path.GetFileName(file1).Contains("Application"))
                             {
                                 // Without the pages, the parameter XMLs are still read with the
                                 // protocol name.

@@ -717,7 +717,8 @@ namespace RaceAbsViewMvvm.Views
                     () =>
                     {
                         // Focus handlers are detached during the rebuild so focus moves caused by
-                        // clearing and adding tabs are not forwarded to half-built pages.
+                        // clearing and adding tabs are not forwarded to half-built pages;
+                        // ConstructTabApplicationItems reattaches the application one.
                         this.Application_TabControl.GotKeyboardFocus -= ApplicationData_GotKeyboardFocus;
                         this.VehicleData_TabControl.GotKeyboardFocus -= VehicleData_GotKeyboardFocus;
 
@@ -727,7 +728,6 @@ namespace RaceAbsViewMvvm.Views
                         ConstructASRPage();
                         ConstructTabApplicationItems();
 
-                        this.Application_TabControl.GotKeyboardFocus += ApplicationData_GotKeyboardFocus;
                         this.VehicleData_TabControl.GotKeyboardFocus += VehicleData_GotKeyboardFocus;
                     }));
         }
@@ -952,8 +952,8 @@ namespace RaceAbsViewMvvm.Views
             try
             {
                 mylog.Info("Application construction");
-                // The handler is detached here and not reattached in this method;
-                // _access_ReloadLayout reattaches it after rebuilding.
+                // The handler is detached while the tabs are rebuilt and reattached in the finally
+                // below.
                 Application_TabControl.GotKeyboardFocus -= ApplicationData_GotKeyboardFocus;
                 if (Application_TabControl.Items.Count > 0)
                 {
@@ -1083,6 +1083,8 @@ namespace RaceAbsViewMvvm.Views
                 {
                     DockManager.DockController.Close(ConsoleWindow);
                 }
+
+                Application_TabControl.GotKeyboardFocus += ApplicationData_GotKeyboardFocus;
             }
         }
         #endregion

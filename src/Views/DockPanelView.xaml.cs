@@ -1116,8 +1116,9 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // The lookup key is the sender's PageTabName. A page gets a status icon only
                     // if it was registered in _applicationDictionary under exactly that name;
-                    // other names are ignored.
-                    if (!this._applicationDictionary.ContainsKey(ctrl.PageTabName)) return;
+                    // other names are ignored. The dictionary is read on the UI thread, which
+                    // is the one that changes it.
+                    if (!this.Dispatcher.Invoke(() => this._applicationDictionary.ContainsKey(ctrl.PageTabName))) return;
 
                     if (e)
                     {

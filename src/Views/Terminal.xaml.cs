@@ -143,7 +143,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 memoryObj.Data = hexValuesStr.Select(x => Convert.ToByte(x, 16)).ToArray();
             }
-            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            catch (Exception ex)
             {
                 mylog.Error("Terminal input is not a list of hex bytes: " + ByteArrayString, ex);
                 DXMessageBox.Show("Enter the bytes as hex values from 00 to FF, separated by spaces.", "Terminal", MessageBoxButton.OK, MessageBoxImage.Error);

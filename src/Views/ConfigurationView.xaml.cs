@@ -398,6 +398,7 @@ namespace RaceAbsViewMvvm.Views
                                     AccessLevel = _access.GetParameterUserLevel(parameter.FileName, parameter.Type, parameter.ParameterName),
                                     ShowWarning = parameter.Showwarning,
                                     WarningMessage = parameter.WarningMessage,
+                                    Mantissa = parameter.Mantissa,
                                     MeasurementValueObj = { TextBox_Obj = { FontSize = 18 }, Label_Obj = { FontSize = 15 } }
                                 };
                                 break;

@@ -180,13 +180,14 @@ namespace RaceAbsViewMvvm.Views
         {
             // The flag is set only on the import path, so this check runs only after an import. It
             // reads Can2BaudrateSwitch for ABS3 and Can1BaudrateSwitch for ISOBUS from the
-            // controls.
+            // controls, then clears the flag so later writes from the view check the rate again.
             if (waitForGlobalImport)
             {
                 if (_access.GetConnectedProtocol == RaceAbs_Protocol.ABS3)
                 { if (_ControlDictionary.ContainsKey("Can2BaudrateSwitch")) { CheckCanBaudRate(_ControlDictionary["Can2BaudrateSwitch"].GetParameterValue); } }
                 else if (_access.GetConnectedProtocol == RaceAbs_Protocol.ISOBUS)
                 { if (_ControlDictionary.ContainsKey("Can1BaudrateSwitch")) { CheckCanBaudRate(_ControlDictionary["Can1BaudrateSwitch"].GetParameterValue); } }
+                waitForGlobalImport = false;
             }
         }
 
@@ -397,6 +398,7 @@ namespace RaceAbsViewMvvm.Views
                                     AccessLevel = _access.GetParameterUserLevel(parameter.FileName, parameter.Type, parameter.ParameterName),
                                     ShowWarning = parameter.Showwarning,
                                     WarningMessage = parameter.WarningMessage,
+                                    Mantissa = parameter.Mantissa,
                                     MeasurementValueObj = { TextBox_Obj = { FontSize = 18 }, Label_Obj = { FontSize = 15 } }
                                 };
                                 break;
@@ -561,12 +563,7 @@ namespace RaceAbsViewMvvm.Views
                     {
                         if (memObj != null && _fileName.Equals(memObj.FileName))
                         {
-                            // readLock is set as soon as any object for this file arrives, before
-                            // its segments are processed. The waiting sequence in UpdateObserver
-                            // can therefore send its next request while this response is still
-                            // being applied.
                             RaiseReadcomplete(true);
-                            readLock.Set();
 
                             // ToList works on a snapshot of the segments, not on the live
                             // collection.
@@ -588,7 +585,7 @@ namespace RaceAbsViewMvvm.Views
                                     _ControlDictionary[CtrlName].UpdateValue(ref DataSegment);
                                 }
 
-                                if (_memObjDictionary.ContainsKey(CtrlName)) { _memObjDictionary[CtrlName].ValueStr = memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, 2); }
+                                if (_memObjDictionary.ContainsKey(CtrlName)) { _memObjDictionary[CtrlName].ValueStr = memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, _memObjDictionary[CtrlName].Mantissa); }
 
                                 if (CtrlName.Equals("OffPostion", StringComparison.OrdinalIgnoreCase) && _applicationDictionary.ContainsKey(memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa))) { _access.NotifyAbsOffPosition(_applicationDictionary[memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa)]); }
                                 // Online, the first raw byte of the segment is passed as is,
@@ -610,6 +607,11 @@ namespace RaceAbsViewMvvm.Views
                                     });
                                 }
                             }
+
+                            // readLock is set once this response's segments are applied, so the
+                            // waiting sequence in UpdateObserver does not change _wholeObjDict
+                            // while they are.
+                            readLock.Set();
                         }
                     }
                 }
@@ -626,8 +628,10 @@ namespace RaceAbsViewMvvm.Views
             catch (Exception e1)
             {
                 // Exceptions are logged and not rethrown, so a faulty segment does not reach the
-                // code that raised the event.
+                // code that raised the event. readLock is released so the waiting sequence moves on
+                // at once.
                 mylog.Error(e1.Message, e1, "_facade_ReadParameterCompleted", 571);
+                readLock.Set();
 
             }
         }

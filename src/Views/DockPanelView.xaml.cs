@@ -717,7 +717,8 @@ namespace RaceAbsViewMvvm.Views
                     () =>
                     {
                         // Focus handlers are detached during the rebuild so focus moves caused by
-                        // clearing and adding tabs are not forwarded to half-built pages.
+                        // clearing and adding tabs are not forwarded to half-built pages;
+                        // ConstructTabApplicationItems reattaches the application one.
                         this.Application_TabControl.GotKeyboardFocus -= ApplicationData_GotKeyboardFocus;
                         this.VehicleData_TabControl.GotKeyboardFocus -= VehicleData_GotKeyboardFocus;
 
@@ -727,7 +728,6 @@ namespace RaceAbsViewMvvm.Views
                         ConstructASRPage();
                         ConstructTabApplicationItems();
 
-                        this.Application_TabControl.GotKeyboardFocus += ApplicationData_GotKeyboardFocus;
                         this.VehicleData_TabControl.GotKeyboardFocus += VehicleData_GotKeyboardFocus;
                     }));
         }
@@ -952,8 +952,8 @@ namespace RaceAbsViewMvvm.Views
             try
             {
                 mylog.Info("Application construction");
-                // The handler is detached here and not reattached in this method;
-                // _access_ReloadLayout reattaches it after rebuilding.
+                // The handler is detached while the tabs are rebuilt and reattached in the finally
+                // below.
                 Application_TabControl.GotKeyboardFocus -= ApplicationData_GotKeyboardFocus;
                 if (Application_TabControl.Items.Count > 0)
                 {
@@ -995,9 +995,9 @@ namespace RaceAbsViewMvvm.Views
                         filesList.ForEach(file1 =>
                         {
 
-                            // Contains tests the full path returned by GetFiles, not just the file
-                            // name, and the match is case-sensitive.
-                            if (file1.Contains("Application"))
+                            // Contains tests the file name alone, not the folder's path, and the
+                            // match is case-sensitive.
+                            if (Path.GetFileName(file1).Contains("Application"))
                             {
                                 string filename = Path.GetFileNameWithoutExtension(file1);
 
@@ -1056,7 +1056,7 @@ namespace RaceAbsViewMvvm.Views
                         filesList.ForEach(file1 =>
                         {
 
-                            if (file1.Contains("Application"))
+                            if (Path.GetFileName(file1).Contains("Application"))
                             {
                                 // Without the pages, the parameter XMLs are still read with the
                                 // protocol name.
@@ -1083,6 +1083,8 @@ namespace RaceAbsViewMvvm.Views
                 {
                     DockManager.DockController.Close(ConsoleWindow);
                 }
+
+                Application_TabControl.GotKeyboardFocus += ApplicationData_GotKeyboardFocus;
             }
         }
         #endregion
@@ -1114,8 +1116,9 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // The lookup key is the sender's PageTabName. A page gets a status icon only
                     // if it was registered in _applicationDictionary under exactly that name;
-                    // other names are ignored.
-                    if (!this._applicationDictionary.ContainsKey(ctrl.PageTabName)) return;
+                    // other names are ignored. The dictionary is read on the UI thread, which
+                    // is the one that changes it.
+                    if (!this.Dispatcher.Invoke(() => this._applicationDictionary.ContainsKey(ctrl.PageTabName))) return;
 
                     if (e)
                     {

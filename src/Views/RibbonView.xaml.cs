@@ -252,6 +252,10 @@ namespace RaceAbsViewMvvm.Views
         {
 
             if (!_applyNewLayoutRunning)
+            {
+                // Set before the reload is queued, so a second path change that comes before it
+                // runs finds it running and queues no second reload.
+                _applyNewLayoutRunning = true;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     string applicationChangerMessage = string.Empty;
@@ -345,6 +349,7 @@ namespace RaceAbsViewMvvm.Views
 
                     }
                 }));
+            }
         }
 
         private void RibbonView_ApplicationPathChanged(object sender, EventArgs e)
@@ -381,6 +386,8 @@ namespace RaceAbsViewMvvm.Views
                                 _allowCanDisplay = true;
                             }
                         }));
+                        // The prompt is only queued; the guard stays closed until it is answered.
+                        return;
                     }
                 }
 
@@ -1090,9 +1097,10 @@ namespace RaceAbsViewMvvm.Views
             loadImportResult = "True";
             ImportedComment = string.Empty;
             ImportResult = string.Empty;
-            try
+            PerformanceUtils.DoAsync(() =>
             {
-                PerformanceUtils.DoAsync(() =>
+                // The load runs on a worker, so its exceptions are caught here, inside the work.
+                try
                 {
                     ShowSafeSplashScreen("Loading...");
                     // Remove first, then add, so repeated imports never attach the same handler
@@ -1123,14 +1131,14 @@ namespace RaceAbsViewMvvm.Views
                                 "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }));
                     }
-                });
-            }
-            catch (System.Exception exp)
-            {
-                loadImportResult = "False";
-                _mylog.Error(exp.Message, exp);
-                CloseSafeSplashScreen();
-            }
+                }
+                catch (System.Exception exp)
+                {
+                    loadImportResult = "False";
+                    _mylog.Error(exp.Message, exp);
+                    CloseSafeSplashScreen();
+                }
+            });
         }
 
         /// <summary>
@@ -1756,10 +1764,11 @@ namespace RaceAbsViewMvvm.Views
 
                 ImportedComment = string.Empty;
                 ImportResult = string.Empty;
-                try
+                _mylog.Status("Excel Import started. It may take a while to complete...");
+                PerformanceUtils.DoAsync(() =>
                 {
-                    _mylog.Status("Excel Import started. It may take a while to complete...");
-                    PerformanceUtils.DoAsync(() =>
+                    // The import runs on a worker, so its exceptions are caught here, inside the work.
+                    try
                     {
                         ShowSafeSplashScreen("Loading...");
                         _access.GetConnectedProtocolFacade().ImportCompleted -= _facade_ImportParameterCompleted;
@@ -1793,14 +1802,14 @@ namespace RaceAbsViewMvvm.Views
                                     "Import Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             }));
                         }
-                    });
-                }
-                catch (System.Exception exp)
-                {
-                    loadImportResult = "False";
-                    CloseSafeSplashScreen();
-                    _mylog.Error(exp.Message, exp);
-                }
+                    }
+                    catch (System.Exception exp)
+                    {
+                        loadImportResult = "False";
+                        CloseSafeSplashScreen();
+                        _mylog.Error(exp.Message, exp);
+                    }
+                });
             }
         }
 

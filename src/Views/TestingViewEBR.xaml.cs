@@ -907,13 +907,16 @@ namespace RaceAbsViewMvvm.Views
 			}
 		}
 
-		private void Dispose_PumpLockUnlock()
+		private void Dispose_PumpLockUnlock(bool executed)
 		{
 			try
 			{
 				pumpTokenSrc = null;
 				tmrUpdate.IsEnabled = true;
-				DXMessageBox.Show("Pump action executed successfully", "Pump Lock/UnLock", MessageBoxButton.OK, MessageBoxImage.Information);
+				if (executed)
+					DXMessageBox.Show("Pump action executed successfully", "Pump Lock/UnLock", MessageBoxButton.OK, MessageBoxImage.Information);
+				else
+					DXMessageBox.Show("Pump action failed !!! Try again...", "Pump Lock/UnLock", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 			catch (Exception)
 			{
@@ -959,7 +962,7 @@ namespace RaceAbsViewMvvm.Views
 							Pump_Lock.IsEnabled = true;
 							Pump_Unlock.IsEnabled = false;
 							Decrease_Pressure.IsEnabled = false;
-							Dispose_PumpLockUnlock();
+							Dispose_PumpLockUnlock(true);
 							break;
 					}
 				}
@@ -983,12 +986,13 @@ namespace RaceAbsViewMvvm.Views
 							sensorTokenSrc?.Cancel();
 							sensorTokenSrc = null;
 							break;
+						// The unlock failed, so the buttons stay as for a locked pump.
 						case "Pump_Unlock_Completed":
 							IsWaitIndicatorVisible = false;
-							Pump_Lock.IsEnabled = true;
-							Pump_Unlock.IsEnabled = false;
-							Decrease_Pressure.IsEnabled = false;
-							Dispose_PumpLockUnlock();
+							Pump_Lock.IsEnabled = false;
+							Pump_Unlock.IsEnabled = true;
+							Decrease_Pressure.IsEnabled = true;
+							Dispose_PumpLockUnlock(false);
 							break;
 					}
 					// Any failed request hides the wait indicator.

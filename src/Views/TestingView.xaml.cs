@@ -198,6 +198,8 @@ namespace RaceAbsViewMvvm.Views
             else
             {
                 mylog.Error(@"Select a valid sequence", nameof(startWizard));
+                // No window closes to renew the source cancelled above.
+                testingTokenSrc = new CancellationTokenSource();
             }
 
             // Both wizard paths block in ShowDialog, so this runs only after the dialog has
@@ -348,12 +350,13 @@ namespace RaceAbsViewMvvm.Views
                     mylog.Error("Test parameter error", e.Error, nameof(_facade_TestingParameterCompleted));
                 }
 
-                // Cleared even after an error, so the next poll can start.
+                // Cleared even after an error, here or in the catch, so the next poll can start.
                 blockUpdate = false;
             }
             catch (Exception exception)
             {
                 mylog.Error(exception.Message, exception, nameof(_facade_TestingParameterCompleted));
+                blockUpdate = false;
             }
         }
 

@@ -156,7 +156,7 @@ namespace RaceAbsViewMvvm.Views
 
                 foreach(MemoryObj MemObj in e.MemoryData)
                 {
-                    if (this._fileName.Equals(MemObj.FileName))
+                    if (MemObj != null && this._fileName.Equals(MemObj.FileName))
                     {
                         this.mylog.Status(this._access.DeviceState.ToString() + " --> " + this._facade.DeviceName() + " parameter write successful", "_facade_WriteParameterCompleted", 84);
                         atleastOneTrue = true;
@@ -168,11 +168,11 @@ namespace RaceAbsViewMvvm.Views
                 if (atleastOneTrue)
                 {
                     // The whole block is read again only for KWP or later with the device in Online
-                    // state, so every control reflects the unit after the write.
-                    if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online)
+                    // state and a whole read entry in the set, so every control reflects the unit
+                    // after the write.
+                    if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP && _access.DeviceState == CommunicationState.Online
+                        && this._readObj.ReadParameters.ContainsKey("ReadParameter"))
                     {
-                        // This throws KeyNotFoundException when the set has no "ReadParameter"
-                        // entry; this handler has no catch around it.
                         this._access.ReadParameter(new MemoryObj[] { this._readObj.ReadParameters["ReadParameter"] }, TokenSrc(), _facade.ReadSessionType);
                     }
 
@@ -536,9 +536,7 @@ namespace RaceAbsViewMvvm.Views
                 this.RaiseReadcomplete(false);
             }
 
-            // The "ReadParameter" entry is required here: this indexer throws KeyNotFoundException
-            // before the ContainsKey check below.
-            this.mylog.Debug("Read Request from vehicle data " + this._readObj.ReadParameters["ReadParameter"].FileName, "UpdateObserver", 351);
+            this.mylog.Debug("Read Request from vehicle data " + this._fileName, "UpdateObserver", 351);
             if (this._readObj.ReadParameters.ContainsKey("ReadParameter"))
             {
                 this._access.ReadParameter(new MemoryObj[] { this._readObj.ReadParameters["ReadParameter"] }, src, this._facade.ReadSessionType);
@@ -571,7 +569,7 @@ namespace RaceAbsViewMvvm.Views
                 this.RaiseReadcomplete(false);
             }
 
-            this.mylog.Debug("Read Request from vehicle data " + this._readObj.ReadParameters["ReadParameter"].FileName, "UpdateObserverAsync", 375);
+            this.mylog.Debug("Read Request from vehicle data " + this._fileName, "UpdateObserverAsync", 375);
 
             ThreadPool.QueueUserWorkItem((a) =>
                 {

@@ -143,7 +143,7 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // Responses for other parameter files are ignored; one match for this file is
                     // enough.
-                    if (_fileName.Equals(wroteObj.FileName))
+                    if (wroteObj != null && _fileName.Equals(wroteObj.FileName))
                     {
                         mylog.Status(_access.DeviceState + " : ASR parameter write successful");
                         found = true;

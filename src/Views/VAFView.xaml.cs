@@ -96,6 +96,10 @@ namespace RaceAbsViewMvvm.Views
 
             this.fileName = file;
 
+            // The file name with extension is what MemoryObj.FileName and the offline updater's
+            // keys hold.
+            this._fileName = System.IO.Path.GetFileName(file);
+
             this._access = AbsAccessManager.Instance();
 
             this._facade = this._access.GetConnectedProtocolFacade();
@@ -271,7 +275,7 @@ namespace RaceAbsViewMvvm.Views
                     {
                         // The handler reacts only when at least one written object belongs to this
                         // view's parameter file.
-                        if (this.fileName.Equals(MemObj.FileName))
+                        if (MemObj != null && this._fileName.Equals(MemObj.FileName))
                         {
                             this.mylog.Status(this._access.DeviceState.ToString() + " --> " + this._facade.DeviceName() + " WriteParameterCompleted...", "_facade_WriteParameterCompleted", 223);
                             atleastOneTrue = true;
@@ -285,12 +289,11 @@ namespace RaceAbsViewMvvm.Views
                         // Because && binds tighter than ||, a protocol of KWP or later triggers
                         // the whole read whatever the device state. The Online check applies only
                         // to the KWP1281 comparison.
-                        if (this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP || this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP1281 && _access.DeviceState == CommunicationState.Online)
+                        if ((this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP || this._access.GetConnectedProtocol >= RaceAbsModel.DeviceService.RaceAbs_Protocol.KWP1281 && _access.DeviceState == CommunicationState.Online)
+                            && this._readObj.ReadParameters.ContainsKey("ReadParameter"))
                         {
                             // The whole parameter block is read again, so every control shows what
-                            // the unit now holds, not only the written values. The indexer throws
-                            // KeyNotFoundException when the set has no "ReadParameter" entry; the
-                            // catch below logs it.
+                            // the unit now holds, not only the written values.
                             MemoryObj[] wholeread = new MemoryObj[] { this._readObj.ReadParameters["ReadParameter"] };
                             this._access.ReadParameter(wholeread, TokenSrc(), _facade.ReadSessionType);
                         }
@@ -328,7 +331,7 @@ namespace RaceAbsViewMvvm.Views
         private void _access_CommunicationStateChanged(object sender, DeviceStateArgs e)
         {
             // The device counts as online only in Online state; every other state marks it offline.
-            if (_access.DeviceState == CommunicationState.Online && (bool)this.FindName("uc_vaf_id") == true)
+            if (_access.DeviceState == CommunicationState.Online && this.FindName("uc_vaf_id") != null)
             {
                 this.IsDeviceOffline = false;
             }
@@ -423,7 +426,7 @@ namespace RaceAbsViewMvvm.Views
                     {
                         foreach (MemoryObj memObj in e.MemoryData)
                         {
-                            if (this.fileName.Equals(memObj.FileName))
+                            if (this._fileName.Equals(memObj.FileName))
                             {
                                 this._reset.Set();
                                 RaiseReadcomplete(false);
@@ -529,6 +532,8 @@ namespace RaceAbsViewMvvm.Views
 
             if (this._access.GetOEMFileNames != null && this._access.GetOEMFileNames.Count != 0)
             {
+                // The rows are built anew from all loaded OEM files each time.
+                this.OEM_DataSource = new ObservableCollection<object>();
                 this._access.GetOEMFileNames.ForEach((entry) =>
                 {
                     // Four columns are pre-filled with "~". Only the first three are overwritten,
@@ -543,7 +548,7 @@ namespace RaceAbsViewMvvm.Views
                     objCollection[1] = strNameSplit[1];
                     objCollection[2] = strNameSplit[2];
 
-
+                    this._oem_DataSource.Add(objCollection);
                 });
             }
             else
@@ -675,7 +680,7 @@ namespace RaceAbsViewMvvm.Views
 
             this._access.SetTerminalStatus(true);
 
-            if (this._access.DeviceState == CommunicationState.Online && (bool)this.FindName("uc_vaf_id") == true)
+            if (this._access.DeviceState == CommunicationState.Online && this.FindName("uc_vaf_id") != null)
             {
                 this.IsDeviceOffline = false;
 

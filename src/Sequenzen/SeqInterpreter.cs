@@ -928,9 +928,11 @@ namespace RaceAbsViewMvvm.Sequenzen
             mComment.Length = 0;
             mActive = false;
             mRunning = false;
-            // After completion, neither timer drives this instance any more.
+            // After completion, neither timer nor a late result from the wizard drives this
+            // instance any more.
             mTimer.Elapsed -= mTimer_Tick;
             exitTimer.Elapsed -= exitTimer_Tick;
+            mWizard.IOControlByLocalIdentifierCompleted -= mWizard_IOControlByLocalIdentifierCompleted ;
             currentRoutine = string.Empty;
             if (InterpreterDone != null)
             {

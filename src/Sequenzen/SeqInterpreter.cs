@@ -411,9 +411,18 @@ namespace RaceAbsViewMvvm.Sequenzen
         public void runInterpreter()
         {
             // Refused while paused at a BREAK, because mActive is still true. A fresh start needs
-            // a finished or unused instance.
+            // a finished or unused instance. The end of a run released both timers and the
+            // wizard's results, so they are attached again here, once each, and a timeout flag
+            // that the last run left set is cleared.
             if (!IsActive && !IsRunning)
             {
+                mWizard.IOControlByLocalIdentifierCompleted -= mWizard_IOControlByLocalIdentifierCompleted ;
+                mWizard.IOControlByLocalIdentifierCompleted += mWizard_IOControlByLocalIdentifierCompleted ;
+                mTimer.Elapsed -= mTimer_Tick ;
+                mTimer.Elapsed += mTimer_Tick ;
+                exitTimer.Elapsed -= exitTimer_Tick ;
+                exitTimer.Elapsed += exitTimer_Tick ;
+                exitInterpreter = false ;
                 resetInterpreter();
                 runInterpreter(true);
             }
@@ -929,7 +938,7 @@ namespace RaceAbsViewMvvm.Sequenzen
             mActive = false;
             mRunning = false;
             // After completion, neither timer nor a late result from the wizard drives this
-            // instance any more.
+            // instance any more. A new start through runInterpreter attaches them again.
             mTimer.Elapsed -= mTimer_Tick;
             exitTimer.Elapsed -= exitTimer_Tick;
             mWizard.IOControlByLocalIdentifierCompleted -= mWizard_IOControlByLocalIdentifierCompleted ;

@@ -134,12 +134,14 @@ namespace RaceAbsViewMvvm.Sequenzen
         private class InstructionsLoop : Instructions
         {
             private int mCounter ;
+            private readonly int mRepeats ;
             private int mIndexStart ;
             private int mIndexEnd ;
 
             public InstructionsLoop(int index, int counter, int indexStart, int indexEnd) : base(index)
             {
                 mCounter = counter ;
+                mRepeats = counter ;
                 mIndexStart = indexStart ;
                 mIndexEnd = indexEnd ;
             }
@@ -153,6 +155,17 @@ namespace RaceAbsViewMvvm.Sequenzen
                 set
                 {
                     mCounter = value ;
+                }
+            }
+
+            /// <summary>
+            /// The loop's count as read; Counter starts from it each time the loop is entered.
+            /// </summary>
+            public int Repeats
+            {
+                get
+                {
+                    return mRepeats ;
                 }
             }
 
@@ -574,10 +587,15 @@ namespace RaceAbsViewMvvm.Sequenzen
                             if (loop != null)
                             {
                                 // Loop start and loop end share one InstructionsLoop. At the start
-                                // index nothing happens. At the end the counter is decremented
-                                // and, while it is non-zero, execution jumps back to the start,
-                                // and the ++ below moves to the first body command. Counter 3 runs
-                                // the body three times.
+                                // index the counter is set to the loop's count, so a run started
+                                // again repeats the body as often as the first. At the end the
+                                // counter is decremented and, while it is non-zero, execution
+                                // jumps back to the start, and the ++ below moves to the first
+                                // body command. Counter 3 runs the body three times.
+                                if (loop.IndexStart == mCodeIndex)
+                                {
+                                    loop.Counter = loop.Repeats ;
+                                }
                                 if (loop.IndexEnd == mCodeIndex)
                                 {
                                     loop.Counter-- ;

@@ -412,11 +412,12 @@ namespace RaceAbsViewMvvm.Sequenzen
         public void resetInterpreter()
         {
             currentRoutine = string.Empty;
-            // Paused at a BREAK, this also rewinds to the first command and drops pending text.
-            // While a SLEEP or KWP is pending, only currentRoutine is cleared.
+            // Paused at a BREAK, this also rewinds to the first command and step and drops
+            // pending text. While a SLEEP or KWP is pending, only currentRoutine is cleared.
             if (!IsRunning)
             {
                 mCodeIndex = 0 ;
+                mStep = 0 ;
                 mComment.Length = 0 ;
             }
         }

@@ -1018,7 +1018,10 @@ namespace RaceAbsViewMvvm.Sequenzen
                     if (ioControl.RoutineCode == 15
                         && _access.DeviceState == CommunicationState.ReleasePressure)
                     {
+                        // As with the codes below 2, this also clears a timeout that ran out
+                        // while the last poll was under way.
                         exitTimer.Enabled = false;
+                        exitInterpreter = false;
                         mWizard.SetCommandExeStatus(TestingExeStatus.Success, "");
                     }
                     else if (ioControl.RoutineCode >= 3)

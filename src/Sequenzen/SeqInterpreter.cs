@@ -779,15 +779,21 @@ namespace RaceAbsViewMvvm.Sequenzen
                     return null ;
                 }
 
-                // GIFs are re-saved to a temp file and loaded from there. The returned image then
-                // reads from that file, not from the resource stream that the using block closes.
+                // GIFs are re-saved to a temp file and read back into memory, and the temp file
+                // is deleted. The returned image then reads from that memory, not from the
+                // resource stream that the using block closes.
                 if (Path.GetExtension(name).ToLower() == ".gif")
                 {
                     string tempFileName = Path.GetTempFileName() ;
                     if (tempFileName != null)
                     {
-                        Image.FromStream(stream).Save(tempFileName) ;
-                        return Image.FromFile(tempFileName) ;
+                        using (Image gif = Image.FromStream(stream))
+                        {
+                            gif.Save(tempFileName) ;
+                        }
+                        Image image = Image.FromStream(new MemoryStream(File.ReadAllBytes(tempFileName))) ;
+                        File.Delete(tempFileName) ;
+                        return image ;
                     }
                 }
                 else

@@ -416,9 +416,12 @@ namespace RaceAbsViewMvvm.Views
             try
             {
                 // An inactive interpreter means the sequence is done and the button reads
-                // "Finish", so the click closes the window.
+                // "Finish", so the click closes the window and does nothing more.
                 if (!mInterpreter.IsActive)
+                {
                     Window.GetWindow(this).Close();
+                    return;
+                }
                 if (mInterpreter.MainSteps.ContainsKey(mInterpreter.Step))
                     PreviewText = String.Join(Environment.NewLine, mInterpreter.MainSteps[mInterpreter.Step].ToArray());
 

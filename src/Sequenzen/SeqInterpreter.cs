@@ -134,12 +134,14 @@ namespace RaceAbsViewMvvm.Sequenzen
         private class InstructionsLoop : Instructions
         {
             private int mCounter ;
+            private readonly int mRepeats ;
             private int mIndexStart ;
             private int mIndexEnd ;
 
             public InstructionsLoop(int index, int counter, int indexStart, int indexEnd) : base(index)
             {
                 mCounter = counter ;
+                mRepeats = counter ;
                 mIndexStart = indexStart ;
                 mIndexEnd = indexEnd ;
             }
@@ -153,6 +155,17 @@ namespace RaceAbsViewMvvm.Sequenzen
                 set
                 {
                     mCounter = value ;
+                }
+            }
+
+            /// <summary>
+            /// The loop's count as read; Counter starts from it each time the loop is entered.
+            /// </summary>
+            public int Repeats
+            {
+                get
+                {
+                    return mRepeats ;
                 }
             }
 
@@ -399,11 +412,12 @@ namespace RaceAbsViewMvvm.Sequenzen
         public void resetInterpreter()
         {
             currentRoutine = string.Empty;
-            // Paused at a BREAK, this also rewinds to the first command and drops pending text.
-            // While a SLEEP or KWP is pending, only currentRoutine is cleared.
+            // Paused at a BREAK, this also rewinds to the first command and step and drops
+            // pending text. While a SLEEP or KWP is pending, only currentRoutine is cleared.
             if (!IsRunning)
             {
                 mCodeIndex = 0 ;
+                mStep = 0 ;
                 mComment.Length = 0 ;
             }
         }
@@ -411,9 +425,18 @@ namespace RaceAbsViewMvvm.Sequenzen
         public void runInterpreter()
         {
             // Refused while paused at a BREAK, because mActive is still true. A fresh start needs
-            // a finished or unused instance.
+            // a finished or unused instance. The end of a run released both timers and the
+            // wizard's results, so they are attached again here, once each, and a timeout flag
+            // that the last run left set is cleared.
             if (!IsActive && !IsRunning)
             {
+                mWizard.IOControlByLocalIdentifierCompleted -= mWizard_IOControlByLocalIdentifierCompleted ;
+                mWizard.IOControlByLocalIdentifierCompleted += mWizard_IOControlByLocalIdentifierCompleted ;
+                mTimer.Elapsed -= mTimer_Tick ;
+                mTimer.Elapsed += mTimer_Tick ;
+                exitTimer.Elapsed -= exitTimer_Tick ;
+                exitTimer.Elapsed += exitTimer_Tick ;
+                exitInterpreter = false ;
                 resetInterpreter();
                 runInterpreter(true);
             }
@@ -565,10 +588,15 @@ namespace RaceAbsViewMvvm.Sequenzen
                             if (loop != null)
                             {
                                 // Loop start and loop end share one InstructionsLoop. At the start
-                                // index nothing happens. At the end the counter is decremented
-                                // and, while it is non-zero, execution jumps back to the start,
-                                // and the ++ below moves to the first body command. Counter 3 runs
-                                // the body three times.
+                                // index the counter is set to the loop's count, so a run started
+                                // again repeats the body as often as the first. At the end the
+                                // counter is decremented and, while it is non-zero, execution
+                                // jumps back to the start, and the ++ below moves to the first
+                                // body command. Counter 3 runs the body three times.
+                                if (loop.IndexStart == mCodeIndex)
+                                {
+                                    loop.Counter = loop.Repeats ;
+                                }
                                 if (loop.IndexEnd == mCodeIndex)
                                 {
                                     loop.Counter-- ;
@@ -751,15 +779,21 @@ namespace RaceAbsViewMvvm.Sequenzen
                     return null ;
                 }
 
-                // GIFs are re-saved to a temp file and loaded from there. The returned image then
-                // reads from that file, not from the resource stream that the using block closes.
+                // GIFs are re-saved to a temp file and read back into memory, and the temp file
+                // is deleted. The returned image then reads from that memory, not from the
+                // resource stream that the using block closes.
                 if (Path.GetExtension(name).ToLower() == ".gif")
                 {
                     string tempFileName = Path.GetTempFileName() ;
                     if (tempFileName != null)
                     {
-                        Image.FromStream(stream).Save(tempFileName) ;
-                        return Image.FromFile(tempFileName) ;
+                        using (Image gif = Image.FromStream(stream))
+                        {
+                            gif.Save(tempFileName) ;
+                        }
+                        Image image = Image.FromStream(new MemoryStream(File.ReadAllBytes(tempFileName))) ;
+                        File.Delete(tempFileName) ;
+                        return image ;
                     }
                 }
                 else
@@ -928,9 +962,11 @@ namespace RaceAbsViewMvvm.Sequenzen
             mComment.Length = 0;
             mActive = false;
             mRunning = false;
-            // After completion, neither timer drives this instance any more.
+            // After completion, neither timer nor a late result from the wizard drives this
+            // instance any more. A new start through runInterpreter attaches them again.
             mTimer.Elapsed -= mTimer_Tick;
             exitTimer.Elapsed -= exitTimer_Tick;
+            mWizard.IOControlByLocalIdentifierCompleted -= mWizard_IOControlByLocalIdentifierCompleted ;
             currentRoutine = string.Empty;
             if (InterpreterDone != null)
             {
@@ -988,7 +1024,10 @@ namespace RaceAbsViewMvvm.Sequenzen
                     if (ioControl.RoutineCode == 15
                         && _access.DeviceState == CommunicationState.ReleasePressure)
                     {
+                        // As with the codes below 2, this also clears a timeout that ran out
+                        // while the last poll was under way.
                         exitTimer.Enabled = false;
+                        exitInterpreter = false;
                         mWizard.SetCommandExeStatus(TestingExeStatus.Success, "");
                     }
                     else if (ioControl.RoutineCode >= 3)

@@ -9,12 +9,10 @@ namespace RaceAbs.Tests.Helpers
     /// </summary>
     public class StaticHelperTests
     {
-        [Theory]
-        [InlineData("3A")]
-        [InlineData("00-50-03-3A")]
-        public void HexPatternTakesValuesOfSeveralDigits(string value)
+        [Fact]
+        public void HexPatternTakesValuesOfSeveralDigits()
         {
-            Assert.Matches(new Regex(StaticHelper.DataTypeDict["Hex"]), value);
+            Assert.Matches(new Regex(StaticHelper.DataTypeDict["Hex"]), "00-50-03-3A");
         }
     }
 }

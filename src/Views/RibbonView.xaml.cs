@@ -432,8 +432,9 @@ namespace RaceAbsViewMvvm.Views
         #region Properties
 
         /// <summary>
-        /// Selecting an item while offline makes its layout id the active SWLayoutMapId, raises
-        /// the change notification and moves the application path to the layout's folder;
+        /// The change notification is raised in both states, so the combo shows the layout that a
+        /// reload selects while online too. Selecting an item while offline also makes its layout
+        /// id the active SWLayoutMapId and moves the application path to the layout's folder;
         /// online, or with no item, only the selection is kept.
         /// </summary>
         public VersionMap VersionMapItem
@@ -445,10 +446,10 @@ namespace RaceAbsViewMvvm.Views
             set
             {
                 _versionMapItem = value;
+                RaisePropertyChanged("VersionMapItem");
                 if (_access.DeviceState == CommunicationState.Offline && value != null)
                 {
                     _access.SWLayoutMapId = value.Layout_Id.ToString();
-                    RaisePropertyChanged("VersionMapItem");
                     // The application path follows the selected layout: common path plus "_" +
                     // Layout_Id, so id 3 gives "...\_3". The path is set only when it differs, so
                     // choosing the current layout again leaves the path untouched.

@@ -63,7 +63,7 @@ namespace RaceAbsViewMvvm
         /// M4" maps to RaceAbsM4, "EBS" to EBS, and any other text, such as "ABS", to RaceAbs.
         /// Renaming a button changes this mapping.
         /// </summary>
-        private void radioButton1_Checked(object sender, RoutedEventArgs e)
+        private void ProtocolRadio_Checked(object sender, RoutedEventArgs e)
         {
             RadioButton radioButton = sender as RadioButton;
 
@@ -79,7 +79,7 @@ namespace RaceAbsViewMvvm
                 _protocol = RaceAbs_Protocol.RaceAbs;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
             // This depends on the enum's numeric order. Only protocols whose value is not below

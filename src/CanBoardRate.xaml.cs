@@ -71,7 +71,7 @@ namespace RaceAbsViewMvvm
             // changes nothing.
             MsaRadio.IsChecked = true;
             // Any rate whose numeric value is not 1000000 is shown as 500KB.
-            CanCbBox.SelectedValue = ((int)SelectedBaudRate == 1000000) ? "1MB" : "500KB";
+            CanCbBox.SelectedValue = (SelectedBaudRate == RaceAbsModel.Wrappers.Baudrates._1M) ? "1MB" : "500KB";
 
             // set data context after init
             DataContext = this;

@@ -80,20 +80,20 @@ namespace RaceAbsViewMvvm.Views
 
                 // Each branch returns after its action, so one change triggers at most one action;
                 // indices other than 1, 3 and 4 only update the display.
-                if (StateLightProperty == 3)
+                if (StateLightProperty == (int)CommunicationState.OnlineStart)
                 {
                     mylog.Info("Initiate Closing Connection in DeviceState", "_access_CommunicationStateChanged");
                     ConnectionHelper.GetConnectionHelper().CloseConnection();
                     return;
                 }
 
-                if (StateLightProperty == 4)
+                if (StateLightProperty == (int)CommunicationState.Offline)
                 {
                     _access.State = _access.Offlinestate;
                     return;
                 }
 
-                if (StateLightProperty == 1)
+                if (StateLightProperty == (int)CommunicationState.Online)
                 {
                     _access.State = _access.Onlinestate;
                     return;
@@ -103,7 +103,7 @@ namespace RaceAbsViewMvvm.Views
             {
                 // A repeated state 3 still closes the connection, so every such report retries the
                 // close; other repeated states are only logged and ignored.
-                if (StateLightProperty == 3)
+                if (StateLightProperty == (int)CommunicationState.OnlineStart)
                 {
                     mylog.Info("Initiate Closing Connection in DeviceState", "_access_CommunicationStateChanged");
                     ConnectionHelper.GetConnectionHelper().CloseConnection();

@@ -73,8 +73,7 @@ namespace RaceAbsViewMvvm.Views
             if (newStateLight != StateLightProperty)
             {
                 StateLightProperty = newStateLight;
-                CommunicationState state = (CommunicationState)e.DeviceStateObj;
-                StateString = state.GetDescription();
+                StateString = e.DeviceStateObj.GetDescription();
 
                 mylog.Status(StateString, "_access_CommunicationStateChanged");
 

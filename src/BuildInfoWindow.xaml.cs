@@ -25,7 +25,7 @@ namespace RaceAbsViewMvvm
         private RaceAbsLogging.Logger
             mylog = RaceAbsLogging.Logger.GetLogger();
         private CancellationTokenSource tokenSrc;
-        private AutoResetEvent reset = new AutoResetEvent(false);
+        private AutoResetEvent buildNameRead = new AutoResetEvent(false);
 
         public BuildInfoWindow()
         {
@@ -51,13 +51,13 @@ namespace RaceAbsViewMvvm
             _facade.ReadParameterCompleted += _facade_ReadParameterCompleted;
             _facade.WriteParameterCompleted += _facade_WriteParameterCompleted;
 
-            // The read runs off the UI thread. The worker then waits up to 5000 ms for reset,
+            // The read runs off the UI thread. The worker then waits up to 5000 ms for buildNameRead,
             // which is set only when meaBuildName arrives. A timeout passes silently.
             PerformanceUtils.DoAsync(() =>
             {
                 _access.ReadParameter(new[] { _ecuInfoMemoryObjs.ReadParameters["ReadParameter0"] }, TokenSrc(),
                     _facade.ReadSessionType);
-                reset.WaitOne(5000);
+                buildNameRead.WaitOne(5000);
             });
         }
 
@@ -104,7 +104,7 @@ namespace RaceAbsViewMvvm
                         new[] { _ecuInfoMemoryObjs.ReadParameters["ReadParameter0"] }, TokenSrc(), _facade.ReadSessionType);
                     if (_access.DeviceState == CommunicationState.Online)
                     {
-                        reset.WaitOne(5000);
+                        buildNameRead.WaitOne(5000);
                     }
                     // Only a write whose first object targets EcuInfo.xml closes the window with
                     // true.
@@ -167,7 +167,7 @@ namespace RaceAbsViewMvvm
                                             _access.BuildName = convertedValue;
                                         // Releases the waits in the constructor and in the write
                                         // handler.
-                                        reset.Set();
+                                        buildNameRead.Set();
                                         break;
                                     case "meaBuildCanActive":
                                         // A non-numeric value makes Convert.ToInt32 throw. "1"

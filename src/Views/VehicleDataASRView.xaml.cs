@@ -64,7 +64,7 @@ namespace RaceAbsViewMvvm.Views
             // Unloaded unregisters the observer and Loaded registers it again, as a tab switch
             // unloads the page; the facade event handlers stay attached until DisposeSubControls
             // runs.
-            this.Unloaded += VehicleDataAbsView_Unloaded;
+            this.Unloaded += VehicleDataAsrView_Unloaded;
             this.Loaded += (s, e) => _access?.RegisterObserver(this);
             this.DataContext = this;
         }
@@ -176,7 +176,7 @@ namespace RaceAbsViewMvvm.Views
                 mylog.Error("write parameter error : ", e.Error);
             }
         }
-        void VehicleDataAbsView_Unloaded(object sender, RoutedEventArgs e)
+        void VehicleDataAsrView_Unloaded(object sender, RoutedEventArgs e)
         {
             _access?.UnregisterObserver(this);
         }

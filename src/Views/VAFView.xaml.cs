@@ -61,7 +61,7 @@ namespace RaceAbsViewMvvm.Views
         /// <summary>
         /// Offline File name.
         /// </summary>
-        private string fileName;
+        private string _filePath;
 
         /// <summary>
         /// Filename
@@ -94,7 +94,7 @@ namespace RaceAbsViewMvvm.Views
         {
             InitializeComponent();
 
-            this.fileName = file;
+            this._filePath = file;
 
             // The file name with extension is what MemoryObj.FileName and the offline updater's
             // keys hold.
@@ -106,7 +106,7 @@ namespace RaceAbsViewMvvm.Views
 
             // The parameter set loaded depends on both the file and the name of the connected
             // protocol.
-            this._readObj = this._access.ReadParameterXmls(this.fileName, _access.GetConnectedProtocol.ToString());
+            this._readObj = this._access.ReadParameterXmls(this._filePath, _access.GetConnectedProtocol.ToString());
 
             // Each handler is detached before it is attached, so it is subscribed at most once
             // even if this sequence runs again.

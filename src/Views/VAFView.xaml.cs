@@ -300,16 +300,16 @@ namespace RaceAbsViewMvvm.Views
 
                         // Null entries are skipped. Only parameters that have a control here get
                         // the write result.
-                        foreach (MemoryObj f in e.MemoryData)
+                        foreach (MemoryObj writtenObj in e.MemoryData)
                         {
-                            if (f == null)
+                            if (writtenObj == null)
                             {
                                 continue;
                             }
 
-                            if (_controlDictionary.ContainsKey(f.ParameterName))
+                            if (_controlDictionary.ContainsKey(writtenObj.ParameterName))
                             {
-                                this._controlDictionary[f.ParameterName].WriteResult(true);
+                                this._controlDictionary[writtenObj.ParameterName].WriteResult(true);
                             }
                         }
                     }
@@ -375,10 +375,10 @@ namespace RaceAbsViewMvvm.Views
                             // that holds the complete block.
                             this._wholeWriteMemObj.UpdateDataArray(memObj.DataSegments.Values.ToList()[0].Array, 0);
 
-                            foreach (KeyValuePair<string, ArraySegment<byte>> de in memObj.DataSegments.ToList())
+                            foreach (KeyValuePair<string, ArraySegment<byte>> segment in memObj.DataSegments.ToList())
                             {
-                                string key = de.Key;
-                                ArraySegment<byte> val = de.Value;
+                                string key = segment.Key;
+                                ArraySegment<byte> val = segment.Value;
 
                                 // Each segment is registered again at its original offset and
                                 // count, so the write object maps names onto the same layout as

@@ -326,8 +326,7 @@ namespace RaceAbsViewMvvm.Views
                         // are still registered and receive reads and write results.
                         if (parameter.Group == "Chassis" && subUserControl != null)
                         {
-                            UIElement ueUC = (UIElement)subUserControl;// create local variable of type UIElement to store the UserControl object
-                            Chassis_wrappanel.Children.Add(ueUC);
+                            Chassis_wrappanel.Children.Add((UIElement)subUserControl);
                         }
                     }
                 });

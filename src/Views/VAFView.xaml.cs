@@ -61,7 +61,7 @@ namespace RaceAbsViewMvvm.Views
         /// <summary>
         /// Offline File name.
         /// </summary>
-        private string fileName;
+        private string _filePath;
 
         /// <summary>
         /// Filename
@@ -94,7 +94,7 @@ namespace RaceAbsViewMvvm.Views
         {
             InitializeComponent();
 
-            this.fileName = file;
+            this._filePath = file;
 
             // The file name with extension is what MemoryObj.FileName and the offline updater's
             // keys hold.
@@ -106,7 +106,7 @@ namespace RaceAbsViewMvvm.Views
 
             // The parameter set loaded depends on both the file and the name of the connected
             // protocol.
-            this._readObj = this._access.ReadParameterXmls(this.fileName, _access.GetConnectedProtocol.ToString());
+            this._readObj = this._access.ReadParameterXmls(this._filePath, _access.GetConnectedProtocol.ToString());
 
             // Each handler is detached before it is attached, so it is subscribed at most once
             // even if this sequence runs again.
@@ -300,16 +300,16 @@ namespace RaceAbsViewMvvm.Views
 
                         // Null entries are skipped. Only parameters that have a control here get
                         // the write result.
-                        foreach (MemoryObj f in e.MemoryData)
+                        foreach (MemoryObj writtenObj in e.MemoryData)
                         {
-                            if (f == null)
+                            if (writtenObj == null)
                             {
                                 continue;
                             }
 
-                            if (_controlDictionary.ContainsKey(f.ParameterName))
+                            if (_controlDictionary.ContainsKey(writtenObj.ParameterName))
                             {
-                                this._controlDictionary[f.ParameterName].WriteResult(true);
+                                this._controlDictionary[writtenObj.ParameterName].WriteResult(true);
                             }
                         }
                     }
@@ -375,10 +375,10 @@ namespace RaceAbsViewMvvm.Views
                             // that holds the complete block.
                             this._wholeWriteMemObj.UpdateDataArray(memObj.DataSegments.Values.ToList()[0].Array, 0);
 
-                            foreach (KeyValuePair<string, ArraySegment<byte>> de in memObj.DataSegments.ToList())
+                            foreach (KeyValuePair<string, ArraySegment<byte>> segment in memObj.DataSegments.ToList())
                             {
-                                string key = de.Key;
-                                ArraySegment<byte> val = de.Value;
+                                string key = segment.Key;
+                                ArraySegment<byte> val = segment.Value;
 
                                 // Each segment is registered again at its original offset and
                                 // count, so the write object maps names onto the same layout as

@@ -125,7 +125,7 @@ namespace RaceAbsViewMvvm.Flash
                 }
                 // Reading Token throws if the source was disposed, and the catch then replaces the
                 // source.
-                var a = this.tokenSrc.Token;
+                var tokenValue = this.tokenSrc.Token;
                 return this.tokenSrc;
             }
             catch (Exception ex)

@@ -824,15 +824,15 @@ namespace RaceAbsViewMvvm.Flash
                 //Reset basedriver
                 this.ExecutionCmds.Add(new DelegateCommand("Reset Base driver", () =>
                 {
-                    byte[] addr2 = BitConverter.GetBytes(baseDriverHex.MemorySegmentList.FirstOrDefault().Address);
+                    byte[] addr = BitConverter.GetBytes(baseDriverHex.MemorySegmentList.FirstOrDefault().Address);
                     if (BitConverter.IsLittleEndian)
                     {
-                        Array.Reverse(addr2);
+                        Array.Reverse(addr);
                     }
                     //update progress
                     RaiseSubProgressChanged(GetRandom(10, 30));
                     // Uses the same base-driver address with a 3-byte all-zero size.
-                    _access.Request_Download(addr2, new byte[3], _facade.ProgrammingSessionType, TokenSrc().Token);
+                    _access.Request_Download(addr, new byte[3], _facade.ProgrammingSessionType, TokenSrc().Token);
                     //update progress
                     RaiseSubProgressChanged(GetRandom(31, 60));
                     if (!_autoResetEvent.WaitOne(waitTimeBetweenCmds))
@@ -906,16 +906,16 @@ namespace RaceAbsViewMvvm.Flash
                 {
                     mylog.Info("Flash : Request function driver download ");
                     RaiseLogEvent(new Log("Request function driver download", LogLevel.Info, DateTime.Now));
-                    byte[] addr2 = BitConverter.GetBytes(functionDriverHex.MemorySegmentList.FirstOrDefault().Address);
-                    byte[] size2 = BitConverter.GetBytes(functionDriverHex.MemorySegmentList.FirstOrDefault().Size).Take(3).ToArray();
+                    byte[] addr = BitConverter.GetBytes(functionDriverHex.MemorySegmentList.FirstOrDefault().Address);
+                    byte[] size = BitConverter.GetBytes(functionDriverHex.MemorySegmentList.FirstOrDefault().Size).Take(3).ToArray();
                     if (BitConverter.IsLittleEndian)
                     {
-                        Array.Reverse(addr2);
-                        Array.Reverse(size2);
+                        Array.Reverse(addr);
+                        Array.Reverse(size);
                     }
                     //update progress
                     RaiseSubProgressChanged(GetRandom(10, 30));
-                    _access.Request_Download(addr2, size2, _facade.ProgrammingSessionType, TokenSrc().Token);
+                    _access.Request_Download(addr, size, _facade.ProgrammingSessionType, TokenSrc().Token);
                     //update progress
                     RaiseSubProgressChanged(GetRandom(31, 60));
                     if (!_autoResetEvent.WaitOne(waitTimeBetweenCmds))
@@ -1023,19 +1023,19 @@ namespace RaceAbsViewMvvm.Flash
                     {
                         this.CriticalExecutionCmds.Add(new DelegateCommand("Erase sector " + sector_counter++, () =>
                         {
-                            byte[] bytes = BitConverter.GetBytes(sector.StartAddress);
-                            byte[] bytes2 = BitConverter.GetBytes(sector.Size).Take(3).ToArray();
+                            byte[] addr = BitConverter.GetBytes(sector.StartAddress);
+                            byte[] size = BitConverter.GetBytes(sector.Size).Take(3).ToArray();
                             if (BitConverter.IsLittleEndian)
                             {
-                                Array.Reverse(bytes);
-                                Array.Reverse(bytes2);
+                                Array.Reverse(addr);
+                                Array.Reverse(size);
                             }
                             //update progress
                             RaiseSubProgressChanged(GetRandom(10, 30));
                             // The erase payload is 7 bytes: the 4-byte big-endian start address
                             // followed by the 3-byte big-endian size.
                             _access.RoutineControl(Routine_Control.Erase_Block, RoutineControl_SubFunction.start,
-                                bytes.Concat(bytes2).ToArray(), TokenSrc(), Session_Control_Type.Programming_Session);
+                                addr.Concat(size).ToArray(), TokenSrc(), Session_Control_Type.Programming_Session);
                             //update progress
                             RaiseSubProgressChanged(GetRandom(31, 60));
                             if (!_autoResetEvent.WaitOne(waitTimeBetweenCmds))
@@ -1222,24 +1222,24 @@ namespace RaceAbsViewMvvm.Flash
                     uint crc = 0x00000000;
                     //Calculate CRC
                     crc = Crypt.Crc32.CRC32(bArray, (uint)bArray.Length, crc);
-                    byte[] bytes = BitConverter.GetBytes(sector.StartAddress);
-                    byte[] bytes2 = BitConverter.GetBytes(sector.Size).Take(3).ToArray();
-                    byte[] bytes3 = new byte[4];
-                    byte[] bytes4 = BitConverter.GetBytes(crc);
+                    byte[] addr = BitConverter.GetBytes(sector.StartAddress);
+                    byte[] size = BitConverter.GetBytes(sector.Size).Take(3).ToArray();
+                    byte[] padding = new byte[4];
+                    byte[] crcBytes = BitConverter.GetBytes(crc);
                     if (BitConverter.IsLittleEndian)
                     {
-                        Array.Reverse(bytes);
-                        Array.Reverse(bytes2);
-                        Array.Reverse(bytes4);
+                        Array.Reverse(addr);
+                        Array.Reverse(size);
+                        Array.Reverse(crcBytes);
                     }
                     this.CriticalCheckSumCmds.Add(new DelegateCommand("Verify CRC in sector " + i, () =>
                     {
                         //update progress
                         RaiseSubProgressChanged(GetRandom(10, 30));
                         // The payload is 15 bytes: 4-byte address, 3-byte size, 4 zero bytes from
-                        // bytes3, then the 4-byte CRC, all big-endian.
+                        // padding, then the 4-byte CRC, all big-endian.
                         _access.RoutineControl(Routine_Control.Verify_CRC, RoutineControl_SubFunction.start,
-                            bytes.Concat(bytes2).Concat(bytes3).Concat(bytes4).ToArray(), TokenSrc(), Session_Control_Type.Programming_Session);
+                            addr.Concat(size).Concat(padding).Concat(crcBytes).ToArray(), TokenSrc(), Session_Control_Type.Programming_Session);
                         //update progress
                         RaiseSubProgressChanged(GetRandom(31, 60));
                         if (!_autoResetEvent.WaitOne(waitTimeBetweenCmds))

@@ -1108,7 +1108,7 @@ namespace RaceAbsViewMvvm.Flash
                         uint address = sector.StartAddress;
                         // Last address of the sector, inclusive. The loop runs until address has
                         // passed it, so a last block of one byte is sent too.
-                        uint end = (uint)(address + sector.Size - 1);
+                        uint end = address + sector.Size - 1;
                         //Downloading app driver
                         while (address <= end)
                         {
@@ -1173,7 +1173,7 @@ namespace RaceAbsViewMvvm.Flash
                                 }));
                                 // Moves address past end so the loop stops after the last block of
                                 // the sector.
-                                address = (uint)(sector.StartAddress + sector.Size);
+                                address = sector.StartAddress + sector.Size;
                             }
                         }
 

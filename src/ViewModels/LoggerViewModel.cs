@@ -43,7 +43,7 @@ namespace RaceAbsViewMvvm.ViewModels
         {
             // Entries are dropped while the device is flashing, and for levels whose numeric value
             // exceeds 4.
-            if (AbsAccessManager.Instance().DeviceState == CommunicationState.Flashing || (int)e.LogObject.Type > 4)
+            if (AbsAccessManager.Instance().DeviceState == CommunicationState.Flashing || e.LogObject.Type > LogLevel.Info)
             {
                 return;
             }

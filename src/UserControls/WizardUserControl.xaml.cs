@@ -56,7 +56,7 @@ namespace RaceAbsViewMvvm.UserControls
             }
         }
 
-        private void SimpleButton_Click_1(object sender, RoutedEventArgs e)
+        private void RepairBleedingStandard_Click(object sender, RoutedEventArgs e)
         {
             if (StartWizard != null)
             {
@@ -65,7 +65,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         }
 
-        private void SimpleButton_Click_2(object sender, RoutedEventArgs e)
+        private void RepairBleedingBalancedBar_Click(object sender, RoutedEventArgs e)
         {
              if (StartWizard != null)
             {
@@ -77,7 +77,7 @@ namespace RaceAbsViewMvvm.UserControls
         /// <summary>
         /// The "Repair bleeding" button starts the LLRR bleeding sequence.
         /// </summary>
-        private void SimpleButton_Click(object sender, RoutedEventArgs e)
+        private void RepairBleedingLlrr_Click(object sender, RoutedEventArgs e)
         {
             if (StartWizard != null)
             {
@@ -88,7 +88,7 @@ namespace RaceAbsViewMvvm.UserControls
         /// <summary>
         /// Wired to the "Reset Offset Sensors" button.
         /// </summary>
-        private void SimpleButton_Click_3(object sender, RoutedEventArgs e)
+        private void ResetOffsetSensors_Click(object sender, RoutedEventArgs e)
         {
             if (StartWizard != null)
             {

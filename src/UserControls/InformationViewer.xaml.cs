@@ -32,8 +32,8 @@ namespace RaceAbsViewMvvm.UserControls
             logViewer = viewer;
             // Removing before adding keeps a single subscription when the same viewer is injected
             // again.
-            logViewer.DumpItemLogs -= Eeprom_DumpItemLogs;
-            logViewer.DumpItemLogs += Eeprom_DumpItemLogs;
+            logViewer.DumpItemLogs -= LogViewer_DumpItemLogs;
+            logViewer.DumpItemLogs += LogViewer_DumpItemLogs;
 
             logViewer.ClearView -= LogViewer_ClearView;
             logViewer.ClearView += LogViewer_ClearView;
@@ -41,7 +41,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         public void UnsubscribeViewerModel(ILogViewer viewer)
         {
-            viewer.DumpItemLogs -= Eeprom_DumpItemLogs;
+            viewer.DumpItemLogs -= LogViewer_DumpItemLogs;
             viewer.ClearView -= LogViewer_ClearView;
             logViewer = null;
             // The dispatcher no longer holds the control once its page is done with it.
@@ -74,7 +74,7 @@ namespace RaceAbsViewMvvm.UserControls
             // Sicherheitsabbau
             if (logViewer != null)
             {
-                logViewer.DumpItemLogs -= Eeprom_DumpItemLogs;
+                logViewer.DumpItemLogs -= LogViewer_DumpItemLogs;
                 logViewer.ClearView -= LogViewer_ClearView;
             }
             // Unloaded-Handler abmelden
@@ -131,7 +131,7 @@ namespace RaceAbsViewMvvm.UserControls
             return run;
         }
 
-        private void Eeprom_DumpItemLogs(object sender, LogEvent e)
+        private void LogViewer_DumpItemLogs(object sender, LogEvent e)
         {
             // Example: three logs arriving quickly enqueue three entries but schedule one
             // dispatcher flush, since the flag goes from 0 to 1 only once.

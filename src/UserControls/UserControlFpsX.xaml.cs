@@ -80,7 +80,7 @@ namespace RaceAbsViewMvvm.UserControls
         /// </summary>
         private void AssignControls(List<MemoryObj> objs, string title)
         {
-            tb.Text = title;
+            PageTitle.Text = title;
             _pageName = title;
             objs.ForEach(mem =>
             {
@@ -97,7 +97,7 @@ namespace RaceAbsViewMvvm.UserControls
                         Item_Value = { Width = new GridLength(5, GridUnitType.Star) },
                         TextBox_Obj = { IsReadOnly = true }
                     };
-                    Debug_wrappanel.Children.Add(item);
+                    Fps_Items.Children.Add(item);
 
                     if (!_ControlNameDictionary.ContainsKey(mem.DisplayName))
                     {
@@ -392,10 +392,10 @@ namespace RaceAbsViewMvvm.UserControls
             }
 
             // A result with a null NAME means the pair is not in the table.
-            var FType1 = _access.Fps.InnerFind(DataSegment[0], DataSegment[1]);
-            if (FType1.NAME != null)
+            var fpsEntry = _access.Fps.InnerFind(DataSegment[0], DataSegment[1]);
+            if (fpsEntry.NAME != null)
             {
-                FpsTitle.Text = "  " + FType1.COMMENT;
+                FpsTitle.Text = "  " + fpsEntry.COMMENT;
             }
             else
             {

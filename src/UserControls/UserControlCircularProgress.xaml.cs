@@ -15,20 +15,20 @@ namespace RaceAbsViewMvvm.UserControls
         /// <summary>
         /// This is both the radius and the centre offset, so circle coordinates span 0 to 100.
         /// </summary>
-        private static int buffer = 50;
+        private static int radius = 50;
         private readonly DispatcherTimer timerAnimation;
 
         /// <summary>
-        /// This places a circle at angle offset + posOffSet1 * step. With offset π and position 0,
+        /// This places a circle at angle offset + position * step. With offset π and position 0,
         /// sin is 0 and cos is -1, giving Left 50 and Top 0.
         /// </summary>
         private static void SetPositionofEllipse(
-            Ellipse circle, double offset, double posOffSet1, double step)
+            Ellipse circle, double offset, double position, double step)
         {
             circle.SetValue(Canvas.LeftProperty,
-                  buffer + (Math.Sin(offset + (posOffSet1 * step)) * buffer));
+                  radius + (Math.Sin(offset + (position * step)) * radius));
             circle.SetValue(Canvas.TopProperty,
-                buffer + (Math.Cos(offset + (posOffSet1 * step)) * buffer));
+                radius + (Math.Cos(offset + (position * step)) * radius));
         }
 
         private void StopAnimation()

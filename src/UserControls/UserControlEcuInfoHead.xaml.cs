@@ -289,31 +289,31 @@ namespace RaceAbsViewMvvm.UserControls
             {
                 if (ControlDictionary.ContainsKey(obj.ParameterName) == true)
                 {
-                    string nameString = obj.ValueStr;
+                    string displayString = obj.ValueStr;
 
                     // Substring match, so any registered parameter whose name contains these texts
                     // is treated as the build name or date.
                     if (obj.ParameterName.Contains("meaBuildName") == true)
                     {
-                        _access.BuildName = nameString;
+                        _access.BuildName = displayString;
                     }
                     if (obj.ParameterName.Contains("meaBuildDate") == true)
                     {
                         // ValueStr must be a decimal tick count, 100 ns units since 0001-01-01. A
                         // non-numeric value throws FormatException, and nothing here catches it.
-                        DateTime resdt = new DateTime(Convert.ToInt64(obj.ValueStr));
+                        DateTime buildDate = new DateTime(Convert.ToInt64(obj.ValueStr));
                         // The new DateTime has Unspecified kind, which ToLocalTime treats as UTC
                         // before converting.
-                        resdt = resdt.ToLocalTime();
+                        buildDate = buildDate.ToLocalTime();
                         // Both the display and BuildDate get the date formatted in the current
                         // culture, so the text differs between machines.
-                        nameString = resdt.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                        _access.BuildDate = nameString;
+                        displayString = buildDate.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                        _access.BuildDate = displayString;
 
                     }
                     // The control receives the display string: the raw value for most parameters
                     // and the formatted local date for the build date.
-                    ControlDictionary[obj.ParameterName].UpdateValueString(nameString);
+                    ControlDictionary[obj.ParameterName].UpdateValueString(displayString);
                 }
 
             }

@@ -20,7 +20,7 @@ namespace RaceAbsViewMvvm.UserControls
     {
         private RaceAbsLogging.Logger mylog = RaceAbsLogging.Logger.GetLogger();
         private string _buttonName;
-        private string _buttonValue;
+        private string _brakeValue;
         public System.Windows.Forms.Timer tmrOperationTime = new System.Windows.Forms.Timer();
         public System.Windows.Forms.Timer tmrCoolDown = new System.Windows.Forms.Timer();
 
@@ -142,11 +142,11 @@ namespace RaceAbsViewMvvm.UserControls
         {
             get
             {
-                return _buttonValue;
+                return _brakeValue;
             }
             set
             {
-                _buttonValue = value;
+                _brakeValue = value;
                 this.RaisePropertyChanged("BrakeValue");
             }
         }

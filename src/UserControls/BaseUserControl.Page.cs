@@ -42,7 +42,7 @@ namespace RaceAbsViewMvvm.UserControls
         /// Writes the value a control's user entered: the control's memory object gets the value
         /// and goes to the unit within the page's whole block.
         /// </summary>
-        protected virtual void MeasurementValue1_WriteParameterFromUser(object sender, EventArgs e)
+        protected virtual void SubControl_WriteParameterFromUser(object sender, EventArgs e)
         {
             var control = sender as ISubUserControl;
             if (control != null && GetMemoryObjDictionary.ContainsKey(control.GetParameterName))

@@ -728,7 +728,7 @@ namespace RaceAbsViewMvvm.UserControls
                     // Handlers are detached before the dictionaries are cleared. A control that is
                     // not an IRebuildObserver makes the cast throw, and the catch then skips the
                     // remaining controls, the clearing and the unregistering.
-                    ctrl.WriteParameterFromUser -= MeasurementValue1_WriteParameterFromUser;
+                    ctrl.WriteParameterFromUser -= SubControl_WriteParameterFromUser;
                     ((IRebuildObserver)ctrl).DisposeSubControls();
                 });
                 GetControlDictionary.Clear();

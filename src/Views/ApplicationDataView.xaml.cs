@@ -153,7 +153,7 @@ namespace RaceAbsViewMvvm.Views
 
                 _controlDictionary.Add(parameter.ParameterName, control);
                 _memObjDictionary.Add(parameter.ParameterName, parameter);
-                control.WriteParameterFromUser += MeasurementValue1_WriteParameterFromUser;
+                control.WriteParameterFromUser += SubControl_WriteParameterFromUser;
                 if (parameter.Group != null && _groupPanels.ContainsKey(parameter.Group))
                 {
                     _groupPanels[parameter.Group].Children.Add((UIElement)control);

@@ -452,7 +452,7 @@ namespace RaceAbsViewMvvm.Views
                         // a ParameterName. Both dictionaries must use the same keys.
                         _ControlDictionary.Add(parameter.ParameterName, control);
                         _memObjDictionary.Add(parameter.ParameterName, parameter);
-                        control.WriteParameterFromUser += MeasurementValue1_WriteParameterFromUser;
+                        control.WriteParameterFromUser += SubControl_WriteParameterFromUser;
                         // The group string must match the definition file exactly as written. A
                         // control with any other group is still registered and written, but is
                         // placed on no panel.
@@ -487,7 +487,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="System.EventArgs" /> instance containing the event data.</param>
-        protected override void MeasurementValue1_WriteParameterFromUser(object sender, EventArgs e)
+        protected override void SubControl_WriteParameterFromUser(object sender, EventArgs e)
         {
             // Senders that are not ISubUserControl are ignored.
             if (sender is ISubUserControl control)

@@ -494,7 +494,7 @@ namespace RaceAbsViewMvvm.Views
         /// <summary>
         /// OEM VALUE WRITE.
         /// </summary>        
-        private void MeasurementValue1_WriteParameterFromUser(object sender, EventArgs e)
+        private void SubControl_WriteParameterFromUser(object sender, EventArgs e)
         {
             ISubUserControl uc = sender as ISubUserControl;
             if (uc != null)
@@ -505,7 +505,7 @@ namespace RaceAbsViewMvvm.Views
                 // The invariant culture keeps '.' as the decimal separator regardless of the
                 // user's locale, for example "1.5" rather than "1,5".
                 mo.ValueStr = uc.GetParameterValue.ToString(CultureInfo.InvariantCulture);
-                this.mylog.Debug("writing value " + mo.ValueStr, "MeasurementValue1_WriteParameterFromUser", 458);
+                this.mylog.Debug("writing value " + mo.ValueStr, "SubControl_WriteParameterFromUser", 458);
                 // _wholeWriteMemObj stays null until the first whole read in this view has
                 // completed.
                 this._access.WriteParameter(new MemoryObj[] { mo }, this._wholeWriteMemObj, DateTime.UtcNow, DateTime.UtcNow, Environment.UserName, Environment.UserName, TokenSrc(), _facade.WriteSessionType, true);

@@ -320,7 +320,7 @@ namespace RaceAbsViewMvvm.Views
                         }
                         _controlDictionary.Add(parameter.ParameterName, subUserControl);
                         _memObjDictionary.Add(parameter.ParameterName, parameter);
-                        subUserControl.WriteParameterFromUser += MeasurementValue1_WriteParameterFromUser;
+                        subUserControl.WriteParameterFromUser += SubControl_WriteParameterFromUser;
 
                         // Only the Chassis group is placed on screen. Parameters of other groups
                         // are still registered and receive reads and write results.
@@ -339,7 +339,7 @@ namespace RaceAbsViewMvvm.Views
             get { return _controlDictionary; }
         }
 
-        protected override void MeasurementValue1_WriteParameterFromUser(object sender, EventArgs e)
+        protected override void SubControl_WriteParameterFromUser(object sender, EventArgs e)
         {
             ISubUserControl ctrl = sender as ISubUserControl;
             if (ctrl != null)

@@ -440,7 +440,7 @@ namespace RaceAbsViewMvvm.Views
                         {
                             // Every control's write request goes through this view, which resolves
                             // its MemoryObj by name.
-                            newControl.WriteParameterFromUser += this.MeasurementValue1_WriteParameterFromUser;
+                            newControl.WriteParameterFromUser += this.SubControl_WriteParameterFromUser;
 
                             FrameworkElement control = newControl as FrameworkElement;
                             control.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -471,7 +471,7 @@ namespace RaceAbsViewMvvm.Views
         /// <summary>
         /// intercepting write event
         /// </summary>
-        protected override void MeasurementValue1_WriteParameterFromUser(object sender, EventArgs e)
+        protected override void SubControl_WriteParameterFromUser(object sender, EventArgs e)
         {
             ISubUserControl uc = sender as ISubUserControl;
             if (uc != null)
@@ -482,7 +482,7 @@ namespace RaceAbsViewMvvm.Views
                 // The invariant culture keeps '.' as the decimal separator regardless of the
                 // user's locale.
                 mo.ValueStr = uc.GetParameterValue.ToString(CultureInfo.InvariantCulture);
-                mylog.Debug("writing value " + mo.ValueStr, "MeasurementValue1_WriteParameterFromUser", 318);
+                mylog.Debug("writing value " + mo.ValueStr, "SubControl_WriteParameterFromUser", 318);
                 // _wholeWriteMemObj stays null until a whole parameter read for this file has
                 // completed.
                 this._access.WriteParameter(new MemoryObj[] { mo }, this._wholeWriteMemObj, DateTime.UtcNow, DateTime.UtcNow, Environment.UserName, Environment.UserName, TokenSrc(), _facade.WriteSessionType, true);

@@ -251,7 +251,7 @@ namespace RaceAbsViewMvvm.UserControls
                 }
                 GetMemoryObj = obj;
                 // _valufromSystem must be set before SelectedItem changes, because
-                // ValueDropDown_Selected compares the new item against it to decide whether to
+                // ValueDropDown_SelectionChanged compares the new item against it to decide whether to
                 // write.
                 _valufromSystem = val;
                 RaceAbsComboxItem item = null;
@@ -739,7 +739,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
         }
 
-        private void ValueDropDown_Selected(object sender, SelectionChangedEventArgs e)
+        private void ValueDropDown_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var cmb = sender as ComboBox;
             if (cmb != null)

@@ -404,8 +404,8 @@ namespace RaceAbsViewMvvm.UserControls
                 }
             }
 
-            double myParentValue;
-            bool parsedPValue = double.TryParse(this.OldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out myParentValue);
+            double myOldValue;
+            bool parsedOldValue = double.TryParse(this.OldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out myOldValue);
 
                 double myValue;
                 bool parsed = double.TryParse(this._measurementValue, NumberStyles.Float, CultureInfo.CurrentCulture, out myValue);
@@ -422,9 +422,9 @@ namespace RaceAbsViewMvvm.UserControls
 
             // The old value is parsed as invariant and the new one in the current culture,
             // matching how each is stored.
-            if (myValue == myParentValue && parsed && parsedPValue)
+            if (myValue == myOldValue && parsed && parsedOldValue)
             {
-                mylog.Debug("Same value as old "+myParentValue.ToString()+"new "+_measurementValue);
+                mylog.Debug("Same value as old "+myOldValue.ToString()+"new "+_measurementValue);
                 this.TextBackGroundColor = Brushes.White;
                 this.TextBox_Obj.ToolTip = "No new value to write";
                 return;
@@ -708,8 +708,8 @@ namespace RaceAbsViewMvvm.UserControls
             var backUp = this.TextBackGroundColor;
             var toolTip = this.TextBox_Obj.ToolTip;
 
-            double myParentValue;
-            bool parsedPValue = double.TryParse(this.OldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out myParentValue);
+            double myOldValue;
+            bool parsedOldValue = double.TryParse(this.OldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out myOldValue);
 
             double myValue;
             bool parsed = double.TryParse(this._measurementValue, NumberStyles.Float, CultureInfo.CurrentCulture, out myValue);
@@ -732,9 +732,9 @@ namespace RaceAbsViewMvvm.UserControls
                 return;
             }
 
-            if (myValue == myParentValue && parsed && parsedPValue)
+            if (myValue == myOldValue && parsed && parsedOldValue)
             {
-                mylog.Debug("Same value as old :" + myParentValue.ToString() + "new " + _measurementValue);
+                mylog.Debug("Same value as old :" + myOldValue.ToString() + "new " + _measurementValue);
                 mylog.Status("No new value to write");
                 if (backUp != Brushes.Yellow)
                 {
@@ -753,7 +753,7 @@ namespace RaceAbsViewMvvm.UserControls
                 // Checks the value already stored, not the new entry. For an Oem user, a stored
                 // value outside the limits needs confirmation before it is replaced. An unparsable
                 // old value counts as 0 here.
-                if (myParentValue < Mindbl || myParentValue > Maxdbl)
+                if (myOldValue < Mindbl || myOldValue > Maxdbl)
                 {
                     if (_access.GetUserLevel == UserLevel.Oem)
                     {

@@ -239,7 +239,7 @@ namespace RaceAbsViewMvvm.UserControls
         }
 
         private bool handleUserValue = false;
-        private MemoryObj GetMemoryObj = null;
+        private MemoryObj _memoryObj = null;
         private void SetValueinDropDown(string val, MemoryObj obj)
         {
 
@@ -249,7 +249,7 @@ namespace RaceAbsViewMvvm.UserControls
                 {
                     return;
                 }
-                GetMemoryObj = obj;
+                _memoryObj = obj;
                 // _valufromSystem must be set before SelectedItem changes, because
                 // ValueDropDown_SelectionChanged compares the new item against it to decide whether to
                 // write.

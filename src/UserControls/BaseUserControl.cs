@@ -267,8 +267,7 @@ namespace RaceAbsViewMvvm.UserControls
 
         protected void GetDumpData()
         {
-            var tempList = CollectUIParameters();
-            _access.DumpMetaData(tempList);
+            _access.DumpMetaData(CollectUIParameters());
         }
 
         protected List<Parameter> CollectUIParameters()

@@ -289,9 +289,7 @@ namespace RaceAbsViewMvvm.UserControls
                             // The retry passes a null obj, so it recurses at most once.
                             ArraySegment<byte> result = new ArraySegment<byte>(new byte[1]);
                             conv.UserToEcu(val, ref result);
-                            string currentVal;
-                            currentVal = conv.EcuToUser(ref result, Mantissa);
-                            SetValueinDropDown(currentVal, null);
+                            SetValueinDropDown(conv.EcuToUser(ref result, Mantissa), null);
                         }
                         catch (Exception)
                         {

@@ -865,7 +865,6 @@ namespace RaceAbsViewMvvm.UserControls
                 return "0";
             }
 
-            value = value.ToString();
             double rVal;
             if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out rVal))
             {

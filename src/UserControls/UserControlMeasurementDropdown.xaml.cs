@@ -239,7 +239,7 @@ namespace RaceAbsViewMvvm.UserControls
         }
 
         private bool handleUserValue = false;
-        private MemoryObj GetMemoryObj = null;
+        private MemoryObj _memoryObj = null;
         private void SetValueinDropDown(string val, MemoryObj obj)
         {
 
@@ -249,9 +249,9 @@ namespace RaceAbsViewMvvm.UserControls
                 {
                     return;
                 }
-                GetMemoryObj = obj;
+                _memoryObj = obj;
                 // _valufromSystem must be set before SelectedItem changes, because
-                // ValueDropDown_Selected compares the new item against it to decide whether to
+                // ValueDropDown_SelectionChanged compares the new item against it to decide whether to
                 // write.
                 _valufromSystem = val;
                 RaceAbsComboxItem item = null;
@@ -289,9 +289,7 @@ namespace RaceAbsViewMvvm.UserControls
                             // The retry passes a null obj, so it recurses at most once.
                             ArraySegment<byte> result = new ArraySegment<byte>(new byte[1]);
                             conv.UserToEcu(val, ref result);
-                            string currentVal;
-                            currentVal = conv.EcuToUser(ref result, Mantissa);
-                            SetValueinDropDown(currentVal, null);
+                            SetValueinDropDown(conv.EcuToUser(ref result, Mantissa), null);
                         }
                         catch (Exception)
                         {
@@ -739,7 +737,7 @@ namespace RaceAbsViewMvvm.UserControls
         {
         }
 
-        private void ValueDropDown_Selected(object sender, SelectionChangedEventArgs e)
+        private void ValueDropDown_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var cmb = sender as ComboBox;
             if (cmb != null)

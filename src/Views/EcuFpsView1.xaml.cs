@@ -50,7 +50,7 @@ namespace RaceAbsViewMvvm.Views
         /// Counts version checks since the last file was chosen; the file prompt only appears once
         /// it exceeds 1.
         /// </summary>
-        private int i;
+        private int versionCheckCount;
         /// <summary>
         /// Starts true, so every completion handler ignores results until TabGotFocusObserver first
         /// runs. That method is the only place that sets it to false.
@@ -744,9 +744,9 @@ namespace RaceAbsViewMvvm.Views
                                              + "/" + fileVersion + ")",
                     Background = Brushes.Goldenrod
                 };
-                // The prompt needs i > 1 (the third check since the counter last restarted), no
+                // The prompt needs the counter above 1 (the third check since it last restarted), no
                 // earlier prompt, no file opened by the user, and a version without "T".
-                if ((i > 1) && (!_donotAskAgain) && (!_access.UserFpsOpened) && (!EcuInfo_Head.ControlDictionary["meaSoftwareVersion"].GetParameterValue.Contains("T")))
+                if ((versionCheckCount > 1) && (!_donotAskAgain) && (!_access.UserFpsOpened) && (!EcuInfo_Head.ControlDictionary["meaSoftwareVersion"].GetParameterValue.Contains("T")))
                 {
                     try
                     {
@@ -765,12 +765,12 @@ namespace RaceAbsViewMvvm.Views
                         if (ofd.ShowDialog() != true)
                         {
                             _donotAskAgain = true;
-                            // On cancel the header stays as it was and i is not incremented.
+                            // On cancel the header stays as it was and the counter is not incremented.
                             return;
                         }
 
                         _access.ReadTkWinxErrors(ofd.FileName);
-                        i = 0;
+                        versionCheckCount = 0;
                     }
                     catch (Exception ex)
                     {
@@ -782,7 +782,7 @@ namespace RaceAbsViewMvvm.Views
             // The header becomes a Label on every check; SerializeData reads its Content.
             Title_Group.Header = labelName;
 
-            i++;
+            versionCheckCount++;
         }
 
         /// <summary>
@@ -794,7 +794,6 @@ namespace RaceAbsViewMvvm.Views
             StringBuilder strb = new StringBuilder(val);
             StringBuilder machineVersion = new StringBuilder();
             val = strb.ToString();
-            // The loop variable hides the field i, so the check counter is not touched here.
             for (int i = 0; i < val.Length; i++)
             {
                 if ((i + 1) % 2 != 0 || (i + 1) == val.Length)
@@ -914,7 +913,7 @@ namespace RaceAbsViewMvvm.Views
                                              + "/" + fileVersion + ")",
                     Background = Brushes.Goldenrod
                 };
-                if ((i > 1) && (!_donotAskAgain) && (!_access.UserFpsOpened) && (!EcuInfo_Head.ControlDictionary["meaSoftwareVersion"].GetParameterValue.Contains("T")))
+                if ((versionCheckCount > 1) && (!_donotAskAgain) && (!_access.UserFpsOpened) && (!EcuInfo_Head.ControlDictionary["meaSoftwareVersion"].GetParameterValue.Contains("T")))
                 {
                     _donotAskAgain = true;
                     MessageBox.Show(labelName.Content.ToString(), "Choose diagnosis error description file", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -931,12 +930,12 @@ namespace RaceAbsViewMvvm.Views
                     }
 
                     _access.readFpsFile(ofd.FileName);
-                    i = 0;
+                    versionCheckCount = 0;
                 }
             }
 
             Title_Group.Header = labelName;
-            i++;
+            versionCheckCount++;
         }
 
         /// <summary>

@@ -569,7 +569,7 @@ namespace RaceAbsViewMvvm.Views
                                     sUc = mVal;
                                     if (sUc != null)
                                     {
-                                        EcuInfo_Head.AddCommonElement((ISubUserControl)sUc);
+                                        EcuInfo_Head.AddCommonElement(sUc);
                                     }
                                 }
                             });

@@ -349,7 +349,7 @@ namespace RaceAbsViewMvvm.Views
 			ConstructSensors();
 			UpdateUserLevel(_access.GetUserLevel);
 
-			((Notifier)_access).RegisterObserver(this);
+			_access.RegisterObserver(this);
 
 			Unloaded += TestingAbsView_Unloaded;
 
@@ -1028,12 +1028,9 @@ namespace RaceAbsViewMvvm.Views
 								{
 									var key = keyValuePair.Key;
 									var value = keyValuePair.Value;
-									// The cast to string below throws when the converter returns
-									// another type; the catch then reports a read error.
-									var converted = memObj.SubLookup[key].AbsConverter.EcuToUser.Invoke(ref value, 0);
-									if (converted != null)
+									var convertedDec = memObj.SubLookup[key].AbsConverter.EcuToUser.Invoke(ref value, 0);
+									if (convertedDec != null)
 									{
-										var convertedDec = (string)converted;
 										mylog.Info("Reading pump status result-->" + convertedDec, "ReadSpecialPumpLockUnLockStatus", 1071);
 										// The converted status is compared as text: "15" is
 										// handled as unlocked and "A50" as locked. Any other

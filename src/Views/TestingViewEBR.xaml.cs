@@ -837,7 +837,7 @@ namespace RaceAbsViewMvvm.Views
 			}
 			// Polling stays off until the pump lock status read completes. Its handler shows the
 			// status, restores the sensor session and resumes polling.
-			if ((int)_access.GetConnectedProtocol >= 1)
+			if (_access.GetConnectedProtocol > RaceAbs_Protocol.None)
 			{
 				blockUpdate = true;
 				pumpTokenSrc = new CancellationTokenSource();
@@ -1345,7 +1345,7 @@ namespace RaceAbsViewMvvm.Views
 				wizardRunning = true;
 				pumpTokenSrc = new CancellationTokenSource();
 				// Tree actuations pass an interval of 50 instead of the default 100.
-				if ((int)_access.GetConnectedProtocol >= 1 && !String.IsNullOrEmpty(dummyComparer) && sequenceDictionary.ContainsKey(dummyComparer))
+				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(dummyComparer) && sequenceDictionary.ContainsKey(dummyComparer))
 					StartWizarNonInteractive(sequenceDictionary[dummyComparer], Session_Control_Type.NONE,50);
 			}
 		}
@@ -1360,7 +1360,7 @@ namespace RaceAbsViewMvvm.Views
 				SensorTokenSrc()?.Cancel();
 				tmrUpdate.IsEnabled = false;
 				wizardRunning = true;
-				if ((int)_access.GetConnectedProtocol >= 1 && !String.IsNullOrEmpty(btn.Name) && sequenceDictionary.ContainsKey(btn.Name))
+				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(btn.Name) && sequenceDictionary.ContainsKey(btn.Name))
 				{
 					if (sequenceExecDictionary[sequenceDictionary[btn.Name]] == Sequence_Execution.Interactive)
 						startWizard(sequenceDictionary[btn.Name], Session_Control_Type.NONE);

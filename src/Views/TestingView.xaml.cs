@@ -64,7 +64,7 @@ namespace RaceAbsViewMvvm.Views
         private ReadParametersObjs _readObjseq_resetpressuresensoroffset;
         private IFacade _facade;
         private AbsAccessManager _access;
-        private DateTime mTimeFpsUpdate;
+        private DateTime mTimeSensorUpdate;
         /// <summary>
         /// Set while a sensor read is in flight or a wizard owns the device. It is cleared by the
         /// completion handler, so at most one poll is outstanding.
@@ -327,7 +327,7 @@ namespace RaceAbsViewMvvm.Views
                                 _controlGroupDictionary[key].UpdateConverter(memObj.SubLookup[key].AbsConverter);
                                 _controlGroupDictionary[key].UpdateValue(ref data);
                                 // Stamp of the last applied value, read by sensorUpdate.
-                                mTimeFpsUpdate = DateTime.Now;
+                                mTimeSensorUpdate = DateTime.Now;
                             }
                             else if (key.Contains(@"Block"))
                             {
@@ -662,7 +662,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         private void sensorUpdate(object sender, EventArgs e)
         {
-            var elapsedTime = DateTime.Now.Subtract(mTimeFpsUpdate);
+            var elapsedTime = DateTime.Now.Subtract(mTimeSensorUpdate);
             if (elapsedTime.Seconds < tmrUpdate.Interval.Milliseconds / 1000)
             {
                 return;

@@ -75,7 +75,7 @@ namespace RaceAbsViewMvvm.Views
 		private Dictionary<string, ISubUserControl> _controlGroupDictionary = new Dictionary<string, ISubUserControl>();
 		private System.Windows.Forms.Timer tmrPump = new System.Windows.Forms.Timer();
 		private DispatcherTimer tmrUpdate = new DispatcherTimer();
-		private DateTime mTimeFpsUpdate;
+		private DateTime mTimeSensorUpdate;
 		private bool blockUpdate;
 		private IWizard mActiveWizzard;
 		private bool wizardRunning;
@@ -1134,7 +1134,7 @@ namespace RaceAbsViewMvvm.Views
 										{
 											_controlGroupDictionary[key].UpdateValueString("-");
 										}
-										mTimeFpsUpdate = DateTime.Now;
+										mTimeSensorUpdate = DateTime.Now;
 									}
 									else if (key.Contains("Block"))
 									{
@@ -1179,7 +1179,7 @@ namespace RaceAbsViewMvvm.Views
 
 		private void sensorUpdate(object sender, EventArgs e)
 		{
-			var span = DateTime.Now.Subtract(mTimeFpsUpdate);
+			var span = DateTime.Now.Subtract(mTimeSensorUpdate);
 			if (span.Seconds < tmrUpdate.Interval.Milliseconds / 1000)
 			{
 				return;

@@ -393,7 +393,6 @@ namespace RaceAbsViewMvvm.Views
 						catch (Exception ex)
 						{
 							sensorTokenSrc = new CancellationTokenSource();
-							var dummy2 = sensorTokenSrc;
 							mylog.Error("Error accessing sensor token so new token to exe tasks", ex, "_facade_ChangeSessionCompleted", 453);
 						}
 					}
@@ -1236,7 +1235,6 @@ namespace RaceAbsViewMvvm.Views
 			catch (Exception err)
 			{
 				sensorTokenSrc = new CancellationTokenSource();
-				CancellationTokenSource retVal = sensorTokenSrc;
 				mylog.Error("Error accessing token so new token to exe tasks", err, "SensorTokenSrc", 1299);
 				return sensorTokenSrc;
 			}

@@ -379,8 +379,8 @@ namespace RaceAbsViewMvvm.Views
 							// If the wizard's sensor source is missing or already cancelled, the
 							// view gets a fresh source, so its own reads do not start with a
 							// cancelled token.
-							var dummy = ActiveWizzard.SensorTokenSource;
-							if (dummy == null || (dummy != null && dummy.IsCancellationRequested))
+							var wizardSensorSource = ActiveWizzard.SensorTokenSource;
+							if (wizardSensorSource == null || (wizardSensorSource != null && wizardSensorSource.IsCancellationRequested))
 							{
 								sensorTokenSrc = null;
 								sensorTokenSrc = new CancellationTokenSource();
@@ -388,7 +388,7 @@ namespace RaceAbsViewMvvm.Views
 
 							// Reading Token throws ObjectDisposedException on a disposed source;
 							// the catch then replaces it.
-							var dummy2 = sensorTokenSrc.Token;
+							var sensorToken = sensorTokenSrc.Token;
 						}
 						catch (Exception ex)
 						{
@@ -1328,10 +1328,10 @@ namespace RaceAbsViewMvvm.Views
 			var item = Actuate_tree.SelectedItem as TreeViewItem;
 			if (item == null)
 				return;
-			var dummyComparer = item.Header.ToString();
-			mylog.Info("Actuating "+ dummyComparer, "ButtonBase_OnClick", 1382);
-			if (sequenceExecDictionary[sequenceDictionary[dummyComparer]] == Sequence_Execution.Interactive)
-				startWizard(sequenceDictionary[dummyComparer], Session_Control_Type.NONE);
+			var headerText = item.Header.ToString();
+			mylog.Info("Actuating "+ headerText, "ButtonBase_OnClick", 1382);
+			if (sequenceExecDictionary[sequenceDictionary[headerText]] == Sequence_Execution.Interactive)
+				startWizard(sequenceDictionary[headerText], Session_Control_Type.NONE);
 			else
 			{
 				// Sensor polling stops before the non-interactive wizard opens. The pump status
@@ -1343,8 +1343,8 @@ namespace RaceAbsViewMvvm.Views
 				wizardRunning = true;
 				pumpTokenSrc = new CancellationTokenSource();
 				// Tree actuations pass an interval of 50 instead of the default 100.
-				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(dummyComparer) && sequenceDictionary.ContainsKey(dummyComparer))
-					StartWizarNonInteractive(sequenceDictionary[dummyComparer], Session_Control_Type.NONE,50);
+				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(headerText) && sequenceDictionary.ContainsKey(headerText))
+					StartWizarNonInteractive(sequenceDictionary[headerText], Session_Control_Type.NONE,50);
 			}
 		}
 

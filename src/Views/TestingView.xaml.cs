@@ -360,11 +360,11 @@ namespace RaceAbsViewMvvm.Views
             }
         }
 
-        private void EnableTimerDispatcher(Timer tmr, bool v)
+        private void EnableTimerDispatcher(Timer tmr, bool enabled)
         {
             // Invoke runs the change on the UI thread, where the WinForms timer's message loop
             // runs.
-            Dispatcher.Invoke(() => { tmr.Enabled = v; });
+            Dispatcher.Invoke(() => { tmr.Enabled = enabled; });
         }
 
         private void ConstructWheels()
@@ -613,11 +613,11 @@ namespace RaceAbsViewMvvm.Views
             }
             else
             {
-                if (e is RoutineCompletedEventArgs dump)
+                if (e is RoutineCompletedEventArgs routineArgs)
                 {
                     mylog.Trace(@"Forcing sensor session back to default on failure 2", nameof(ActiveWizzardOnIoControlByLocalIdentifierCompleted));
                     // Routine codes of 3 or more abort the wizard; lower codes let it continue.
-                    if (dump.RoutineCode >= 3)
+                    if (routineArgs.RoutineCode >= 3)
                     {
                         wizzToken.Cancel();
                     }

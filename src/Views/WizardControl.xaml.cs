@@ -34,7 +34,7 @@ namespace RaceAbsViewMvvm.Views
         private CancellationTokenSource tokenSrc;
         private Logger myLog = Logger.GetLogger();
 
-        private string _waitTime;
+        private string _waitMsg;
         private Session_Control_Type SessionType;
 
         /// <summary>
@@ -132,10 +132,10 @@ namespace RaceAbsViewMvvm.Views
 
         public string WaitMsg
         {
-            get { return _waitTime; }
+            get { return _waitMsg; }
             set
             {
-                _waitTime = value;
+                _waitMsg = value;
                 RaisePropertyChanged("WaitMsg");
             }
         }

@@ -64,7 +64,7 @@ namespace RaceAbsViewMvvm.Views
         private ReadParametersObjs _readObjseq_resetpressuresensoroffset;
         private IFacade _facade;
         private AbsAccessManager _access;
-        private DateTime mTimeFpsUpdate;
+        private DateTime mTimeSensorUpdate;
         /// <summary>
         /// Set while a sensor read is in flight or a wizard owns the device. It is cleared by the
         /// completion handler, so at most one poll is outstanding.
@@ -327,7 +327,7 @@ namespace RaceAbsViewMvvm.Views
                                 _controlGroupDictionary[key].UpdateConverter(memObj.SubLookup[key].AbsConverter);
                                 _controlGroupDictionary[key].UpdateValue(ref data);
                                 // Stamp of the last applied value, read by sensorUpdate.
-                                mTimeFpsUpdate = DateTime.Now;
+                                mTimeSensorUpdate = DateTime.Now;
                             }
                             else if (key.Contains(@"Block"))
                             {
@@ -360,11 +360,11 @@ namespace RaceAbsViewMvvm.Views
             }
         }
 
-        private void EnableTimerDispatcher(Timer tmr, bool v)
+        private void EnableTimerDispatcher(Timer tmr, bool enabled)
         {
             // Invoke runs the change on the UI thread, where the WinForms timer's message loop
             // runs.
-            Dispatcher.Invoke(() => { tmr.Enabled = v; });
+            Dispatcher.Invoke(() => { tmr.Enabled = enabled; });
         }
 
         private void ConstructWheels()
@@ -613,11 +613,11 @@ namespace RaceAbsViewMvvm.Views
             }
             else
             {
-                if (e is RoutineCompletedEventArgs dump)
+                if (e is RoutineCompletedEventArgs routineArgs)
                 {
                     mylog.Trace(@"Forcing sensor session back to default on failure 2", nameof(ActiveWizzardOnIoControlByLocalIdentifierCompleted));
                     // Routine codes of 3 or more abort the wizard; lower codes let it continue.
-                    if (dump.RoutineCode >= 3)
+                    if (routineArgs.RoutineCode >= 3)
                     {
                         wizzToken.Cancel();
                     }
@@ -662,7 +662,7 @@ namespace RaceAbsViewMvvm.Views
         /// </summary>
         private void sensorUpdate(object sender, EventArgs e)
         {
-            var elapsedTime = DateTime.Now.Subtract(mTimeFpsUpdate);
+            var elapsedTime = DateTime.Now.Subtract(mTimeSensorUpdate);
             if (elapsedTime.Seconds < tmrUpdate.Interval.Milliseconds / 1000)
             {
                 return;

@@ -75,7 +75,7 @@ namespace RaceAbsViewMvvm.Views
 		private Dictionary<string, ISubUserControl> _controlGroupDictionary = new Dictionary<string, ISubUserControl>();
 		private System.Windows.Forms.Timer tmrPump = new System.Windows.Forms.Timer();
 		private DispatcherTimer tmrUpdate = new DispatcherTimer();
-		private DateTime mTimeFpsUpdate;
+		private DateTime mTimeSensorUpdate;
 		private bool blockUpdate;
 		private IWizard mActiveWizzard;
 		private bool wizardRunning;
@@ -349,7 +349,7 @@ namespace RaceAbsViewMvvm.Views
 			ConstructSensors();
 			UpdateUserLevel(_access.GetUserLevel);
 
-			((Notifier)_access).RegisterObserver(this);
+			_access.RegisterObserver(this);
 
 			Unloaded += TestingAbsView_Unloaded;
 
@@ -379,8 +379,8 @@ namespace RaceAbsViewMvvm.Views
 							// If the wizard's sensor source is missing or already cancelled, the
 							// view gets a fresh source, so its own reads do not start with a
 							// cancelled token.
-							var dummy = ActiveWizzard.SensorTokenSource;
-							if (dummy == null || (dummy != null && dummy.IsCancellationRequested))
+							var wizardSensorSource = ActiveWizzard.SensorTokenSource;
+							if (wizardSensorSource == null || (wizardSensorSource != null && wizardSensorSource.IsCancellationRequested))
 							{
 								sensorTokenSrc = null;
 								sensorTokenSrc = new CancellationTokenSource();
@@ -388,12 +388,11 @@ namespace RaceAbsViewMvvm.Views
 
 							// Reading Token throws ObjectDisposedException on a disposed source;
 							// the catch then replaces it.
-							var dummy2 = sensorTokenSrc.Token;
+							var sensorToken = sensorTokenSrc.Token;
 						}
 						catch (Exception ex)
 						{
 							sensorTokenSrc = new CancellationTokenSource();
-							var dummy2 = sensorTokenSrc;
 							mylog.Error("Error accessing sensor token so new token to exe tasks", ex, "_facade_ChangeSessionCompleted", 453);
 						}
 					}
@@ -837,7 +836,7 @@ namespace RaceAbsViewMvvm.Views
 			}
 			// Polling stays off until the pump lock status read completes. Its handler shows the
 			// status, restores the sensor session and resumes polling.
-			if ((int)_access.GetConnectedProtocol >= 1)
+			if (_access.GetConnectedProtocol > RaceAbs_Protocol.None)
 			{
 				blockUpdate = true;
 				pumpTokenSrc = new CancellationTokenSource();
@@ -1028,12 +1027,9 @@ namespace RaceAbsViewMvvm.Views
 								{
 									var key = keyValuePair.Key;
 									var value = keyValuePair.Value;
-									// The cast to string below throws when the converter returns
-									// another type; the catch then reports a read error.
-									var converted = memObj.SubLookup[key].AbsConverter.EcuToUser.Invoke(ref value, 0);
-									if (converted != null)
+									var convertedDec = memObj.SubLookup[key].AbsConverter.EcuToUser.Invoke(ref value, 0);
+									if (convertedDec != null)
 									{
-										var convertedDec = (string)converted;
 										mylog.Info("Reading pump status result-->" + convertedDec, "ReadSpecialPumpLockUnLockStatus", 1071);
 										// The converted status is compared as text: "15" is
 										// handled as unlocked and "A50" as locked. Any other
@@ -1137,7 +1133,7 @@ namespace RaceAbsViewMvvm.Views
 										{
 											_controlGroupDictionary[key].UpdateValueString("-");
 										}
-										mTimeFpsUpdate = DateTime.Now;
+										mTimeSensorUpdate = DateTime.Now;
 									}
 									else if (key.Contains("Block"))
 									{
@@ -1182,7 +1178,7 @@ namespace RaceAbsViewMvvm.Views
 
 		private void sensorUpdate(object sender, EventArgs e)
 		{
-			var span = DateTime.Now.Subtract(mTimeFpsUpdate);
+			var span = DateTime.Now.Subtract(mTimeSensorUpdate);
 			if (span.Seconds < tmrUpdate.Interval.Milliseconds / 1000)
 			{
 				return;
@@ -1239,7 +1235,6 @@ namespace RaceAbsViewMvvm.Views
 			catch (Exception err)
 			{
 				sensorTokenSrc = new CancellationTokenSource();
-				CancellationTokenSource retVal = sensorTokenSrc;
 				mylog.Error("Error accessing token so new token to exe tasks", err, "SensorTokenSrc", 1299);
 				return sensorTokenSrc;
 			}
@@ -1333,10 +1328,10 @@ namespace RaceAbsViewMvvm.Views
 			var item = Actuate_tree.SelectedItem as TreeViewItem;
 			if (item == null)
 				return;
-			var dummyComparer = item.Header.ToString();
-			mylog.Info("Actuating "+ dummyComparer, "ButtonBase_OnClick", 1382);
-			if (sequenceExecDictionary[sequenceDictionary[dummyComparer]] == Sequence_Execution.Interactive)
-				startWizard(sequenceDictionary[dummyComparer], Session_Control_Type.NONE);
+			var headerText = item.Header.ToString();
+			mylog.Info("Actuating "+ headerText, "ButtonBase_OnClick", 1382);
+			if (sequenceExecDictionary[sequenceDictionary[headerText]] == Sequence_Execution.Interactive)
+				startWizard(sequenceDictionary[headerText], Session_Control_Type.NONE);
 			else
 			{
 				// Sensor polling stops before the non-interactive wizard opens. The pump status
@@ -1348,8 +1343,8 @@ namespace RaceAbsViewMvvm.Views
 				wizardRunning = true;
 				pumpTokenSrc = new CancellationTokenSource();
 				// Tree actuations pass an interval of 50 instead of the default 100.
-				if ((int)_access.GetConnectedProtocol >= 1 && !String.IsNullOrEmpty(dummyComparer) && sequenceDictionary.ContainsKey(dummyComparer))
-					StartWizarNonInteractive(sequenceDictionary[dummyComparer], Session_Control_Type.NONE,50);
+				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(headerText) && sequenceDictionary.ContainsKey(headerText))
+					StartWizarNonInteractive(sequenceDictionary[headerText], Session_Control_Type.NONE,50);
 			}
 		}
 
@@ -1363,7 +1358,7 @@ namespace RaceAbsViewMvvm.Views
 				SensorTokenSrc()?.Cancel();
 				tmrUpdate.IsEnabled = false;
 				wizardRunning = true;
-				if ((int)_access.GetConnectedProtocol >= 1 && !String.IsNullOrEmpty(btn.Name) && sequenceDictionary.ContainsKey(btn.Name))
+				if (_access.GetConnectedProtocol > RaceAbs_Protocol.None && !String.IsNullOrEmpty(btn.Name) && sequenceDictionary.ContainsKey(btn.Name))
 				{
 					if (sequenceExecDictionary[sequenceDictionary[btn.Name]] == Sequence_Execution.Interactive)
 						startWizard(sequenceDictionary[btn.Name], Session_Control_Type.NONE);

@@ -69,18 +69,18 @@ namespace RaceAbsViewMvvm.Views
             _access = AbsAccessManager.Instance();
             _facade = _access.GetConnectedProtocolFacade();
 
-            ((Notifier)_access).PropertyChanged -= _access_PropertyChanged;
-            ((Notifier)_access).PropertyChanged += _access_PropertyChanged;
+            _access.PropertyChanged -= _access_PropertyChanged;
+            _access.PropertyChanged += _access_PropertyChanged;
 
 
-            ((Notifier)_access).ReloadLayout -= _access_ReloadLayout;
-            ((Notifier)_access).ReloadLayout += _access_ReloadLayout;
+            _access.ReloadLayout -= _access_ReloadLayout;
+            _access.ReloadLayout += _access_ReloadLayout;
 
-            ((AbsAccessManager)_access).EEPROM_Clicked -= _access_EEPROM_Clicked;
-            ((AbsAccessManager)_access).EEPROM_Clicked += _access_EEPROM_Clicked;
+            _access.EEPROM_Clicked -= _access_EEPROM_Clicked;
+            _access.EEPROM_Clicked += _access_EEPROM_Clicked;
 
-            ((AbsAccessManager)_access).CommunicationStateChanged -= _access_CommunicationStateChanged;
-            ((AbsAccessManager)_access).CommunicationStateChanged += _access_CommunicationStateChanged;
+            _access.CommunicationStateChanged -= _access_CommunicationStateChanged;
+            _access.CommunicationStateChanged += _access_CommunicationStateChanged;
 
             DockManager.DockItemClosed -= DockManager_DockItemClosed;
             DockManager.DockItemClosed += DockManager_DockItemClosed;
@@ -113,7 +113,7 @@ namespace RaceAbsViewMvvm.Views
                 }
             }
 
-            ((Notifier)_access).RegisterObserver(this);
+            _access.RegisterObserver(this);
             // ECU info, testing and function-switch pages are built for every protocol and role.
             ConstructECUInfoPage();
             ConstructTestingPage();    
@@ -129,16 +129,16 @@ namespace RaceAbsViewMvvm.Views
             if (e.DeviceStateObj == CommunicationState.Online || e.DeviceStateObj == CommunicationState.ApplicationLoaded)
             {
                 // Relies on the protocol enum ordering: CAN and every later value qualify.
-                if (((AbsAccessManager)_access).GetConnectedProtocol >= RaceAbs_Protocol.CAN)
+                if (_access.GetConnectedProtocol >= RaceAbs_Protocol.CAN)
                 {
-                    if (((AbsAccessManager)_access).VAFInfoRequired)
+                    if (_access.VAFInfoRequired)
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // The null check runs on the UI thread, so repeated events queued
                             // before the first build do not build the VAF page twice.
                             if (_vafTabControl == null)
-                                ConstructVAF(((AbsAccessManager)_access).VAF_Version);
+                                ConstructVAF(_access.VAF_Version);
                         }));
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -162,13 +162,13 @@ namespace RaceAbsViewMvvm.Views
                     }));
                     break;
                 case "ShowFlash":
-                    if (((AbsAccessManager)_access).ShowFlash)
+                    if (_access.ShowFlash)
                     {
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // The role is read when the queued action runs, not when the event
                             // fired.
-                            if (((AbsAccessManager)_access).GetUserLevel >= UserLevel.Developer)
+                            if (_access.GetUserLevel >= UserLevel.Developer)
                             {
                                 if (_flashTabControl == null)
                                     ConstructFlash();
@@ -737,7 +737,7 @@ namespace RaceAbsViewMvvm.Views
             
             // TCP connections get the EBR testing view; every other protocol, including None, gets
             // TestingView. Both are cast to BaseDataUserControl so the conditional has one type.
-            TestTabItem.Content = ((AbsAccessManager) _access).GetConnectedProtocol != RaceAbs_Protocol.TCP ? (BaseDataUserControl)new TestingView() : (BaseDataUserControl) new TestingViewEBR();
+            TestTabItem.Content = _access.GetConnectedProtocol != RaceAbs_Protocol.TCP ? (BaseDataUserControl)new TestingView() : (BaseDataUserControl) new TestingViewEBR();
             TestTabControl.GotKeyboardFocus += TestTabControl_GotKeyboardFocus;
             panel4.Focusable = true;
         }
@@ -1229,7 +1229,7 @@ namespace RaceAbsViewMvvm.Views
                     if (_access.GetConnectedProtocol >= RaceAbs_Protocol.CAN)
                     {
 
-                        ConstructVAF(((AbsAccessManager)_access).VAF_Version);
+                        ConstructVAF(_access.VAF_Version);
                     }
                     
                 }));

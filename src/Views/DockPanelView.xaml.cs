@@ -451,7 +451,7 @@ namespace RaceAbsViewMvvm.Views
                     if (_facade != null)
                     {
                         // Example: version 3 gives <common path>\VAF\_3\VAF.xml.
-                        string applicationTest = _facade.ApplicationCommonPath() + "\\" + filename + "\\_" + version + "\\" + filename + ".xml";
+                        string xmlPath = _facade.ApplicationCommonPath() + "\\" + filename + "\\_" + version + "\\" + filename + ".xml";
 
                         try
                         {
@@ -486,7 +486,7 @@ namespace RaceAbsViewMvvm.Views
                         }
 
 
-                        if (File.Exists(applicationTest))
+                        if (File.Exists(xmlPath))
                         {
                             DocumentPanel appdock = new DocumentPanel();
                             _vafDocumentPanel = appdock;
@@ -497,7 +497,7 @@ namespace RaceAbsViewMvvm.Views
                             stack.Children.Add(new TextBlock { Text = filename });
 
 
-                            VAFView appControl = VAFView.GetVAF(applicationTest);
+                            VAFView appControl = VAFView.GetVAF(xmlPath);
                             
                             DXTabControl control = new DXTabControl();
                             _vafTabControl = control;
@@ -532,7 +532,7 @@ namespace RaceAbsViewMvvm.Views
                         }
                         else
                         {
-                            mylog.Error("NO VAF File found in construct VAF " + applicationTest);
+                            mylog.Error("NO VAF File found in construct VAF " + xmlPath);
                         }
 
                     }
@@ -763,8 +763,8 @@ namespace RaceAbsViewMvvm.Views
                 string filename = "CanConfiguration";
                 // Function switches come from the common path, while the vehicle data pages come
                 // from ApplicationPath.
-                string applicationTest = _facade.ApplicationCommonPath() + "\\" + filename + ".xml";
-                if (File.Exists(applicationTest))
+                string xmlPath = _facade.ApplicationCommonPath() + "\\" + filename + ".xml";
+                if (File.Exists(xmlPath))
                 {
                     string name = "Configuration";
                     DocumentPanel dockpanel = new DocumentPanel();
@@ -775,7 +775,7 @@ namespace RaceAbsViewMvvm.Views
                     stack.Children.Add(new TextBlock { Text = name });
 
 
-                    ConfigurationView configurationView = new ConfigurationView(applicationTest);
+                    ConfigurationView configurationView = new ConfigurationView(xmlPath);
                     configurationView.ReadDataLoaded += App_ReadDataLoaded;
 
                     DXTabControl control = new DXTabControl();
@@ -802,11 +802,11 @@ namespace RaceAbsViewMvvm.Views
             if (_facade != null)
             {
                 const string file = "VehicleDataASR";
-                string applicationTest = _facade.ApplicationPath + "\\" + file + ".xml";
-                if (File.Exists(applicationTest))
+                string xmlPath = _facade.ApplicationPath + "\\" + file + ".xml";
+                if (File.Exists(xmlPath))
                 {
-                    string filename = Path.GetFileNameWithoutExtension(applicationTest);
-                    VehicleDataAsrView appControl = new VehicleDataAsrView(applicationTest);
+                    string filename = Path.GetFileNameWithoutExtension(xmlPath);
+                    VehicleDataAsrView appControl = new VehicleDataAsrView(xmlPath);
 
                     DXTabItem tab1 = new DXTabItem { Content = appControl };
                     var stack = new StackPanel { Orientation = Orientation.Horizontal };
@@ -854,12 +854,12 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // Example: a device name "abc" loads VehicleDataABC.xml from ApplicationPath.
                     var file = "VehicleData" + _facade.DeviceName().ToUpper();
-                    string applicationTest = _facade.ApplicationPath + "\\" + file + ".xml";
+                    string xmlPath = _facade.ApplicationPath + "\\" + file + ".xml";
                     // If the file is missing, the existing Vehicle Data tabs are left unchanged.
-                    if (File.Exists(applicationTest))
+                    if (File.Exists(xmlPath))
                     {
-                        string filename = Path.GetFileNameWithoutExtension(applicationTest);
-                        VehicleDataAbsView appControl = new VehicleDataAbsView(applicationTest);
+                        string filename = Path.GetFileNameWithoutExtension(xmlPath);
+                        VehicleDataAbsView appControl = new VehicleDataAbsView(xmlPath);
 
                         DXTabItem tab1 = new DXTabItem { Content = appControl };
                         var stack = new StackPanel { Orientation = Orientation.Horizontal };

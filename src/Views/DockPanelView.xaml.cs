@@ -612,15 +612,15 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (EEPROM.AllowEEPROMCreation)
                 {
-                    OpenFileDialog openFileDialog1 = new OpenFileDialog();
+                    OpenFileDialog openFileDialog = new OpenFileDialog();
                     // Set filter for file extension and default file extension
-                    openFileDialog1.FileName = "Appl";
-                    openFileDialog1.Multiselect = false;
-                    openFileDialog1.Filter = "Zip files (*.zip)|*.zip";
-                    openFileDialog1.DefaultExt = "zip";
-                    openFileDialog1.RestoreDirectory = true;
+                    openFileDialog.FileName = "Appl";
+                    openFileDialog.Multiselect = false;
+                    openFileDialog.Filter = "Zip files (*.zip)|*.zip";
+                    openFileDialog.DefaultExt = "zip";
+                    openFileDialog.RestoreDirectory = true;
              
-                    Nullable<bool> result = openFileDialog1.ShowDialog();
+                    Nullable<bool> result = openFileDialog.ShowDialog();
                     if (result == true)
                     {
                         if (_facade != null)
@@ -629,10 +629,10 @@ namespace RaceAbsViewMvvm.Views
                             {
                                 // LoadPEDFile runs before any panel is built; if it throws, the
                                 // error box is shown and no panel is added.
-                                var loaded = _access.LoadPEDFile(openFileDialog1.FileName);
+                                var loaded = _access.LoadPEDFile(openFileDialog.FileName);
                                
-                                string filenamech = Path.GetFileName(openFileDialog1.FileName);
-                                EEPROM ped = EEPROM.GetEEPROM(loaded.Item1, loaded.Item2, openFileDialog1.FileName);
+                                string filenamech = Path.GetFileName(openFileDialog.FileName);
+                                EEPROM ped = EEPROM.GetEEPROM(loaded.Item1, loaded.Item2, openFileDialog.FileName);
                                 DocumentPanel pedock = new DocumentPanel();
                                 // DockManager_DockItemClosed matches this exact Name to report the
                                 // closing, so the two must stay in sync.

@@ -620,8 +620,7 @@ namespace RaceAbsViewMvvm.Views
                     openFileDialog.DefaultExt = "zip";
                     openFileDialog.RestoreDirectory = true;
              
-                    Nullable<bool> result = openFileDialog.ShowDialog();
-                    if (result == true)
+                    if (openFileDialog.ShowDialog() == true)
                     {
                         if (_facade != null)
                         {

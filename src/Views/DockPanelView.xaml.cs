@@ -630,13 +630,13 @@ namespace RaceAbsViewMvvm.Views
                                 // error box is shown and no panel is added.
                                 var loaded = _access.LoadPEDFile(openFileDialog.FileName);
                                
-                                string filenamech = Path.GetFileName(openFileDialog.FileName);
+                                string pedFileName = Path.GetFileName(openFileDialog.FileName);
                                 EEPROM ped = EEPROM.GetEEPROM(loaded.Item1, loaded.Item2, openFileDialog.FileName);
                                 DocumentPanel pedock = new DocumentPanel();
                                 // DockManager_DockItemClosed matches this exact Name to report the
                                 // closing, so the two must stay in sync.
                                 pedock.Name = "EEPROM";
-                                pedock.Caption = filenamech;
+                                pedock.Caption = pedFileName;
                                 pedock.Content = ped;
                                 pedock.AllowFloat = false;
                                 pedock.Focusable = true;
@@ -747,9 +747,9 @@ namespace RaceAbsViewMvvm.Views
             {
                 if(TestTabControl != null)
                 {
-                    foreach (DXTabItem dataUserControl in TestTabControl.Items)
+                    foreach (DXTabItem tabItem in TestTabControl.Items)
                     {
-                        ((IObserver)dataUserControl.Content).TabGotFocusObserver(e);
+                        ((IObserver)tabItem.Content).TabGotFocusObserver(e);
                     }
                 }
             }
@@ -1139,13 +1139,13 @@ namespace RaceAbsViewMvvm.Views
 
         }
 
-        private void LoadStack(StackPanel stack, BitmapImage i)
+        private void LoadStack(StackPanel stack, BitmapImage icon)
         {
             // The header StackPanel must hold the status Image at index 0 and the caption after
             // it. Only index 0 is swapped, and RemoveAt throws on an empty panel. A header without
             // a leading image would lose its first child instead.
             stack.Children.RemoveAt(0);
-            stack.Children.Insert(0, new Image { Source =i });
+            stack.Children.Insert(0, new Image { Source =icon });
         }
         private void VehicleData_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {

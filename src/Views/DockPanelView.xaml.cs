@@ -102,7 +102,7 @@ namespace RaceAbsViewMvvm.Views
                 // A user level of None hides Application; any level below Engineer hides Console.
                 if (this._access.GetUserLevel == UserLevel.None)
                 {
-                    DockManager.DockController.Close(panel2);
+                    DockManager.DockController.Close(ApplicationPanel);
                 }
                 else
                 {
@@ -354,7 +354,7 @@ namespace RaceAbsViewMvvm.Views
             }
             // Both panels are closed whether or not any tab existed.
             DockManager.DockController.Close(ConsoleWindow);
-            DockManager.DockController.Close(panel2);
+            DockManager.DockController.Close(ApplicationPanel);
 
             if (_access != null)
             {
@@ -738,7 +738,7 @@ namespace RaceAbsViewMvvm.Views
             // TestingView. Both are cast to BaseDataUserControl so the conditional has one type.
             TestTabItem.Content = _access.GetConnectedProtocol != RaceAbs_Protocol.TCP ? (BaseDataUserControl)new TestingView() : (BaseDataUserControl) new TestingViewEBR();
             TestTabControl.GotKeyboardFocus += TestTabControl_GotKeyboardFocus;
-            panel4.Focusable = true;
+            TestingPanel.Focusable = true;
         }
 
         private void TestTabControl_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -987,7 +987,7 @@ namespace RaceAbsViewMvvm.Views
                             DockManager.DockController.Restore(ConsoleWindow);
                         }
 
-                        DockManager.DockController.Restore(panel2);
+                        DockManager.DockController.Restore(ApplicationPanel);
 
                         List<string> filesList = Directory.GetFiles(_facade.ApplicationPath).ToList();
 
@@ -1064,7 +1064,7 @@ namespace RaceAbsViewMvvm.Views
                         });
 
                         DockManager.DockController.Close(ConsoleWindow);
-                        DockManager.DockController.Close(panel2);
+                        DockManager.DockController.Close(ApplicationPanel);
                     }
 
                 }

@@ -229,8 +229,8 @@ namespace RaceAbsViewMvvm.Views
                             // starts with), the offline default is the layout whose
                             // Version_Number_End contains "*". Its "_"-prefixed id folder under
                             // the common path becomes the application path.
-                            var unComparableSave = _access.GetLayoutCustomDisplyList().Find(x => x.Version_Number_End.Contains("*"));
-                            _access.SetApplicationPath(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + unComparableSave.Layout_Id.ToString()));
+                            var defaultLayout = _access.GetLayoutCustomDisplyList().Find(x => x.Version_Number_End.Contains("*"));
+                            _access.SetApplicationPath(Path.Combine(_access.GetConnectedProtocolFacade().ApplicationCommonPath(), "_" + defaultLayout.Layout_Id.ToString()));
                         }
                         VersionMapItem = VersionMapHandler.GetInstance(_access).GetValidVersionMapForId(Path.GetFileName(_access.GetConnectedProtocolFacade().ApplicationPath));
 
@@ -478,13 +478,13 @@ namespace RaceAbsViewMvvm.Views
                     {
                         // The theme is applied with spaces removed, so "Office 2019 Colorful"
                         // becomes "Office2019Colorful".
-                        string oldThemeName = value.Replace(" ", "");
+                        string themeName = value.Replace(" ", "");
                         // Applied to every open window; null slots are skipped.
                         for (int i = Application.Current.Windows.Count - 1; i >= 0; i--)
                         {
                             if (Application.Current.Windows[i] != null)
                             {
-                                ThemeManager.SetThemeName(Application.Current.Windows[i],oldThemeName);
+                                ThemeManager.SetThemeName(Application.Current.Windows[i],themeName);
                             }
                         }
                         ThemeManager.GetThemeName(Application.Current.Windows[0]);

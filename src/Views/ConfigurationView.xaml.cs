@@ -590,8 +590,8 @@ namespace RaceAbsViewMvvm.Views
                                 if (CtrlName.Equals("OffPostion", StringComparison.OrdinalIgnoreCase) && _applicationDictionary.ContainsKey(memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa))) { _access.NotifyAbsOffPosition(_applicationDictionary[memObj.SubLookup[CtrlName].AbsConverter.EcuToUser(ref DataSegment, memObj.Mantissa)]); }
                                 // Online, the first raw byte of the segment is passed as is,
                                 // without going through the converter.
-                                if (CtrlName.Equals("EBRType", StringComparison.OrdinalIgnoreCase)) { Byte invValue = Convert.ToByte(DataSegment.Array[DataSegment.Offset]);
-                                    _access.NotifyEBRModification(invValue);
+                                if (CtrlName.Equals("EBRType", StringComparison.OrdinalIgnoreCase)) {
+                                    _access.NotifyEBRModification(DataSegment.Array[DataSegment.Offset]);
                                 }
                                
                                 

@@ -69,18 +69,18 @@ namespace RaceAbsViewMvvm.Views
             _access = AbsAccessManager.Instance();
             _facade = _access.GetConnectedProtocolFacade();
 
-            ((Notifier)_access).PropertyChanged -= _access_PropertyChanged;
-            ((Notifier)_access).PropertyChanged += _access_PropertyChanged;
+            _access.PropertyChanged -= _access_PropertyChanged;
+            _access.PropertyChanged += _access_PropertyChanged;
 
 
-            ((Notifier)_access).ReloadLayout -= _access_ReloadLayout;
-            ((Notifier)_access).ReloadLayout += _access_ReloadLayout;
+            _access.ReloadLayout -= _access_ReloadLayout;
+            _access.ReloadLayout += _access_ReloadLayout;
 
-            ((AbsAccessManager)_access).EEPROM_Clicked -= _access_EEPROM_Clicked;
-            ((AbsAccessManager)_access).EEPROM_Clicked += _access_EEPROM_Clicked;
+            _access.EEPROM_Clicked -= _access_EEPROM_Clicked;
+            _access.EEPROM_Clicked += _access_EEPROM_Clicked;
 
-            ((AbsAccessManager)_access).CommunicationStateChanged -= _access_CommunicationStateChanged;
-            ((AbsAccessManager)_access).CommunicationStateChanged += _access_CommunicationStateChanged;
+            _access.CommunicationStateChanged -= _access_CommunicationStateChanged;
+            _access.CommunicationStateChanged += _access_CommunicationStateChanged;
 
             DockManager.DockItemClosed -= DockManager_DockItemClosed;
             DockManager.DockItemClosed += DockManager_DockItemClosed;
@@ -102,7 +102,7 @@ namespace RaceAbsViewMvvm.Views
                 // A user level of None hides Application; any level below Engineer hides Console.
                 if (this._access.GetUserLevel == UserLevel.None)
                 {
-                    DockManager.DockController.Close(panel2);
+                    DockManager.DockController.Close(ApplicationPanel);
                 }
                 else
                 {
@@ -113,7 +113,7 @@ namespace RaceAbsViewMvvm.Views
                 }
             }
 
-            ((Notifier)_access).RegisterObserver(this);
+            _access.RegisterObserver(this);
             // ECU info, testing and function-switch pages are built for every protocol and role.
             ConstructECUInfoPage();
             ConstructTestingPage();    
@@ -129,16 +129,16 @@ namespace RaceAbsViewMvvm.Views
             if (e.DeviceStateObj == CommunicationState.Online || e.DeviceStateObj == CommunicationState.ApplicationLoaded)
             {
                 // Relies on the protocol enum ordering: CAN and every later value qualify.
-                if (((AbsAccessManager)_access).GetConnectedProtocol >= RaceAbs_Protocol.CAN)
+                if (_access.GetConnectedProtocol >= RaceAbs_Protocol.CAN)
                 {
-                    if (((AbsAccessManager)_access).VAFInfoRequired)
+                    if (_access.VAFInfoRequired)
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // The null check runs on the UI thread, so repeated events queued
                             // before the first build do not build the VAF page twice.
                             if (_vafTabControl == null)
-                                ConstructVAF(((AbsAccessManager)_access).VAF_Version);
+                                ConstructVAF(_access.VAF_Version);
                         }));
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -162,13 +162,13 @@ namespace RaceAbsViewMvvm.Views
                     }));
                     break;
                 case "ShowFlash":
-                    if (((AbsAccessManager)_access).ShowFlash)
+                    if (_access.ShowFlash)
                     {
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // The role is read when the queued action runs, not when the event
                             // fired.
-                            if (((AbsAccessManager)_access).GetUserLevel >= UserLevel.Developer)
+                            if (_access.GetUserLevel >= UserLevel.Developer)
                             {
                                 if (_flashTabControl == null)
                                     ConstructFlash();
@@ -354,7 +354,7 @@ namespace RaceAbsViewMvvm.Views
             }
             // Both panels are closed whether or not any tab existed.
             DockManager.DockController.Close(ConsoleWindow);
-            DockManager.DockController.Close(panel2);
+            DockManager.DockController.Close(ApplicationPanel);
 
             if (_access != null)
             {
@@ -451,7 +451,7 @@ namespace RaceAbsViewMvvm.Views
                     if (_facade != null)
                     {
                         // Example: version 3 gives <common path>\VAF\_3\VAF.xml.
-                        string applicationTest = _facade.ApplicationCommonPath() + "\\" + filename + "\\_" + version + "\\" + filename + ".xml";
+                        string xmlPath = _facade.ApplicationCommonPath() + "\\" + filename + "\\_" + version + "\\" + filename + ".xml";
 
                         try
                         {
@@ -486,7 +486,7 @@ namespace RaceAbsViewMvvm.Views
                         }
 
 
-                        if (File.Exists(applicationTest))
+                        if (File.Exists(xmlPath))
                         {
                             DocumentPanel appdock = new DocumentPanel();
                             _vafDocumentPanel = appdock;
@@ -497,7 +497,7 @@ namespace RaceAbsViewMvvm.Views
                             stack.Children.Add(new TextBlock { Text = filename });
 
 
-                            VAFView appControl = VAFView.GetVAF(applicationTest);
+                            VAFView appControl = VAFView.GetVAF(xmlPath);
                             
                             DXTabControl control = new DXTabControl();
                             _vafTabControl = control;
@@ -532,7 +532,7 @@ namespace RaceAbsViewMvvm.Views
                         }
                         else
                         {
-                            mylog.Error("NO VAF File found in construct VAF " + applicationTest);
+                            mylog.Error("NO VAF File found in construct VAF " + xmlPath);
                         }
 
                     }
@@ -612,16 +612,15 @@ namespace RaceAbsViewMvvm.Views
             {
                 if (EEPROM.AllowEEPROMCreation)
                 {
-                    OpenFileDialog openFileDialog1 = new OpenFileDialog();
+                    OpenFileDialog openFileDialog = new OpenFileDialog();
                     // Set filter for file extension and default file extension
-                    openFileDialog1.FileName = "Appl";
-                    openFileDialog1.Multiselect = false;
-                    openFileDialog1.Filter = "Zip files (*.zip)|*.zip";
-                    openFileDialog1.DefaultExt = "zip";
-                    openFileDialog1.RestoreDirectory = true;
+                    openFileDialog.FileName = "Appl";
+                    openFileDialog.Multiselect = false;
+                    openFileDialog.Filter = "Zip files (*.zip)|*.zip";
+                    openFileDialog.DefaultExt = "zip";
+                    openFileDialog.RestoreDirectory = true;
              
-                    Nullable<bool> result = openFileDialog1.ShowDialog();
-                    if (result == true)
+                    if (openFileDialog.ShowDialog() == true)
                     {
                         if (_facade != null)
                         {
@@ -629,15 +628,15 @@ namespace RaceAbsViewMvvm.Views
                             {
                                 // LoadPEDFile runs before any panel is built; if it throws, the
                                 // error box is shown and no panel is added.
-                                var loaded = _access.LoadPEDFile(openFileDialog1.FileName);
+                                var loaded = _access.LoadPEDFile(openFileDialog.FileName);
                                
-                                string filenamech = Path.GetFileName(openFileDialog1.FileName);
-                                EEPROM ped = EEPROM.GetEEPROM(loaded.Item1, loaded.Item2, openFileDialog1.FileName);
+                                string pedFileName = Path.GetFileName(openFileDialog.FileName);
+                                EEPROM ped = EEPROM.GetEEPROM(loaded.Item1, loaded.Item2, openFileDialog.FileName);
                                 DocumentPanel pedock = new DocumentPanel();
                                 // DockManager_DockItemClosed matches this exact Name to report the
                                 // closing, so the two must stay in sync.
                                 pedock.Name = "EEPROM";
-                                pedock.Caption = filenamech;
+                                pedock.Caption = pedFileName;
                                 pedock.Content = ped;
                                 pedock.AllowFloat = false;
                                 pedock.Focusable = true;
@@ -737,9 +736,9 @@ namespace RaceAbsViewMvvm.Views
             
             // TCP connections get the EBR testing view; every other protocol, including None, gets
             // TestingView. Both are cast to BaseDataUserControl so the conditional has one type.
-            TestTabItem.Content = ((AbsAccessManager) _access).GetConnectedProtocol != RaceAbs_Protocol.TCP ? (BaseDataUserControl)new TestingView() : (BaseDataUserControl) new TestingViewEBR();
+            TestTabItem.Content = _access.GetConnectedProtocol != RaceAbs_Protocol.TCP ? (BaseDataUserControl)new TestingView() : (BaseDataUserControl) new TestingViewEBR();
             TestTabControl.GotKeyboardFocus += TestTabControl_GotKeyboardFocus;
-            panel4.Focusable = true;
+            TestingPanel.Focusable = true;
         }
 
         private void TestTabControl_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -748,9 +747,9 @@ namespace RaceAbsViewMvvm.Views
             {
                 if(TestTabControl != null)
                 {
-                    foreach (DXTabItem dataUserControl in TestTabControl.Items)
+                    foreach (DXTabItem tabItem in TestTabControl.Items)
                     {
-                        ((IObserver)dataUserControl.Content).TabGotFocusObserver(e);
+                        ((IObserver)tabItem.Content).TabGotFocusObserver(e);
                     }
                 }
             }
@@ -763,8 +762,8 @@ namespace RaceAbsViewMvvm.Views
                 string filename = "CanConfiguration";
                 // Function switches come from the common path, while the vehicle data pages come
                 // from ApplicationPath.
-                string applicationTest = _facade.ApplicationCommonPath() + "\\" + filename + ".xml";
-                if (File.Exists(applicationTest))
+                string xmlPath = _facade.ApplicationCommonPath() + "\\" + filename + ".xml";
+                if (File.Exists(xmlPath))
                 {
                     string name = "Configuration";
                     DocumentPanel dockpanel = new DocumentPanel();
@@ -775,7 +774,7 @@ namespace RaceAbsViewMvvm.Views
                     stack.Children.Add(new TextBlock { Text = name });
 
 
-                    ConfigurationView configurationView = new ConfigurationView(applicationTest);
+                    ConfigurationView configurationView = new ConfigurationView(xmlPath);
                     configurationView.ReadDataLoaded += App_ReadDataLoaded;
 
                     DXTabControl control = new DXTabControl();
@@ -802,11 +801,11 @@ namespace RaceAbsViewMvvm.Views
             if (_facade != null)
             {
                 const string file = "VehicleDataASR";
-                string applicationTest = _facade.ApplicationPath + "\\" + file + ".xml";
-                if (File.Exists(applicationTest))
+                string xmlPath = _facade.ApplicationPath + "\\" + file + ".xml";
+                if (File.Exists(xmlPath))
                 {
-                    string filename = Path.GetFileNameWithoutExtension(applicationTest);
-                    VehicleDataAsrView appControl = new VehicleDataAsrView(applicationTest);
+                    string filename = Path.GetFileNameWithoutExtension(xmlPath);
+                    VehicleDataAsrView appControl = new VehicleDataAsrView(xmlPath);
 
                     DXTabItem tab1 = new DXTabItem { Content = appControl };
                     var stack = new StackPanel { Orientation = Orientation.Horizontal };
@@ -854,12 +853,12 @@ namespace RaceAbsViewMvvm.Views
                 {
                     // Example: a device name "abc" loads VehicleDataABC.xml from ApplicationPath.
                     var file = "VehicleData" + _facade.DeviceName().ToUpper();
-                    string applicationTest = _facade.ApplicationPath + "\\" + file + ".xml";
+                    string xmlPath = _facade.ApplicationPath + "\\" + file + ".xml";
                     // If the file is missing, the existing Vehicle Data tabs are left unchanged.
-                    if (File.Exists(applicationTest))
+                    if (File.Exists(xmlPath))
                     {
-                        string filename = Path.GetFileNameWithoutExtension(applicationTest);
-                        VehicleDataAbsView appControl = new VehicleDataAbsView(applicationTest);
+                        string filename = Path.GetFileNameWithoutExtension(xmlPath);
+                        VehicleDataAbsView appControl = new VehicleDataAbsView(xmlPath);
 
                         DXTabItem tab1 = new DXTabItem { Content = appControl };
                         var stack = new StackPanel { Orientation = Orientation.Horizontal };
@@ -988,7 +987,7 @@ namespace RaceAbsViewMvvm.Views
                             DockManager.DockController.Restore(ConsoleWindow);
                         }
 
-                        DockManager.DockController.Restore(panel2);
+                        DockManager.DockController.Restore(ApplicationPanel);
 
                         List<string> filesList = Directory.GetFiles(_facade.ApplicationPath).ToList();
 
@@ -1065,7 +1064,7 @@ namespace RaceAbsViewMvvm.Views
                         });
 
                         DockManager.DockController.Close(ConsoleWindow);
-                        DockManager.DockController.Close(panel2);
+                        DockManager.DockController.Close(ApplicationPanel);
                     }
 
                 }
@@ -1140,13 +1139,13 @@ namespace RaceAbsViewMvvm.Views
 
         }
 
-        private void LoadStack(StackPanel stack, BitmapImage i)
+        private void LoadStack(StackPanel stack, BitmapImage icon)
         {
             // The header StackPanel must hold the status Image at index 0 and the caption after
             // it. Only index 0 is swapped, and RemoveAt throws on an empty panel. A header without
             // a leading image would lose its first child instead.
             stack.Children.RemoveAt(0);
-            stack.Children.Insert(0, new Image { Source =i });
+            stack.Children.Insert(0, new Image { Source =icon });
         }
         private void VehicleData_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
@@ -1229,7 +1228,7 @@ namespace RaceAbsViewMvvm.Views
                     if (_access.GetConnectedProtocol >= RaceAbs_Protocol.CAN)
                     {
 
-                        ConstructVAF(((AbsAccessManager)_access).VAF_Version);
+                        ConstructVAF(_access.VAF_Version);
                     }
                     
                 }));

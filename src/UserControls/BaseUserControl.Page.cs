@@ -17,13 +17,13 @@ namespace RaceAbsViewMvvm.UserControls
         /// </summary>
         public virtual string GetNewName
         {
-            get { return _fileNameExt; }
+            get { return _fileNameWithoutExt; }
         }
 
         /// <summary>The namespace of the page's parameters, for the meta data and the whole block.</summary>
         public virtual string GetNameSpace
         {
-            get { return _fileNameExt; }
+            get { return _fileNameWithoutExt; }
         }
 
         /// <summary>The whole block of the page's parameters as last read; null until it was read.</summary>

@@ -36,7 +36,7 @@ namespace RaceAbsViewMvvm.UserControls
         public DeserializedObj deserializedObj;
         public event EventHandler<bool> ReadDataLoaded;
 
-        protected string _fileNameExt;
+        protected string _fileNameWithoutExt;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="BaseUserControl"/> class.
@@ -101,7 +101,7 @@ namespace RaceAbsViewMvvm.UserControls
         }
         #region Bindings
 
-        public string PageTabName => _fileNameExt;
+        public string PageTabName => _fileNameWithoutExt;
 
         private CancellationTokenSource tokenSrc;
 

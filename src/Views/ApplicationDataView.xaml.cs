@@ -63,7 +63,7 @@ namespace RaceAbsViewMvvm.Views
         {
             InitializeComponent();
             _fileName = Path.GetFileName(file);
-            _fileNameExt = Path.GetFileNameWithoutExtension(file);
+            _fileNameWithoutExt = Path.GetFileNameWithoutExtension(file);
             _groupPanels = new Dictionary<string, Panel>(StringComparer.OrdinalIgnoreCase)
             {
                 { "Version", Verison_wrappanel },
@@ -230,17 +230,17 @@ namespace RaceAbsViewMvvm.Views
 
         private void MenuItem_OpenClick(object sender, RoutedEventArgs e)
         {
-            base.MenuItem_OpenClick(_fileNameExt, GetNewName);
+            base.MenuItem_OpenClick(_fileNameWithoutExt, GetNewName);
         }
 
         private void MenuItem_SaveClick(object sender, RoutedEventArgs e)
         {
-            base.MenuItem_SaveClick(_fileNameExt);
+            base.MenuItem_SaveClick(_fileNameWithoutExt);
         }
 
         private void MenuItem_Click_DCM_Save(object sender, RoutedEventArgs e)
         {
-            base.MenuItem_SaveClick_Dcm(_fileNameExt, "normal");
+            base.MenuItem_SaveClick_Dcm(_fileNameWithoutExt, "normal");
         }
 
         #endregion

@@ -117,7 +117,7 @@ namespace RaceAbsViewMvvm.Views
 
             InitializeComponent();
 
-            _fileNameExt = "Configuration";
+            _fileNameWithoutExt = "Configuration";
             // Only the bare file name is kept; it is compared with MemoryObj.FileName in every
             // handler.
             _fileName = Path.GetFileName(fileName);

@@ -142,7 +142,7 @@ namespace RaceAbsViewMvvm.Views
         {
             get
             {
-                return this._fileNameExt;
+                return this._fileNameWithoutExt;
             }
         }
 

@@ -46,7 +46,7 @@ namespace RaceAbsViewMvvm.Views
             // The name without extension is returned by GetNameSpace; the name with extension is
             // compared against MemoryObj.FileName to pick out this screen's data in shared
             // responses.
-            _fileNameExt = System.IO.Path.GetFileNameWithoutExtension(asrFile);
+            _fileNameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(asrFile);
             _fileName = System.IO.Path.GetFileName(asrFile);
 
             _access = AbsAccessManager.Instance();
@@ -78,7 +78,7 @@ namespace RaceAbsViewMvvm.Views
         {
             get
             {
-               return _fileNameExt;
+               return _fileNameWithoutExt;
             }
         }
 

@@ -83,7 +83,7 @@ namespace RaceAbsViewMvvm.Views
             // The file name with extension is what is compared with MemoryObj.FileName in the
             // event handlers. The name without extension is returned as the namespace.
             this._fileName = Path.GetFileName(absFile);
-            this._fileNameExt = Path.GetFileNameWithoutExtension(absFile);
+            this._fileNameWithoutExt = Path.GetFileNameWithoutExtension(absFile);
 
             // Creating an object accessing AbsAccessManager class
             this._access = AbsAccessManager.Instance();
@@ -221,7 +221,7 @@ namespace RaceAbsViewMvvm.Views
         {
             get
             {
-                return this._fileNameExt;
+                return this._fileNameWithoutExt;
             }
         }
 
